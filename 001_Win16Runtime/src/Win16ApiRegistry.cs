@@ -1,0 +1,1 @@
+namespace Win16_Runtime;

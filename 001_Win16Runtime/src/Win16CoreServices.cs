@@ -1,0 +1,2 @@
+using System.Buffers.Binary;
+namespace Win16_Runtime;

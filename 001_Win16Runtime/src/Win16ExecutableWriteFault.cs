@@ -1,0 +1,7 @@
+#pragma warning disable CA1845, CS0162, RS0030
+using Translator.IR;
+
+namespace Win16_Runtime;
+
+/// <summary>A machine fault raised when a translator writes to an executable code selector.</summary>
+public sealed record Win16ExecutableWriteFault(ushort Selector, ushort Offset, int Bytes, bool ThroughAlias);

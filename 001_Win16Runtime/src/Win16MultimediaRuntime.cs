@@ -1,0 +1,3 @@
+using System.Text.Json;
+using Translator.IR;
+namespace Win16_Runtime;

@@ -1,0 +1,51 @@
+using System.Buffers.Binary;
+using Iced.Intel;
+using Win16.Runtime;
+using Translator.Binary;
+using Translator.Analysis;
+
+namespace Translator.Linker;
+
+/// <summary>
+/// One row per instruction form. Record equality compares the list members by reference, so two
+/// rows built from equal but separate lists are not equal.
+/// </summary>
+public sealed record NeInstructionFormCoverage(
+    string Form,
+    string Opcode,
+    IReadOnlyList<string> OperandWidths,
+    string AddressingMode,
+    string SegmentOverride,
+    string PrefixesHex,
+    NeInstructionFlagEffects Flags,
+    int StackPointerIncrement,
+    string StackEffects,
+    IReadOnlyList<NeInstructionMemoryEffect> MemoryEffects,
+    int Instances,
+    IReadOnlyList<NeBinaryAddress> Sites,
+    string IrStatus,
+    string NativeLoweringStatus,
+    IReadOnlyList<string> LinkageRequirements,
+    IReadOnlyList<string> NativeHelpers,
+    IReadOnlyList<string> Tests,
+    IReadOnlyList<string> Diagnostics);
+
+/// <summary>
+/// Report for one executable. Forms and AmbiguousInstructions are also compared by reference when
+/// two reports are compared.
+/// </summary>
+public sealed record NeInstructionCoverageReport(
+    string Format,
+    string ExecutableSha256,
+    int ExecutableSize,
+    string Policy,
+    string SymbolVerification,
+    bool DiscoveryWorklistExhausted,
+    int AuditedInstructions,
+    int ExcludedAmbiguousInstructions,
+    int ObservedForms,
+    int UnsupportedForms,
+    bool AllAuditedInstructionsLowered,
+    bool WholeProgramExecutionSupported,
+    IReadOnlyList<NeInstructionFormCoverage> Forms,
+    IReadOnlyList<NeInstructionInventory> AmbiguousInstructions);
