@@ -7,7 +7,7 @@ public sealed class Win16TaskFiles:IDisposable
     /// <summary>
     /// The four served exports are the open, close, read and seek calls that Invoke dispatches on.
     /// </summary>
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>
+    public static ISet<string> Implemented { get; } = new HashSet<string>
     {
         "KERNEL.#74","KERNEL.#81","KERNEL.#82","KERNEL.#84"
     };

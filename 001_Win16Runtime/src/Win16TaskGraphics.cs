@@ -8,7 +8,7 @@ namespace Win16_Runtime;
 /// </summary>
 public sealed class Win16TaskGraphics(SegmentMemory memory, IWin16GuiBackend backend, Win16GuiHandles handles) : IDisposable
 {
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>(StringComparer.Ordinal) { "GDI.#57", "GDI.#82", "GDI.#93", "GDI.#443" };
+    public static ISet<string> Implemented { get; } = new HashSet<string>(StringComparer.Ordinal) { "GDI.#57", "GDI.#82", "GDI.#93", "GDI.#443" };
     private SegmentMemory M = memory; private IWin16GuiBackend B = backend; private Win16GuiHandles H = handles; private bool _disposed;
     private nint Call(string name, params nint[] args) => B.Call("GDI32", name, args);
     private nint Handle(uint id, Win16GuiHandleKind kind) => id <= ushort.MaxValue && H.TryGet((ushort)id, kind, out var e) ? e!.Native : 0;

@@ -35,7 +35,7 @@ public sealed class Win16TaskGui : IDisposable
 
     public static IReadOnlyList<Win16GuiPlan> Plans { get; } = Load();
 
-    public static IReadOnlySet<string> Implemented { get; } = Plans.Select(p => p.Identity).ToHashSet(StringComparer.Ordinal);
+    public static ISet<string> Implemented { get; } = Plans.Select(p => p.Identity).ToHashSet(StringComparer.Ordinal);
 
     static Win16GuiHandleKind Kind(char type) => type switch
     {
@@ -147,7 +147,7 @@ public sealed class Win16TaskGui : IDisposable
 /// <summary>Implements the user.exe resource-loading exports over the module's NE resources.</summary>
 public sealed class Win16TaskGuiResources : IDisposable
 {
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string> { "USER.#150", "USER.#173", "USER.#174", "USER.#175", "USER.#177" };
+    public static ISet<string> Implemented { get; } = new HashSet<string> { "USER.#150", "USER.#173", "USER.#174", "USER.#175", "USER.#177" };
     private readonly NeResourceCatalog _catalog; private readonly SegmentMemory _memory; private readonly IWin16GuiBackend _backend; private readonly Win16GuiHandles _handles; private readonly ushort _instance; private bool _disposed;
     public Win16TaskGuiResources(byte[] source, SegmentMemory memory, IWin16GuiBackend backend, Win16GuiHandles handles, ushort instance) { _catalog = new(source); _memory = memory; _backend = backend; _handles = handles; _instance = instance; }
     /// <summary>

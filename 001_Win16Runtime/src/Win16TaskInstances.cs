@@ -7,7 +7,7 @@ namespace Win16_Runtime;
 /// </summary>
 public sealed class Win16TaskInstances(Win16ProgramControl control, SegmentMemory memory) : IDisposable
 {
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string> { "KERNEL.#51", "KERNEL.#52" };
+    public static ISet<string> Implemented { get; } = new HashSet<string> { "KERNEL.#51", "KERNEL.#52" };
     private Win16ProgramControl _control = control;
     private SegmentMemory _memory = memory;
     private bool _disposed;

@@ -10,7 +10,7 @@ namespace Win16_Runtime;
 
 public sealed class Win16TaskKernelServices : IDisposable
 {
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>(new[] { "KERNEL.#5", "KERNEL.#6", "KERNEL.#7", "KERNEL.#10", "KERNEL.#15", "KERNEL.#16", "KERNEL.#17", "KERNEL.#18", "KERNEL.#19", "KERNEL.#20", "KERNEL.#23", "KERNEL.#24", "KERNEL.#88", "KERNEL.#90", "KERNEL.#107", "KERNEL.#131", "USER.#471" }, StringComparer.Ordinal);
+    public static ISet<string> Implemented { get; } = new HashSet<string>(new[] { "KERNEL.#5", "KERNEL.#6", "KERNEL.#7", "KERNEL.#10", "KERNEL.#15", "KERNEL.#16", "KERNEL.#17", "KERNEL.#18", "KERNEL.#19", "KERNEL.#20", "KERNEL.#23", "KERNEL.#24", "KERNEL.#88", "KERNEL.#90", "KERNEL.#107", "KERNEL.#131", "USER.#471" }, StringComparer.Ordinal);
     private readonly Win16TaskMemory _task; private readonly SegmentMemory _memory; private readonly ushort _dataSelector;
     private readonly List<Win16Segment> _owned = []; private readonly Dictionary<ushort, int> _segmentLocks = [];
     private readonly Dictionary<string, long> _calls = new(StringComparer.Ordinal);
@@ -154,7 +154,7 @@ public sealed class Win16TaskExitException(ushort exitCode, string? diagnostic =
 
 public sealed class Win16TaskLifecycle : IDisposable
 {
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string> { "KERNEL.#1", "KERNEL.#30", "KERNEL.#91", "KERNEL.#102", "KERNEL.#137" };
+    public static ISet<string> Implemented { get; } = new HashSet<string> { "KERNEL.#1", "KERNEL.#30", "KERNEL.#91", "KERNEL.#102", "KERNEL.#137" };
     private readonly NeLoadedProgram _image; private readonly Win16ProgramControl _control; private readonly Win16TaskKernelServices _kernel; private readonly SegmentMemory _memory; private readonly Func<bool>? _waitEvent; private readonly string _commandLine; private readonly ushort _show;
     /// <summary>
     /// The count starts at 1, so the first WaitEvent returns at once.

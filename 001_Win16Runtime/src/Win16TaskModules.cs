@@ -10,7 +10,7 @@ namespace Win16_Runtime;
 /// </summary>
 public sealed class Win16TaskModules : IDisposable
 {
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>
+    public static ISet<string> Implemented { get; } = new HashSet<string>
     {
         "KERNEL.#50", "KERNEL.#95", "KERNEL.#96",
     };

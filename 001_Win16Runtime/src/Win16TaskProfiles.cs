@@ -11,7 +11,7 @@ public sealed class Win16TaskProfiles : IDisposable
     /// <summary>
     /// Ordinal 127 reads an integer, 128 reads a string, and 129 writes or deletes an entry.
     /// </summary>
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>
+    public static ISet<string> Implemented { get; } = new HashSet<string>
     {
         "KERNEL.#127", "KERNEL.#128", "KERNEL.#129",
     };

@@ -75,6 +75,6 @@ public sealed class Win16TaskResources : IDisposable
     /// </summary>
     public void Dispose()
     {if(_disposed)return;foreach(var entry in _entries){if(entry.DataHandle!=0)_globals.FreeForWin16Api(entry.DataHandle);entry.DataHandle=0;entry.Uses=0;}_disposed=true;}
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>
+    public static ISet<string> Implemented { get; } = new HashSet<string>
     { "KERNEL.#60","KERNEL.#61","KERNEL.#62","KERNEL.#63" };
 }

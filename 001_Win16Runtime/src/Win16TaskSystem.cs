@@ -27,6 +27,6 @@ public sealed class Win16TaskSystem : IDisposable
         state.AX=(ushort)result;if(contract.ReturnBytes==4)state.DX=(ushort)(result>>16);return contract.CleanupBytes;
     }
     public void Dispose()=>_disposed=true;
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>
+    public static ISet<string> Implemented { get; } = new HashSet<string>
     { "KERNEL.#3","KERNEL.#49","KERNEL.#134" };
 }

@@ -7,7 +7,7 @@ using System.Text;
 namespace Win16_Runtime;
 public sealed class Win16TaskUserStructures : IDisposable
 {
- public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>{"USER.#1","USER.#5","USER.#6","USER.#15","USER.#33","USER.#61","USER.#78","USER.#85","USER.#88","USER.#92","USER.#93","USER.#95","USER.#102","USER.#125","USER.#127","USER.#411","USER.#420","USER.#483"};
+ public static ISet<string> Implemented { get; } = new HashSet<string>{"USER.#1","USER.#5","USER.#6","USER.#15","USER.#33","USER.#61","USER.#78","USER.#85","USER.#88","USER.#92","USER.#93","USER.#95","USER.#102","USER.#125","USER.#127","USER.#411","USER.#420","USER.#483"};
  SegmentMemory m; IWin16GuiBackend backend; Win16GuiHandles h; ushort inst; bool _disposed;
  public Win16TaskUserStructures(SegmentMemory memory, IWin16GuiBackend backend, Win16GuiHandles handles, ushort instance){m=memory;this.backend=backend;h=handles;inst=instance;}
  nint Call(string name,params nint[] args)=>backend.Call(name == "GetTickCount" ? "KERNEL32" : "USER32",name,args);

@@ -12,7 +12,7 @@ using Translator.Core;
 
 public sealed class Win16TaskWep : IDisposable
 {
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string>
+    public static ISet<string> Implemented { get; } = new HashSet<string>
     {
         "WEP4UTIL.#2", "WEP4UTIL.#4", "WEP4UTIL.#5", "WEP4UTIL.#103", "WEP4UTIL.#1202",
     };

@@ -506,7 +506,7 @@ public sealed class Win16TaskWindowHost(
     }
 
     /// <summary>USER ordinals this host executes natively.</summary>
-    public static IReadOnlySet<string> Implemented { get; } = new HashSet<string> { "USER.#10", "USER.#12", "USER.#39", "USER.#40", "USER.#41", "USER.#57", "USER.#66", "USER.#68", "USER.#87", "USER.#101", "USER.#107", "USER.#109", "USER.#110", "USER.#111", "USER.#113", "USER.#114", "USER.#133", "USER.#134", "USER.#178" };
+    public static ISet<string> Implemented { get; } = new HashSet<string> { "USER.#10", "USER.#12", "USER.#39", "USER.#40", "USER.#41", "USER.#57", "USER.#66", "USER.#68", "USER.#87", "USER.#101", "USER.#107", "USER.#109", "USER.#110", "USER.#111", "USER.#113", "USER.#114", "USER.#133", "USER.#134", "USER.#178" };
     /// <summary>Synchronous callback ABI for the native timer service.</summary>
     [UnmanagedFunctionPointer(CallingConvention.Winapi)] public delegate void TimerProcedure(nint window, uint message, nuint timer, uint ticks);
     /// <summary>Unmanaged callback ABI required by independently-located native control libraries.</summary>

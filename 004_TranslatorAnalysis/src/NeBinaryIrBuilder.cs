@@ -58,9 +58,9 @@ public sealed class NeBinaryIrBuilder
         ReadOnlySpan<byte> image,
         NeProgramGraph graph,
         IReadOnlyDictionary<string, Win16ApiMetadata> contracts,
-        IReadOnlySet<string> rejectedImports,
-        IReadOnlySet<NeBinaryAddress> rejectedFunctions,
-        IReadOnlySet<NeBinaryAddress>? rejectedIndirectSites = null)
+        ISet<string> rejectedImports,
+        ISet<NeBinaryAddress> rejectedFunctions,
+        ISet<NeBinaryAddress>? rejectedIndirectSites = null)
     {
         // Every fatal indirect site must be an instruction that discovery classified as an
         // indirect call.
@@ -83,9 +83,9 @@ public sealed class NeBinaryIrBuilder
         NeProgramGraph graph,
         NeBinaryAddress? auditFunction,
         IReadOnlyDictionary<string, Win16ApiMetadata>? contracts = null,
-        IReadOnlySet<string>? rejectedImports = null,
-        IReadOnlySet<NeBinaryAddress>? rejectedFunctions = null,
-        IReadOnlySet<NeBinaryAddress>? rejectedIndirectSites = null,
+        ISet<string>? rejectedImports = null,
+        ISet<NeBinaryAddress>? rejectedFunctions = null,
+        ISet<NeBinaryAddress>? rejectedIndirectSites = null,
         NeBinaryAddress? auditInstruction = null)
     {
         // Whole-program graphs may be lowered only for single-function audits.

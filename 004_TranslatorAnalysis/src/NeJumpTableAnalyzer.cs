@@ -13,7 +13,7 @@ public static class NeJumpTableAnalyzer
 {
     public static NeJumpTableAudit Analyze(byte[] image, NeExecutable executable,
         IReadOnlyList<NeInstructionInventory> instructions, NeBinaryAddress site,
-        IReadOnlySet<NeBinaryAddress>? independentEntries = null)
+        ISet<NeBinaryAddress>? independentEntries = null)
     {
         Instruction transfer; HashSet<ushort> protectedOffsets = [];
         var ordered = instructions.OrderBy(static i => i.Address).ToArray();

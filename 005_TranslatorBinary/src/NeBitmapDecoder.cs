@@ -53,7 +53,7 @@ public static class NeBitmapDecoder
         if (comp == 2)
         {
             if (imageSize == 0) throw new InvalidDataException("RLE4 image requires a bounded declared image size.");
-            Rle4(data[pixelOffset..(pixelOffset + (int)imageSize)], indices, width, height);
+            Rle4(data.AsSpan(pixelOffset, (int)imageSize).ToArray(), indices, width, height);
         } else {
             long required = (long)rowStride * height; Bounds(pixelOffset, required); if (imageSize != 0 && imageSize < required) throw new InvalidDataException("DIB declared image size is smaller than its rows.");
             // Indexed depths keep file row order here and are flipped at palette lookup; direct

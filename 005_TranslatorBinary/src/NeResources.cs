@@ -125,7 +125,7 @@ public sealed class NeResourceCatalog : IDisposable
         _disposed = true;
         // The copied image is zeroed, and any later Extract or Inspect throws
         // ObjectDisposedException.
-        Array.Clear(_image);
+        Array.Clear(_image, 0, _image.Length);
     }
 }
 

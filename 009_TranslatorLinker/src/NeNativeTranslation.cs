@@ -23,7 +23,7 @@ public static class NeNativeTranslation
         if(result.Diagnostics.Count!=0)throw new NotSupportedException(string.Join(Environment.NewLine,result.Diagnostics.Select(d=>$"{d.Code} at {d.Source?.File}: {d.Message} [{d.OriginalText}]")));
         return result.Module;
     }
-    public static NeNativeArtifact Compile(ReadOnlySpan<byte> bytes,string root,NeLoadedProgram image,NeVerifiedSymbols? symbols=null,IrModule? reconstruction=null,IReadOnlyDictionary<string,int>? comparisonBindings=null,IReadOnlyDictionary<string,Win16ApiMetadata>? nativeContracts=null,IReadOnlyList<string>? additionalRoots=null,IReadOnlySet<NeBinaryAddress>? includedFunctions=null,IReadOnlyDictionary<string,Win16CodeAddress>? rejectedImports=null,bool resolveIndirectTransfers=false,IReadOnlySet<NeBinaryAddress>? rejectedIndirectSites=null)
+    public static NeNativeArtifact Compile(ReadOnlySpan<byte> bytes,string root,NeLoadedProgram image,NeVerifiedSymbols? symbols=null,IrModule? reconstruction=null,IReadOnlyDictionary<string,int>? comparisonBindings=null,IReadOnlyDictionary<string,Win16ApiMetadata>? nativeContracts=null,IReadOnlyList<string>? additionalRoots=null,ISet<NeBinaryAddress>? includedFunctions=null,IReadOnlyDictionary<string,Win16CodeAddress>? rejectedImports=null,bool resolveIndirectTransfers=false,ISet<NeBinaryAddress>? rejectedIndirectSites=null)
     {
         var graph = new NeProgramAnalyzer().Analyze(bytes,root,symbols,resolveIndirectTransfers:resolveIndirectTransfers);
         if(additionalRoots is {Count:>0})

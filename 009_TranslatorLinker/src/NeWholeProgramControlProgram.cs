@@ -177,7 +177,7 @@ public sealed class NeWholeProgramControlProgram : IDisposable
     /// Only imports the program actually declares are wired; identities it does not import are
     /// ignored. Every call is appended to ServiceCalls before the adapter runs.
     /// </summary>
-    private void InstallImports(IReadOnlySet<string> identities, ServiceAdapter adapter)
+    private void InstallImports(ISet<string> identities, ServiceAdapter adapter)
     {
         foreach (var import in Artifact.Report.Imports.Where(i => identities.Contains(i.Import.Identity)))
         {
