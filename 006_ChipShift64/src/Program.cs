@@ -21,8 +21,8 @@ internal static class Program
         {
             // uint.MaxValue is ATTACH_PARENT_PROCESS. It attaches to the launching shell's console
             // so Console output from this GUI executable shows up there. The result is ignored, so
-            // output is lost when there is no parent console.
-            AttachConsole(uint.MaxValue);
+            // output is lost when there is no parent console. Elsewhere there is no kernel32 to call.
+            if (OperatingSystem.IsWindows()) AttachConsole(uint.MaxValue);
             using var cancellation = new CancellationTokenSource();
             Console.CancelKeyPress += (_, e) =>
             {

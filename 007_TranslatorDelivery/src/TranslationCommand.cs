@@ -32,7 +32,7 @@ public static class TranslationCommand
             await error.WriteLineAsync("Translation cancelled. Existing files were preserved.");
             return 130;
         }
-        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or NotSupportedException or System.Security.SecurityException)
+        catch (Exception ex) when (ex is ArgumentException or IOException or InvalidDataException or UnauthorizedAccessException or NotSupportedException or System.Security.SecurityException)
         {
             await error.WriteLineAsync(ex.Message);
             return 2;
