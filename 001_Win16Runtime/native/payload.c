@@ -1,0 +1,11 @@
+/* The native whole-task runtime payload, built as one translation unit by build.py. */
+#include "win16.h"
+u32 __win16_instance_service(Task *task, MachineState *state, u32 ordinal);
+u32 __win16_file_service(Task *task, MachineState *state, u32 ordinal);
+u32 __win16_profile_service(Task *task, MachineState *state, u32 ordinal);
+u32 __win16_task_service(Task *task, MachineState *state, u32 ordinal);
+u32 __win16_wep_service(Task *task, MachineState *state, u32 ordinal);
+#include "memory.c"
+#include "control.c"
+#include "bootstrap.c"
+#include "services.c"
