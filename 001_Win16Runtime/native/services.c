@@ -100,8 +100,9 @@ u32 __win16_kernel_service(Task *task, MachineState *state, u32 ordinal)
         Result32(task, (u32)task->Environment << 16);
         return 0;
     case 51: case 52: return __win16_instance_service(task, state, ordinal);
-    case 74: case 81: case 82: case 84: return __win16_file_service(task, state, ordinal);
-    case 127: case 128: case 129: return __win16_profile_service(task, state, ordinal);
+    case 3: Result16(task, 0x0A03); return 0;
+    case 74: case 81: case 82: case 83: case 84: case 85: case 86: return __win16_file_service(task, state, ordinal);
+    case 57: case 58: case 59: case 127: case 128: case 129: return __win16_profile_service(task, state, ordinal);
     case 1: case 30: case 91: case 102: case 137: return __win16_task_service(task, state, ordinal);
     }
     Fail(task, ExitCompatibility);
@@ -117,10 +118,31 @@ u32 __win16_instance_service(Task *task, MachineState *state, u32 ordinal)
     Fail(task, ExitCompatibility);
 }
 
-/* OpenFile (74), _lclose (81), _lread (82) and _llseek (84); Win16 handles are slot + 3. */
+/* A Win32 HFILE is its file HANDLE's value, so one slot table serves both kinds of open. */
+static u32 FileSlot(Task *task, i32 file)
+{
+    u32 slot = 0;
+    while (slot < MaxFiles && task->Files[slot].Open) slot++;
+    if (file == -1) return 0xFFFF;
+    if (slot == MaxFiles) { native__lclose(file); return 0xFFFF; }
+    task->Files[slot].File = file; task->Files[slot].Open = 1;
+    return slot + 3;
+}
+
+/* OpenFile (74), _lclose (81), _lread (82), _lcreat (83), _llseek (84), _lopen (85) and
+   _lwrite (86); Win16 handles are slot + 3. */
 u32 __win16_file_service(Task *task, MachineState *state, u32 ordinal)
 {
     (void)state;
+    if (ordinal == 83 || ordinal == 85)
+    {
+        const char *name = TaskPath(task, String(task, Dword(task, 2)));
+        u8 buffer[136];
+        i32 file = ordinal == 85 ? native_OpenFile(name, buffer, Word(task, 0) & 0x00F3)
+            : (i32)(i64)package_CreateFileA(name, 0xC0000000u, 1, 0, 2, 0x80, 0);
+        Result16(task, FileSlot(task, file));
+        return 6;
+    }
     if (ordinal == 74)
     {
         u32 style = Word(task, 0), reopen = Dword(task, 2);
@@ -151,22 +173,34 @@ u32 __win16_file_service(Task *task, MachineState *state, u32 ordinal)
         return 8;
     }
     case 84: Result32(task, (u32)native__llseek(file, (i32)Dword(task, 2), Word(task, 0))); return 8;
+    case 86:
+    {
+        u32 count = Word(task, 0), buffer = Dword(task, 2), written = 0;
+        int done = !count || package_WriteFile((HANDLE)(i64)file, Span(task, buffer >> 16, buffer, count, 1), count, &written, 0);
+        Result16(task, done ? written : 0xFFFF);
+        return 8;
+    }
     }
     Fail(task, ExitCompatibility);
 }
 
 /* GetPrivateProfileInt (127), GetPrivateProfileString (128), WritePrivateProfileString (129);
-   a null file name is WIN.INI beside the program. */
+   a null file name is WIN.INI beside the program. GetProfileInt (57), GetProfileString (58) and
+   WriteProfileString (59) are the same calls on WIN.INI without the file argument. */
 u32 __win16_profile_service(Task *task, MachineState *state, u32 ordinal)
 {
     (void)state;
-    u32 file = Dword(task, 0);
+    int win = ordinal < 100;
+    u32 file = win ? 0 : Dword(task, 0);
     const char *path = TaskPath(task, file ? String(task, file) : "WIN.INI");
+    /* Moving SP down one dword lines the shorter argument list up with the private form's. */
+    if (win) { task->State.SP = (u16)(task->State.SP - 4); ordinal += 70; }
+    u32 cleanup = 0;
     switch (ordinal)
     {
     case 127:
         Result16(task, native_GetPrivateProfileIntA(String(task, Dword(task, 10)), String(task, Dword(task, 6)), (i16)Word(task, 4), path));
-        return 14;
+        cleanup = 14; break;
     case 128:
     {
         u32 size = Word(task, 4), buffer = Dword(task, 6);
@@ -174,14 +208,16 @@ u32 __win16_profile_service(Task *task, MachineState *state, u32 ordinal)
         char *target = size ? (char *)Span(task, buffer >> 16, buffer, size, 2) : 0;
         Result16(task, size ? native_GetPrivateProfileStringA(String(task, Dword(task, 18)), String(task, Dword(task, 14)),
             fallback ? fallback : "", target, size, path) : 0);
-        return 22;
+        cleanup = 22; break;
     }
     case 129:
         Result16(task, native_WritePrivateProfileStringA(String(task, Dword(task, 12)), String(task, Dword(task, 8)),
             String(task, Dword(task, 4)), path) ? 1 : 0);
-        return 16;
+        cleanup = 16; break;
+    default: Fail(task, ExitCompatibility);
     }
-    Fail(task, ExitCompatibility);
+    if (win) task->State.SP = (u16)(task->State.SP + 4);
+    return win ? cleanup - 4 : cleanup;
 }
 
 /* FatalExit (1), WaitEvent (30), InitTask (91), DOS3Call (102), FatalAppExit (137). */
