@@ -8,5 +8,5 @@ public interface IWin16GuiBackend
    /// <param name="function">Ordinal-decimal or case-sensitive export name.</param>
    /// <param name="arguments">Pascal-ordered native argument values.</param>
    /// <returns>Native return value.</returns>
-   nint Call(string module, string function, ReadOnlySpan<nint> arguments);
+   nint Call(string module, string function, params ReadOnlySpan<nint> arguments);
 }

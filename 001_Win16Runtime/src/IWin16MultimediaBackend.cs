@@ -16,7 +16,7 @@ public interface IWin16MultimediaBackend : IDisposable
    /// <param name="name">Canonical export name.</param>
    /// <param name="arguments">Ordered native argument array.</param>
    /// <returns>Native return value.</returns>
-   nint Call(string name, ReadOnlySpan<nint> arguments);
+   nint Call(string name, params ReadOnlySpan<nint> arguments);
 
    /// <summary>Unloads backend storage.</summary>
    void Unload();

@@ -203,22 +203,22 @@ public sealed class Win16ProgramControl : IDisposable
             _memory.ReadByte(ss,unchecked((ushort)(sp+index)));
     }
     public void Invoke(ref MachineState state,Win16CodeAddress target,
-        CallDistance distance=CallDistance.FarFrame,ReadOnlySpan<ushort> arguments=default)
+        CallDistance distance=CallDistance.Far,ReadOnlySpan<ushort> arguments=default)
         => Execute(ref state,target,distance,arguments,true);
     public void Enter(ref MachineState state,Win16CodeAddress target)
-        => Execute(ref state,target,CallDistance.FarFrame,default,false);
+        => Execute(ref state,target,CallDistance.Far,default,false);
     private void Execute(ref MachineState state,Win16CodeAddress target,
         CallDistance distance,ReadOnlySpan<ushort> arguments,bool pushFrame)
     {
         ObjectDisposedException.ThrowIf(_disposed,this);
-        if(distance!=CallDistance.NearFrame&&distance!=CallDistance.FarFrame
+        if(distance!=CallDistance.Near&&distance!=CallDistance.Far
             ||_contexts.Count>=_maximumDepth)
             throw new InvalidOperationException("Invalid invocation distance or nested execution limit.");
         Win16ProgramBinding entry=Resolve(target,true);
-        if(distance==CallDistance.NearFrame&&target.Segment!=state.CS)
+        if(distance==CallDistance.Near&&target.Segment!=state.CS)
             throw new InvalidOperationException("Near entry crosses code segments.");
         // Reserve an original-width code address that no approved binding occupies.
-        ushort offset=ushort.MaxValue,segment=distance==CallDistance.FarFrame
+        ushort offset=ushort.MaxValue,segment=distance==CallDistance.Far
             ?FarEntrySegment:target.Segment;
         // Scans down from 0xFFFF for the first offset with no binding, so a return can never be
         // mistaken for a jump into approved code.
@@ -229,14 +229,14 @@ public sealed class Win16ProgramControl : IDisposable
         {
             // Far frames add 4 bytes and near frames 2. For example, three arguments with a far
             // frame need 10 bytes.
-            int frame=checked(arguments.Length*2+(distance==CallDistance.FarFrame?4:2));
+            int frame=checked(arguments.Length*2+(distance==CallDistance.Far?4:2));
             if(frame>65536)
                 throw new InvalidOperationException("Invocation stack arguments exceed original stack width.");
             ValidateStack(state.SS,unchecked((ushort)(state.SP-frame)),frame);
             // Pushing from last to first leaves arguments[0] next to the return address.
             for(int index=arguments.Length-1;index>=0;index--)
                 Win16Stack.Push(ref state,_memory,arguments[index]);
-            if(distance==CallDistance.FarFrame) Win16Stack.Push(ref state,_memory,sentinel.Segment);
+            if(distance==CallDistance.Far) Win16Stack.Push(ref state,_memory,sentinel.Segment);
             Win16Stack.Push(ref state,_memory,sentinel.Offset);
         }
         Context context=new(sentinel) { Next=entry };
