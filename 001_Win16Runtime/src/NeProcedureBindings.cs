@@ -70,7 +70,7 @@ public static class NeImportResolver
         // known-export entry for the same import.
         var api = Win16ApiRegistry.Find(import.Module, import.Name, import.Ordinal);
         if (api is not null)
-            return new(import, api.Supported ? NeImportSupport.Supported : NeImportSupport.KnownUnsupportedService,
+            return new(import, api.Supported ? NeImportSupport.SupportedRuntimeService : NeImportSupport.KnownUnsupportedService,
                 api.Identity.CanonicalName, api,
                 api.Supported ? "Registry contract supported; runtime registration required" : "API adapter is not implemented", sources);
 
@@ -104,8 +104,8 @@ public static class NeImportResolver
         if (record.RawTarget1 != import.ModuleIndex) return false;
         return record.TargetKind switch
         {
-            NeRelocationTargetKind.ImportedOrdinal => import.Name is null && import.Ordinal == record.RawTarget2,
-            NeRelocationTargetKind.ImportedName => import.Ordinal is null && executable.ImportedNames.Any(n => n.TableOffset == record.RawTarget2 && n.Name == import.Name),
+            NeRelocationTargetKind.ImportOrdinal => import.Name is null && import.Ordinal == record.RawTarget2,
+            NeRelocationTargetKind.ImportName => import.Ordinal is null && executable.ImportedNames.Any(n => n.TableOffset == record.RawTarget2 && n.Name == import.Name),
             _ => false
         };
     }
@@ -166,7 +166,7 @@ public sealed class NeProcedureBindings : IDisposable
                 _constants.Add(import.Original, contract.ConstantValue!.Value);
                 unique.Add(import with { ConstantValue = contract.ConstantValue, BindingStatus = "ConstantRelocation" });
             }
-            else if (import.Support == NeImportSupport.Supported && dispatcher.TryResolveApi(import.Api!, out var address))
+            else if (import.Support == NeImportSupport.SupportedRuntimeService && dispatcher.TryResolveApi(import.Api!, out var address))
             {
                 _addresses.Add(import.Original, address);
                 unique.Add(import with { BoundAddress = address, BindingStatus = "Bound" });
@@ -175,8 +175,8 @@ public sealed class NeProcedureBindings : IDisposable
             {
                 unique.Add(import with
                 {
-                    BindingStatus = import.Support == NeImportSupport.Supported ? "RuntimeServiceUnavailable" : "Unsupported",
-                    Diagnostic = import.Support == NeImportSupport.Supported
+                    BindingStatus = import.Support == NeImportSupport.SupportedRuntimeService ? "RuntimeServiceUnavailable" : "Unsupported",
+                    Diagnostic = import.Support == NeImportSupport.SupportedRuntimeService
                         ? import.Diagnostic + "; register its existing runtime adapter with the dispatcher (GDI/USER require Windows)"
                         : import.Diagnostic
                 });

@@ -129,9 +129,7 @@ public sealed class NeRuntimeProgram : IDisposable
         Win16GdiServices? gdi = null;
         Win16WindowHandles? windows = null;
         try {
-            // ownMemory is false because the segment memory belongs to the loaded image, which
-            // disposes it separately.
-            globals = new Win16GlobalMemoryServices(memory, dispatcher, 0xF000, runtimeOptions.GlobalLimits, ownMemory: false);
+            globals = new Win16GlobalMemoryServices(memory, dispatcher, 0xF000, runtimeOptions.GlobalLimits);
             // GDI and window services exist only on Windows; elsewhere they stay null and Dispose
             // skips them.
             if (OperatingSystem.IsWindows()) {

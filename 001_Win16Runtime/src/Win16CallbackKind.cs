@@ -19,7 +19,13 @@ public enum Win16CallbackReturn
    /// <summary>A 32-bit value is returned in DX:AX with DX as the high word.</summary>
    DxAx = 2,
    /// <summary>A 32-bit value is zero-extended from EAX.</summary>
-   Eax = 0
+   Eax = 0,
+   /// <summary>A far pointer or LONG in DX:AX, segment or high word in DX.</summary>
+   FarPointer = 3,
+   /// <summary>A 16-bit word in AX; DX still holds the data segment the procedure loaded and is not part of the result.</summary>
+   WordAndDataSegment = 4,
+   /// <summary>No result: 0 is returned and the stack is not checked for cleanup.</summary>
+   Vacuous = 5
 }
 
 /// <summary>Native callback signature.</summary>

@@ -26,7 +26,7 @@ namespace Win16_Runtime
           if(Depth>=MaxDepth) throw new InvalidOperationException("Callback nesting limit exceeded.");
           // Enumeration callbacks take three words (user low, user high, window id); window
           // callbacks take five (lParam low, lParam high, wParam, message, window id).
-          int expected=callback.Signature==Win16CallbackSignature.EnumProcedure?3:5; if(words.Count!=expected) throw new ArgumentException("Callback argument count does not match its signature.");
+          int expected=callback.Signature==Win16CallbackSignature.EnumWindows?3:5; if(words.Count!=expected) throw new ArgumentException("Callback argument count does not match its signature.");
           if(callback.Target==default||!Dispatcher.IsTranslatedFar(callback.Target)) throw new KeyNotFoundException("Callback target is not a registered translated far procedure.");
           // The first selector in 0xD000..0xEFFF with no mapped segment is taken. A nested call
           // gets a different one because the outer stack is still mapped, and 0 means none was
@@ -47,7 +47,7 @@ namespace Win16_Runtime
                if(State.SP!=0xff00||State.SS!=stackSelector) throw new InvalidOperationException("Callback callee did not clean its declared arguments.");
                // An enumeration procedure returns only AX. A window procedure returns DX:AX, for
                // example DX=0x0001 and AX=0x0002 give 0x00010002.
-               return callback.Signature==Win16CallbackSignature.EnumProcedure?State.AX:(uint)State.AX|((uint)State.DX<<16); }
+               return callback.Signature==Win16CallbackSignature.EnumWindows?State.AX:(uint)State.AX|((uint)State.DX<<16); }
           finally { State=outer; Depth--; if(Memory.TryGetSegment(stackSelector,out Win16Segment current)&&ReferenceEquals(current,callbackStack)) Memory.Unmap(stackSelector); }
         }
     }
@@ -69,18 +69,18 @@ namespace Win16_Runtime
         private readonly Delegate _entry;
         private readonly HashSet<uint>? _allowedMessages;
         /// <summary>
-        /// Any signature other than EnumProcedure gets the window entry.
+        /// Any signature other than EnumWindows gets the window entry.
         /// </summary>
         public Win16CallbackBinding(Win16CallbackMachine machine,Win16WindowHandles handles,Win16CallbackReference reference,IEnumerable<uint>? allowedMessages=null)
-        { if(!Enum.IsDefined(reference.Signature)) throw new ArgumentException("Unknown callback signature."); if(reference.Target==default||!machine.Dispatcher.IsTranslatedFar(reference.Target)) throw new ArgumentException("Callback target must be a registered translated far procedure."); _machine=machine;_handles=handles;Reference=reference;_allowedMessages=allowedMessages==null?null:new(allowedMessages); _entry=reference.Signature!=Win16CallbackSignature.EnumProcedure?new WindowEntry(InvokeWindow):new EnumEntry(InvokeEnum); }
+        { if(!Enum.IsDefined(reference.Signature)) throw new ArgumentException("Unknown callback signature."); if(reference.Target==default||!machine.Dispatcher.IsTranslatedFar(reference.Target)) throw new ArgumentException("Callback target must be a registered translated far procedure."); _machine=machine;_handles=handles;Reference=reference;_allowedMessages=allowedMessages==null?null:new(allowedMessages); _entry=reference.Signature!=Win16CallbackSignature.EnumWindows?new WindowEntry(InvokeWindow):new EnumEntry(InvokeEnum); }
         // The enumeration user value is pointer-sized on the host but a dword in Win16; values that do not fit a signed or unsigned dword are refused.
-        public int InvokeEnum(nint hwnd,nint user) { LastError=null; try{ ObjectDisposedException.ThrowIf(_disposed,this); if(Reference.Signature!=Win16CallbackSignature.EnumProcedure) throw new InvalidOperationException("Wrong callback signature."); long wide=user.ToInt64(); if(wide<int.MinValue||wide>uint.MaxValue) throw new NotSupportedException("Enumeration user value must fit a Win16 dword, not a native pointer."); InvocationCount++; return _machine.Invoke(Reference,new[]{(ushort)wide,(ushort)(wide>>16),_handles.GetId(hwnd)})!=0?1:0;} catch(Exception error){LastError=error;return 0;} }
+        public int InvokeEnum(nint hwnd,nint user) { LastError=null; try{ ObjectDisposedException.ThrowIf(_disposed,this); if(Reference.Signature!=Win16CallbackSignature.EnumWindows) throw new InvalidOperationException("Wrong callback signature."); long wide=(long)user; if(wide<int.MinValue||wide>uint.MaxValue) throw new NotSupportedException("Enumeration user value must fit a Win16 dword, not a native pointer."); InvocationCount++; return _machine.Invoke(Reference,new[]{(ushort)wide,(ushort)(wide>>16),_handles.GetId(hwnd)})!=0?1:0;} catch(Exception error){LastError=error;return 0;} }
         /// <summary>
         /// Every failure is caught, stored in LastError and answered with 0. A null allow-list
         /// refuses every message. The uint result is cast through int, so 0xFFFFFFFF comes back as
         /// -1.
         /// </summary>
-        public nint InvokeWindow(nint hwnd,uint message,nuint wParam,nint lParam) { LastError=null; try{ ObjectDisposedException.ThrowIf(_disposed,this); if(Reference.Signature!=Win16CallbackSignature.WindowProcedure) throw new InvalidOperationException("Wrong callback signature."); if(message>0xffff || (ulong)wParam>0xffff || lParam.ToInt64()<int.MinValue || lParam.ToInt64()>int.MaxValue) throw new NotSupportedException("Window message arguments exceed the supported Win16 value widths."); if(_allowedMessages==null||!_allowedMessages.Contains(message)) throw new NotSupportedException($"Window message 0x{message:X} is not declared safe by this callback binding."); InvocationCount++; uint lp=(uint)lParam.ToInt64(); return (int)_machine.Invoke(Reference,new[]{(ushort)lp,(ushort)(lp>>16),(ushort)wParam,(ushort)message,_handles.GetId(hwnd)});} catch(Exception error){LastError=error;return 0;} }
+        public nint InvokeWindow(nint hwnd,uint message,nuint wParam,nint lParam) { LastError=null; try{ ObjectDisposedException.ThrowIf(_disposed,this); if(Reference.Signature!=Win16CallbackSignature.WindowProcedure) throw new InvalidOperationException("Wrong callback signature."); if(message>0xffff || (ulong)wParam>0xffff || (long)lParam<int.MinValue || (long)lParam>int.MaxValue) throw new NotSupportedException("Window message arguments exceed the supported Win16 value widths."); if(_allowedMessages==null||!_allowedMessages.Contains(message)) throw new NotSupportedException($"Window message 0x{message:X} is not declared safe by this callback binding."); InvocationCount++; uint lp=(uint)(long)lParam; return (int)_machine.Invoke(Reference,new[]{(ushort)lp,(ushort)(lp>>16),(ushort)wParam,(ushort)message,_handles.GetId(hwnd)});} catch(Exception error){LastError=error;return 0;} }
         /// <summary>
         /// Only sets the flag. Later native calls still arrive, record ObjectDisposedException and
         /// return 0.

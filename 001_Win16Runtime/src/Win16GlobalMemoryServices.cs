@@ -149,7 +149,7 @@ public sealed class Win16GlobalMemoryServices : IDisposable
             if (bytes != 0)
             {
                 segment = _memory.CreateSegment(
-                    selector, (int)bytes, read: true, write: true);
+                    selector, (int)bytes, canRead: true, canWrite: true);
                 _memory.Map(segment);
                 _ownedSegments.Add(handle, segment);
             }
@@ -220,7 +220,7 @@ public sealed class Win16GlobalMemoryServices : IDisposable
             if (bytes != 0)
             {
                 replacement = _memory.CreateSegment(
-                    selector, (int)bytes, read: true, write: true);
+                    selector, (int)bytes, canRead: true, canWrite: true);
                 // Only the overlap is copied. For example, shrinking 100 bytes to 40 copies 40
                 // bytes, and growing 40 to 100 copies 40 bytes.
                 if (old.Size != 0)

@@ -71,7 +71,7 @@ public static class Win16InstructionServices
                     uint result = (left - right) & mask;
                     ushort flags = (ushort)(
                         (left < right ? 1 : 0)
-                        | (((System.Numerics.BitOperations.PopCount(result & 0xFF) & 1) == 0) ? 4 : 0)
+                        | (((0x6996 >> (int)((result ^ result >> 4) & 0xF)) & 1) == 0 ? 4 : 0)
                         | (((left ^ right ^ result) & 0x10) != 0 ? 0x10 : 0)
                         | (result == 0 ? 0x40 : 0)
                         | ((result & sign) != 0 ? 0x80 : 0)

@@ -23,9 +23,9 @@ public readonly record struct Win16MemoryReference(SegmentMemory Memory, ushort 
     /// </summary>
     public uint ReadValue() => Width switch
     {
-        RegisterWidth.Byte8 => ReadByte(),
-        RegisterWidth.Word16 => ReadWord(),
-        RegisterWidth.Dword32 => ReadDword(),
+        RegisterWidth.Byte => ReadByte(),
+        RegisterWidth.Word => ReadWord(),
+        RegisterWidth.Dword => ReadDword(),
         _ => throw new InvalidOperationException("This memory reference has no resolved operand width."),
     };
 
@@ -35,11 +35,11 @@ public readonly record struct Win16MemoryReference(SegmentMemory Memory, ushort 
         {
             // Values are never truncated: 0x1FF written to a byte operand throws, while a dword
             // operand accepts any uint.
-            case RegisterWidth.Byte8 when value <= byte.MaxValue: WriteByte((byte)value); break;
-            case RegisterWidth.Word16 when value <= ushort.MaxValue: WriteWord((ushort)value); break;
-            case RegisterWidth.Dword32: WriteDword(value); break;
-            case RegisterWidth.Byte8: throw new ArgumentOutOfRangeException(nameof(value), "Value does not fit in a byte operand.");
-            case RegisterWidth.Word16: throw new ArgumentOutOfRangeException(nameof(value), "Value does not fit in a word operand.");
+            case RegisterWidth.Byte when value <= byte.MaxValue: WriteByte((byte)value); break;
+            case RegisterWidth.Word when value <= ushort.MaxValue: WriteWord((ushort)value); break;
+            case RegisterWidth.Dword: WriteDword(value); break;
+            case RegisterWidth.Byte: throw new ArgumentOutOfRangeException(nameof(value), "Value does not fit in a byte operand.");
+            case RegisterWidth.Word: throw new ArgumentOutOfRangeException(nameof(value), "Value does not fit in a word operand.");
             default: throw new InvalidOperationException("This memory reference has no resolved operand width.");
         }
     }

@@ -183,9 +183,9 @@ public sealed class Win16ProgramControl : IDisposable
         // Only names in the module catalog, prefixed with "MMSYSTEM.", match. The address must be
         // that entry's export offset in segment 0xF100.
         var catalog=Win16TaskModules.Procedures.SingleOrDefault(
-            p=>$"MMSYSTEM.{p.Name}"==identity);
+            p=>$"MMSYSTEM.{p.Proc}"==identity);
         if(address.Segment!=TaskModuleSegment
-            ||address.Offset!=catalog.Entry||catalog.Name is null
+            ||address.Offset!=catalog.Code||catalog.Proc is null
             ||_bindings.Count>=65536||_bindings.ContainsKey(address))
             throw new InvalidOperationException(
                 "Dynamic service is not an approved source-evidenced module export.");

@@ -32,7 +32,7 @@ public sealed class Win16TaskFiles:IDisposable
         // Backslashes become the host separator off Windows. On Windows both separators already
         // resolve.
         if(!OperatingSystem.IsWindows()) path=path.Replace('\\',Path.DirectorySeparatorChar);
-        string full=Path.GetFullPath(path,_directory);
+        string full=Path.GetFullPath(Path.Combine(_directory,path));
         string root=Path.EndsInDirectorySeparator(_directory)
             ?_directory:_directory+Path.DirectorySeparatorChar;
         var comparison=OperatingSystem.IsWindows()

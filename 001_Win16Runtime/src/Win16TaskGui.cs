@@ -109,7 +109,7 @@ public sealed class Win16TaskGui : IDisposable
                     result = Handles.Add(raw, Kind(type), owned, dc);
                     // If the table rejects the handle (Add returns 0), the owned DC is deleted so
                     // the native object does not leak.
-                    if (owned && raw != 0 && result == 0) _ = _backend.Call("GDI32", "DeleteDC", new ReadOnlySpan<nint>(in raw));
+                    if (owned && raw != 0 && result == 0) _ = _backend.Call("GDI32", "DeleteDC", raw);
                 }
                 else if (plan.Result == "muldiv")
                 {
@@ -139,7 +139,7 @@ public sealed class Win16TaskGui : IDisposable
             string module = handle.Kind is Win16GuiHandleKind.Dc or Win16GuiHandleKind.GdiObject ? "GDI32" : "USER32";
             string? function = handle.Kind switch { Win16GuiHandleKind.Window => "DestroyWindow", Win16GuiHandleKind.Dc => "DeleteDC", Win16GuiHandleKind.GdiObject => "DeleteObject", Win16GuiHandleKind.Menu => "DestroyMenu", Win16GuiHandleKind.Icon => "DestroyIcon", Win16GuiHandleKind.Cursor => "DestroyCursor", Win16GuiHandleKind.Accelerator => "DestroyAcceleratorTable", _ => null };
             // Kinds with no destroy function are only removed from the table.
-            if (function is not null) { nint native = handle.Native; _ = _backend.Call(module, function, new ReadOnlySpan<nint>(in native)); } Handles.Forget(handle.Id);
+            if (function is not null) { nint native = handle.Native; _ = _backend.Call(module, function, native); } Handles.Forget(handle.Id);
         }
     }
 }

@@ -61,7 +61,7 @@ public sealed class Win16TaskKernelServices : IDisposable
             case "KERNEL.#17": result = _task.Global.FreeForWin16Api((ushort)arguments[0]) ? 0u : arguments[0]; break;
             case "KERNEL.#18": { var pointer = _task.Global.Lock((ushort)arguments[0]); result = ((uint)pointer.Segment << 16) | pointer.Offset; break; }
             case "KERNEL.#19": result = _task.Global.Unlock((ushort)arguments[0]) ? 1u : 0u; break;
-            case "KERNEL.#20": result = _task.Global.TryGetAllocation((ushort)arguments[0], out var selectorAllocation) ? selectorAllocation.Size : 0u; break;
+            case "KERNEL.#20": result = _task.Global.TryGetAllocation((ushort)arguments[0], out var selectorAllocation) ? (uint)selectorAllocation.Size : 0u; break;
             case "KERNEL.#23": case "KERNEL.#24":
                 // 0xFFFF stands for the caller's current DS.
                 var handle = (ushort)arguments[0]; if (handle == 0xFFFF) handle = state.DS;
@@ -127,7 +127,7 @@ public sealed class Win16TaskKernelServices : IDisposable
     /// <summary>
     /// Latin-1 maps each byte to one char; the terminator is dropped.
     /// </summary>
-    public static string ReadString(SegmentMemory memory, uint pointer) { var bytes = ReadStringBytes(memory, pointer); return Encoding.Latin1.GetString(bytes.AsSpan(..^1)); }
+    public static string ReadString(SegmentMemory memory, uint pointer) { var bytes = ReadStringBytes(memory, pointer); return Encoding.Latin1.GetString(bytes, 0, bytes.Length - 1); }
     public static void WriteBuffer(SegmentMemory memory, uint pointer, ReadOnlySpan<byte> bytes)
     {
         // The length is tested first so Size minus Length cannot go negative. With size 0x100 and
@@ -308,8 +308,9 @@ public sealed class Win16TaskMemory : IDisposable
                 throw new InvalidOperationException("Callback exceeded its local stack reservation.");
             return returnKind switch
             {
-                Win16CallbackReturn.Word => callback.AX,
-                Win16CallbackReturn.DxAx => ((uint)callback.DX << 16) | callback.AX,
+                Win16CallbackReturn.Word or Win16CallbackReturn.WordAndDataSegment => callback.AX,
+                Win16CallbackReturn.DxAx or Win16CallbackReturn.FarPointer => ((uint)callback.DX << 16) | callback.AX,
+                Win16CallbackReturn.Vacuous => 0,
                 _ => callback.EAX,
             };
         }
@@ -333,8 +334,8 @@ public sealed class WindowsTaskMultimediaBackend : IWin16MultimediaBackend, IDis
 {
     private nint _library;
     private readonly WindowsTaskGuiBackend _calls = new();
-    public bool Load() => _library != 0 || System.Runtime.InteropServices.NativeLibrary.TryLoad(Path.Combine(Environment.SystemDirectory, "winmm.dll"), out _library);
-    public bool HasExport(string name) => _library != 0 && System.Runtime.InteropServices.NativeLibrary.TryGetExport(_library, name, out _);
+    public bool Load() => _library != 0 || (_library = WindowsTaskGuiBackend.LoadLibraryW(Path.Combine(Environment.SystemDirectory, "winmm.dll"))) != 0;
+    public bool HasExport(string name) => _library != 0 && WindowsTaskGuiBackend.GetProcAddress(_library, name) != 0;
     public nint Call(string name, ReadOnlySpan<nint> arguments)
     {
         if (_library == 0) throw new InvalidOperationException("Multimedia module is unloaded.");
@@ -342,7 +343,7 @@ public sealed class WindowsTaskMultimediaBackend : IWin16MultimediaBackend, IDis
     }
     public void Unload()
     {
-        if (_library != 0) { System.Runtime.InteropServices.NativeLibrary.Free(_library); _library = 0; }
+        if (_library != 0) { WindowsTaskGuiBackend.FreeLibrary(_library); _library = 0; }
     }
     public void Dispose() { Unload(); _calls.Dispose(); }
 }

@@ -27,7 +27,7 @@ public sealed class Win16TaskProfiles : IDisposable
         name ??= "WIN.INI";
         if (!OperatingSystem.IsWindows()) name = name.Replace('\\', Path.DirectorySeparatorChar);
         string root = Path.GetFullPath(_directory);
-        string path = Path.GetFullPath(name, root);
+        string path = Path.GetFullPath(Path.Combine(root, name));
         string relative = Path.GetRelativePath(root, path);
         if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal)
             || relative.StartsWith("../", StringComparison.Ordinal) || Path.IsPathRooted(relative))

@@ -166,7 +166,7 @@ public sealed class Win16TaskWep : IDisposable
                 if (args[0] != _instance) break;
                 string title = String(_application, 257), description = String(_application, 258), copyright = String(_application, 259);
                 if (copyright.Length == 0) copyright = String(_utility, 259);
-                string caption = String(_utility, 400).Replace("@0", title, StringComparison.Ordinal);
+                string caption = String(_utility, 400).Replace("@0", title);
                 byte[] dialog = Resource(_utility, 5, 100) ?? throw new InvalidDataException("Verified utility has no About dialog.");
                 nint icon = 0;
                 var _app = Resource(_application, 14, 256);
@@ -274,7 +274,7 @@ public sealed class Win16TaskWep : IDisposable
             }
             // Kinds 0, 1, 4 and 6 get the light-gray stock brush. Any other kind returns 0, which
             // leaves the default colours.
-            return kind is 0 or 1 or 4 or 6 ? _handles.Add(Call("GetStockObject", 1), Win16GuiHandleKind.GdiObject) : 0;
+            return kind is 0 or 1 or 4 or 6 ? _handles.Add(Call("GetStockObject", 1), Win16GuiHandleKind.GdiObject) : 0u;
         }
         if (message != 0x000F) return 0;
         nint dc2 = Call("GetDC", window);

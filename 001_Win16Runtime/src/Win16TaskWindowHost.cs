@@ -298,7 +298,7 @@ public sealed class Win16TaskWindowHost(
                     // inside the class extra bytes; with 4 extra bytes, indexes 0 and 2 are valid.
                     // Unwritten words read as 0, and a set returns the previous value.
                     if (index + 2 <= info.Class.Extra) {
-                        result = CollectionExtensions.GetValueOrDefault(info.Words, index);
+                        result = info.Words.GetValueOrDefault(index);
                         if (c.Ordinal == 134) info.Words[index] = (ushort)args[2];
                     }
                 }

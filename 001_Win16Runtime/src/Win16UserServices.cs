@@ -31,7 +31,7 @@ public sealed class Win16UserServices
             handles.GetNative((ushort)api.ReadArgument("hwnd", memory, in state,
                call)), message, api.ReadArgument("wParam", memory, in state, call),
             (int)api.ReadArgument("lParam", memory, in state, call));
-         long value = result.ToInt64();
+         long value = result;
          // Values outside the 32-bit range are rejected so they are never silently truncated into
          // DX:AX.
          if (value is < int.MinValue or > int.MaxValue)

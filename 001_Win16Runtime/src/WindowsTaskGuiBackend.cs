@@ -60,11 +60,11 @@ public sealed partial class WindowsTaskGuiBackend : IWin16GuiBackend, IDisposabl
    }
 
    [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
-   private static extern nint LoadLibraryW(string name);
+   internal static extern nint LoadLibraryW(string name);
    [DllImport("kernel32", CharSet = CharSet.Ansi, ExactSpelling = true)]
-   private static extern nint GetProcAddress(nint module, string name);
+   internal static extern nint GetProcAddress(nint module, string name);
    [DllImport("kernel32", ExactSpelling = true)]
    private static extern nint GetProcAddress(nint module, nint ordinal);
    [DllImport("kernel32")]
-   private static extern bool FreeLibrary(nint module);
+   internal static extern bool FreeLibrary(nint module);
 }

@@ -59,12 +59,12 @@ public sealed record NeImportContractAudit(
             // Single throws unless exactly one MMSYSTEM procedure matches, so every candidate name
             // in the builder must exist once in Win16TaskModules.Procedures.
             var procedure = Win16TaskModules.Procedures
-                .Single(p => $"MMSYSTEM.{p.Name}" == identity);
+                .Single(p => $"MMSYSTEM.{p.Proc}" == identity);
             return new NeDynamicServiceAudit(
                 identity,
-                procedure.Index,
-                procedure.Module,
-                procedure.ProcedureNameOffset,
+                procedure.Code,
+                procedure.Native,
+                procedure.CleanupBytes,
                 "__win16_mm_service",
                 NativeWholeTaskRuntime.Exports.ContainsKey("__win16_mm_service"),
                 "implemented/unverified",

@@ -368,7 +368,7 @@ public sealed partial class NeProgramAnalyzer
             {
                 var classified = NeImportResolver.Classify(import, null, false);
                 // Only imports the resolver reports as Implemented count as resolved.
-                bool resolved = classified.Support == NeImportSupport.Implemented;
+                bool resolved = classified.Support == NeImportSupport.SupportedRuntimeService;
                 edges.Add(new(root, Address(site), kind, null, import, classified.Support.ToString(), resolved, classified.ResolvedIdentity is null ? classified.Diagnostic : classified.ResolvedIdentity + ": " + classified.Diagnostic + "; host availability is a runtime concern"));
             }
             void Dynamic(int site, string kind, string detail) => edges.Add(new(root, Address(site), kind, null, null, "UnresolvedDynamicTarget", false, detail));

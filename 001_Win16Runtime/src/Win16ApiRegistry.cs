@@ -1,1 +1,0 @@
-namespace Win16_Runtime;

@@ -1,2 +1,0 @@
-using System.Buffers.Binary;
-namespace Win16_Runtime;

@@ -1,3 +1,0 @@
-using System.Text.Json;
-using Translator.IR;
-namespace Win16_Runtime;
