@@ -72,8 +72,8 @@ public sealed class Win16TaskUserStructures : IDisposable
      if(args[2]!=0)b.Write(args[2],new byte[]{ok?(byte)1:(byte)0,0});if(ok)result=(ushort)(int)value;}
     else if(args[2]!=0)b.Write(args[2],new byte[2]);break;}
    case 102:{b.ValidateWrite(args[0],8);var rectangle=b.Rect(args[0]);result=(uint)Call("AdjustWindowRect",rectangle,(nint)args[1],(nint)(ushort)args[2]);if(result!=0)b.WriteRect(args[0],rectangle);break;}
-   case 125:case 127:{var hwnd=Handle(args[0],Win16GuiHandleKind.Window,true);var rectangle=b.Rect(args[1]);if(args[0]==0|| hwnd!=0){uint flags=args[2];
-     if(c.Ordinal==125)Call("InvalidateRect",hwnd,rectangle,(nint)(ushort)flags);else Call("ValidateRect",hwnd,rectangle);}break;}
+   case 125:case 127:{var hwnd=Handle(args[0],Win16GuiHandleKind.Window,true);var rectangle=b.Rect(args[1]);if(args[0]==0|| hwnd!=0){
+     if(c.Ordinal==125)Call("InvalidateRect",hwnd,rectangle,(nint)(ushort)args[2]);else Call("ValidateRect",hwnd,rectangle);}break;}
    // Flag 0x10 (MF_POPUP) makes the item a menu handle. Flag 4 (MF_BITMAP) makes the data a GDI
    // handle, 0x100 (MF_OWNERDRAW) passes it raw, and otherwise it is a string pointer.
    case 411:{var menu=Handle(args[0],Win16GuiHandleKind.Menu);nint item=(nint)(ushort)args[2];if((args[1]&0x10)!=0)item=Handle(args[2],Win16GuiHandleKind.Menu);
