@@ -1,0 +1,67 @@
+using Win16_Runtime;
+using Xunit;
+
+namespace ChipShift64.Tests;
+
+public sealed class Win16MemoryTests
+{
+    [Fact]
+    public void NativeAllocatorBacksSegmentsWithinItsLimits()
+    {
+        using var allocator = new Win16NativeMemoryAllocator(new Win16NativeMemoryLimits(0x180, 2));
+        var memory = new SegmentMemory(allocator);
+        var first = memory.CreateSegment(0x1000, 0x100, initialized: new byte[] { 7 });
+        memory.Map(first);
+        Assert.Equal(7, memory.ReadByte(0x1000, 0));
+        Assert.Equal(0, memory.ReadByte(0x1000, 0xFF));
+        // 0x100 more bytes pass the byte limit; a third block passes the count limit.
+        Assert.Throws<OutOfMemoryException>(() => memory.CreateSegment(0x1008, 0x100));
+        var second = memory.CreateSegment(0x1008, 0x80);
+        Assert.Throws<OutOfMemoryException>(() => memory.CreateSegment(0x1010, 1));
+        Assert.Equal(new Win16MemoryStatistics("Native", 0x180, 2, 2), allocator.Statistics);
+        second.Dispose();
+        memory.CreateSegment(0x1010, 0x80);
+        allocator.Dispose();
+        Assert.Equal(0, allocator.Statistics.Allocations);
+    }
+
+    [Fact]
+    public void LocalHeapAllocatesFirstFitAndFailsWithZero()
+    {
+        var memory = new SegmentMemory();
+        memory.Map(memory.CreateSegment(0x2000, 0x100));
+        memory.WriteBytes(0x2000, 0x10, new byte[] { 1, 2, 3, 4 });
+        var heap = new Win16LocalHeap(memory, 0x2000, 0x10, 0x20);
+        ushort a = heap.Allocate(3, 0x40);
+        Assert.Equal(0x10, a);
+        Assert.Equal(4, heap.Size(a));
+        Assert.Equal(new byte[4], memory.ReadBytes(0x2000, a, 4));
+        ushort b = heap.Allocate(0x1C);
+        Assert.Equal(0x14, b);
+        Assert.Equal(0, heap.Allocate(1));
+        Assert.Equal(0, heap.Allocate(1, 0x1000));
+        Assert.True(heap.Free(a));
+        Assert.False(heap.Free(a));
+        Assert.Equal(0x10, heap.Allocate(2));
+    }
+
+    [Fact]
+    public void LocalHeapReallocationMovesOnlyMoveableBlocks()
+    {
+        var memory = new SegmentMemory();
+        memory.Map(memory.CreateSegment(0x2000, 0x100));
+        var heap = new Win16LocalHeap(memory, 0x2000, 0x10, 0x40);
+        ushort a = heap.Allocate(4), b = heap.Allocate(4);
+        memory.WriteBytes(0x2000, a, new byte[] { 9, 8, 7, 6 });
+        // The block after a leaves no room: a fixed request fails and keeps the block.
+        Assert.Equal(0, heap.Reallocate(a, 8));
+        Assert.Equal(4, heap.Size(a));
+        ushort moved = heap.Reallocate(a, 8, 0x42);
+        Assert.True(moved > b);
+        Assert.Equal(new byte[] { 9, 8, 7, 6, 0, 0, 0, 0 }, memory.ReadBytes(0x2000, moved, 8));
+        Assert.Equal(0, heap.Size(a));
+        Assert.Equal(moved, heap.Reallocate(moved, 0x10));
+        Assert.Equal(0, heap.Reallocate(b, 0));
+        Assert.Equal(1, heap.AllocationCount);
+    }
+}
