@@ -59,7 +59,7 @@ public sealed partial class WindowsTaskGuiBackend : IWin16GuiBackend, IDisposabl
          a[0], a[1], a[2], a[3], a[4], a[5], a[6], a[7], a[8], a[9], a[10], a[11]);
    }
 
-   [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
+   [DllImport("kernel32", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
    internal static extern nint LoadLibraryW(string name);
    [DllImport("kernel32", CharSet = CharSet.Ansi, ExactSpelling = true)]
    internal static extern nint GetProcAddress(nint module, string name);
