@@ -1,3 +1,4 @@
+using Translator.IR;
 using Win16_Runtime;
 using Xunit;
 
@@ -63,5 +64,59 @@ public sealed class Win16MemoryTests
         Assert.Equal(moved, heap.Reallocate(moved, 0x10));
         Assert.Equal(0, heap.Reallocate(b, 0));
         Assert.Equal(1, heap.AllocationCount);
+    }
+
+    /// <summary>Calls a registry API through the dispatcher with Pascal-pushed words, leftmost first.</summary>
+    private static MachineState Api(Win16CallDispatcher dispatcher, SegmentMemory memory, string name, params ushort[] words)
+    {
+        var state = new MachineState { SS = 0x2000, SP = 0x100, CS = 0x3000 };
+        foreach (var word in words) Win16Stack.Push(ref state, memory, word);
+        Assert.True(dispatcher.TryResolveApi(Win16ApiRegistry.Find("KERNEL." + name)!, out var address));
+        dispatcher.Call(ref state, memory, address, CallDistance.Far);
+        Assert.Equal(0x100, state.SP);
+        return state;
+    }
+
+    [Fact]
+    public void GlobalMemoryAllocatesLocksAndReallocatesThroughItsImports()
+    {
+        var memory = new SegmentMemory();
+        memory.Map(memory.CreateSegment(0x2000, 0x100));
+        var dispatcher = new Win16CallDispatcher();
+        using var globals = new Win16GlobalMemoryServices(memory, dispatcher);
+        ushort handle = Api(dispatcher, memory, "GlobalAlloc", 0x42, 0, 0x20).AX;
+        Assert.NotEqual(0, handle);
+        var locked = Api(dispatcher, memory, "GlobalLock", handle);
+        Assert.Equal(0, locked.AX);
+        memory.WriteBytes(locked.DX, 0x1F, new byte[] { 5 });
+        // A locked block keeps its selector when it grows, and keeps its bytes.
+        Assert.Equal(handle, Api(dispatcher, memory, "GlobalReAlloc", handle, 0, 0x40, 0x42).AX);
+        Assert.Equal(5, memory.ReadByte(locked.DX, 0x1F));
+        Assert.Equal(0, memory.ReadByte(locked.DX, 0x3F));
+        Assert.False(globals.Free(handle));
+        Assert.Equal(0, Api(dispatcher, memory, "GlobalUnlock", handle).AX);
+        Assert.True(globals.Free(handle));
+        Assert.False(memory.TryGetSegment(locked.DX, out _));
+        Assert.True(globals.Lock(handle).IsNull);
+    }
+
+    [Fact]
+    public void GlobalMemoryRefusesPastItsLimitsWithZero()
+    {
+        using var allocator = new Win16NativeMemoryAllocator(new Win16NativeMemoryLimits(0x1000, 2));
+        var memory = new SegmentMemory(allocator);
+        using var globals = new Win16GlobalMemoryServices(memory, new Win16CallDispatcher(), limits: new Win16GlobalMemoryLimits(2, 0x200));
+        Assert.Equal(0, globals.Allocate(0x201));
+        Assert.Equal(0, globals.Allocate(0x10001));
+        Assert.Equal(0, globals.Allocate(0x10, 0x0000));
+        ushort first = globals.Allocate(0x100);
+        // The native allocator's own limit turns into the same 0, with nothing left mapped.
+        memory.Map(memory.CreateSegment(0x7000, 0x10));
+        Assert.Equal(0, globals.Allocate(0x10));
+        Assert.Equal(1, globals.AllocationCount);
+        Assert.Equal(0, globals.Reallocate(first, 0x201));
+        Assert.Equal(0x100, globals.AllocatedBytes);
+        Assert.NotEqual(0, globals.Allocate(0));
+        Assert.Equal(0, globals.Allocate(0));
     }
 }
