@@ -89,7 +89,7 @@ public sealed class NativeWin16Body : IDisposable
         // The stubs and adapters below are fixed AMD64 machine code, so any other process
         // architecture or artifact ABI is rejected before anything is emitted.
         if (RuntimeInformation.ProcessArchitecture != Architecture.X64) throw new PlatformNotSupportedException("Native Win16 bodies require an AMD64 process.");
-        if (artifact.Abi != MachineCodeArtifactAbi.WindowsX64 || artifact.Architecture != "AMD64") throw new ArgumentException("Expected an AMD64 Windows ABI artifact.", nameof(artifact));
+        if (artifact.Abi != X64Abi.Windows || artifact.Architecture != "AMD64") throw new ArgumentException("Expected an AMD64 Windows ABI artifact.", nameof(artifact));
         var bytes = new List<byte>();
         var namedEntries = new List<(string Name, int Offset, int Call, int Target)>();
         // With no map given, the only entry is named "entry" at artifact offset 0. The first entry

@@ -15,4 +15,13 @@ public sealed class UnsupportedInstructionException : NotSupportedException
     public string Operation { get; }
     public SourceLocation Location { get; }
     public string OriginalText { get; }
+
+    public UnsupportedInstructionException(string functionName, IrInstruction instruction, string reason)
+        : base($"{functionName}: '{instruction.Operation}' at {instruction.Source.File}:{instruction.Source.Line} cannot be lowered: {reason}. Original: {instruction.OriginalText}")
+    {
+        FunctionName = functionName;
+        Operation = instruction.Operation;
+        Location = instruction.Source;
+        OriginalText = instruction.OriginalText;
+    }
 }

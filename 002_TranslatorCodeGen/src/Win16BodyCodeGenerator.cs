@@ -57,18 +57,18 @@ public sealed class Win16BodyCodeGenerator
         {
             if(input.SavesDataSegment)
             {
-                LoadRegister(X86Register.Ds);
-                StoreRegister(X86Register.Ax);
+                LoadRegister(X86Register.DS);
+                StoreRegister(X86Register.AX);
             }
-            LoadRegister(X86Register.Bp);
+            LoadRegister(X86Register.BP);
             RestoreFlags();
             Emit(0x66,0xFF,0xC0);
             SaveFlags(0x8D4);
-            StoreRegister(X86Register.Bp);
+            StoreRegister(X86Register.BP);
             Push();
-            LoadRegister(X86Register.Sp);
-            StoreRegister(X86Register.Bp);
-            LoadRegister(X86Register.Ds);
+            LoadRegister(X86Register.SP);
+            StoreRegister(X86Register.BP);
+            LoadRegister(X86Register.DS);
             Push();
         }
         foreach(var instruction in input.Instructions)
@@ -107,7 +107,7 @@ public sealed class Win16BodyCodeGenerator
                     // only after the pointer has been read, so the read uses the old segment.
                     Address(instruction.Operands[1].Memory!);Call("__win16_read_dword");Emit(0x89,0x44,0x24,0x20);
                     Write(instruction.Operands[0]);Emit(0x8B,0x44,0x24,0x20,0xC1,0xE8,0x10);
-                    StoreRegister(instruction.Operation=="LDS"?X86Register.Ds:X86Register.Es);break;
+                    StoreRegister(instruction.Operation=="LDS"?X86Register.DS:X86Register.ES);break;
                 case "CLD" or "STD":
                     // Edits only bit 0x400 of the emulated flags, and the host DF is never set.
                     Require(0);LoadFlags();Emit(0x41,0x81,instruction.Operation=="CLD"?(byte)0xE3:(byte)0xCB);
@@ -122,7 +122,7 @@ public sealed class Win16BodyCodeGenerator
                     Require(1);
                     if(instruction.ControlEffect is not {} flowEffect||!Enum.IsDefined(flowEffect))Fail("invalid whole-program control effect");
                     Read(instruction.Operands[0]);
-                    if(instruction.ControlEffect is NativeControlEffect.Transfer or NativeControlEffect.BracketedTransfer&&
+                    if(instruction.ControlEffect is NativeControlEffect.NearJump or NativeControlEffect.NearCall&&
                         instruction.CallDistance==CallDistance.Near)LoadRegisterToHighCs();
                     if(instruction.IndirectTransfer is {} flowTransfer)
                     {
@@ -145,7 +145,7 @@ public sealed class Win16BodyCodeGenerator
                         // empty target set no compare is emitted, so every transfer faults.
                         EmitDispatchFault();_labels.Add(approved,_code.Count);
                     }
-                    if(instruction.ControlEffect is NativeControlEffect.BracketedTransfer or NativeControlEffect.OneShotResume)
+                    if(instruction.ControlEffect is NativeControlEffect.NearCall or NativeControlEffect.FarCall)
                     {
                         if(instruction.BinarySource is {} flowDestination&&instruction.Size is {} flowSize)
                         {
@@ -232,7 +232,7 @@ public sealed class Win16BodyCodeGenerator
                         break;
                     }
                     var importResolution=Win16ImportResolver.Resolve(instruction.Operands[0].Text,module);
-                    if(importResolution.Kind!=Win16CallTargetKind.ApiService||importResolution.Api?.Supported!=true)
+                    if(importResolution.Kind!=Win16CallTargetKind.Imported||importResolution.Api?.Supported!=true)
                         Fail($"CALL target '{instruction.Operands[0].Text}' is {importResolution.Kind}: {importResolution.Diagnostic}; implement call linkage or register an API binding");
                     if(instruction.CallDistance!=CallDistance.Far)Fail("imported procedures require a far call");
                     EmitContext();Emit(0x41,0xB8);Int(importResolution.Api!.ServiceId);
@@ -288,7 +288,7 @@ public sealed class Win16BodyCodeGenerator
                     {
                         // The table index in BX must be even and below entries * 2, checked
                         // unsigned. With 5 entries, BX values 0, 2, 4, 6 and 8 pass.
-                        LoadRegister(X86Register.Bx);Emit(0xA9);Int(1);Emit(0x0F,0x85);Branch(dispatchFault);
+                        LoadRegister(X86Register.BX);Emit(0xA9);Int(1);Emit(0x0F,0x85);Branch(dispatchFault);
                         Emit(0x3D);Int(entries*2);Emit(0x0F,0x83);Branch(dispatchFault);
                     }
                     Read(instruction.Operands[0]);
@@ -320,7 +320,7 @@ public sealed class Win16BodyCodeGenerator
                 case "LOOP" or "JCXZ":
                     // Neither form commits the host flags, so the emulated flags stay as they
                     // were, matching 8086 LOOP and JCXZ.
-                    Require(1);LoadRegister(X86Register.Cx);if(instruction.Operation=="LOOP"){Emit(0x66,0xFF,0xC8);StoreRegister(X86Register.Cx);}
+                    Require(1);LoadRegister(X86Register.CX);if(instruction.Operation=="LOOP"){Emit(0x66,0xFF,0xC8);StoreRegister(X86Register.CX);}
                     Emit(0x66,0x85,0xC0,0x0F,instruction.Operation=="LOOP"?(byte)0x85:(byte)0x84);Branch(instruction.Operands[0].Text);break;
                 case "ADD" or "ADC" or "SUB" or "SBB" or "CMP" or "AND" or "OR" or "XOR" or "TEST":
                     Binary(instruction.Operation.ToUpperInvariant());break;
@@ -336,19 +336,19 @@ public sealed class Win16BodyCodeGenerator
                     Require(1);if(instruction.Operands[0].Kind is not("Register" or "Memory"))
                         Fail("one-operand multiplication requires a register or memory operand");
                     var multiplicandWidth=Width(instruction.Operands[0]);Read(instruction.Operands[0]);Emit(0x89,0xC1);
-                    LoadRegister(multiplicandWidth==RegisterWidth.Dword?X86Register.Eax:multiplicandWidth==RegisterWidth.Byte?X86Register.Al:X86Register.Ax);RestoreFlags();PrefixWidth(multiplicandWidth);
+                    LoadRegister(multiplicandWidth==RegisterWidth.Dword?X86Register.EAX:multiplicandWidth==RegisterWidth.Byte?X86Register.AL:X86Register.AX);RestoreFlags();PrefixWidth(multiplicandWidth);
                     Emit(multiplicandWidth==RegisterWidth.Byte?(byte)0xF6:(byte)0xF7,instruction.Operation=="MUL"?(byte)0xE1:(byte)0xE9);
                     if(multiplicandWidth==RegisterWidth.Byte)
                     {
                         Emit(0x89,0x54,0x24,0x24);
                         SaveFlags(0x801);
-                        StoreRegister(X86Register.Ax);break;
+                        StoreRegister(X86Register.AX);break;
                     }
                     // StoreRegister writes from EAX, so the high half in EDX is parked at
                     // [rsp+0x24] and reloaded after AX is stored.
                     Emit(0x89,0x54,0x24,0x24);SaveFlags(0x801);
-                    StoreRegister(multiplicandWidth==RegisterWidth.Dword?X86Register.Eax:X86Register.Ax);
-                    Emit(0x8B,0x44,0x24,0x24);StoreRegister(multiplicandWidth==RegisterWidth.Dword?X86Register.Edx:X86Register.Dx);break;
+                    StoreRegister(multiplicandWidth==RegisterWidth.Dword?X86Register.EAX:X86Register.AX);
+                    Emit(0x8B,0x44,0x24,0x24);StoreRegister(multiplicandWidth==RegisterWidth.Dword?X86Register.EDX:X86Register.DX);break;
                 case "SHL" or "SHR" or "SAR" or "RCL" or "RCR":
                     Require(2);ReadShiftCount(instruction.Operands[1]);Emit(0x89,0x44,0x24,0x20);Read(instruction.Operands[0]);Emit(0x8B,0x4C,0x24,0x20);RestoreFlags();PrefixWidth(Width(instruction.Operands[0]));
                     Emit(Width(instruction.Operands[0])==RegisterWidth.Byte?(byte)0xD2:(byte)0xD3,instruction.Operation switch{"SHL"=>(byte)0xE0,"SHR"=>0xE8,"SAR"=>0xF8,"RCR"=>0xD8,_=>0xD0});
@@ -370,7 +370,7 @@ public sealed class Win16BodyCodeGenerator
                     {
                         Write(instruction.Operands[1]);Emit(0x8B,0x44,0x24,0x20);Write(instruction.Operands[0]);
                     }break;
-                case "CWD":Require(0);LoadRegister(X86Register.Ax);Emit(0x66,0x99,0x89,0xD0);StoreRegister(X86Register.Dx);break;
+                case "CWD":Require(0);LoadRegister(X86Register.AX);Emit(0x66,0x99,0x89,0xD0);StoreRegister(X86Register.DX);break;
                 case "DIV" or "IDIV":
                     Require(1);if(instruction.Operands[0].Kind is not("Register" or "Memory"))Fail("division requires a register or memory divisor");Read(instruction.Operands[0]);Emit(0x41,0x89,0xC0);
                     // The low bits carry the operand width value, and bit 256 marks signed
@@ -399,13 +399,13 @@ public sealed class Win16BodyCodeGenerator
         {
             // SP = BP - 2 reaches the saved DS, and the far variant also commits the subtraction's
             // flags and stores it to BP. Then come POP DS, POP BP and DEC BP.
-            LoadRegister(X86Register.Bp);Emit(0x66,0x83,0xE8,0x02);
-            if(input.Variant==FunctionVariant.Far){SaveFlags(0x8D5);StoreRegister(X86Register.Bp);}
-            StoreRegister(X86Register.Sp);Pop();StoreRegister(X86Register.Ds);Pop();RestoreFlags();Emit(0x66,0xFF,0xC8);SaveFlags(0x8D4);
+            LoadRegister(X86Register.BP);Emit(0x66,0x83,0xE8,0x02);
+            if(input.Variant==FunctionVariant.Far){SaveFlags(0x8D5);StoreRegister(X86Register.BP);}
+            StoreRegister(X86Register.SP);Pop();StoreRegister(X86Register.DS);Pop();RestoreFlags();Emit(0x66,0xFF,0xC8);SaveFlags(0x8D4);
             // Returned in EAX as the number of argument bytes the caller's frame drops. Each
             // argument takes at least two bytes, so a byte argument counts as 2, and two words
             // plus a dword give 2 + 2 + 4 = 8.
-            StoreRegister(X86Register.Bp);Emit(0xB8);Int(input.CleanupBytes??input.Arguments.Sum(a=>Math.Max(2,(int)a.Width/8)));
+            StoreRegister(X86Register.BP);Emit(0xB8);Int(input.CleanupBytes??input.Arguments.Sum(a=>Math.Max(2,(int)a.Width/8)));
         }Emit(0x48,0x83,0xC4,0x38,0x41,0x5D,0x41,0x5C,0xC3);
         if(_branches.Any(b=>b.Label=="__native_interrupt_abort"))
         { _labels.Add("__native_interrupt_abort",_code.Count);Emit(0x31,0xC0,0x48,0x83,0xC4,0x38,0x41,0x5D,0x41,0x5C,0xC3); }
@@ -476,7 +476,7 @@ public sealed class Win16BodyCodeGenerator
         {
             if(@base!=null||index!=null||segment!=null)
                 Fail("argument references cannot include explicit base/index or segment overrides");
-            @base=X86Register.Bp;segment="SS";
+            @base=X86Register.BP;segment="SS";
             if(memory.Symbol!=argument.Name)
             {
                 string field=memory.Symbol![(argument.Name.Length+1)..];
@@ -499,9 +499,9 @@ public sealed class Win16BodyCodeGenerator
             LoadRegister(register!.Value);Emit(0x66,0x41,0x01,0xC0);
         }
         // Follows the 8086 rule: BP as base or index defaults to SS, anything else to DS.
-        var defaultSegment=@base==X86Register.Bp||index==X86Register.Bp?X86Register.Ss:X86Register.Ds;
+        var defaultSegment=@base==X86Register.BP||index==X86Register.BP?X86Register.SS:X86Register.DS;
         var resolvedSegment=segment==null?defaultSegment:Enum.TryParse(segment,true,out X86Register s)&&
-            s is X86Register.Es or X86Register.Cs or X86Register.Ss or X86Register.Ds?s:
+            s is X86Register.ES or X86Register.CS or X86Register.SS or X86Register.DS?s:
             throw new UnsupportedInstructionException(_function.Name,_instruction,"invalid segment override");
         LoadRegister(resolvedSegment);Emit(0x89,0xC2,0x4C,0x89,0xE1,0x45,0x0F,0xB7,0xC0);
     }
@@ -511,19 +511,19 @@ public sealed class Win16BodyCodeGenerator
     /// 0x30.
     /// </summary>
     private void Push()
-    {Emit(0x89,0x44,0x24,0x28);LoadRegister(X86Register.Sp);Emit(0x66,0x83,0xE8,0x02);StoreRegister(X86Register.Sp);Emit(0x44,0x0F,0xB7,0xC0);LoadRegister(X86Register.Ss);Emit(0x89,0xC2,0x4C,0x89,0xE1,0x44,0x8B,0x4C,0x24,0x28);Call("__win16_write_word");}
+    {Emit(0x89,0x44,0x24,0x28);LoadRegister(X86Register.SP);Emit(0x66,0x83,0xE8,0x02);StoreRegister(X86Register.SP);Emit(0x44,0x0F,0xB7,0xC0);LoadRegister(X86Register.SS);Emit(0x89,0xC2,0x4C,0x89,0xE1,0x44,0x8B,0x4C,0x24,0x28);Call("__win16_write_word");}
     /// <summary>
     /// The read uses the old SP held in R8D, so storing the incremented SP first does not move the
     /// address. The word read is left in EAX.
     /// </summary>
     private void Pop()
-    {LoadRegister(X86Register.Sp);Emit(0x44,0x0F,0xB7,0xC0);Emit(0x66,0x83,0xC0,0x02);StoreRegister(X86Register.Sp);LoadRegister(X86Register.Ss);Emit(0x89,0xC2,0x4C,0x89,0xE1);Call("__win16_read_word");}
+    {LoadRegister(X86Register.SP);Emit(0x44,0x0F,0xB7,0xC0);Emit(0x66,0x83,0xC0,0x02);StoreRegister(X86Register.SP);LoadRegister(X86Register.SS);Emit(0x89,0xC2,0x4C,0x89,0xE1);Call("__win16_read_word");}
     private void ReadShiftCount(IrOperand operand)
     {
-        if(operand.Kind=="Register"&&Register(operand)==X86Register.Cl)
+        if(operand.Kind=="Register"&&Register(operand)==X86Register.CL)
         {
             // The count comes from the low byte of CX.
-            LoadRegister(X86Register.Cx);Emit(0x25);Int(0xFF);return;
+            LoadRegister(X86Register.CX);Emit(0x25);Int(0xFF);return;
         }
         if(operand.Kind!="Immediate"&&!(operand.Kind=="Symbol"&&_bindings.ContainsKey(operand.Text)))
             Fail("shift count must be an immediate, bound constant or CL");
@@ -581,7 +581,7 @@ public sealed class Win16BodyCodeGenerator
     }
     private void LoadRegisterToHighCs()
     {
-        Emit(0x89,0x44,0x24,0x20); LoadRegister(X86Register.Cs);
+        Emit(0x89,0x44,0x24,0x20); LoadRegister(X86Register.CS);
         Emit(0xC1,0xE0,0x10,0x0B,0x44,0x24,0x20);
     }
     private static string ReadSymbol(RegisterWidth width)=>width==RegisterWidth.Byte?"__win16_read_byte":
@@ -620,12 +620,12 @@ public sealed class Win16BodyCodeGenerator
     private (byte Low,byte High,RegisterWidth Width)RegisterView(X86Register r)
     {
         var name=r.ToString();
-        if(r>=X86Register.Eax)
+        if(r>=X86Register.EAX)
         {
             var letters=name[1..];
             return(Offset(letters),Offset(letters+"High"),RegisterWidth.Dword);
         }
-        if(r>=X86Register.Al&&r<=X86Register.Dh)
+        if(r>=X86Register.AL&&r<=X86Register.DH)
             return((byte)(Offset(name[0]+"X")+(name[1]=='H'?1:0)),0,RegisterWidth.Byte);
         return(Offset(name),0,RegisterWidth.Word);
     }
@@ -673,7 +673,7 @@ public sealed class Win16BodyCodeGenerator
         return negative?-value:value;
     }
     private byte ConditionCode(BranchCondition condition)=>condition switch
-    {BranchCondition.Zero=>0x84,BranchCondition.NotZero=>0x85,BranchCondition.Carry=>0x82,BranchCondition.NotCarry=>0x83,
+    {BranchCondition.Equal=>0x84,BranchCondition.NotEqual=>0x85,BranchCondition.Below=>0x82,BranchCondition.AboveOrEqual=>0x83,
      BranchCondition.BelowOrEqual=>0x86,BranchCondition.Above=>0x87,BranchCondition.Less=>0x8C,BranchCondition.GreaterOrEqual=>0x8D,
      BranchCondition.LessOrEqual=>0x8E,BranchCondition.Greater=>0x8F,BranchCondition.Sign=>0x88,BranchCondition.NotSign=>0x89,
      BranchCondition.Overflow=>0x80,BranchCondition.NotOverflow=>0x81,_=>throw new UnsupportedInstructionException(_function.Name,_instruction,$"condition {condition} is not lowered")};

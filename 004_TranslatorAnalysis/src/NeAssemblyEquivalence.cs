@@ -45,16 +45,16 @@ public static class NeAssemblyEquivalence
         // Breadth-first walk from index 0: conditional branches queue both the target and the
         // fall-through, JMP queues only its target, and returns end the path. Unreachable code
         // therefore never reaches the comparison.
-        while(q.TryDequeue(out var n)) if(n<code.Count && reach.Add(n)){var ins=code[n]; if((ins.Operation=="JMP"||ins.Condition!=BranchCondition.Always)){ if(!labels.TryGetValue(ins.Operands[0].Text,out var t)) throw new InvalidDataException("Unknown comparison branch target: "+ins.Operands[0].Text); q.Enqueue(t); if(ins.Operation=="JMP")continue;} if(ins.Operation is not ("RET"or"RETF"or"RETN")) q.Enqueue(n+1);}    
+        while(q.TryDequeue(out var n)) if(n<code.Count && reach.Add(n)){var ins=code[n]; if((ins.Operation=="JMP"||ins.Condition!=BranchCondition.None)){ if(!labels.TryGetValue(ins.Operands[0].Text,out var t)) throw new InvalidDataException("Unknown comparison branch target: "+ins.Operands[0].Text); q.Enqueue(t); if(ins.Operation=="JMP")continue;} if(ins.Operation is not ("RET"or"RETF"or"RETN")) q.Enqueue(n+1);}    
         // A label maps to the first reachable real instruction at or after it. Past the last one
         // it maps to indexes.Length, so targets match by position rather than by label name.
         var indexes = reach.Where(n=>code[n].Operation is not ("LABEL"or"NOP")).Order().ToArray(); int Target(string label)=>Array.FindIndex(indexes,index=>index>=labels[label]) is var i&&i>=0?i:indexes.Length;
         string Render(int index)
         {
-            var ins = code[index]; var op = ins.Condition!=BranchCondition.Always ? "CC:"+ins.Condition : ins.Operation; var width = ins.Operands.FirstOrDefault(o=>o.Kind is "Register"or"Memory")?.Width??RegisterWidth.Word16;
+            var ins = code[index]; var op = ins.Condition!=BranchCondition.None ? "CC:"+ins.Condition : ins.Operation; var width = ins.Operands.FirstOrDefault(o=>o.Kind is "Register"or"Memory")?.Width??RegisterWidth.Word;
             return op+"/"+ins.Prefix+"/"+(ins.Operation=="CALL"?ins.CallDistance+"/":"")+string.Join(";",ins.Operands.Select(operand =>
             {
-                if(ins.Operation=="JMP"||ins.Condition!= BranchCondition.Always)return "target:"+Target(operand.Text);
+                if(ins.Operation=="JMP"||ins.Condition!= BranchCondition.None)return "target:"+Target(operand.Text);
                 if(operand.Register is{} reg) return "reg:"+reg; 
                 if(operand.Memory is{} memory)
                 {
@@ -70,7 +70,7 @@ public static class NeAssemblyEquivalence
                     // With no explicit segment, BP as base or index implies SS; anything else
                     // implies DS.
                     segment??=memoryBase==X86Register.BP||memory.Index==X86Register.BP?"SS":"DS";
-                    var w=ins.Operation is "LDS"or"LES"?RegisterWidth.DWord32:memory.Width??operand.Width??width;
+                    var w=ins.Operation is "LDS"or"LES"?RegisterWidth.Dword:memory.Width??operand.Width??width;
                     // The ushort cast makes -2 and 65534 render identically.
                     return $"mem:{w}:{segment}:{memoryBase}:{memory.Index}:{(ushort)displacement}";
                 }
@@ -79,8 +79,8 @@ public static class NeAssemblyEquivalence
                     var sourceValue=operand.ImmediateValue??symbols[operand.Text];
                     // A byte immediate used with a wider destination is sign-extended first, so
                     // 0xFF against a word becomes -1 and then 65535 after masking.
-                    if(operand.Width==RegisterWidth.Byte8&&width!=RegisterWidth.Byte8)sourceValue=unchecked((sbyte)sourceValue);
-                    var mask=(uint)(width==RegisterWidth.Byte8?0xff:width==RegisterWidth.DWord32?0xffffffff:0xffff);
+                    if(operand.Width==RegisterWidth.Byte&&width!=RegisterWidth.Byte)sourceValue=unchecked((sbyte)sourceValue);
+                    var mask=(uint)(width==RegisterWidth.Byte?0xff:width==RegisterWidth.Dword?0xffffffff:0xffff);
                     return"imm:"+((uint)sourceValue&mask);
                 }
                 return"symbol:"+operand.Text;

@@ -140,13 +140,13 @@ public sealed class NeBinaryIrBuilder
                 if (ins.HasLockPrefix || bytes.AsSpan(0, prefix).Contains((byte)0x67)) throw Unsupported("LOCK and 32-bit address forms are unsupported");
                 var operation = ins.Mnemonic.ToString().ToUpperInvariant();
                 var operands = new List<IrOperand>();
-                var distance = CallDistance.None;
+                var distance = CallDistance.Unspecified;
                 ushort? pop = null;
                 IrIndirectTransfer? transfer = null;
                 var branchCondition = Condition(operation);
                 // A REP prefix on SCASB, CMPSB or CMPSW repeats while equal. On the other string
                 // operations it repeats on the count alone.
-                var repeat = ins.HasRepnePrefix ? RepeatPrefix.Repne : ins.HasRepPrefix ? operation is "SCASB" or "CMPSB" or "CMPSW" ? RepeatPrefix.RepeWhileEqual : RepeatPrefix.Rep : RepeatPrefix.None;
+                var repeat = ins.HasRepnePrefix ? RepeatPrefix.Repne : ins.HasRepPrefix ? operation is "SCASB" or "CMPSB" or "CMPSW" ? RepeatPrefix.Repe : RepeatPrefix.Rep : RepeatPrefix.None;
                 // Every instruction is preceded by a label for its offset, so branches and
                 // dispatch tables can name it.
                 instructions.Add(new IrInstruction("LABEL", [new("Label", Label(original.Address.Offset), null)], source, Label(original.Address.Offset) + ":", (uint)original.Address.Offset, 0));
@@ -435,9 +435,9 @@ public sealed class NeBinaryIrBuilder
                     {
                         OpKind.Immediate8 => ((long)ins.Immediate8, RegisterWidth.Byte),
                         OpKind.Immediate16 => ((long)ins.Immediate16, RegisterWidth.Word),
-                        OpKind.Immediate32 => ((long)ins.Immediate32, RegisterWidth.DoubleWord),
+                        OpKind.Immediate32 => ((long)ins.Immediate32, RegisterWidth.Dword),
                         OpKind.Immediate8to16 => ((long)ins.Immediate8to16, RegisterWidth.Word),
-                        OpKind.Immediate8to32 => ((long)ins.Immediate8to32, RegisterWidth.DoubleWord),
+                        OpKind.Immediate8to32 => ((long)ins.Immediate8to32, RegisterWidth.Dword),
                         _ => throw Unsupported($"operand kind {opKind} is unsupported")
                     };
                     // An immediate patched by an internal selector relocation becomes the symbol
@@ -461,7 +461,7 @@ public sealed class NeBinaryIrBuilder
                 {
                     1 => RegisterWidth.Byte,
                     2 => RegisterWidth.Word,
-                    4 => RegisterWidth.DoubleWord,
+                    4 => RegisterWidth.Dword,
                     _ => throw Unsupported($"operand size {size} bytes is unsupported")
                 };
             }
@@ -473,7 +473,7 @@ public sealed class NeBinaryIrBuilder
                     fn.Name,
                     instructions,
                     null,
-                    FunctionVariant.Normal,
+                    FunctionVariant.Default,
                     null,
                     null,
                     Array.Empty<IrArgument>(),
@@ -509,7 +509,7 @@ public sealed class NeBinaryIrBuilder
                 fn.Name,
                 instructions,
                 null,
-                FunctionVariant.Normal,
+                FunctionVariant.Default,
                 null,
                 null,
                 Array.Empty<IrArgument>(),
@@ -564,7 +564,7 @@ public sealed class NeBinaryIrBuilder
     /// Only these seven flags are mapped. Other RFLAGS bits are dropped.
     /// </summary>
     private static IReadOnlyList<CpuFlag> Flags(RflagsBits bits) => new[] {
-        (RflagsBits.CF, CpuFlag.Carry), (RflagsBits.PF, CpuFlag.Parity), (RflagsBits.AF, CpuFlag.Auxiliary),
+        (RflagsBits.CF, CpuFlag.Carry), (RflagsBits.PF, CpuFlag.Parity), (RflagsBits.AF, CpuFlag.AuxiliaryCarry),
         (RflagsBits.ZF, CpuFlag.Zero), (RflagsBits.SF, CpuFlag.Sign), (RflagsBits.OF, CpuFlag.Overflow),
         (RflagsBits.DF, CpuFlag.Direction),
     }.Where(pair => (bits & pair.Item1) != 0).Select(pair => pair.Item2).ToArray();
@@ -585,7 +585,7 @@ public sealed class NeBinaryIrBuilder
         "JG" => BranchCondition.Greater, "JGE" => BranchCondition.GreaterOrEqual,
         "JS" => BranchCondition.Sign, "JNS" => BranchCondition.NotSign,
         "JO" => BranchCondition.Overflow, "JNO" => BranchCondition.NotOverflow,
-        "JCXZ" => BranchCondition.CountZero, "LOOP" => BranchCondition.DecrementNotZero,
+        "JCXZ" => BranchCondition.CounterZero, "LOOP" => BranchCondition.Loop,
         _ => BranchCondition.None,
     };
     /// <summary>

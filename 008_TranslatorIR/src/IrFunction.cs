@@ -6,7 +6,9 @@ public enum FunctionVariant
 {
     Default,
     NoDataSegment,
-    Crt
+    Crt,
+    Near,
+    Far
 }
 
 /// <summary>

@@ -23,7 +23,7 @@ public sealed record BasicBlock(
     IReadOnlyList<IrInstruction> Instructions,
     IReadOnlyList<ControlFlowEdge> Successors);
 
-public sealed record SourceLocation(string File, int Line);
+public sealed record SourceLocation(string File, int Line = 0);
 
 public sealed record IrOperand(
     string Kind,

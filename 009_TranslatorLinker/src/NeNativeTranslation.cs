@@ -87,14 +87,14 @@ public static class NeNativeTranslation
         {
             while(bytesOut.Count%16!=0)bytesOut.Add(0x90); // one-byte x86 no-op padding
             var offset=bytesOut.Count;var original=new NeBinaryAddress(function.OriginalSegmentIndex!.Value,function.OriginalOffset!.Value);var symbol=NeBinaryIrBuilder.NativeSymbol(original);
-            var code=new Win16BodyCodeGenerator().Generate(function,X64Abi.WindowsX64,segmentBindings,module,lookup);
+            var code=new Win16BodyCodeGenerator().Generate(function,X64Abi.Windows,segmentBindings,module,lookup);
             // Add throws if two functions map to the same symbol.
             offsets.Add(symbol,offset);functions.Add(new NeCompiledFunction(original,function.Name,symbol,offset,function.EntryDistance,code));
             // Relocation offsets are made relative to the whole image instead of to the function.
             bytesOut.AddRange(code.Bytes);relocations.AddRange((code.Relocations??[]).Select(r=>r with{Offset=r.Offset+offset}));
         }
         graph=graph with{Functions=[.. graph.Functions.Select(f=>f with{TranslationStatus="NativeCompiled"})]};
-        var artifact=new NeNativeArtifact(graph.ExecutableSha256,graph,module,functions.AsReadOnly(),new MachineCodeArtifact(bytesOut.ToArray(),"AMD64",X64Abi.WindowsX64,"Linked binary-derived Win16 bodies; MachineState ABI v2/44 bytes",relocations.AsReadOnly()),offsets,image.Report.Segments){ReconstructionComparisons=comparisons.AsReadOnly()};
+        var artifact=new NeNativeArtifact(graph.ExecutableSha256,graph,module,functions.AsReadOnly(),new MachineCodeArtifact(bytesOut.ToArray(),"AMD64",X64Abi.Windows,"Linked binary-derived Win16 bodies; MachineState ABI v2/44 bytes",relocations.AsReadOnly()),offsets,image.Report.Segments){ReconstructionComparisons=comparisons.AsReadOnly()};
         // Ordinal sorting keeps the list stable from run to run.
         artifact.FatalBoundaries=[.. includedRoutines.Select(a=>$"Original routine {a.Identity}: unregistered target, fatal if reached").Concat((rejectedImports?.Keys??[]).Select(i=>$"Import {i}: fatal rejection, no signature or successful stub")).Concat((rejectedIndirectSites??new HashSet<NeBinaryAddress>()).Select(a=>$"Indirect call {a.Identity}: fatal if reached, no target guessed")).Order(StringComparer.Ordinal)];
         return artifact;

@@ -26,7 +26,7 @@ public static class NeWholeProgramControlCompiler
     /// transfer unconditional.
     /// </summary>
     internal static IrInstruction iy(ushort form, IrOperand operand, IrInstruction? source=null,
-        CallDistance distance = CallDistance.Indirect) =>(source??new IrInstruction("FLOW",[operand],_synthetic,
+        CallDistance distance = CallDistance.Unspecified) =>(source??new IrInstruction("FLOW",[operand],_synthetic,
         "Native original-address transfer")) with
             { Operation = "FLOW", Operands=[operand], ReturnCleanup=null, ControlEffect=(NativeControlEffect)form,CallDistance=distance, IndirectTransfer=null,
             Prefix = RepeatPrefix.None, Condition = BranchCondition.None };

@@ -69,7 +69,7 @@ public static class NeWholeProgramPackager
             // The relocation points at the four zero bytes written next, which the linker fills
             // with the displacement to the dispatcher.
             relocations.Add(new MachineCodeRelocation(codeBytes.Count, "__win16_import_dispatch",
-                MachineCodeRelocationKind.Relative32));
+                MachineCodeRelocationKind.Relative32Call));
             codeBytes.AddRange(new byte[4]);
             // Kind 2 marks import stubs; compiled entries use kind 1.
             entries.Add((service.RuntimeAddress, (ushort)2, start));
@@ -179,9 +179,9 @@ public static class NeWholeProgramPackager
                 new(26, "__win16_package_bootstrap", PeRelativeReferenceKind.Branch)
             ]);
             var payload = PeFunctionBody.FromArtifact("whole_task_payload", new MachineCodeArtifact(
-                NativeWholeTaskRuntime.Bytes, "AMD64", X64Abi.Win64, "MachineState ABI v2/44",
+                NativeWholeTaskRuntime.Bytes, "AMD64", X64Abi.Windows, "MachineState ABI v2/44",
                 NativeWholeTaskRuntime.TargetFixups.Select(f => new MachineCodeRelocation(f.Value,
-                    f.Key, MachineCodeRelocationKind.Relative32)).ToArray())) with { Exports = NativeWholeTaskRuntime.Exports };
+                    f.Key, MachineCodeRelocationKind.Relative32Call)).ToArray())) with { Exports = NativeWholeTaskRuntime.Exports };
             var originalBody = PeFunctionBody.FromArtifact("original_code", control.Code with
             {
                 Bytes = codeBytes.ToArray(), Relocations = relocations

@@ -13,7 +13,7 @@ public sealed record PeFunctionBody(
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
         ArgumentNullException.ThrowIfNull(artifact);
         // Both the architecture and the ABI must match.
-        if (artifact.Architecture != "AMD64" || artifact.Abi != X64Abi.Win64)
+        if (artifact.Architecture != "AMD64" || artifact.Abi != X64Abi.Windows)
         {
             throw new ArgumentException("Only AMD64 artifacts can be added to PE32+ images.", nameof(artifact));
         }
@@ -24,7 +24,7 @@ public sealed record PeFunctionBody(
             {
                 // Only relative calls with a zero addend become branch fixups. Any other kind, or
                 // a nonzero addend, throws, so no relocation is silently dropped.
-                if (relocation.Kind != MachineCodeRelocationKind.RelativeCall || relocation.Addend != 0)
+                if (relocation.Kind != MachineCodeRelocationKind.Relative32Call || relocation.Addend != 0)
                 {
                     throw new NotSupportedException(
                         $"PE32+ function body relocation kind {relocation.Kind} is not supported.");
