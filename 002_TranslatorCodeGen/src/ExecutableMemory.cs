@@ -34,13 +34,13 @@ public static class ExecutableMemory
     {
         var mapped=mmap(0,(nuint)length,protection,PosixPrivate|PosixAnonymousLinux,-1,0);
         // mmap reports failure with MAP_FAILED (-1), not 0.
-        if(mapped==new nint(-1))throw new InvalidOperationException("mmap failed with errno "+Marshal.GetLastPInvokeError()+".");
+        if(mapped==(nint)(-1))throw new InvalidOperationException("mmap failed with errno "+Marshal.GetLastWin32Error()+".");
         return mapped;
     }
     private static nint MapAnonymousMacOs(int length,int protection)
     {
         var mapped=mmap(0,(nuint)length,protection,PosixPrivate|PosixJit|PosixAnonymousMacOs,-1,0);
-        if(mapped==new nint(-1))throw new InvalidOperationException("mmap failed with errno "+Marshal.GetLastPInvokeError()+".");
+        if(mapped==(nint)(-1))throw new InvalidOperationException("mmap failed with errno "+Marshal.GetLastWin32Error()+".");
         return mapped;
     }
     /// <summary>Releases a previously allocated executable region.</summary>
@@ -52,7 +52,7 @@ public static class ExecutableMemory
             // unused here.
             if(!VirtualFree(pointer,0,MemoryRelease))throw new InvalidOperationException("VirtualFree failed with Win32 error "+Marshal.GetLastWin32Error()+".");
         }else if(!OperatingSystem.IsLinux()&&!OperatingSystem.IsMacOS())throw new PlatformNotSupportedException("Executable AMD64 is supported on Windows, Linux, and macOS.");
-        else if(munmap(pointer,(nuint)length)!=0)throw new InvalidOperationException("munmap failed with errno "+Marshal.GetLastPInvokeError()+".");
+        else if(munmap(pointer,(nuint)length)!=0)throw new InvalidOperationException("munmap failed with errno "+Marshal.GetLastWin32Error()+".");
     }
     [DllImport("kernel32",SetLastError=true)]private static extern nint VirtualAlloc(nint address,nuint size,uint type,uint protect);
     [DllImport("kernel32",SetLastError=true)][return:MarshalAs(UnmanagedType.Bool)]private static extern bool VirtualFree(nint address,nuint size,uint type);

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Win16_Runtime;
 
 namespace Translator.CodeGen;
@@ -6,45 +5,28 @@ namespace Translator.CodeGen;
 /// <summary>Owns one complete executable translated Win16 procedure.</summary>
 public sealed class ExecutableWin16Function : IDisposable
 {
-    private readonly nint code;
-    private readonly NativeEntry entry;
-    private bool disposed;
+    private readonly NativeWin16Body body;
     /// <summary>Creates an executable procedure from generated machine code.</summary>
-    /// <param name="artifact">A complete function body using entry and ret instructions.</param>
+    /// <param name="artifact">A complete body from Win16BodyCodeGenerator; NativeWin16Body binds its helper
+    /// relocations and adapts its entry (RCX = context, RDX = MachineState*) to the host ABI.</param>
     public ExecutableWin16Function(MachineCodeArtifact artifact)
     {
         ArgumentNullException.ThrowIfNull(artifact);
-        if(artifact.Architecture != "AMD64") throw new ArgumentException("Win16 function entry points must use AMD64 code.",nameof(artifact));
-        // Relocated fields are only placeholders until their helper addresses are patched in, so
-        // an artifact that still lists relocations cannot run as is.
-        if(artifact.Relocations?.Count>0) throw new ArgumentException("Resolve helper relocations with NativeWin16Body before executing this artifact.",nameof(artifact));
         if(artifact.Bytes.Length==0) throw new ArgumentException("Function body cannot be empty.",nameof(artifact));
-        // NativeEntry is called with the host's own calling convention, so Windows-ABI code runs
-        // only on a Windows host and System V code only elsewhere.
-        if(OperatingSystem.IsWindows()!=(artifact.Abi==X64Abi.Windows)) throw new PlatformNotSupportedException("Function ABI must match the host process ABI.");
-        var memory=ExecutableMemory.Allocate(artifact.Bytes);
-        try{
-            // code is assigned only after the delegate exists; if creation throws, the catch frees
-            // the region so it is not leaked.
-            entry=Marshal.GetDelegateForFunctionPointer<NativeEntry>(memory);
-            code=memory;
-        }catch{ExecutableMemory.Free(memory,artifact.Bytes.Length);throw;}
+        body=new NativeWin16Body(artifact);
         Size=artifact.Bytes.Length;
     }
     /// <summary>Gets the emitted native body size.</summary>
     public int Size{get;}
-    /// <summary>Executes the procedure against a machine state.</summary>
-    public ushort Invoke(ref MachineState state){ObjectDisposedException.ThrowIf(disposed,this);entry(ref state,out var result);return result;}
+    /// <summary>Executes the procedure against a machine state and returns its cleanup bytes.</summary>
+    public ushort Invoke(ref MachineState state,SegmentMemory memory,Win16CallDispatcher dispatcher)=>body.Invoke(ref state,memory,dispatcher);
     /// <summary>Registers this executable body as a Translator CALL target.</summary>
     public void Register(Win16CallDispatcher dispatcher,string name,Win16CodeAddress address,Translator.IR.CallDistance distance)
     {
         ArgumentNullException.ThrowIfNull(dispatcher);
-        // The segment memory, dispatcher and call context are ignored; the body reads and writes
-        // only the machine state.
-        dispatcher.Register(name,address,distance,(ref MachineState state,SegmentMemory _,Win16CallDispatcher _2,Win16CallContext _3)=>Invoke(ref state));
+        // The body runs against the memory and dispatcher of each call.
+        dispatcher.Register(name,address,distance,(ref MachineState state,SegmentMemory memory,Win16CallDispatcher calls,Win16CallContext _)=>Invoke(ref state,memory,calls));
     }
     /// <summary>Releases the native executable memory.</summary>
-    public void Dispose(){if(disposed)return;ExecutableMemory.Free(code,Size);disposed=true;GC.SuppressFinalize(this);}
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate void NativeEntry(ref MachineState state,out ushort cleanupBytes);
+    public void Dispose()=>body.Dispose();
 }

@@ -84,7 +84,7 @@ public static class FindMonsterCodeGenerator
             // tried, and reaching 0 throws, so selector 0 is never used.
             ushort stackSelector = 0xfffe;
             Win16Segment existingSegment = default;
-            while (memory.TryGetSegment(stackSelector, ref existingSegment))
+            while (memory.TryGetSegment(stackSelector, out existingSegment))
             {
                 stackSelector--;
                 if (stackSelector == 0)

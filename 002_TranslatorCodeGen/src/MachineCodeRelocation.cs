@@ -14,8 +14,7 @@ public sealed record MachineCodeRelocation(int Offset,string Symbol,MachineCodeR
 public enum MachineCodeRelocationKind
 {
     /// <summary>
-    /// An artifact carrying either kind is rejected by ExecutableWin16Function until its
-    /// relocations are resolved.
+    /// NativeWin16Body resolves either kind against its helper adapters before the code runs.
     /// </summary>
     Relative32Call,
     Absolute64

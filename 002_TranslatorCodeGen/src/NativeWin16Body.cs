@@ -239,7 +239,7 @@ public sealed class NativeWin16Body : IDisposable
             bytes.AddRange([0x48, 0x89, 0xCF, 0x48, 0x89, 0xD6, 0x4C, 0x89, 0xC2, 0x4C, 0x89, 0xC9]);
         }
         bytes.AddRange([0x48, 0xB8]);
-        bytes.AddRange(BitConverter.GetBytes(callback.ToInt64()));
+        bytes.AddRange(BitConverter.GetBytes((long)callback));
         if (OperatingSystem.IsWindows()) bytes.AddRange([0xFF, 0xE0]);
         else
         {

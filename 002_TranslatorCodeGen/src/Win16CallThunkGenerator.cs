@@ -72,10 +72,10 @@ public sealed class Win16CallThunk : IDisposable
         if(abi==X64Abi.Windows)bytes.AddRange([0x48,0x83,0xec,0x28]); else bytes.AddRange([0x48,0x83,0xec,0x08]);
         // The route handle is loaded into the second argument register (RDX or RSI). The state
         // pointer is still in the first one (RCX or RDI) from entry.
-        bytes.AddRange(abi==X64Abi.Windows?(byte[])[0x48,0xba]:[0x48,0xbe]);AddInt64(bytes,route.ToInt64());
+        bytes.AddRange(abi==X64Abi.Windows?(byte[])[0x48,0xba]:[0x48,0xbe]);AddInt64(bytes,(long)route);
         // Loads the bridge address into RAX and calls through it, because a 32-bit relative call
         // cannot reach an arbitrary 64-bit address.
-        bytes.AddRange([0x48,0xb8]);AddInt64(bytes,bridge.ToInt64());bytes.AddRange([0xff,0xd0]);
+        bytes.AddRange([0x48,0xb8]);AddInt64(bytes,(long)bridge);bytes.AddRange([0xff,0xd0]);
         if(abi==X64Abi.Windows)bytes.AddRange([0x48,0x83,0xc4,0x28]); else bytes.AddRange([0x48,0x83,0xc4,0x08]);
         bytes.Add(0xc3);return [.. bytes];
     }
