@@ -6,6 +6,10 @@ using Translator.IR;
 
 namespace Translator.Analysis;
 
+/// <summary>One mismatch; Index is the reachable instruction index, -1 for a frame or whole-function mismatch.</summary>
+public sealed record NeAssemblyDifference(int Index, string? Binary, string? Reconstruction);
+public sealed record NeAssemblyComparison(string Function, bool Equivalent, string Method, IReadOnlyList<NeAssemblyDifference> Differences, IReadOnlyList<string> Notes);
+
 /// <summary>Deterministic structural comparison of verified prologue/epilogue helpers.</summary>
 public static class NeAssemblyEquivalence
 {

@@ -5,10 +5,6 @@ using Translator.Binary;
 
 namespace Translator.Analysis;
 
-public sealed record NePointerStorage(NeBinaryAddress? Site, string Instruction, string SelectorSource, ulong Displacement, bool RuntimeOffset, string ProjectedAccess);
-public sealed record NeMemoryWriteSite(NeBinaryAddress Site, string Instruction, string WidthOrSelector, int Width, string Target, IReadOnlyList<NeBinaryAddress> ResolvedExecutableTargets, bool ProofRequired, bool ExecutableTarget, bool RuntimeSelectorOrOffset);
-public sealed record NeMemoryAudit(string Version, string Sha256, string AliasWriteProtocol, int Instructions, int WriteInstructions, int WriteSites, int ExecutableTargetWriteSites, int DynamicWriteSites, bool CodeWritesProven, bool ExhaustiveNoSelfModification, IReadOnlyList<NeMemoryWriteSite> Writes, IReadOnlyList<NePointerStorage> PointerStorage, IReadOnlyList<NeCodeRegion> DataAliasesOfCode, IReadOnlyList<string> ProofNotes);
-
 public static class NeMemoryAuditBuilder
 {
     /// <summary>

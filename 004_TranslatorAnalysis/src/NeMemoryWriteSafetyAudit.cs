@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using Iced.Intel;
 using Translator.Binary;
-using Win16.Runtime;
+using Win16_Runtime;
 
 namespace Translator.Analysis;
 

@@ -1,10 +1,20 @@
 using System.Buffers.Binary;
 using Iced.Intel;
-using Win16.Runtime;
+using Win16_Runtime;
 using Translator.Binary;
 using Translator.Analysis;
 
 namespace Translator.Linker;
+
+/// <summary>
+/// The RFLAGS effects of one form as Iced reports them (RflagsBits names), e.g. Written "OF, SF, ZF, AF, CF, PF".
+/// </summary>
+public sealed record NeInstructionFlagEffects(string Read, string Written, string Cleared, string Set, string Undefined);
+
+/// <summary>
+/// One memory access of a form as Iced's UsedMemory reports it; Width counts bits, like the form's operand widths.
+/// </summary>
+public sealed record NeInstructionMemoryEffect(string Access, string SegmentRegister, string Addressing, int Width);
 
 /// <summary>
 /// One row per instruction form. Record equality compares the list members by reference, so two
