@@ -130,7 +130,7 @@ public sealed class NeBinaryIrBuilder
                 if (ins.IsInvalid || ins.Length != original.Size)
                     throw new InvalidDataException($"Binary decoding mismatch at {original.Address}.");
                 var constants = decoder.GetConstantOffsets(ref ins);
-                var source = new SourceLocation($"NE:{original.Address}");
+                var source = new SourceLocation($"NE:{original.Address}", 0);
                 var bytes = Convert.FromHexString(original.BytesHex);
                 var prefix = 0;
                 // This counts the leading prefix bytes. The count is used to look for a 0x67

@@ -59,12 +59,12 @@ public sealed record NeImportContractAudit(
             // Single throws unless exactly one MMSYSTEM procedure matches, so every candidate name
             // in the builder must exist once in Win16TaskModules.Procedures.
             var procedure = Win16TaskModules.Procedures
-                .Single(p => $"MMSYSTEM.{p.Name}" == identity);
+                .Single(p => $"MMSYSTEM.{p.Proc}" == identity);
             return new NeDynamicServiceAudit(
                 identity,
-                procedure.Index,
-                procedure.Module,
-                procedure.ProcedureNameOffset,
+                procedure.Code,
+                procedure.Native,
+                procedure.CleanupBytes,
                 "__win16_mm_service",
                 NativeWholeTaskRuntime.Exports.ContainsKey("__win16_mm_service"),
                 "implemented/unverified",
@@ -99,7 +99,7 @@ public static class NeImportContractAuditBuilder
         var executable = new NeExecutableReader().Read(image);
         // Ordinal ordering keeps row order identical across cultures and runs, so two reports of
         // the same image compare line by line.
-        var discovered = NeImportResolver.Discover(executable, includeAmbiguous: true)
+        var discovered = NeImportResolver.Discover(executable, includeExportContracts: true)
             .OrderBy(i => i.Original.Identity, StringComparer.Ordinal)
             .ToArray();
         var imports = discovered.Select(i =>

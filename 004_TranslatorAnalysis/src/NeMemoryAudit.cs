@@ -42,20 +42,11 @@ public static class NeMemoryAuditBuilder
                 // register values on entry.
                 state[address] = new(cur);
                 var info = factory.GetInfo(ref instruction);
-                var movedSegment = instruction.OpCount >= 2 && instruction.Op1Kind == OpKind.Register && cur.TryGetValue(instruction.Op1Register, out var moved) ? moved : (int?)null;
                 // Only a non-additive, supported, non-import relocation of this raw type, whose
                 // patched offset lies inside this instruction's bytes, lets an immediate MOV count
                 // as a known segment.
                 var far = executable.Relocations.FirstOrDefault(r => r.SourceSegmentIndex == address.SegmentIndex && r.RawAddressType == 2 && !r.Additive && r.Supported && r.Import is null && r.SourceOffsets.Any(o => o >= address.Offset && o < address.Offset + original.Size));
-                if (instruction.Mnemonic == Mnemonic.Mov && instruction.Op1Kind == OpKind.Immediate16 && far is not null) movedSegment = far.TargetSegmentIndex;
-                // A pop restores a value only when the instruction just before it pushed a tracked
-                // register. Any other instruction in between resets lastSegment.
-                var poppedSegment = instruction.Mnemonic == Mnemonic.Pop ? lastSegment : null;
-                foreach (var used in info.GetUsedRegisters().Where(u => NeMemoryAuditBuilder.IsWrite(u.Access))) foreach (var register in cur.Keys.Where(r => r.GetFullRegister() == used.Register.GetFullRegister()).ToArray()) cur.Remove(register);
-                if (instruction.Mnemonic == Mnemonic.Mov && instruction.Op0Kind == OpKind.Register && movedSegment is { } movedValue) cur[instruction.Op0Register] = movedValue;
-                if (instruction.Mnemonic == Mnemonic.Pop && instruction.Op0Kind == OpKind.Register && poppedSegment is { } restored) cur[instruction.Op0Register] = restored;
-                lastSegment = instruction.Mnemonic == Mnemonic.Push && instruction.Op0Kind == OpKind.Register && cur.TryGetValue(instruction.Op0Register, out var pushedSegment) ? pushedSegment : null;
-                if (instruction.FlowControl is FlowControl.Call or FlowControl.IndirectCall) cur.Clear();
+                lastSegment = SegmentStep(cur, instruction, info, far?.TargetSegmentIndex, lastSegment);
                 // CS is re-pinned after every instruction, because the clear at calls or a write
                 // above may have removed it.
                 cur[Register.CS] = block.Address.SegmentIndex;
@@ -97,6 +88,25 @@ public static class NeMemoryAuditBuilder
     /// offset.
     /// </summary>
     private static Instruction Decode(NeInstructionInventory item) { var decoder = Decoder.Create(16, new ByteArrayCodeReader(Convert.FromHexString(item.BytesHex))); decoder.IP = item.Address.Offset; return decoder.Decode(); }
+    /// <summary>
+    /// One instruction's effect on the known segment values held in registers. The value a MOV
+    /// copies, or the relocated segment of an immediate MOV, is read before this instruction's
+    /// writes forget the registers they touch. A pop restores a value only when the instruction
+    /// just before it pushed a tracked register (lastPushed; any other instruction in between
+    /// resets it). Returns the value this instruction pushes, if any. Calls forget everything.
+    /// </summary>
+    internal static int? SegmentStep(Dictionary<Register, int> known, Instruction instruction, InstructionInfo info, int? relocatedSegment, int? lastPushed)
+    {
+        var movedSegment = instruction.OpCount >= 2 && instruction.Op1Kind == OpKind.Register && known.TryGetValue(instruction.Op1Register, out var moved) ? moved : (int?)null;
+        if (instruction.Mnemonic == Mnemonic.Mov && instruction.Op1Kind == OpKind.Immediate16 && relocatedSegment is not null) movedSegment = relocatedSegment;
+        var poppedSegment = instruction.Mnemonic == Mnemonic.Pop ? lastPushed : null;
+        foreach (var used in info.GetUsedRegisters().Where(u => IsWrite(u.Access))) foreach (var register in known.Keys.Where(r => r.GetFullRegister() == used.Register.GetFullRegister()).ToArray()) known.Remove(register);
+        if (instruction.Mnemonic == Mnemonic.Mov && instruction.Op0Kind == OpKind.Register && movedSegment is { } movedValue) known[instruction.Op0Register] = movedValue;
+        if (instruction.Mnemonic == Mnemonic.Pop && instruction.Op0Kind == OpKind.Register && poppedSegment is { } restored) known[instruction.Op0Register] = restored;
+        int? pushed = instruction.Mnemonic == Mnemonic.Push && instruction.Op0Kind == OpKind.Register && known.TryGetValue(instruction.Op0Register, out var pushedSegment) ? pushedSegment : null;
+        if (instruction.FlowControl is FlowControl.Call or FlowControl.IndirectCall) known.Clear();
+        return pushed;
+    }
     /// <summary>
     /// Conditional writes count as writes.
     /// </summary>

@@ -605,5 +605,22 @@ public sealed partial class NeProgramAnalyzer
         {
             Register.DS => state.Ds, Register.ES => state.Es, Register.AX => state.Ax, Register.CS => cs == 0 ? null : cs, _ => null
         };
+
+        /// <summary>
+        /// The segment values after one instruction, by the memory audit's register data flow.
+        /// An immediate MOV names a segment only through a supported, non-additive, internal
+        /// selector relocation (raw type 2) on its immediate.
+        /// </summary>
+        private Segments Transfer(Instruction instruction, ConstantOffsets constants, int offset, int segmentIndex, Segments state, InstructionInfoFactory factory)
+        {
+            var known = new Dictionary<Register, int> { [Register.CS] = segmentIndex };
+            if (state.Ds is int ds) known[Register.DS] = ds;
+            if (state.Ax is int ax) known[Register.AX] = ax;
+            if (state.Es is int es) known[Register.ES] = es;
+            int? relocated = constants.HasImmediate && _fixups.TryGetValue(new(segmentIndex, (ushort)(offset + constants.ImmediateOffset)), out var fixup) &&
+                fixup is { RawAddressType: 2, Additive: false, Supported: true, Import: null } ? fixup.TargetSegmentIndex : null;
+            NeMemoryAuditBuilder.SegmentStep(known, instruction, factory.GetInfo(instruction), relocated, null);
+            return new(known.TryGetValue(Register.DS, out var d) ? d : null, known.TryGetValue(Register.AX, out var a) ? a : null, known.TryGetValue(Register.ES, out var e) ? e : null);
+        }
     }
 }

@@ -36,6 +36,11 @@ namespace Translator.Binary
         ushort? MovableSignature)
     {
         public bool Exported => (Flags & 0x0001) != 0;
+        /// <summary>
+        /// A fixed or movable entry, which names a segment and an offset; unused (type 0) and
+        /// constant (254) bundle records name none.
+        /// </summary>
+        public bool Bundled => SegmentIndex is not null && Offset is not null;
     }
 
     public sealed record NeName(int SourceFileOffset, string Name, ushort Ordinal);

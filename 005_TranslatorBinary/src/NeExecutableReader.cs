@@ -7,14 +7,11 @@ namespace Translator.Binary;
 
 public sealed class NeExecutableReader
 {
-    public NeHeader ReadHeader(ReadOnlySpan<byte> image)
-    {
-        // Throws InvalidDataException for a missing signature or truncated header; the header is
-        // never parsed beyond the fields read here.
-        var ne = HeaderOffset(image);
-        return new NeHeader(U16(image, ne + 2), U16(image, ne + 22), U16(image, ne + 20), U16(image, ne + 28),
-            U16(image, ne + 30), U16(image, ne + 34));
-    }
+    /// <summary>
+    /// Throws InvalidDataException for a missing signature or truncated header; the header is
+    /// never parsed beyond its 64 bytes.
+    /// </summary>
+    public NeMetadata ReadHeader(ReadOnlySpan<byte> image) => new Parser(image.ToArray()).ReadHeader();
 
     /// <summary>
     /// The span is copied into an array that the parser owns, so the hash and every returned offset
@@ -55,7 +52,7 @@ public sealed class NeExecutableReader
     private sealed class Parser(byte[] bytes)
     {
         /// <summary>
-        /// Only Read sets _ne and _h; every other member assumes Read has already run.
+        /// Only ReadHeader, which Read calls first, sets _ne and _h; every other member assumes it has run.
         /// </summary>
         private byte[] _image = bytes;
         private readonly List<NeSegment> _segments = [];
@@ -117,14 +114,19 @@ public sealed class NeExecutableReader
             return (int)((uint)raw << shift);
         }
 
-        public NeExecutable Read()
+        public NeMetadata ReadHeader()
         {
             _ne = HeaderOffset(_image);
-            _h = new NeMetadata(_ne, W(_ne + 2), D(_ne + 8), W(_ne + 12), W(_ne + 14), W(_ne + 16), W(_ne + 18),
+            return _h = new NeMetadata(_ne, W(_ne + 2), D(_ne + 8), W(_ne + 12), W(_ne + 14), W(_ne + 16), W(_ne + 18),
                 W(_ne + 22), W(_ne + 20), W(_ne + 26), W(_ne + 24), W(_ne + 28), W(_ne + 30), W(_ne + 4),
                 W(_ne + 6), W(_ne + 34), W(_ne + 36), W(_ne + 38), W(_ne + 40), W(_ne + 42), D(_ne + 44),
                 W(_ne + 32), W(_ne + 48), W(_ne + 50), W(_ne + 52), _image[_ne + 54], _image[_ne + 55], W(_ne + 56),
                 W(_ne + 58), W(_ne + 60), W(_ne + 62));
+        }
+
+        public NeExecutable Read()
+        {
+            ReadHeader();
             // Only targets 2 and 4 are accepted, since resources are parsed in the Windows layout.
             if (_h.TargetOs is not 2 and not 4) throw Error(_ne + 54, $"Unsupported NE target OS {_h.TargetOs}; Windows resource layout required");
             if (_h.AlignmentShift > 31) throw Error(_ne + 50, "Invalid segment alignment");

@@ -16,14 +16,14 @@ public static class NeStartupTraceBuilder
     /// CPU string.
     /// </summary>
     private static string Cpu(MachineState state) =>
-        Convert.ToHexString(MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(in state, 1)));
+        Convert.ToHexString(MemoryMarshal.AsBytes(new[] { state }.AsSpan()));
 
     public static NeStartupTrace Run(byte[] executable)
     {
         var ne = new NeExecutableReader().Read(executable);
         // This is a managed verification host: it executes the statically translated original
         // AMD64 basic blocks. It is not a packaged production executable.
-        using var control = new NeWholeProgramControlProgram(executable, taskLifecycle: new(">"));
+        using var control = new NeWholeProgramControlProgram(executable, initializeKernelServices: true, lifecycleOptions: new(">"));
         // MachineState is a value type, so the startup run advances this copy while InitialState
         // still supplies the starting stack pointer.
         var state = control.InitialState;

@@ -87,7 +87,7 @@ public sealed class NeWholeProgramControlProgram : IDisposable
         var imports = Artifact.Report.Imports.ToDictionary(i => i.Import.Identity, i => i.RuntimeAddress, StringComparer.Ordinal);
         // Constant imports get their value patched in by the loader. Single throws unless exactly
         // one report entry matches the identity.
-        _image = new NeProgramLoader().Load(bytes, importResolver: i => imports[i.Identity], constantImportResolver: i => Artifact.Report.Imports.Single(p => p.Import.Identity == i.Identity).ConstantValue);
+        _image = new NeProgramLoader().Load(bytes, importResolver: i => imports[i.Identity], constantResolver: i => Artifact.Report.Imports.Single(p => p.Import.Identity == i.Identity).ConstantValue);
         NativeWin16Body? b = null;
         try
         {
@@ -97,7 +97,7 @@ public sealed class NeWholeProgramControlProgram : IDisposable
             // Entries are bound as near targets that run native code. Non-constant imports are
             // bound with no handler until InstallImports or RegisterImport supplies one. Constant
             // imports need no binding.
-            var bindings = Artifact.Report.Entries.Select(e => new Win16ProgramBinding(e.RuntimeAddress, Win16ProgramAddressKind.Near, e.Original.Identity,
+            var bindings = Artifact.Report.Entries.Select(e => new Win16ProgramBinding(e.RuntimeAddress, Win16ProgramAddressKind.Code, e.Original.Identity,
                 (ref s) => _native.Invoke(ref s, _image.Memory, Dispatcher, e.NativeSymbol))).Concat(Artifact.Report.Imports.Where(i => i.Kind != "Constant")
                 .Select(i => new Win16ProgramBinding(i.RuntimeAddress, Win16ProgramAddressKind.Import, i.Import.Identity)));
             _control = new(bindings, _image.Memory, Dispatcher, 65536, maximumTransfers, 8);

@@ -96,7 +96,7 @@ public static class NeWholeProgramPackager
             // Raw struct bytes are written, so the reader must share this struct's field layout;
             // the local copy exists because the span needs a ref.
             writer.Write(System.Runtime.InteropServices.MemoryMarshal.AsBytes(
-                System.Runtime.InteropServices.MemoryMarshal.CreateReadOnlySpan(ref initial, 1)));
+                new[] { initial }.AsSpan()).ToArray());
             // CS goes in the high 16 bits and IP in the low, e.g. CS 0x0010, IP 0x0100 gives
             // 0x00100100.
             writer.Write(((uint)initial.CS << 16) | initial.IP);
