@@ -75,7 +75,7 @@ public static class NeNativeTranslation
             if(!image.Report.Segments.Single(s=>s.SegmentIndex==record.SourceSegmentIndex).IsData&&!graph.Functions.SelectMany(f=>f.Instructions).Any(i=>i.Address.SegmentIndex==record.SourceSegmentIndex&&record.SourceOffsets.Any(o=>o>=i.Address.Offset&&o<i.Address.Offset+i.Size))&&!graph.Dependencies.Any(d=>d.Kind=="DataReference"&&d.Target is {} a&&a.SegmentIndex==record.SourceSegmentIndex&&record.SourceOffsets.Contains(a.Offset)))continue;
             if(relocation.Status!="Applied")throw new InvalidDataException($"Required binary relocation {record.SourceSegmentIndex:X4}:{record.SourceOffset:X4} is {relocation.Status}: {relocation.Diagnostic}.");
         }
-        var segmentBindings=image.Report.Segments.ToDictionary(s=>NeBinaryIrBuilder.SelectorSymbol(s.SegmentIndex),s=>s.Selector);
+        var segmentBindings=image.Report.Segments.ToDictionary(s=>NeBinaryIrBuilder.SelectorSymbol(s.SegmentIndex),s=>(int)s.Selector);
         var lookup=module.Functions.ToDictionary(f=>f.Name,f=>new Win16CodeAddress(image.SelectorFor(f.OriginalSegmentIndex!.Value),f.OriginalOffset!.Value));
         // Later assignments overwrite earlier ones with the same name. Contracts replace function
         // entries, and the rejected imports come last.
