@@ -22,9 +22,11 @@ static const char *TakeName(Reader *reader)
     return length && name ? (const char *)name : 0;
 }
 
+static void CloseWindows(Task *task);
 static void Finish(Task *task, u32 code)
 {
     void (*exitProcess)(u32) = task->ExitProcess;
+    CloseWindows(task);
     for (u32 index = 0; index < MaxFiles; index++)
         if (task->Files[index].Open) native__lclose(task->Files[index].File);
     if (!native_HeapDestroy(task->Heap) && !code) code = ExitCleanup;
@@ -150,6 +152,33 @@ static i64 ResourceDialogProcedure(HANDLE window, u32 message, u64 wParam, i64 l
     return 0;
 }
 
+/* The native objects behind bitmap (2), menu (4) and icon (14) or cursor (12) group resources;
+   a group gives its member image at the index. */
+static HANDLE GroupImage(Task *task, const Resource *group, u32 member)
+{
+    const Resource *image = FindResource(task, group->Module, group->Type == 14 ? 3 : 1, Get16(group->Data + 6 + member * 14 + 12));
+    return image ? ui_native_CreateIconFromResourceEx(image->Data, image->Length, group->Type == 14, 0x00030000, 0, 0, 0) : 0;
+}
+static HANDLE ResourceBitmap(const Resource *resource)
+{
+    if (resource->Length < 16) return 0;
+    u32 header = Get32(resource->Data), bits = Get16(resource->Data + (header == 12 ? 10 : 14));
+    u32 colors = header == 12 ? 0 : Get32(resource->Data + 32);
+    if (!colors && bits <= 8) colors = 1u << bits;
+    u32 offset = header + colors * (header == 12 ? 3 : 4);
+    if (header < 12 || offset >= resource->Length) return 0;
+    HANDLE dc = ui_native_GetDC(0);
+    HANDLE bitmap = ui_native_CreateDIBitmap(dc, resource->Data, 4, resource->Data + offset, resource->Data, 0);
+    ui_native_ReleaseDC(0, dc);
+    return bitmap;
+}
+static HANDLE ResourceMenu(const Resource *resource)
+{
+    if (resource->Length < 4) return 0;
+    const u8 *cursor = resource->Data + 4 + Get16(resource->Data + 2);
+    return cursor < resource->Data + resource->Length ? BuildMenu(&cursor, resource->Data + resource->Length, 0, 0) : 0;
+}
+
 /* Creates and releases the real Windows object behind each resource a consumer loads. */
 static int CheckResource(Task *task, const Resource *resource)
 {
@@ -163,15 +192,7 @@ static int CheckResource(Task *task, const Resource *resource)
     }
     case 2:
     {
-        if (resource->Length < 16) return 0;
-        u32 header = Get32(resource->Data), bits = Get16(resource->Data + (header == 12 ? 10 : 14));
-        u32 colors = header == 12 ? 0 : Get32(resource->Data + 32);
-        if (!colors && bits <= 8) colors = 1u << bits;
-        u32 offset = header + colors * (header == 12 ? 3 : 4);
-        if (header < 12 || offset >= resource->Length) return 0;
-        HANDLE dc = ui_native_GetDC(0);
-        HANDLE bitmap = ui_native_CreateDIBitmap(dc, resource->Data, 4, resource->Data + offset, resource->Data, 0);
-        ui_native_ReleaseDC(0, dc);
+        HANDLE bitmap = ResourceBitmap(resource);
         return bitmap && ui_native_DeleteObject(bitmap);
     }
     case 12:
@@ -182,20 +203,14 @@ static int CheckResource(Task *task, const Resource *resource)
         if (6 + count * 14 > resource->Length) return 0;
         for (u32 index = 0; index < count; index++)
         {
-            u16 id = Get16(resource->Data + 6 + index * 14 + 12);
-            const Resource *image = FindResource(task, resource->Module, resource->Type == 14 ? 3 : 1, id);
-            if (!image) return 0;
-            HANDLE handle = ui_native_CreateIconFromResourceEx(image->Data, image->Length, resource->Type == 14, 0x00030000, 0, 0, 0);
+            HANDLE handle = GroupImage(task, resource, index);
             if (!handle || !(resource->Type == 14 ? ui_native_DestroyIcon(handle) : ui_native_DestroyCursor(handle))) return 0;
         }
         return 1;
     }
     case 4:
     {
-        if (resource->Length < 4) return 0;
-        const u8 *cursor = resource->Data + 4 + Get16(resource->Data + 2);
-        if (cursor >= resource->Data + resource->Length) return 0;
-        HANDLE menu = BuildMenu(&cursor, resource->Data + resource->Length, 0, 0);
+        HANDLE menu = ResourceMenu(resource);
         return menu && ui_native_DestroyMenu(menu);
     }
     case 5:
@@ -217,7 +232,8 @@ static void InstallServices(Task *task);
 u32 __win16_package_bootstrap(const u8 *image, u32 length, u8 *code, u32 codeLength)
 {
     static const WCHAR kernel[] = { 'K', 'E', 'R', 'N', 'E', 'L', '3', '2', '.', 'D', 'L', 'L', 0 };
-    HANDLE heap = native_HeapCreate(0, 0, 0);
+    /* Executable, for the window, dialog and timer procedure thunks. */
+    HANDLE heap = native_HeapCreate(0x00040000, 0, 0);
     if (!heap) return ExitAllocation;
     Task *task = native_HeapAlloc(heap, 8, sizeof(Task));
     if (!task) { native_HeapDestroy(heap); return ExitAllocation; }

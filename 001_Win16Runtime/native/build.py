@@ -17,7 +17,7 @@ CS = os.path.join(HERE, "..", "src", "NativeWholeTaskRuntime.cs")
 BIN = os.path.join(HERE, "NativeWholeTaskRuntime.bin")
 CC = os.environ.get("CC", "x86_64-w64-mingw32-gcc")
 FLAGS = ["-O2", "-ffreestanding", "-nostdlib", "-fno-ident", "-fno-jump-tables", "-fno-stack-protector",
-         "-fno-tree-loop-distribute-patterns", "-mno-stack-arg-probe", "-mgeneral-regs-only",
+         "-fno-tree-loop-distribute-patterns", "-mno-stack-arg-probe", "-mgeneral-regs-only", "-mcmodel=small",
          "-Wall", "-Wno-unused-function"]
 # REL32 and REL32_1..REL32_5: rel32 measured from the end of the field plus 0..5 trailing bytes.
 REL32 = {4: 0, 5: 1, 6: 2, 7: 3, 8: 4, 9: 5}

@@ -263,32 +263,14 @@ u32 __win16_user_string_compare(Task *task, MachineState *state, u32 ordinal)
     }
 }
 
-/* GUI scalar calls that need no handle translation: MessageBeep (USER.104), GetTickCount
-   (USER.13), GetSystemMetrics (USER.179), GetKeyState (USER.106). */
-u32 __win16_gui_scalar(Task *task, MachineState *state, u32 ordinal)
-{
-    (void)state;
-    switch (ordinal)
-    {
-    case 13: Result32(task, ui_native_GetTickCount()); return 0;
-    case 104: gui_native_MessageBeep(Word(task, 0)); return 2;
-    case 106: Result16(task, (u16)gui_native_GetKeyState((i16)Word(task, 0))); return 2;
-    case 179: Result16(task, (u16)ui_native_GetSystemMetrics((i16)Word(task, 0))); return 2;
-    }
-    Fail(task, ExitCompatibility);
-}
-
-/* Services whose Windows objects (windows, menus, dialogs, GDI objects, WEP4UTIL and multimedia)
-   are not yet carried by the native payload end the task with the compatibility code. */
+/* Services whose Windows objects (modules, multimedia and WEP4UTIL) are not yet carried by the
+   native payload end the task with the compatibility code. */
 #define UNSERVED(name) \
     u32 name(Task *task, MachineState *state, u32 ordinal) { (void)state; (void)ordinal; Fail(task, ExitCompatibility); }
 UNSERVED(__win16_resource_service)
 UNSERVED(__win16_system_service)
 UNSERVED(__win16_module_service)
 UNSERVED(__win16_mm_service)
-UNSERVED(__win16_ui_resource)
-UNSERVED(__win16_ui_structure)
-UNSERVED(__win16_ui_window)
 UNSERVED(__win16_wep_service)
 
 u32 __win16_import_dispatch(Task *task, MachineState *state, u32 module, u32 ordinal)
@@ -296,8 +278,20 @@ u32 __win16_import_dispatch(Task *task, MachineState *state, u32 module, u32 ord
     switch (module)
     {
     case 1: return __win16_kernel_service(task, state, ordinal);
-    case 2: return ordinal == 471 ? __win16_user_string_compare(task, state, ordinal) : __win16_gui_scalar(task, state, ordinal);
-    case 3: return __win16_gui_scalar(task, state, ordinal);
+    case 2:
+        switch (ordinal)
+        {
+        case 471: return __win16_user_string_compare(task, state, ordinal);
+        case 10: case 12: case 39: case 40: case 41: case 57: case 66: case 68: case 87: case 101: case 107: case 109:
+        case 110: case 111: case 113: case 114: case 133: case 134: case 178:
+            return __win16_ui_window(task, state, ordinal);
+        case 1: case 5: case 6: case 15: case 33: case 61: case 78: case 85: case 88: case 92: case 93: case 95: case 102:
+        case 125: case 127: case 411: case 420: case 483:
+            return __win16_ui_structure(task, state, ordinal);
+        case 150: case 173: case 174: case 175: case 177: return __win16_ui_resource(task, state, ordinal);
+        }
+        /* fall through */
+    case 3: return __win16_gui_scalar(task, state, module, ordinal);
     case 4: return __win16_wep_service(task, state, ordinal);
     }
     Fail(task, ExitCompatibility);
@@ -317,7 +311,6 @@ void __win16_install_windows_files(Task *task) { (void)task; }
 void __win16_install_windows_profiles(Task *task) { (void)task; }
 void __win16_install_windows_system(Task *task) { (void)task; }
 void __win16_install_windows_gui(Task *task) { (void)task; }
-void __win16_install_windows_ui(Task *task) { (void)task; }
 u32 __win16_windows_ui_probe(Task *task) { (void)task; return ui_native_GetSystemMetrics(0) > 0; }
 void __win16_post_task_event(Task *task, u32 event) { (void)task; (void)event; }
 

@@ -81,6 +81,51 @@ extern HANDLE ui_native_GetModuleHandleW(const WCHAR *name);
 extern void *ui_native_GetProcAddress(HANDLE module, const char *name);
 extern u32 ui_native_GetTickCount(void);
 extern i32 ui_native_CloseHandle(HANDLE handle);
+extern i32 gui_native_SetWindowTextW(HANDLE window, const WCHAR *text);
+extern i32 gui_native_StretchBlt(HANDLE dc, i32 x, i32 y, i32 w, i32 h, HANDLE source, i32 sx, i32 sy, i32 sw, i32 sh, u32 rop);
+extern HANDLE gui_native_GetDlgItem(HANDLE dialog, i32 id);
+extern i32 ui_native_AdjustWindowRect(i32 *rect, u32 style, i32 menu);
+extern HANDLE ui_native_BeginPaint(HANDLE window, void *paint);
+extern i32 ui_native_EndPaint(HANDLE window, const void *paint);
+extern HANDLE ui_native_CreateWindowExW(u32 extended, const WCHAR *className, const WCHAR *name, u32 style, i32 x, i32 y,
+    i32 w, i32 h, HANDLE parent, HANDLE menu, HANDLE instance, void *parameter);
+extern i64 ui_native_DefWindowProcW(HANDLE window, u32 message, u64 wParam, i64 lParam);
+extern i64 ui_native_DialogBoxIndirectParamW(HANDLE instance, const void *tmpl, HANDLE parent, void *proc, i64 param);
+extern i64 ui_native_DispatchMessageW(const void *message);
+extern i32 ui_native_DrawTextW(HANDLE dc, const WCHAR *text, i32 count, i32 *rect, u32 format);
+extern i32 ui_native_EndDialog(HANDLE dialog, i64 result);
+extern i32 ui_native_GetClassNameW(HANDLE window, WCHAR *name, i32 count);
+extern i32 ui_native_GetClientRect(HANDLE window, i32 *rect);
+extern HANDLE ui_native_GetDlgItem(HANDLE dialog, i32 id);
+extern u32 ui_native_GetDlgItemInt(HANDLE dialog, i32 id, i32 *translated, i32 isSigned);
+extern u32 ui_native_GetDlgItemTextW(HANDLE dialog, i32 id, WCHAR *text, i32 count);
+extern HANDLE ui_native_GetParent(HANDLE window);
+extern i32 ui_native_GetWindowLongW(HANDLE window, i32 index);
+extern i32 ui_native_InvalidateRect(HANDLE window, const i32 *rect, i32 erase);
+extern i32 ui_native_KillTimer(HANDLE window, usize id);
+extern HANDLE ui_native_LoadCursorW(HANDLE instance, const WCHAR *name);
+extern HANDLE ui_native_LoadIconW(HANDLE instance, const WCHAR *name);
+extern i32 ui_native_MessageBoxW(HANDLE parent, const WCHAR *text, const WCHAR *caption, u32 type);
+extern i32 ui_native_PeekMessageW(void *message, HANDLE window, u32 first, u32 last, u32 remove);
+extern i32 ui_native_PostMessageW(HANDLE window, u32 message, u64 wParam, i64 lParam);
+extern void ui_native_PostQuitMessage(i32 code);
+extern u16 ui_native_RegisterClassW(const void *windowClass);
+extern i32 ui_native_ScrollWindow(HANDLE window, i32 x, i32 y, const i32 *scroll, const i32 *clip);
+extern i64 ui_native_SendMessageW(HANDLE window, u32 message, u64 wParam, i64 lParam);
+extern i32 ui_native_SetDlgItemTextW(HANDLE dialog, i32 id, const WCHAR *text);
+extern HANDLE ui_native_SetParent(HANDLE window, HANDLE parent);
+extern usize ui_native_SetTimer(HANDLE window, usize id, u32 elapse, void *procedure);
+extern i32 ui_native_SetWindowLongW(HANDLE window, i32 index, i32 value);
+extern i32 ui_native_SystemParametersInfoW(u32 action, u32 parameter, void *value, u32 update);
+extern i32 ui_native_TranslateAcceleratorW(HANDLE window, HANDLE table, const void *message);
+extern i32 ui_native_TranslateMessage(const void *message);
+extern i32 ui_native_ValidateRect(HANDLE window, const i32 *rect);
+extern HANDLE ui_native_CreateFontIndirectW(const void *font);
+extern i32 ui_native_GetObjectType(HANDLE object);
+extern i32 ui_native_GetObjectW(HANDLE object, i32 size, void *buffer);
+extern i32 ui_native_GetTextMetricsA(HANDLE dc, void *metrics);
+extern i32 ui_native_SetDIBitsToDevice(HANDLE dc, i32 x, i32 y, u32 w, u32 h, i32 sx, i32 sy, u32 start, u32 lines,
+    const void *bits, const void *info, u32 usage);
 
 typedef struct __attribute__((packed)) MachineState
 {
@@ -109,7 +154,28 @@ typedef struct Block { u16 Offset, Size; } Block;
 
 typedef struct OpenFileSlot { i32 File, Open; } OpenFileSlot;
 
-enum { MaxSegments = 1024, MaxFrames = 64, MaxBlocks = 4096, MaxFiles = 16 };
+/* A 16-bit GUI handle (Win16GuiHandles): its native object, kind, whether the task owns it, the
+   handle it belongs to, and for a window its class (index + 1) and window words. */
+typedef struct GuiHandle { HANDLE Native; u8 *Words; u16 Kind, Owned, Parent, Class; } GuiHandle;
+enum { KindWindow = 1, KindDc, KindGdi, KindMenu, KindIcon, KindCursor, KindAccelerator };
+typedef struct WindowClass { u32 Procedure, Menu; u16 Extra, Dialog; char Name[64]; } WindowClass;
+typedef struct Timer { u16 Window, Id; u32 Target; } Timer;
+typedef struct Paint { u32 Guest; HANDLE Window; u16 Dc; u8 Native[72]; } Paint;
+/* A peeked message's 18 guest bytes and the native MSG they came from. */
+typedef struct Queued { u8 Guest[18]; u64 Native[6]; } Queued;
+/* The message a window procedure is delivering, so DefWindowProc can forward it unchanged. */
+typedef struct Delivery
+{
+    struct Delivery *Outer;
+    HANDLE Window;
+    u32 Message, GuestL;
+    u64 WParam;
+    i64 LParam;
+    u16 Guest, GuestW, DefaultCalled;
+} Delivery;
+
+enum { MaxSegments = 1024, MaxFrames = 64, MaxBlocks = 4096, MaxFiles = 16, MaxHandles = 4096, MaxClasses = 32,
+    MaxTimers = 32, MaxPaints = 8, MaxQueued = 32 };
 /* Exit codes of the package manifest's table. */
 enum { ExitOk = 0, ExitInvalid = 10, ExitAllocation = 20, ExitCompatibility = 30, ExitCleanup = 50,
     ExitChipsResource = 4000, ExitWepResource = 8000 };
@@ -135,6 +201,15 @@ typedef struct Task
     u16 ErrorMode, Environment;
     char Directory[260];
     char Path[520];
+    u16 Instance, Creating, Ending;
+    u32 CreateFrame, ClassCount, QueueNext;
+    u8 *TimerThunk;
+    Delivery *Delivery;
+    GuiHandle Handles[MaxHandles];
+    WindowClass Classes[MaxClasses];
+    Timer Timers[MaxTimers];
+    Paint Paints[MaxPaints];
+    Queued Queue[MaxQueued];
 } Task;
 
 typedef u32 (*Body)(Task *task, MachineState *state);
