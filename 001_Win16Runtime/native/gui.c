@@ -511,21 +511,22 @@ u32 __win16_ui_window(Task *task, MachineState *state, u32 ordinal)
     return cleanup;
 }
 
-/* The table-driven GUI exports (Win16TaskGui): each plan's argument roles are s signed word,
-   u word, l dword, t text, h window, H window or null, d DC, D DC or null, o owned DC, g GDI
-   object, m menu, C cursor or null; its result is v none, u word, l dword, x MulDiv, or a
-   handle role whose native result is recorded. An argument handle that does not map skips the
-   call and gives 0. Release names the argument whose id is dropped after a nonzero result. */
-typedef struct Plan { u8 Module; u16 Ordinal; char Roles[12], Result; i8 Release; } Plan;
+/* The table-driven GUI exports (Win16TaskGui, Win16GuiPlans.json): each plan's argument roles
+   are s signed word, u word, l dword, t text, h window, H window or null, w owned window, d DC,
+   D DC or null, o owned DC, g GDI object, b owned GDI object, m menu, C cursor or null; its
+   result is v none, u word, l dword, x MulDiv, or a handle role whose native result is
+   recorded. An argument handle that does not map skips the call and gives the plan's failure.
+   Release names the argument whose id is dropped after a nonzero result. */
+typedef struct Plan { u8 Module; u16 Ordinal; char Roles[12], Result; i8 Release; u32 Failure; } Plan;
 static const Plan Plans[] = {
-    { 2, 18, "h", 'h', -1 }, { 2, 19, "", 'v', -1 }, { 2, 22, "H", 'h', -1 }, { 2, 31, "h", 'u', -1 },
-    { 2, 34, "hu", 'u', -1 }, { 2, 37, "ht", 'v', -1 }, { 2, 42, "hs", 'u', -1 }, { 2, 69, "C", 'c', -1 },
-    { 2, 91, "hs", 'h', -1 }, { 2, 104, "u", 'v', -1 }, { 2, 106, "s", 'u', -1 }, { 2, 124, "h", 'v', -1 },
-    { 2, 154, "muu", 'u', -1 }, { 2, 155, "muu", 'u', -1 }, { 2, 159, "ms", 'm', -1 }, { 2, 160, "h", 'v', -1 },
-    { 2, 53, "h", 'u', 0 }, { 3, 1, "dl", 'l', -1 }, { 3, 2, "ds", 'u', -1 }, { 3, 9, "dl", 'l', -1 },
-    { 3, 29, "dssssl", 'u', -1 }, { 3, 34, "dssssdssl", 'u', -1 }, { 3, 35, "dssssdssssl", 'u', -1 }, { 3, 45, "dg", 'g', -1 },
-    { 3, 52, "D", 'o', -1 }, { 3, 80, "ds", 'u', -1 }, { 3, 87, "s", 'g', -1 }, { 3, 128, "sss", 'x', -1 },
-    { 3, 68, "o", 'u', 0 }, { 3, 69, "g", 'u', 0 },
+    { 2, 18, "h", 'h', -1, 0 }, { 2, 19, "", 'v', -1, 0 }, { 2, 22, "H", 'h', -1, 0 }, { 2, 31, "h", 'u', -1, 0 },
+    { 2, 34, "hu", 'u', -1, 0 }, { 2, 37, "ht", 'v', -1, 0 }, { 2, 42, "hs", 'u', -1, 0 }, { 2, 69, "C", 'c', -1, 0 },
+    { 2, 91, "hs", 'h', -1, 0 }, { 2, 104, "u", 'v', -1, 0 }, { 2, 106, "s", 'u', -1, 0 }, { 2, 124, "h", 'v', -1, 0 },
+    { 2, 154, "muu", 'u', -1, 0xFFFF }, { 2, 155, "muu", 'u', -1, 0xFFFF }, { 2, 159, "ms", 'm', -1, 0 }, { 2, 160, "h", 'v', -1, 0 },
+    { 2, 53, "w", 'u', 0, 0 }, { 3, 1, "dl", 'l', -1, 0x80000000u }, { 3, 2, "ds", 'u', -1, 0 }, { 3, 9, "dl", 'l', -1, 0x80000000u },
+    { 3, 29, "dssssl", 'u', -1, 0 }, { 3, 34, "dssssDssl", 'u', -1, 0 }, { 3, 35, "dssssDssssl", 'u', -1, 0 }, { 3, 45, "dg", 'g', -1, 0 },
+    { 3, 52, "D", 'o', -1, 0 }, { 3, 80, "ds", 'u', -1, 0 }, { 3, 87, "s", 'g', -1, 0 }, { 3, 128, "sss", 'x', -1, 0xFFFF },
+    { 3, 68, "o", 'u', 0, 0 }, { 3, 69, "b", 'u', 0, 0 },
 };
 typedef u64 (*Native11)(u64, u64, u64, u64, u64, u64, u64, u64, u64, u64, u64);
 static void *PlanFunction(u32 index)
@@ -548,15 +549,13 @@ static u16 RoleKind(char role)
 {
     switch (role | 0x20)
     {
-    case 'h': return KindWindow;
+    case 'h': case 'w': return KindWindow;
     case 'd': case 'o': return KindDc;
     case 'm': return KindMenu;
     case 'c': return KindCursor;
     default: return KindGdi;
     }
 }
-
-static u32 Graphics(Task *task, u32 ordinal);
 
 /* Win16TaskGui.Invoke, with GetTickCount (USER.13) and GetSystemMetrics (USER.179); module 2 is
    USER and 3 GDI. */
@@ -567,11 +566,10 @@ u32 __win16_gui_scalar(Task *task, MachineState *state, u32 module, u32 ordinal)
     WCHAR text[256];
     if (module == 2 && ordinal == 13) { Result32(task, ui_native_GetTickCount()); return 0; }
     if (module == 2 && ordinal == 179) { Result16(task, (u16)ui_native_GetSystemMetrics((i16)Word(task, 0))); return 2; }
-    if (module == 3 && (ordinal == 57 || ordinal == 82 || ordinal == 93 || ordinal == 443)) return Graphics(task, ordinal);
     while (index < sizeof Plans / sizeof Plans[0] && (Plans[index].Module != module || Plans[index].Ordinal != ordinal)) index++;
     if (index == sizeof Plans / sizeof Plans[0]) Fail(task, ExitCompatibility);
     const Plan *plan = &Plans[index];
-    u32 cleanup = Args(task, plan->Roles, a), result = 0;
+    u32 cleanup = Args(task, plan->Roles, a), result = plan->Failure;
     for (u32 at = 0; plan->Roles[at] && complete; at++)
     {
         char role = plan->Roles[at];
@@ -580,7 +578,7 @@ u32 __win16_gui_scalar(Task *task, MachineState *state, u32 module, u32 ordinal)
         else if (role == 'u' || role == 'l') native[at] = a[at];
         else if (role == 't') native[at] = (u64)Text(task, a[at], text);
         else if (!a[at] && (role == 'H' || role == 'D' || role == 'C')) native[at] = 0;
-        else if (entry && (role != 'o' || entry->Owned)) native[at] = (u64)entry->Native;
+        else if (entry && ((role != 'o' && role != 'w' && role != 'b') || entry->Owned)) native[at] = (u64)entry->Native;
         else complete = 0;
     }
     if (complete)
@@ -608,6 +606,7 @@ static u32 Graphics(Task *task, u32 ordinal)
 {
     u32 a[12], result = 0, cleanup;
     u8 native[92] = { 0 };
+    if (ordinal != 57 && ordinal != 82 && ordinal != 93 && ordinal != 443) Fail(task, ExitCompatibility);
     if (ordinal == 57)
     {
         cleanup = Args(task, "l", a);
@@ -676,9 +675,11 @@ static u32 Graphics(Task *task, u32 ordinal)
     return cleanup;
 }
 
-/* Win16TaskUserStructures.Invoke: the USER exports that carry structures and text. */
-u32 __win16_ui_structure(Task *task, MachineState *state, u32 ordinal)
+/* Win16TaskUserStructures.Invoke: the USER exports that carry structures and text; GDI calls
+   (module 3) are Win16TaskGraphics'. */
+u32 __win16_ui_structure(Task *task, MachineState *state, u32 module, u32 ordinal)
 {
+    if (module == 3) return Graphics(task, ordinal);
     u32 a[8] = { 0 }, result = 0, cleanup = 0, wide = 0;
     i32 rect[4], clip[4];
     WCHAR first[1024], second[256];

@@ -6,7 +6,7 @@ u32 __win16_profile_service(Task *task, MachineState *state, u32 ordinal);
 u32 __win16_task_service(Task *task, MachineState *state, u32 ordinal);
 u32 __win16_wep_service(Task *task, MachineState *state, u32 ordinal);
 u32 __win16_ui_window(Task *task, MachineState *state, u32 ordinal);
-u32 __win16_ui_structure(Task *task, MachineState *state, u32 ordinal);
+u32 __win16_ui_structure(Task *task, MachineState *state, u32 module, u32 ordinal);
 u32 __win16_ui_resource(Task *task, MachineState *state, u32 ordinal);
 void __win16_install_windows_ui(Task *task);
 u32 __win16_gui_scalar(Task *task, MachineState *state, u32 module, u32 ordinal);

@@ -48,6 +48,16 @@ static u16 GlobalAllocate(Task *task, u32 bytes)
     return AddSegment(task, selector, bytes, 7) ? selector : 0;
 }
 
+/* GlobalFree: 0 once the block is gone, else the handle. */
+static u16 GlobalRelease(Task *task, u16 handle)
+{
+    Segment *segment = FindSegment(task, handle);
+    if (!segment) return handle;
+    segment->Flags = 0; segment->Limit = 0;
+    task->Selectors[segment->Selector] = 0;
+    return 0;
+}
+
 u32 __win16_kernel_service(Task *task, MachineState *state, u32 ordinal)
 {
     switch (ordinal)
@@ -71,15 +81,7 @@ u32 __win16_kernel_service(Task *task, MachineState *state, u32 ordinal)
         Result16(task, base ? segment->Selector : 0);
         return 8;
     }
-    case 17:
-    {
-        Segment *segment = FindSegment(task, Word(task, 0));
-        if (!segment) { Result16(task, Word(task, 0)); return 2; }
-        segment->Flags = 0; segment->Limit = 0;
-        task->Selectors[segment->Selector] = 0;
-        Result16(task, 0);
-        return 2;
-    }
+    case 17: Result16(task, GlobalRelease(task, Word(task, 0))); return 2;
     case 18: Result32(task, FindSegment(task, Word(task, 0)) ? (u32)Word(task, 0) << 16 : 0); return 2;
     case 19: Result16(task, FindSegment(task, Word(task, 0)) ? 1 : 0); return 2;
     case 20: { Segment *segment = FindSegment(task, Word(task, 0)); Result32(task, segment ? segment->Limit : 0); return 2; }
@@ -100,7 +102,6 @@ u32 __win16_kernel_service(Task *task, MachineState *state, u32 ordinal)
         Result32(task, (u32)task->Environment << 16);
         return 0;
     case 51: case 52: return __win16_instance_service(task, state, ordinal);
-    case 3: Result16(task, 0x0A03); return 0;
     case 74: case 81: case 82: case 83: case 84: case 85: case 86: return __win16_file_service(task, state, ordinal);
     case 57: case 58: case 59: case 127: case 128: case 129: return __win16_profile_service(task, state, ordinal);
     case 1: case 30: case 91: case 102: case 137: return __win16_task_service(task, state, ordinal);
@@ -263,12 +264,99 @@ u32 __win16_user_string_compare(Task *task, MachineState *state, u32 ordinal)
     }
 }
 
+/* Win16TaskSystem: GetVersion (3) gives DOS 5.0 and Windows 3.10; GetModuleFileName (49) for
+   this task and GetWindowsDirectory (134) copy at most size - 1 bytes and a NUL. A Windows
+   directory that does not fit is not copied, and its length with the NUL is the result. */
+u32 __win16_system_service(Task *task, MachineState *state, u32 ordinal)
+{
+    (void)state;
+    char text[260];
+    if (ordinal == 3) { Result32(task, 0x05000A03); return 0; }
+    if (ordinal != 49 && ordinal != 134) Fail(task, ExitCompatibility);
+    int module = ordinal == 49;
+    u32 instance = module ? Word(task, 6) : 0, buffer = Dword(task, 2);
+    i32 size = module ? (i16)Word(task, 0) : Word(task, 0);
+    u32 length = module ? native_GetModuleFileNameA(0, text, sizeof text) : native_GetWindowsDirectoryA(text, sizeof text), result = 0;
+    if (!length || length >= sizeof text) Fail(task, ExitCompatibility);
+    if (!module && size <= (i32)length) result = length + 1;
+    else if ((!instance || instance == task->Instance) && size > 0)
+    {
+        result = length < (u32)size - 1 ? length : (u32)size - 1;
+        u8 *target = Span(task, buffer >> 16, buffer, result + 1, 2);
+        memcpy(target, text, result);
+        target[result] = 0;
+    }
+    Result16(task, result);
+    return module ? 8 : 6;
+}
+
+/* A resource type or name request: a word is a numeric id (high bit dropped), "#n" too, and any
+   other string a case-insensitive name. */
+static int ResourceMatches(Task *task, u32 requested, u16 id, const char *name)
+{
+    const char *text = requested >> 16 ? String(task, requested) : 0;
+    u32 number = 0, at = 1;
+    if (!text) return !name && id == (requested & 0x7FFF);
+    if (text[0] == '#')
+    {
+        while (text[at] >= '0' && text[at] <= '9' && number <= 0xFFFF) number = number * 10 + (u32)(text[at++] - '0');
+        if (at > 1 && !text[at] && number <= 0xFFFF) return !name && id == (number & 0x7FFF);
+    }
+    for (at = 0; name && text[at] && (name[at] & ~0x20) == (text[at] & ~0x20); at++) {}
+    return name && !name[at] && !text[at];
+}
+
+/* Win16TaskResources: FindResource (60) gives 0x8000 + the resource's index; LoadResource (61)
+   copies it once into a global block shared by later loads; LockResource (62) gives that block's
+   address; FreeResource (63) frees it after its last load, and frees any other global handle. */
+u32 __win16_resource_service(Task *task, MachineState *state, u32 ordinal)
+{
+    (void)state;
+    u32 result = 0, handle = Word(task, 0);
+    Resource *entry = 0;
+    switch (ordinal)
+    {
+    case 60:
+        if (Word(task, 8) && Word(task, 8) != task->Instance) break;
+        for (u32 index = 0; index < task->ChipsCount && !result; index++)
+        {
+            Resource *resource = &task->Resources[index];
+            if (ResourceMatches(task, Dword(task, 0), resource->Type, resource->TypeName) && ResourceMatches(task, Dword(task, 4), resource->Id, resource->IdName))
+                result = 0x8000 + index;
+        }
+        Result16(task, result);
+        return 10;
+    case 61:
+        entry = handle >= 0x8000 && handle - 0x8000 < task->ChipsCount ? &task->Resources[handle - 0x8000] : 0;
+        if ((Word(task, 2) && Word(task, 2) != task->Instance) || !entry || entry->Uses == 0xFFFF) { Result16(task, 0); return 4; }
+        if (!entry->DataHandle && entry->Length)
+        {
+            if (entry->Length > 0x10000) Fail(task, ExitCompatibility);
+            if ((entry->DataHandle = GlobalAllocate(task, entry->Length))) memcpy(FindSegment(task, entry->DataHandle)->Base, entry->Data, entry->Length);
+        }
+        if (entry->DataHandle) entry->Uses++;
+        Result16(task, entry->DataHandle);
+        return 4;
+    case 62: case 63:
+        for (u32 index = 0; index < task->ChipsCount; index++)
+            if (handle && task->Resources[index].DataHandle == handle) entry = &task->Resources[index];
+        if (ordinal == 62) { Result32(task, entry ? handle << 16 : 0); return 2; }
+        if (entry && entry->Uses) entry->Uses--;
+        if (!entry || !entry->Uses)
+        {
+            result = GlobalRelease(task, handle);
+            if (entry) { entry->DataHandle = 0; result = 0; }
+        }
+        Result16(task, result);
+        return 2;
+    }
+    Fail(task, ExitCompatibility);
+}
+
 /* Services whose Windows objects (modules, multimedia and WEP4UTIL) are not yet carried by the
    native payload end the task with the compatibility code. */
 #define UNSERVED(name) \
     u32 name(Task *task, MachineState *state, u32 ordinal) { (void)state; (void)ordinal; Fail(task, ExitCompatibility); }
-UNSERVED(__win16_resource_service)
-UNSERVED(__win16_system_service)
 UNSERVED(__win16_module_service)
 UNSERVED(__win16_mm_service)
 UNSERVED(__win16_wep_service)
@@ -277,7 +365,14 @@ u32 __win16_import_dispatch(Task *task, MachineState *state, u32 module, u32 ord
 {
     switch (module)
     {
-    case 1: return __win16_kernel_service(task, state, ordinal);
+    case 1:
+        switch (ordinal)
+        {
+        case 3: case 49: case 134: return __win16_system_service(task, state, ordinal);
+        case 60: case 61: case 62: case 63: return __win16_resource_service(task, state, ordinal);
+        case 50: case 95: case 96: return __win16_module_service(task, state, ordinal);
+        }
+        return __win16_kernel_service(task, state, ordinal);
     case 2:
         switch (ordinal)
         {
@@ -287,11 +382,13 @@ u32 __win16_import_dispatch(Task *task, MachineState *state, u32 module, u32 ord
             return __win16_ui_window(task, state, ordinal);
         case 1: case 5: case 6: case 15: case 33: case 61: case 78: case 85: case 88: case 92: case 93: case 95: case 102:
         case 125: case 127: case 411: case 420: case 483:
-            return __win16_ui_structure(task, state, ordinal);
+            return __win16_ui_structure(task, state, module, ordinal);
         case 150: case 173: case 174: case 175: case 177: return __win16_ui_resource(task, state, ordinal);
         }
         /* fall through */
-    case 3: return __win16_gui_scalar(task, state, module, ordinal);
+    case 3:
+        if (module == 3 && (ordinal == 57 || ordinal == 82 || ordinal == 93 || ordinal == 443)) return __win16_ui_structure(task, state, module, ordinal);
+        return __win16_gui_scalar(task, state, module, ordinal);
     case 4: return __win16_wep_service(task, state, ordinal);
     }
     Fail(task, ExitCompatibility);

@@ -146,6 +146,7 @@ typedef struct Resource
     const char *TypeName, *IdName;
     const u8 *Data, *Converted;
     u32 Length, ConvertedLength;
+    u16 DataHandle, Uses;
 } Resource;
 
 typedef struct Frame { u32 Sentinel; const Entry *Next; int Returned; } Frame;
