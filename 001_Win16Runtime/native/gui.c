@@ -675,6 +675,71 @@ static u32 Graphics(Task *task, u32 ordinal)
     return cleanup;
 }
 
+static void Emit(Task *task, char *out, u32 *length, char value)
+{
+    if (*length >= 1023) Fail(task, ExitCompatibility);
+    out[(*length)++] = value;
+}
+/* wsprintf (USER.420), cdecl: the output and format far pointers, then the variable arguments.
+   Flags - 0 #, width, precision, h and l, and s c d i u x X conversions; the output with its NUL
+   stays within 1024 bytes. Returns the length without the NUL. */
+static u32 Format(Task *task)
+{
+    char out[1024], value[1100];
+    u32 length = 0, cursor = 8;
+    for (const char *format = String(task, Dword(task, 4)); *format; format++)
+    {
+        if (*format != '%') { Emit(task, out, &length, *format); continue; }
+        if (*++format == '%') { Emit(task, out, &length, '%'); continue; }
+        int left = 0, zero = 0, alternate = 0, precision = -1;
+        u32 width = 0, count = 0;
+        for (;; format++)
+            if (*format == '-') left = 1; else if (*format == '0') zero = 1; else if (*format == '#') alternate = 1; else break;
+        for (; *format >= '0' && *format <= '9'; format++) if ((width = width * 10 + (u32)(*format - '0')) > 1023) Fail(task, ExitCompatibility);
+        if (*format == '.')
+            for (precision = 0, format++; *format >= '0' && *format <= '9'; format++)
+                if ((precision = precision * 10 + *format - '0') > 1023) Fail(task, ExitCompatibility);
+        int wide = *format == 'l', narrow = *format == 'h';
+        if (wide || narrow) format++;
+        char conversion = *format;
+        const char *source = value;
+        if (conversion == 's' || conversion == 'S')
+        {
+            u32 address = narrow ? (u32)task->State.DS << 16 | Word(task, cursor) : Dword(task, cursor);
+            cursor += narrow ? 2 : 4;
+            source = address ? String(task, address) : "(null)";
+            count = Length(source);
+            if (precision >= 0 && count > (u32)precision) count = (u32)precision;
+        }
+        else if (conversion == 'c' || conversion == 'C') { value[0] = (char)Word(task, cursor); cursor += 2; count = 1; }
+        else if (conversion == 'd' || conversion == 'i' || conversion == 'u' || conversion == 'x' || conversion == 'X')
+        {
+            u32 raw = wide ? Dword(task, cursor) : Word(task, cursor), base = conversion == 'x' || conversion == 'X' ? 16 : 10;
+            cursor += wide ? 4 : 2;
+            int negative = (conversion == 'd' || conversion == 'i') && (wide ? (i32)raw < 0 : (i16)raw < 0);
+            u32 magnitude = negative ? (u32)-(wide ? (i32)raw : (i16)raw) : raw, digits = 0;
+            char reversed[16];
+            do { u32 digit = magnitude % base; reversed[digits++] = (char)(digit < 10 ? '0' + digit : (conversion == 'x' ? 'a' : 'A') + digit - 10); magnitude /= base; } while (magnitude);
+            if (negative) value[count++] = '-';
+            if (alternate && base == 16 && raw) { value[count++] = '0'; value[count++] = conversion; }
+            for (; (i32)digits < precision; precision--) value[count++] = '0';
+            while (digits) value[count++] = reversed[--digits];
+        }
+        else Fail(task, ExitCompatibility);
+        u32 pad = width > count ? width - count : 0;
+        char fill = zero && precision < 0 && !left ? '0' : ' ';
+        u32 at = fill == '0' && source == value && count && value[0] == '-';
+        if (at) Emit(task, out, &length, '-');
+        for (; !left && pad; pad--) Emit(task, out, &length, fill);
+        for (; at < count; at++) Emit(task, out, &length, source[at]);
+        for (; pad; pad--) Emit(task, out, &length, ' ');
+    }
+    out[length] = 0;
+    u32 target = Dword(task, 0);
+    memcpy(Far(task, target, length + 1, 2), out, length + 1);
+    return length;
+}
+
 /* Win16TaskUserStructures.Invoke: the USER exports that carry structures and text; GDI calls
    (module 3) are Win16TaskGraphics'. */
 u32 __win16_ui_structure(Task *task, MachineState *state, u32 module, u32 ordinal)
@@ -804,6 +869,7 @@ u32 __win16_ui_structure(Task *task, MachineState *state, u32 module, u32 ordina
         if (menu && (!(a[1] & 0x10) || item)) result = ui_native_AppendMenuW(menu, (u16)a[1], item, data);
         break;
     }
+    case 420: result = Format(task); break;
     case 483:
     {
         cleanup = Args(task, "uulu", a);
