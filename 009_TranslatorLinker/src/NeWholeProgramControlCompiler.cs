@@ -320,7 +320,15 @@ public static class NeWholeProgramControlCompiler
             try
             {
                 if (!positions.ContainsKey(entry)) throw new InvalidDataException("Original bytes at this target do not decode as a discovered instruction.");
-                code = Generate(Body(entry, ref current));
+                var body = Body(entry, ref current);
+                // Lowering failures name their original instruction in the source location.
+                current = null;
+                try { code = Generate(body); }
+                catch (UnsupportedInstructionException exception)
+                {
+                    current = instructions.Values.FirstOrDefault(i => exception.Location.File == $"NE:{i.Original.Address}")?.Original;
+                    throw;
+                }
                 compiledBlocks++;
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
