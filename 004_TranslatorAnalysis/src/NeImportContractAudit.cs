@@ -99,7 +99,7 @@ public static class NeImportContractAuditBuilder
         var executable = new NeExecutableReader().Read(image);
         // Ordinal ordering keeps row order identical across cultures and runs, so two reports of
         // the same image compare line by line.
-        var discovered = NeImportResolver.Discover(executable, includeAmbiguous: true)
+        var discovered = NeImportResolver.Discover(executable, includeExportContracts: true)
             .OrderBy(i => i.Original.Identity, StringComparer.Ordinal)
             .ToArray();
         var imports = discovered.Select(i =>

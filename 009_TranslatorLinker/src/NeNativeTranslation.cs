@@ -75,7 +75,7 @@ public static class NeNativeTranslation
             if(!image.Report.Segments.Single(s=>s.SegmentIndex==record.SourceSegmentIndex).IsData&&!graph.Functions.SelectMany(f=>f.Instructions).Any(i=>i.Address.SegmentIndex==record.SourceSegmentIndex&&record.SourceOffsets.Any(o=>o>=i.Address.Offset&&o<i.Address.Offset+i.Size))&&!graph.Dependencies.Any(d=>d.Kind=="DataReference"&&d.Target is {} a&&a.SegmentIndex==record.SourceSegmentIndex&&record.SourceOffsets.Contains(a.Offset)))continue;
             if(relocation.Status!="Applied")throw new InvalidDataException($"Required binary relocation {record.SourceSegmentIndex:X4}:{record.SourceOffset:X4} is {relocation.Status}: {relocation.Diagnostic}.");
         }
-        var segmentBindings=image.Report.Segments.ToDictionary(s=>NeBinaryIrBuilder.SelectorSymbol(s.SegmentIndex),s=>s.Selector);
+        var segmentBindings=image.Report.Segments.ToDictionary(s=>NeBinaryIrBuilder.SelectorSymbol(s.SegmentIndex),s=>(int)s.Selector);
         var lookup=module.Functions.ToDictionary(f=>f.Name,f=>new Win16CodeAddress(image.SelectorFor(f.OriginalSegmentIndex!.Value),f.OriginalOffset!.Value));
         // Later assignments overwrite earlier ones with the same name. Contracts replace function
         // entries, and the rejected imports come last.
@@ -87,16 +87,16 @@ public static class NeNativeTranslation
         {
             while(bytesOut.Count%16!=0)bytesOut.Add(0x90); // one-byte x86 no-op padding
             var offset=bytesOut.Count;var original=new NeBinaryAddress(function.OriginalSegmentIndex!.Value,function.OriginalOffset!.Value);var symbol=NeBinaryIrBuilder.NativeSymbol(original);
-            var code=new Win16BodyCodeGenerator().Generate(function,X64Abi.WindowsX64,segmentBindings,module,lookup);
+            var code=new Win16BodyCodeGenerator().Generate(function,X64Abi.Windows,segmentBindings,module,lookup);
             // Add throws if two functions map to the same symbol.
             offsets.Add(symbol,offset);functions.Add(new NeCompiledFunction(original,function.Name,symbol,offset,function.EntryDistance,code));
             // Relocation offsets are made relative to the whole image instead of to the function.
             bytesOut.AddRange(code.Bytes);relocations.AddRange((code.Relocations??[]).Select(r=>r with{Offset=r.Offset+offset}));
         }
         graph=graph with{Functions=[.. graph.Functions.Select(f=>f with{TranslationStatus="NativeCompiled"})]};
-        var artifact=new NeNativeArtifact(graph.ExecutableSha256,graph,module,functions.AsReadOnly(),new MachineCodeArtifact(bytesOut.ToArray(),"AMD64",X64Abi.WindowsX64,"Linked binary-derived Win16 bodies; MachineState ABI v2/44 bytes",relocations.AsReadOnly()),offsets,image.Report.Segments){ReconstructionComparisons=comparisons.AsReadOnly()};
+        var artifact=new NeNativeArtifact(graph.ExecutableSha256,graph,module,functions.AsReadOnly(),new MachineCodeArtifact(bytesOut.ToArray(),"AMD64",X64Abi.Windows,"Linked binary-derived Win16 bodies; MachineState ABI v2/44 bytes",relocations.AsReadOnly()),offsets,image.Report.Segments){ReconstructionComparisons=comparisons.AsReadOnly(),
         // Ordinal sorting keeps the list stable from run to run.
-        artifact.FatalBoundaries=[.. includedRoutines.Select(a=>$"Original routine {a.Identity}: unregistered target, fatal if reached").Concat((rejectedImports?.Keys??[]).Select(i=>$"Import {i}: fatal rejection, no signature or successful stub")).Concat((rejectedIndirectSites??new HashSet<NeBinaryAddress>()).Select(a=>$"Indirect call {a.Identity}: fatal if reached, no target guessed")).Order(StringComparer.Ordinal)];
+        FatalBoundaries=[.. includedRoutines.Select(a=>$"Original routine {a.Identity}: unregistered target, fatal if reached").Concat((rejectedImports?.Keys??[]).Select(i=>$"Import {i}: fatal rejection, no signature or successful stub")).Concat((rejectedIndirectSites??new HashSet<NeBinaryAddress>()).Select(a=>$"Indirect call {a.Identity}: fatal if reached, no target guessed")).Order(StringComparer.Ordinal)]};
         return artifact;
     }
 }
