@@ -43,7 +43,7 @@ public sealed class NeExecutableReaderTests
 
         Assert.Equal((2, 1, 0, 2, 2, 2), (exe.NeHeader.SegmentCount, exe.NeHeader.InitialCs, exe.NeHeader.InitialIp,
             exe.NeHeader.AutoDataSegment, exe.NeHeader.ModuleReferenceCount, exe.NeHeader.TargetOs));
-        Assert.Equal((ushort)1, new NeExecutableReader().ReadHeader(image).EntrySegment);
+        Assert.Equal((ushort)1, new NeExecutableReader().ReadHeader(image).InitialCs);
         var (code, data) = (exe.Segments[0], exe.Segments[1]);
         Assert.Equal((false, true, 25, 25), (code.IsData, code.HasRelocations, code.FileLength, code.MemoryLength));
         Assert.Equal((true, false, 6, 0x100), (data.IsData, data.HasRelocations, data.FileLength, data.MemoryLength));
