@@ -105,4 +105,38 @@ public sealed class NeAnalysisTests
         other[^1] ^= 0xFF;
         Assert.Throws<InvalidDataException>(() => NeMemoryAuditBuilder.Build(other, discovery));
     }
+
+    [Fact]
+    public void InventoryPartitionsTheFileAndCountsStartupInstructions()
+    {
+        var image = Program(out _, out _, out _);
+        var inventory = NeExecutableInventoryBuilder.Build(image);
+        Assert.Equal(image.Length, inventory.FileRanges.Sum(r => r.Length));
+        Assert.Contains(inventory.FileRanges, r => r.Classification == "Segment:1");
+        Assert.Equal(inventory.InstructionEvidence.Sum(i => (long)i.Size), inventory.Coverage.InstructionBytes);
+        Assert.True(inventory.Coverage.InstructionBytes > 0);
+
+        var builder = new NeImageBuilder();
+        builder.Data(new byte[4]);
+        var noCode = NeExecutableInventoryBuilder.Build(builder.Build());
+        Assert.Equal("NoExecutableStartup", Assert.Single(noCode.Diagnostics).Code);
+        Assert.Empty(noCode.InstructionEvidence);
+    }
+
+    [Fact]
+    public void SymbolProfileNamesVerifiedBytesAndRefusesOtherBytes()
+    {
+        var image = Program(out var farSite, out _, out _);
+        var exe = new NeExecutableReader().Read(image);
+        string Hash(ReadOnlySpan<byte> b) => BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(b.ToArray())).Replace("-", "").ToLowerInvariant();
+        var code = image.AsSpan(exe.Segments[0].FileOffset);
+        var profile = new NeSymbolProfile(1, image.Length, Hash(image), [new NeProfileSymbol("Dispatch", new(1, farSite), 5, Hash(code.Slice(farSite, 5)))]);
+        var symbols = NeSymbolProfileReader.VerifyPackagedEntries(profile, image);
+        var graph = new NeProgramAnalyzer().Analyze(image, "Dispatch", symbols);
+        Assert.Equal(new NeBinaryAddress(1, farSite), graph.Root);
+
+        var wrong = profile with { Symbols = [profile.Symbols[0] with { VerifiedRangeLength = 4 }] };
+        Assert.Throws<InvalidDataException>(() => NeSymbolProfileReader.VerifyPackagedEntries(wrong, image));
+        Assert.Throws<InvalidDataException>(() => NeSymbolProfileReader.VerifyPackagedEntries(profile with { ExecutableSize = 1 }, image));
+    }
 }
