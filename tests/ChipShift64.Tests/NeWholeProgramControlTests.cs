@@ -111,6 +111,8 @@ public sealed class NeWholeProgramControlTests
             Assert.Equal(entry.NativeOffset, artifact.NativeEntries[entry.NativeSymbol]);
         }
         Assert.Equal(report.Entries.Count, report.Entries.Select(e => e.RuntimeAddress).Distinct().Count());
+        Assert.All(report.Entries, e => Assert.Equal(Translator.CodeGen.Win16BodyCodeGenerator.EntryPrologue,
+            artifact.Code.Bytes.Skip(e.NativeOffset).Take(Translator.CodeGen.Win16BodyCodeGenerator.EntryPrologue.Length)));
         var constant = Assert.Single(report.Imports, i => i.Import.Identity == "KERNEL.#178");
         Assert.Equal(("Constant", (ushort?)1043), (constant.Kind, constant.ConstantValue));
         var procedures = report.Imports.Where(i => i.Kind != "Constant").ToArray();
