@@ -199,6 +199,9 @@ internal sealed class TranslationForm : System.Windows.Forms.Form
         }
         catch (Exception exception)
         {
+            // The message box below pumps messages while _cancellation is still current, so a late
+            // progress message would replace the failure; cancelling the ended run drops it.
+            _cancellation.Cancel();
             _status.Text = "Translation failed: " + exception.Message;
             // No dialog is shown when a close is pending, since the form is about to go away.
             if (!_closeWhenDone) System.Windows.Forms.MessageBox.Show(this, exception.Message, "Translation could not complete", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
