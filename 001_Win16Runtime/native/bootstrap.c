@@ -23,10 +23,12 @@ static const char *TakeName(Reader *reader)
 }
 
 static void CloseWindows(Task *task);
+static void CloseModules(Task *task);
 static void Finish(Task *task, u32 code)
 {
     void (*exitProcess)(u32) = task->ExitProcess;
     CloseWindows(task);
+    if (task->ModuleReferences) CloseModules(task);
     for (u32 index = 0; index < MaxFiles; index++)
         if (task->Files[index].Open) native__lclose(task->Files[index].File);
     if (!native_HeapDestroy(task->Heap) && !code) code = ExitCleanup;
@@ -78,6 +80,13 @@ static u32 ReadImage(Task *task)
         resource->TypeName = TakeName(&reader); resource->IdName = TakeName(&reader);
         resource->Length = Take32(&reader); resource->Data = Take(&reader, resource->Length);
         resource->ConvertedLength = Take32(&reader); resource->Converted = Take(&reader, resource->ConvertedLength);
+        /* A DLGTEMPLATE must be DWORD-aligned, so a converted form the image leaves unaligned is copied. */
+        if (resource->ConvertedLength && resource->Converted && ((usize)resource->Converted & 3))
+        {
+            u8 *copy = native_HeapAlloc(task->Heap, 0, resource->ConvertedLength);
+            if (!copy) return ExitAllocation;
+            resource->Converted = memcpy(copy, resource->Converted, resource->ConvertedLength);
+        }
     }
     if (reader.Bad || reader.Position != reader.Length) return ExitInvalid;
     /* The initial CS:IP must be approved compiled code, and SS and the heap's DS writable. */

@@ -28,6 +28,14 @@ static const Entry *Resolve(Task *task, u32 address, int code)
 
 static u32 RunBody(Task *task, const Entry *entry) { return ((Body)(task->Code + entry->Native))(task, &task->State); }
 
+u32 __win16_mm_service(Task *task, MachineState *state, u32 code);
+/* A module procedure (F100:code from GetProcAddress) has no entry; it runs as an import would. */
+static const Entry *Target(Task *task, u32 address) { return address >> 16 == 0xF100 && !Lookup(task, address) ? 0 : Resolve(task, address, 0); }
+static u32 RunImport(Task *task, const Entry *entry, u32 address)
+{
+    return (entry ? RunBody(task, entry) : __win16_mm_service(task, &task->State, address & 0xFFFF)) & 0xFFFF;
+}
+
 /* Runs blocks until the frame's sentinel return address is reached. */
 static void RunFrame(Task *task, Frame *frame)
 {
@@ -97,17 +105,17 @@ void __win16_flow_transfer(Task *task, MachineState *state, u32 value, u32 form)
     }
     int push = form == NearCall || form == FarCall, far = form == FarCall || form == FarJump;
     if (!far && value >> 16 != state->CS) Fail(task, ExitCompatibility);
-    const Entry *entry = Resolve(task, value, 0);
-    if (entry->Kind != 1 && !far) Fail(task, ExitCompatibility);
+    const Entry *entry = far ? Target(task, value) : Resolve(task, value, 0);
+    if ((!entry || entry->Kind != 1) && !far) Fail(task, ExitCompatibility);
     if (push)
     {
         if (far) Push(task, state, state->CS);
         Push(task, state, state->IP);
     }
-    if (entry->Kind == 1) { frame->Next = entry; return; }
+    if (entry && entry->Kind == 1) { frame->Next = entry; return; }
     u16 stack = state->SS;
     state->CS = (u16)(value >> 16); state->IP = (u16)value;
-    u32 cleanup = RunBody(task, entry) & 0xFFFF;
+    u32 cleanup = RunImport(task, entry, value);
     if (state->SS != stack) Fail(task, ExitCompatibility);
     __win16_flow_transfer(task, state, cleanup, FarReturn);
 }
@@ -116,15 +124,15 @@ void __win16_flow_transfer(Task *task, MachineState *state, u32 value, u32 form)
    and restores the registers the Win16 convention preserves (BP, DS, SI, DI). */
 void __win16_call_target(Task *task, MachineState *state, u32 value, u32 far)
 {
-    const Entry *entry = Resolve(task, value, 0);
+    const Entry *entry = far ? Target(task, value) : Resolve(task, value, 0);
     if (!far && value >> 16 != state->CS) Fail(task, ExitCompatibility);
     u16 bp = state->BP, ds = state->DS, si = state->SI, di = state->DI, cs = state->CS, ip = state->IP, ss = state->SS;
     if (far) Push(task, state, cs);
     Push(task, state, ip);
     state->CS = (u16)(value >> 16); state->IP = (u16)value;
-    if (entry->Kind == 2)
+    if (!entry || entry->Kind == 2)
     {
-        u32 cleanup = RunBody(task, entry) & 0xFFFF;
+        u32 cleanup = RunImport(task, entry, value);
         state->SS = ss;
         state->IP = Pop(task, state);
         if (far) state->CS = Pop(task, state);

@@ -5,6 +5,8 @@ u32 __win16_file_service(Task *task, MachineState *state, u32 ordinal);
 u32 __win16_profile_service(Task *task, MachineState *state, u32 ordinal);
 u32 __win16_task_service(Task *task, MachineState *state, u32 ordinal);
 u32 __win16_wep_service(Task *task, MachineState *state, u32 ordinal);
+u32 __win16_module_service(Task *task, MachineState *state, u32 ordinal);
+u32 __win16_mm_service(Task *task, MachineState *state, u32 code);
 u32 __win16_ui_window(Task *task, MachineState *state, u32 ordinal);
 u32 __win16_ui_structure(Task *task, MachineState *state, u32 module, u32 ordinal);
 u32 __win16_ui_resource(Task *task, MachineState *state, u32 ordinal);
@@ -15,3 +17,4 @@ u32 __win16_gui_scalar(Task *task, MachineState *state, u32 module, u32 ordinal)
 #include "bootstrap.c"
 #include "services.c"
 #include "gui.c"
+#include "modules.c"

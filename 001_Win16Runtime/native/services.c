@@ -353,13 +353,9 @@ u32 __win16_resource_service(Task *task, MachineState *state, u32 ordinal)
     Fail(task, ExitCompatibility);
 }
 
-/* Services whose Windows objects (modules, multimedia and WEP4UTIL) are not yet carried by the
-   native payload end the task with the compatibility code. */
-#define UNSERVED(name) \
-    u32 name(Task *task, MachineState *state, u32 ordinal) { (void)state; (void)ordinal; Fail(task, ExitCompatibility); }
-UNSERVED(__win16_module_service)
-UNSERVED(__win16_mm_service)
-UNSERVED(__win16_wep_service)
+/* No service binding routes an import to WEP4UTIL (its exports carry no pinned evidence), so the
+   packager refuses such a program and this export ends the task with the compatibility code. */
+u32 __win16_wep_service(Task *task, MachineState *state, u32 ordinal) { (void)state; (void)ordinal; Fail(task, ExitCompatibility); }
 
 u32 __win16_import_dispatch(Task *task, MachineState *state, u32 module, u32 ordinal)
 {

@@ -80,6 +80,8 @@ extern i32 ui_native_DeleteObject(HANDLE object);
 extern HANDLE ui_native_GetModuleHandleW(const WCHAR *name);
 extern void *ui_native_GetProcAddress(HANDLE module, const char *name);
 extern u32 ui_native_GetTickCount(void);
+extern HANDLE ui_native_LoadLibraryW(const WCHAR *name);
+extern i32 ui_native_FreeLibrary(HANDLE module);
 extern i32 ui_native_CloseHandle(HANDLE handle);
 extern i32 gui_native_SetWindowTextW(HANDLE window, const WCHAR *text);
 extern i32 gui_native_StretchBlt(HANDLE dc, i32 x, i32 y, i32 w, i32 h, HANDLE source, i32 sx, i32 sy, i32 sw, i32 sh, u32 rop);
@@ -160,6 +162,8 @@ typedef struct OpenFileSlot { i32 File, Open; } OpenFileSlot;
 typedef struct GuiHandle { HANDLE Native; u8 *Words; u16 Kind, Owned, Parent, Class; } GuiHandle;
 enum { KindWindow = 1, KindDc, KindGdi, KindMenu, KindIcon, KindCursor, KindAccelerator };
 typedef struct WindowClass { u32 Procedure, Menu; u16 Extra, Dialog; char Name[64]; } WindowClass;
+/* An open MCI device: its guest id (0 when free) and the native one. */
+typedef struct Device { u16 Guest; u32 Native; } Device;
 typedef struct Timer { u16 Window, Id; u32 Target; } Timer;
 typedef struct Paint { u32 Guest; HANDLE Window; u16 Dc; u8 Native[72]; } Paint;
 /* A peeked message's 18 guest bytes and the native MSG they came from. */
@@ -176,7 +180,7 @@ typedef struct Delivery
 } Delivery;
 
 enum { MaxSegments = 1024, MaxFrames = 64, MaxBlocks = 4096, MaxFiles = 16, MaxHandles = 4096, MaxClasses = 32,
-    MaxTimers = 32, MaxPaints = 8, MaxQueued = 32 };
+    MaxTimers = 32, MaxPaints = 8, MaxQueued = 32, MaxDevices = 16 };
 /* Exit codes of the package manifest's table. */
 enum { ExitOk = 0, ExitInvalid = 10, ExitAllocation = 20, ExitCompatibility = 30, ExitCleanup = 50,
     ExitChipsResource = 4000, ExitWepResource = 8000 };
@@ -211,6 +215,10 @@ typedef struct Task
     Timer Timers[MaxTimers];
     Paint Paints[MaxPaints];
     Queued Queue[MaxQueued];
+    HANDLE Multimedia;
+    u32 ModuleReferences;
+    u16 NextDevice;
+    Device Devices[MaxDevices];
 } Task;
 
 typedef u32 (*Body)(Task *task, MachineState *state);

@@ -24,13 +24,13 @@ public sealed class WineFactAttribute : FactAttribute
 public sealed class NativePackageTests
 {
     // Data segment offsets of the made program.
-    private const ushort Hwnd = 0x10, Painted = 0x12, WndClass = 0x20, Msg = 0x40, PaintStruct = 0x60, ClassName = 0x80,
+    private const ushort Hwnd = 0x10, Painted = 0x12, Module = 0x14, MmName = 0xF0, ProcName = 0x1D0, Procedure = 0x1E4, WndClass = 0x20, Msg = 0x40, PaintStruct = 0x60, ClassName = 0x80,
         Title = 0x90, DataFile = 0xA0, IniFile = 0xB0, Section = 0xC0, Key = 0xC8, Fallback = 0xD0, KeyData = 0xD8,
         KeyResult = 0xE0, OfStruct = 0x100, FileBuffer = 0x190, ProfileBuffer = 0x1B0;
 
     /// <summary>
     /// A Win16 program that registers a class, creates, shows and paints a window (GDI PatBlt), reads
-    /// DATA.TXT and a GAME.INI string, then runs a PeekMessage loop: the first WM_TIMER posts a
+    /// DATA.TXT and a GAME.INI string, calls an MMSYSTEM procedure through LoadLibrary and GetProcAddress, then runs a PeekMessage loop: the first WM_TIMER posts a
     /// WM_KEYDOWN, whose handler writes what was read back to GAME.INI (only after a paint) and
     /// destroys the window; WM_DESTROY posts the quit message and the loop ends with INT 21h 4Ch.
     /// </summary>
@@ -58,6 +58,10 @@ public sealed class NativePackageTests
         a.mov(bx, ax); a.push(ax); Far(FileBuffer); a.push(15); Call("KERNEL", 82); // _lread
         a.push(bx); Call("KERNEL", 81); // _lclose
         Far(Section); Far(Key); Far(Fallback); Far(ProfileBuffer); a.push(32); Far(IniFile); Call("KERNEL", 128); // GetPrivateProfileString
+        Far(MmName); Call("KERNEL", 95); a.mov(__word_ptr[Module], ax); // LoadLibrary("MMSYSTEM.DLL")
+        a.push(ax); Far(ProcName); Call("KERNEL", 50); a.mov(__word_ptr[Procedure], ax); a.mov(__word_ptr[Procedure + 2], dx); // GetProcAddress
+        a.call(__dword_ptr[Procedure]); // waveOutGetNumDevs
+        a.push(__word_ptr[Module]); Call("KERNEL", 96); // FreeLibrary
         a.Label(ref loop);
         Far(Msg); a.push(0); a.push(0); a.push(0); a.push(1); Call("USER", 109); // PeekMessage(PM_REMOVE)
         a.or(ax, ax); a.jz(loop);
@@ -112,7 +116,7 @@ public sealed class NativePackageTests
         BitConverter.GetBytes((ushort)6).CopyTo(data, WndClass + 16); // COLOR_WINDOW + 1
         BitConverter.GetBytes(ClassName).CopyTo(data, WndClass + 22);
         Put(ClassName, "MadeClass"); Put(Title, "Made"); Put(DataFile, "DATA.TXT"); Put(IniFile, "GAME.INI");
-        Put(Section, "Game"); Put(Key, "Name"); Put(Fallback, "none"); Put(KeyData, "Data"); Put(KeyResult, "Result");
+        Put(Section, "Game"); Put(Key, "Name"); Put(Fallback, "none"); Put(KeyData, "Data"); Put(KeyResult, "Result"); Put(MmName, "MMSYSTEM.DLL"); Put(ProcName, "waveOutGetNumDevs");
         var ne = new NeImageBuilder { AutoDataSegment = 2, StartSegment = 1, StartOffset = 0 };
         ne.Code(stream.ToArray()); ne.Data(data);
         foreach (var (site, module, ordinal) in imports) ne.ImportOrdinal(1, [(ushort)(At(site) + 1)], module, ordinal);
