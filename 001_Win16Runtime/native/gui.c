@@ -683,7 +683,9 @@ static void Emit(Task *task, char *out, u32 *length, char value)
 /* wsprintf (USER.420), cdecl: the output and format far pointers, then the variable arguments.
    Flags - 0 #, width, precision, h and l, and s c d i u x X conversions; the output with its NUL
    stays within 1024 bytes. Returns the length without the NUL. */
-static u32 Format(Task *task)
+/* Kept out of line: with the caller's buffers the frame would pass one 4 KB guard page, and the
+   payload has no stack probes. */
+static __attribute__((noinline)) u32 Format(Task *task)
 {
     char out[1024], value[1100];
     u32 length = 0, cursor = 8;
