@@ -7,6 +7,8 @@ using Translator.CodeGen;
 using Translator.IR;
 using Translator.Transform;
 using Win16_Runtime;
+using System;
+using System.Linq;
 
 namespace Translator.Linker;
 
@@ -396,3 +398,8 @@ public static class NeWholeProgramControlCompiler
                 Enumerable.Range(0, ins.OpCount).Select(i => ins.GetOpKind(i).ToString()).ToArray())
         };
 }
+
+/// <summary>
+/// Defaults: empty command line, show command 1, no wait check.
+/// </summary>
+public sealed record NeTaskLifecycleOptions(string CommandLine="",ushort ShowCommand=1,Func<bool>? WaitEvent=null);
