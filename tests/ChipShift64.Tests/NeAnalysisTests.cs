@@ -121,6 +121,8 @@ public sealed class NeAnalysisTests
         var noCode = NeExecutableInventoryBuilder.Build(builder.Build());
         Assert.Equal("NoExecutableStartup", Assert.Single(noCode.Diagnostics).Code);
         Assert.Empty(noCode.InstructionEvidence);
+
+        Assert.Throws<InvalidDataException>(() => NeExecutableInventoryBuilder.Build(image.Take(image.Length - 1).ToArray()));
     }
 
     [Fact]
@@ -138,5 +140,39 @@ public sealed class NeAnalysisTests
         var wrong = profile with { Symbols = [profile.Symbols[0] with { VerifiedRangeLength = 4 }] };
         Assert.Throws<InvalidDataException>(() => NeSymbolProfileReader.VerifyPackagedEntries(wrong, image));
         Assert.Throws<InvalidDataException>(() => NeSymbolProfileReader.VerifyPackagedEntries(profile with { ExecutableSize = 1 }, image));
+    }
+
+    [Fact]
+    public void ImportContractAuditClassifiesEachImportAndFindsDynamicProcedures()
+    {
+        // A far call to KERNEL.#5 (LocalAlloc), an offset fixup of the constant KERNEL.#178, a far
+        // call to a module with no contracts; the data holds two multimedia procedure names, one
+        // of them only as a prefix.
+        var builder = new NeImageBuilder();
+        int code = builder.Code(NeImageBuilder.Assemble(a =>
+        {
+            a.db(0x9A, 0, 0, 0, 0);
+            a.mov(ax, 0);
+            a.db(0x9A, 0, 0, 0, 0);
+            a.retf();
+        }));
+        int data = builder.Data(System.Text.Encoding.ASCII.GetBytes("sndPlaySound\0mciSendCommandX\0"));
+        builder.ImportOrdinal(code, [1], "KERNEL", 5).ImportOrdinal(code, [6], "KERNEL", 178, type: 5).ImportOrdinal(code, [9], "FOOLIB", 1);
+        builder.AutoDataSegment = (ushort)data; builder.StartSegment = (ushort)code;
+        var image = builder.Build();
+        var utility = new NeImageBuilder();
+        utility.ImportOrdinal(utility.Code(new byte[] { 0x9A, 0, 0, 0, 0, 0xCB }), [1], "USER", 1);
+        var audit = NeImportContractAuditBuilder.Build(image, utility.Build());
+
+        Assert.Equal(["FOOLIB.#1", "KERNEL.#178", "KERNEL.#5"], audit.Imports.Select(i => i.Original.Identity));
+        Assert.Equal([Win16ServiceCoverage.UnknownIdentity, Win16ServiceCoverage.ConstantExport, Win16ServiceCoverage.ImplementedButNotExercised],
+            audit.Imports.Select(i => i.Status));
+        Assert.Equal((3, 2, 1, 1, 1, 1), (audit.TotalImports, audit.VerifiedContracts, audit.CallableImports, audit.ConstantExports, audit.UnknownIdentities, audit.ImplementedButNotExercised));
+        Assert.Equal("constant", audit.Imports[1].ImplementationStatus);
+        var dynamic = Assert.Single(audit.DynamicServices);
+        Assert.Equal(("MMSYSTEM.sndPlaySound", (ushort)2), (dynamic.Identity, dynamic.Ordinal));
+        Assert.Equal(["USER.#1"], audit.UtilityDependency!.OriginalTransitiveImports);
+
+        Assert.Throws<InvalidDataException>(() => NeImportContractAuditBuilder.Build(image, new byte[0x40]));
     }
 }
