@@ -250,7 +250,7 @@ public sealed class Win16TaskMemory : IDisposable
         if (_dataSelector == 0 || registers.HeapOffset is not { } heapOffset)
             throw new NotSupportedException("Task has no automatic data/local heap segment.");
         Local = new Win16LocalHeap(_memory, _dataSelector, heapOffset, registers.HeapSize);
-        Global = new Win16GlobalMemoryServices(_memory, dispatcher, 0xF000);
+        Global = new Win16GlobalMemoryServices(_memory, dispatcher, 0xF000, wholeProgram: true);
     }
     public void GrowDataSegment(int bytes)
     {

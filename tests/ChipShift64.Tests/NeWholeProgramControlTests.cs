@@ -52,7 +52,7 @@ public sealed class NeWholeProgramControlTests
                 a.call(bad);
                 a.retf();
                 run = Here();
-                a.push(0x42); a.push(0); a.push(0x100); Far(2); // GlobalAlloc(GMEM_MOVEABLE | GMEM_ZEROINIT, 0x100)
+                a.push(0x40); a.push(0); a.push(0x100); Far(2); // GlobalAlloc(GMEM_FIXED | GMEM_ZEROINIT, 0x100)
                 a.mov(__word_ptr[GlobalHandle], ax); a.push(ax); Far(3); // GlobalLock
                 a.mov(es, dx); a.mov(bx, ax); a.mov(__word_ptr.es[bx], 0x1234); a.mov(__word_ptr[GlobalSelector], dx);
                 a.push(0); a.push(0x20); Far(4); // LocalAlloc(LMEM_FIXED, 0x20)
