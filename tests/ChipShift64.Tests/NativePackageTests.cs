@@ -179,10 +179,11 @@ public sealed class NativePackageTests
             Assert.Equal(0, Run(directory, executable));
             Assert.Equal(10, Run(directory, Patched(image, 0))); // not a task image
             Assert.Equal(4000 + bitmap.Index, Run(directory, Patched(image + bitmap.DescriptorPayloadOffset, 0))); // BITMAPINFOHEADER size 0
-            Assert.True(package.ExitCodes.ContainsKey(4000) && package.ExitCodes.ContainsKey(10));
+            Assert.True(new[] { 10, 30, 4000 }.All(package.ExitCodes.ContainsKey));
             // An import stub (mov r8d, module; mov r9d, ordinal; jmp dispatch) naming an ordinal no service has.
             var application = Compile(true).Executable!;
             var stub = application.AsSpan().IndexOf(new byte[] { 0x41, 0xB8, 1, 0, 0, 0, 0x41, 0xB9, 91, 0, 0, 0, 0xE9 });
+            Assert.True(stub > 0);
             var refused = application.ToArray();
             refused[stub + 8] = 92;
             Assert.Equal(30, Run(directory, refused));
