@@ -128,7 +128,7 @@ static void ToGuest(Task *task, u32 message, u64 wParam, i64 lParam, Delivery *g
     {
     case 0x006: case 0x111: guest->GuestL = Window(task, (HANDLE)lParam) | high; break;
     case 0x007: case 0x008: case 0x020: case 0x021: case 0x110: guest->GuestW = Window(task, (HANDLE)wParam); break;
-    case 0x11F: guest->GuestL = AddHandle(task, (HANDLE)lParam, KindMenu, 0, 0) | high; break;
+    case 0x11F: guest->GuestL = (u16)(wParam >> 16) | (u32)AddHandle(task, (HANDLE)lParam, KindMenu, 0, 0) << 16; break;
     case 0x114: case 0x115: guest->GuestL = (u16)(wParam >> 16) | (u32)Window(task, (HANDLE)lParam) << 16; break;
     case 0x116: case 0x117: guest->GuestW = AddHandle(task, (HANDLE)wParam, KindMenu, 0, 0); break;
     case 0x030: guest->GuestW = AddHandle(task, (HANDLE)wParam, KindGdi, 0, 0); break;
@@ -224,7 +224,7 @@ static void TimerProcedure(HANDLE window, u32 message, usize timer, u32 time, Ta
 }
 
 /* Win16TaskWindowHost.FromGuest: Win16 message values as the native window takes them; text
-   arguments are widened into text. */
+   arguments are widened into text, and WM_GETTEXT and LB_GETTEXT write into it (GuestText). */
 static u32 FromGuest(Task *task, HANDLE window, u32 message, u32 wParam, u32 lParam, WCHAR *text, u64 *nativeW, i64 *nativeL)
 {
     WCHAR name[16];
@@ -235,14 +235,30 @@ static u32 FromGuest(Task *task, HANDLE window, u32 message, u32 wParam, u32 lPa
     case 0x030: *nativeW = (u64)Handle(task, wParam, KindGdi); return message;
     case 0x007: case 0x008: case 0x020: case 0x021: *nativeW = (u64)Handle(task, wParam, KindWindow); return message;
     case 0x00C: *nativeL = (i64)Text(task, lParam, text); return message;
+    case 0x00D: *nativeW = wParam < 256 ? wParam : 256; *nativeL = (i64)text; return message;
     }
     if (message < 0x401 || message > 0x410) return message;
     ui_native_GetClassNameW(window, name, 16);
     if (message == 0x401 && SameName(name, "EDIT")) { *nativeW = (u64)(i64)(i16)lParam; *nativeL = (i16)(lParam >> 16); return 0xB1; }
     if (!SameName(name, "LISTBOX") || message == 0x404 || message == 0x406) return message;
     message -= 0x281;
-    if (message == 0x180 || message == 0x181 || message == 0x18C || message == 0x18F) { *nativeW = (u64)(i64)(i16)wParam; *nativeL = (i64)Text(task, lParam, text); }
+    if (message == 0x180 || message == 0x181 || message == 0x18C || message == 0x18D || message == 0x18F) { *nativeW = (u64)(i64)(i16)wParam; *nativeL = (i64)Text(task, lParam, text); }
+    if (message == 0x189)
+    {
+        if (ui_native_SendMessageW(window, 0x18A, wParam, 0) >= 256) Fail(task, ExitCompatibility);
+        *nativeL = (i64)text;
+    }
     return message;
+}
+
+/* After WM_GETTEXT or LB_GETTEXT: the count characters written into FromGuest's text, to the
+   guest pointer with a NUL; an error count or a zero capacity writes nothing. */
+static void GuestText(Task *task, u32 message, u64 capacity, i64 count, u32 pointer, const WCHAR *text)
+{
+    if ((message != 0x0D && message != 0x189) || count < 0 || (message == 0x0D && !capacity)) return;
+    u8 *guest = Far(task, pointer, (u32)count + 1, 2);
+    for (u32 index = 0; index < (u32)count; index++) guest[index] = text[index] < 256 ? (u8)text[index] : '?';
+    guest[count] = 0;
 }
 
 /* A guest MSG as a native MSG: the native copy of a peeked message, or else its mapping. */
@@ -426,6 +442,7 @@ u32 __win16_ui_window(Task *task, MachineState *state, u32 ordinal)
         u64 wParam; i64 lParam;
         u32 native = FromGuest(task, window, a[1], a[2], a[3], first, &wParam, &lParam);
         result = (u32)ui_native_DefWindowProcW(window, native, wParam, lParam);
+        GuestText(task, native, wParam, (i32)result, a[3], first);
         break;
     }
     case 101: case 110: case 111:
@@ -438,6 +455,7 @@ u32 __win16_ui_window(Task *task, MachineState *state, u32 ordinal)
         u32 native = FromGuest(task, window, a[item + 1], a[item + 2], a[item + 3], first, &wParam, &lParam);
         if (ordinal == 110 && (native == 12 || native == 13)) Fail(task, ExitCompatibility);
         i64 raw = ordinal == 110 ? ui_native_PostMessageW(window, native, wParam, lParam) : ui_native_SendMessageW(window, native, wParam, lParam);
+        if (ordinal != 110) GuestText(task, native, wParam, raw, a[item + 3], first);
         result = native == 0x31 ? AddHandle(task, (HANDLE)raw, KindGdi, 0, 0) : (u32)raw;
         wide = ordinal != 110;
         break;

@@ -95,7 +95,7 @@ static u32 Mci(Task *task, MciSend send, u16 guest, u32 command, u32 flags, u32 
     {
         const u8 *open = Far(task, pointer, 20, 3);
         Notify(task, native, flags, pointer);
-        u64 text[3] = { flags & 0x1000 ? Get32(open + 8) : (u64)Wide(task, Get32(open + 8), -1, type, 256),
+        u64 text[3] = { !(flags & 0x2000) ? 0 : flags & 0x1000 ? Get32(open + 8) : (u64)Wide(task, Get32(open + 8), -1, type, 256),
             flags & 0x200 ? (u64)FileName(task, Get32(open + 12), element) : 0, flags & 0x400 ? (u64)Wide(task, Get32(open + 16), -1, alias, 256) : 0 };
         memcpy(native + 12, text, sizeof text);
         u32 result = send(guest, command, flags, native), slot = 0;

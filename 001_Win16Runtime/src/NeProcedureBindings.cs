@@ -152,7 +152,7 @@ public sealed class NeProcedureBindings : IDisposable
     public NeProcedureBindings(NeExecutable executable, Win16CallDispatcher dispatcher)
     {
         var unique = new List<NeDiscoveredImport>();
-        foreach (var import in NeImportResolver.Discover(executable))
+        foreach (var import in NeImportResolver.Discover(executable, includeExportContracts: true))
         {
             if (import.Support == NeImportSupport.ConstantExport)
             {

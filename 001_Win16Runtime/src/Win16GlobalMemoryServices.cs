@@ -23,6 +23,7 @@ public sealed class Win16GlobalMemoryServices : IDisposable
     private readonly Dictionary<ushort, Win16GlobalAllocation> _allocations = [];
     private readonly Dictionary<ushort, Win16Segment> _ownedSegments = [];
     private int _nextHandle = 1;
+    private readonly Stack<ushort> _freedHandles = [];
     private readonly HashSet<ushort> _fixedHandles = [];
     private bool _disposed;
     private readonly bool _wholeProgram;
@@ -128,16 +129,17 @@ public sealed class Win16GlobalMemoryServices : IDisposable
         bool failRequest = FailNextAllocation;
         FailNextAllocation = false;
         // A block may not exceed one 64 KiB segment. The 0x3FFF handle limit applies only to
-        // counter-issued handles, not to selector-based fixed handles.
+        // counter-issued handles, not to selector-based fixed handles; freed ones are issued again.
         if (failRequest || !SupportedFlags(flags) || bytes > 0x10000
             || _allocations.Count >= _limits.MaxAllocations
             || AllocatedBytes + bytes > _limits.MaxBytes
-            || (!_wholeProgram || (flags & 2) != 0) && _nextHandle > 0x3FFF) return 0;
+            || (!_wholeProgram || (flags & 2) != 0) && _nextHandle > 0x3FFF && _freedHandles.Count == 0) return 0;
 
         // Empty blocks get no selector. They are recorded with selector 0, and Lock refuses them.
         ushort selector = bytes == 0 ? (ushort)0 : NextSelector();
         if (bytes != 0 && selector == 0) return 0;
-        ushort handle = _wholeProgram && (flags & 2) == 0 ? selector : (ushort)_nextHandle;
+        ushort handle = _wholeProgram && (flags & 2) == 0 ? selector
+            : _freedHandles.Count != 0 ? _freedHandles.Peek() : (ushort)_nextHandle;
         if (handle == 0) return 0;
         Win16Segment? segment = null;
         try
@@ -178,7 +180,8 @@ public sealed class Win16GlobalMemoryServices : IDisposable
         else
         {
             // The counter advances only after success, so failed requests do not use up handles.
-            _nextHandle++;
+            if (_freedHandles.Count != 0) _freedHandles.Pop();
+            else _nextHandle++;
         }
         AllocatedBytes += bytes;
         return handle;
@@ -351,7 +354,7 @@ public sealed class Win16GlobalMemoryServices : IDisposable
             segment.Dispose();
         }
         _allocations.Remove(block.Handle);
-        _fixedHandles.Remove(block.Handle);
+        if (!_fixedHandles.Remove(block.Handle)) _freedHandles.Push(block.Handle);
         AllocatedBytes -= block.Size;
     }
     private bool OwnsMapping(ushort handle) =>

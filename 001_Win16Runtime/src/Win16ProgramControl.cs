@@ -186,7 +186,7 @@ public sealed class Win16ProgramControl : IDisposable
             p=>$"MMSYSTEM.{p.Proc}"==identity);
         if(address.Segment!=TaskModuleSegment
             ||address.Offset!=catalog.Code||catalog.Proc is null
-            ||_bindings.Count>=65536||_bindings.ContainsKey(address))
+            ||_bindings.Count>=_maximumEntries||_bindings.ContainsKey(address))
             throw new InvalidOperationException(
                 "Dynamic service is not an approved source-evidenced module export.");
         _bindings.Add(address,new(address,Win16ProgramAddressKind.Import,identity,null));

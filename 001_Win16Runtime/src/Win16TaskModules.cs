@@ -164,9 +164,10 @@ public sealed class Win16TaskModules : IDisposable
             nint callback = (flags & 1) != 0 ? Window((ushort)U32(0)) : 0;
             Win16NativeBuffers.WP(native, 0, callback);
             uint deviceType = U32(8), name = U32(12), alias = U32(16);
-            // With flag 0x1000, the device type is a numeric ID passed as is, not a string
-            // pointer.
-            Win16NativeBuffers.WP(native, 12, (flags & 0x1000) != 0 ? (nint)deviceType : b.String(deviceType, false));
+            // The device type is read only with flag 0x2000. With flag 0x1000 it is a numeric ID
+            // passed as is, not a string pointer.
+            if ((flags & 0x2000) != 0)
+                Win16NativeBuffers.WP(native, 12, (flags & 0x1000) != 0 ? (nint)deviceType : b.String(deviceType, false));
             if ((flags & 0x200) != 0)
             {
                 string fileName = Win16TaskKernelServices.ReadString(_memory, name);

@@ -155,9 +155,9 @@ public sealed class Win16TaskWep : IDisposable
                         if (args[2] is not (2u or 4u)) _usesHtmlHelp |= ax != 0;
                         break;
                     }
-                    // Only commands 0x0101 and 0x0102 pass a string pointer that needs
+                    // Only commands 0x0101, 0x0102 and 0x0105 pass a string pointer that needs
                     // translating. All other data is passed through as a number.
-                    nint data = (nint)(args[2] is 0x0101u or 0x0102u ? (nuint)b.String(args[3]) : args[3]);
+                    nint data = (nint)(args[2] is 0x0101u or 0x0102u or 0x0105u ? (nuint)b.String(args[3]) : args[3]);
                     ax = (uint)Call("WinHelpW", Handle(args[1]), b.Wide(file), (nint)(ushort)args[2], data);
                 }
                 break;

@@ -85,7 +85,9 @@ public sealed class Win16TaskWindowHost(
             // gives type 3.
             case >= 306 and <= 312 /*controls and menus*/: guestMessage = 25; wordW = _handles.Add((nint)wParam, Win16GuiHandleKind.Dc); longW = Window(lParam) | (message - 306u & 0xffff) << 16; break;
             case 0x110 /*WM_INITDIALOG*/: wordW = Window((nint)wParam); break;
-            case 0x11f /*WM_MENUSELECT*/: longW = _handles.Add(lParam, Win16GuiHandleKind.Menu) | ((uint)(wParam >> 16) & 0xffff) << 16; break;
+            // The menu flags from the high word of wParam go to the low word of lParam, and the
+            // menu handle goes to the high word.
+            case 0x11f /*WM_MENUSELECT*/: longW = (ushort)(wParam >> 16) | (uint)_handles.Add(lParam, Win16GuiHandleKind.Menu) << 16; break;
             // The scroll position from the high word of wParam goes to the low word of lParam, and
             // the scroll bar handle goes to the high word.
             case 0x114 or 0x115 /*scroll*/: longW = (ushort)(wParam >> 16) | (uint)Window(lParam) << 16; break;
@@ -371,7 +373,8 @@ public sealed class Win16TaskWindowHost(
                     break;
                 }
                 var native = FromGuest(window, (ushort)args[1], (ushort)args[2], args[3], values);
-                result = (uint)Call("DefWindowProcW", window, (nint)native.Message, native.WParam, native.LParam); break;
+                result = (uint)Call("DefWindowProcW", window, (nint)native.Message, native.WParam, native.LParam);
+                GuestText(native, args[3], (nint)result, values); break;
             }
             case 101 or 110 or 111 /*SendDlgItemMessage/PostMessage/SendMessage*/: {
                 var window = Handle(args[0]); int first = c.Ordinal == 101 ? 2 : 1;
@@ -382,6 +385,7 @@ public sealed class Win16TaskWindowHost(
                 if (c.Ordinal == 110 && native.Message is 12 or 13) throw new NotSupportedException("Asynchronous guest-pointer message requires an owned lifetime.");
                 var nativeResult = Call(c.Ordinal == 110 ? "PostMessageW" : "SendMessageW", window, (nint)native.Message, native.WParam, native.LParam);
                 result = (uint)nativeResult;
+                if (c.Ordinal != 110) GuestText(native, args[first + 2], nativeResult, values);
                 if (native.Message == 0x0031 /*WM_GETFONT*/) result = _handles.Add(nativeResult, Win16GuiHandleKind.GdiObject);
                 break;
             }
@@ -463,6 +467,9 @@ public sealed class Win16TaskWindowHost(
             case 0x030 /*WM_SETFONT*/: return (message, Handle(wParam, Win16GuiHandleKind.GdiObject), (nint)lParam);
             case 0x007 or 0x008 or 0x020 or 0x021: return (message, Handle(wParam, Win16GuiHandleKind.Window), (nint)lParam);
             case 0x00c /*WM_SETTEXT*/: return (message, (nint)(uint)wParam, buffer.String(lParam));
+            // The native window writes into a native buffer of wParam characters; GuestText copies
+            // it back.
+            case 0x00d /*WM_GETTEXT*/: return (message, (nint)(uint)wParam, buffer.Alloc(wParam * 2));
         }
         var name = buffer.Alloc(128); Call("GetClassNameW", window, name, 64);
         var cls = Marshal.PtrToStringUni(name) ?? ""; var list = cls.Equals("LISTBOX", StringComparison.OrdinalIgnoreCase);
@@ -474,9 +481,20 @@ public sealed class Win16TaskWindowHost(
             0x0401 => 0x180, 0x0402 => 0x181, 0x0403 => 0x182, 0x0405 => 0x184,
             0x0407 => 0x186, 0x0408 => 0x187, 0x0409 => 0x188, 0x040a => 0x189, 0x040b => 0x18a, 0x040c => 0x18b, 0x040d => 0x18c, 0x040e => 0x18d, 0x040f => 0x18e, 0x0410 => 0x18f, _ => message
         };
-        // These four native list box messages take a string in lParam, which is marshalled. wParam
+        // LB_GETTEXT writes into a native buffer sized by LB_GETTEXTLEN; GuestText copies it back.
+        if (native == 0x189) return (native, wParam, buffer.Alloc(((int)Call("SendMessageW", window, 0x18a, wParam, 0) + 1) * 2));
+        // These five native list box messages take a string in lParam, which is marshalled. wParam
         // is sign-extended so -1 stays -1.
-        return native is 0x180 or 0x181 or 0x18c or 0x18f ? (native, (nint)(short)wParam, buffer.String(lParam)) : (native, wParam, (nint)(int)lParam);
+        return native is 0x180 or 0x181 or 0x18c or 0x18d or 0x18f ? (native, (nint)(short)wParam, buffer.String(lParam)) : (native, wParam, (nint)(int)lParam);
+    }
+
+    /// <summary>
+    /// After WM_GETTEXT or LB_GETTEXT, the count characters the native window wrote into FromGuest's
+    /// buffer go to the guest pointer as ANSI with a NUL; an error count or a zero capacity writes nothing.
+    /// </summary>
+    private static void GuestText((uint Message, nint WParam, nint LParam) native, uint pointer, nint count, Win16NativeBuffers buffer) {
+        if (native.Message is 0x00d or 0x189 && (int)count >= 0 && (native.Message == 0x189 || native.WParam != 0))
+            buffer.Write(pointer, Win16NativeBuffers.Ansi.GetBytes(Marshal.PtrToStringUni(native.LParam, (int)count) + "\0"));
     }
 
     private nint NativeMessage(uint pointer, Win16NativeBuffers buffer) {

@@ -8,13 +8,13 @@ namespace ChipShift64.Tests;
 
 public sealed class NeProgramLoaderTests
 {
-    // Code: far calls at 0 and 5 (pointer sites 1 and 6), mov ax at 10 (site 11), retf at 13.
+    // Code: far calls at 0 and 5 (pointer sites 1 and 6), mov ax at 10 (site 11), mov bx at 13 (site 14), retf at 16.
     private static byte[] Image(string secondImport = "GLOBALLOCK")
     {
         var b = new NeImageBuilder { StartSegment = 1, AutoDataSegment = 2 };
-        var code = b.Code(NeImageBuilder.Assemble(a => { a.call(0, 0); a.call(0, 0); a.mov(Iced.Intel.AssemblerRegisters.ax, 0); a.retf(); }));
+        var code = b.Code(NeImageBuilder.Assemble(a => { a.call(0, 0); a.call(0, 0); a.mov(Iced.Intel.AssemblerRegisters.ax, 0); a.mov(Iced.Intel.AssemblerRegisters.bx, 0); a.retf(); }));
         var data = b.Data(Encoding.ASCII.GetBytes("hello\0"), 0x100);
-        b.ImportOrdinal(code, [1], "KERNEL", 15).ImportName(code, [6], "KERNEL", secondImport)
+        b.ImportOrdinal(code, [1], "KERNEL", 15).ImportName(code, [6], "KERNEL", secondImport).ImportOrdinal(code, [14], "KERNEL", 178, type: 5)
             .Internal(code, [11], data, 0, type: 2)
             .Resource(NeImageBuilder.RtString, 7, NeImageBuilder.StringTable("Hi"))
             .Resource(NeImageBuilder.RtMenu, "MAIN", NeImageBuilder.Menu(new NeImageBuilder.MenuItem("&Go", 100)));
@@ -31,8 +31,10 @@ public sealed class NeProgramLoaderTests
         Assert.Equal("hello", Win16TaskKernelServices.ReadString(memory, (uint)state.DS << 16));
         Assert.True(program.Image.Report.FullyRelocated);
         Assert.Equal(new Win16MemoryStatistics("Native", program.Image.Report.AllocatedBytes, 2, 0), program.StorageStatistics);
-        byte[] code = memory.ReadBytes(0x1000, 0, 14);
+        byte[] code = memory.ReadBytes(0x1000, 0, 16);
         Assert.Equal(0x1008, BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(11)));
+        // The constant export __WINFLAGS is bound from its export contract into the offset site.
+        Assert.Equal(1043, BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(14)));
         // Both imports point at the dispatcher's GlobalAlloc and GlobalLock, which serve them.
         var alloc = new Win16CodeAddress(BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(3)), BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(1)));
         var lockAt = new Win16CodeAddress(BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(8)), BinaryPrimitives.ReadUInt16LittleEndian(code.AsSpan(6)));

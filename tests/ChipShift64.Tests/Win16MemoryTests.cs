@@ -98,6 +98,8 @@ public sealed class Win16MemoryTests
         Assert.True(globals.Free(handle));
         Assert.False(memory.TryGetSegment(locked.DX, out _));
         Assert.True(globals.Lock(handle).IsNull);
+        // Freed handles are issued again, so a long run of allocations and frees never runs out.
+        for (int i = 0; i < 0x4000; i++) Assert.True(globals.Free(globals.Allocate(0)));
     }
 
     [Fact]
