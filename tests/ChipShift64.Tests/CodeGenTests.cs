@@ -63,6 +63,8 @@ public sealed class CodeGenTests
         body.AddRange([Op("MOV", R(X86Register.AX), I(0x7FFF)), Op("ADD", R(X86Register.AX), I(1))]); Taken("JO", BranchCondition.Overflow);
         body.AddRange([Op("MOV", R(X86Register.CX), I(3)), Op("LABEL", L("top")), Op("INC", R(X86Register.DX)), J("LOOP", BranchCondition.Loop, "top")]);
         Taken("JCXZ", BranchCondition.CounterZero);
+        // A high byte register and a 32-bit register each reach their own state fields.
+        body.AddRange([Op("MOV", R(X86Register.BH), I(2)), Op("ADD", new IrOperand("Register", "EDX", RegisterWidth.Dword, null, X86Register.EDX), I(0x20000))]);
         body.AddRange([Op("STC"), Op("RETF")]);
         var main = new IrFunction("Main", body, Arguments: [], EntryDistance: CallDistance.Far) { ExplicitFrame = true };
 
@@ -77,7 +79,7 @@ public sealed class CodeGenTests
 
         Assert.Equal(12, memory.ReadWord(Data, 0x104));
         Assert.Equal(24, memory.ReadWord(Data, 0x106));
-        Assert.Equal((0x8000, 0, 3, 0x100), (state.AX, state.CX, state.DX, state.BX));
+        Assert.Equal((0x8000, 0, 0x20003u, 0x200), (state.AX, state.CX, state.EDX, state.BX));
         Assert.Equal(0x1000, state.SP);
         Assert.Equal(1, state.Flags & 1);
     }
