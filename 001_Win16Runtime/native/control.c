@@ -165,13 +165,13 @@ void __win16_dispatch_fault(Task *task, MachineState *state) { (void)state; Fail
 void __win16_call_service(Task *task, MachineState *state, u32 service) { (void)state; (void)service; Fail(task, ExitCompatibility); }
 
 /* Win16InstructionServices.String; operations are numbered LODSB, LODSW, MOVSB, MOVSW, STOSB,
-   SCASB, CMPSB, CMPSW and prefixes None, Rep, Repe, Repne. */
+   STOSW, SCASB, CMPSB, CMPSW and prefixes None, Rep, Repe, Repne. */
 void __win16_string(Task *task, MachineState *state, u32 operation, u32 prefix)
 {
-    enum { Lodsb, Lodsw, Movsb, Movsw, Stosb, Scasb, Cmpsb, Cmpsw };
+    enum { Lodsb, Lodsw, Movsb, Movsw, Stosb, Stosw, Scasb, Cmpsb, Cmpsw };
     if (operation > Cmpsw || prefix > 3) Fail(task, ExitCompatibility);
     int repeat = prefix != 0;
-    int width = operation == Lodsw || operation == Movsw || operation == Cmpsw ? 2 : 1;
+    int width = operation == Lodsw || operation == Movsw || operation == Stosw || operation == Cmpsw ? 2 : 1;
     while (!repeat || state->CX)
     {
         int stride = (state->Flags & 0x400) ? -width : width;
@@ -182,6 +182,7 @@ void __win16_string(Task *task, MachineState *state, u32 operation, u32 prefix)
         case Movsb: __win16_write_byte(task, state->ES, state->DI, __win16_read_byte(task, state->DS, state->SI)); break;
         case Movsw: WriteWord(task, state->ES, state->DI, ReadWord(task, state->DS, state->SI)); break;
         case Stosb: __win16_write_byte(task, state->ES, state->DI, state->AX); break;
+        case Stosw: WriteWord(task, state->ES, state->DI, state->AX); break;
         default:
         {
             u32 left = operation != Scasb

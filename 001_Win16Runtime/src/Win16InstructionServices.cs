@@ -17,7 +17,7 @@ public static class Win16InstructionServices
         RepeatPrefix prefix)
     {
         const ushort lodsb = 0, lodsw = 1, movsb = 2, movsw = 3, stosb = 4,
-            scasb = 5, cmpsb = 6, cmpsw = 7;
+            stosw = 5, scasb = 6, cmpsb = 7, cmpsw = 8;
         const ushort flagZero = 0x0040, flagDirection = 0x0400;
         if (operation > cmpsw || !Enum.IsDefined(prefix))
         {
@@ -25,7 +25,7 @@ public static class Win16InstructionServices
                 "Unknown string helper operation/prefix.");
         }
         bool repeat = prefix != RepeatPrefix.None;
-        int width = operation is lodsw or movsw or cmpsw ? 2 : 1;
+        int width = operation is lodsw or movsw or stosw or cmpsw ? 2 : 1;
         // Without a prefix the body runs exactly once. With a prefix and CX already 0, it does
         // nothing.
         while (!repeat || state.CX != 0)
@@ -51,6 +51,9 @@ public static class Win16InstructionServices
                     break;
                 case stosb:
                     memory.WriteByte(state.ES, state.DI, (byte)state.AX);
+                    break;
+                case stosw:
+                    memory.WriteWord(state.ES, state.DI, state.AX);
                     break;
                 case scasb:
                 case cmpsb:

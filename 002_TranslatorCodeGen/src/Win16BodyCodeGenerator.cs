@@ -80,7 +80,7 @@ public sealed class Win16BodyCodeGenerator
                 or "PUSH" or "IMUL" or "CALL")&&!instruction.Operands.Any(o=>o.Kind=="Register"))
                 Fail("memory operand width is ambiguous; specify word explicitly");
             if(instruction.Prefix!=RepeatPrefix.None&&instruction.Operation is not("LODSB" or "LODSW" or "MOVSB" or "MOVSW"
-                or "STOSB" or "CMPSB" or "CMPSW" or "SCASB"))
+                or "STOSB" or "STOSW" or "CMPSB" or "CMPSW" or "SCASB"))
                 Fail($"prefix {instruction.Prefix} requires a supported string instruction");
             switch(instruction.Operation.ToUpperInvariant())
             {
@@ -112,11 +112,11 @@ public sealed class Win16BodyCodeGenerator
                     // Edits only bit 0x400 of the emulated flags, and the host DF is never set.
                     Require(0);LoadFlags();Emit(0x41,0x81,instruction.Operation=="CLD"?(byte)0xE3:(byte)0xCB);
                     Int(instruction.Operation=="CLD"?-1025:1024);StoreFlags();break;
-                case "LODSB" or "LODSW" or "MOVSB" or "MOVSW" or "STOSB" or "SCASB" or "CMPSB" or "CMPSW":
+                case "LODSB" or "LODSW" or "MOVSB" or "MOVSW" or "STOSB" or "STOSW" or "SCASB" or "CMPSB" or "CMPSW":
                     Require(0);EmitContext();Emit(0x41,0xB8);
                     // The helper numbers operations by their position in this array, so the
                     // array's order is part of the contract. R9D carries the repeat prefix value.
-                    Int(Array.IndexOf(new[]{"LODSB","LODSW","MOVSB","MOVSW","STOSB","SCASB","CMPSB","CMPSW"},instruction.Operation));
+                    Int(Array.IndexOf(new[]{"LODSB","LODSW","MOVSB","MOVSW","STOSB","STOSW","SCASB","CMPSB","CMPSW"},instruction.Operation));
                     Emit(0x41,0xB9);Int((int)instruction.Prefix);Call("__win16_string");break;
                 case "FLOW":
                     Require(1);

@@ -268,7 +268,7 @@ public sealed class NeBinaryIrBuilder
                         // The pointer cell is located from the displacement alone, in a segment
                         // picked by the memory segment register.
                         var pointer = new NeBinaryAddress(
-                            ins.MemorySegment == Register.GS ? segment.Index : executable.NeHeader.AutoDataSegment,
+                            ins.MemorySegment == Register.CS ? segment.Index : executable.NeHeader.AutoDataSegment,
                             (ushort)ins.MemoryDisplacement64);
                         var relocation = executable.Relocations.SingleOrDefault(r =>
                                 r.SourceSegmentIndex == pointer.SegmentIndex && r.SourceOffsets.Contains(pointer.Offset));
@@ -326,7 +326,7 @@ public sealed class NeBinaryIrBuilder
                         d.Kind == "IndirectTailTransfer")?.Target;
                     if (tailTarget is { } directTarget)
                     {
-                        var pointerSegment = ins.MemorySegment == Register.GS
+                        var pointerSegment = ins.MemorySegment == Register.CS
                             ? segment.Index : executable.NeHeader.AutoDataSegment;
                         var relocation = executable.Relocations.SingleOrDefault(r =>
                             r.SourceSegmentIndex == pointerSegment &&
@@ -593,5 +593,5 @@ public sealed class NeBinaryIrBuilder
     /// operation is rejected.
     /// </summary>
     private static readonly HashSet<string> _strings = new(StringComparer.Ordinal)
-    { "MOVSB", "MOVSW", "LODSB", "LODSW", "STOSB", "SCASB", "CMPSB", "CMPSW" };
+    { "MOVSB", "MOVSW", "LODSB", "LODSW", "STOSB", "STOSW", "SCASB", "CMPSB", "CMPSW" };
 }

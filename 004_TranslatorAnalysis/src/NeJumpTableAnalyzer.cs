@@ -63,8 +63,9 @@ public static class NeJumpTableAnalyzer
             foreach (var ins in ordered)
             {
                 var d = Decode(ins);
-                // The only branch allowed into the protected run is the JBE aimed at the SHL.
-                if (d.Op0Kind == OpKind.NearBranch16 && protectedOffsets.Contains(d.NearBranch16) &&
+                // The only branch allowed into the protected run is the JBE aimed at the SHL. A near
+                // branch in another segment cannot reach it.
+                if (ins.Address.SegmentIndex == site.SegmentIndex && d.Op0Kind == OpKind.NearBranch16 && protectedOffsets.Contains(d.NearBranch16) &&
                     (ins.Address != ordered[idx - 4].Address || d.Mnemonic != Mnemonic.Jbe)) return Unproven("Alternate incoming edge bypasses the verified index guard.");
             }
             // A fixup inside the sequence could change the bound or the displacement at load time.
@@ -75,7 +76,7 @@ public static class NeJumpTableAnalyzer
             var segment = executable.Segments[site.SegmentIndex - 1];
             // With CMP AX,7 there are 8 slots, so 16 bytes from start must lie within the file.
             if (start + (maximum + 1) * 2 > segment.FileLength) return Unproven("Table exceeds file-backed segment bytes.");
-            if (instructions.Any(i => i.Address.Offset < start + (maximum + 1) * 2 && i.Address.Offset + i.Size > start))
+            if (instructions.Any(i => i.Address.SegmentIndex == site.SegmentIndex && i.Address.Offset < start + (maximum + 1) * 2 && i.Address.Offset + i.Size > start))
                 return Unproven("Table overlaps reachable instructions; code/data ownership is ambiguous.");
             var entries = new List<NeJumpTableEntry>();
             for (int i = 0; i <= maximum; i++)
@@ -86,7 +87,7 @@ public static class NeJumpTableAnalyzer
                 bool relocated = executable.Relocations.Any(r => r.SourceSegmentIndex == site.SegmentIndex && r.SourceOffsets.Any(s => s < offset + 2 && s + (r.RawAddressType == 3 ? 4 : 2) > offset));
                 // A target may start an instruction but not fall inside one or inside the table.
                 bool valid = !relocated && target < segment.FileLength && (target < start || target >= start + (maximum + 1) * 2) &&
-                    !instructions.Any(ins => target > ins.Address.Offset && target < ins.Address.Offset + ins.Size);
+                    !instructions.Any(ins => ins.Address.SegmentIndex == site.SegmentIndex && target > ins.Address.Offset && target < ins.Address.Offset + ins.Size);
                 if (valid)
                 {
                     var reader = new ByteArrayCodeReader(image, segment.FileOffset + target, segment.FileLength - target);

@@ -21,7 +21,7 @@ public sealed partial class FlagSemanticsNormalizationPass
             _=>op switch
             {
                 "ADC" or "SBB" or "RCL" or "RCR" or "CMC"=>[CpuFlag.Carry],
-                "MOVSB" or "MOVSW" or "LODSB" or "LODSW" or "STOSB" or "SCASB" or "CMPSB" or "CMPSW"=>[CpuFlag.Direction],
+                "MOVSB" or "MOVSW" or "LODSB" or "LODSW" or "STOSB" or "STOSW" or "SCASB" or "CMPSB" or "CMPSW"=>[CpuFlag.Direction],
                 _=>[]
             }
         };

@@ -14,7 +14,7 @@ public sealed class NeAnalysisTests
     /// decode. Segment 2: a far procedure. Segment 3: the automatic data segment; segment 4 the data
     /// segment the near procedure selects.
     /// </summary>
-    private static byte[] Program(out ushort farCallSite, out ushort importSite, out ushort badEntry)
+    private static byte[] Program(out ushort farCallSite, out ushort importSite, out ushort badEntry, Func<int, byte[]>? second = null)
     {
         ushort far = 0, import = 0;
         var code = NeImageBuilder.Assemble(a =>
@@ -45,7 +45,7 @@ public sealed class NeAnalysisTests
         BitConverter.GetBytes((ushort)(fallbackOffset + 2)).CopyTo(segment, 0x62);
         var builder = new NeImageBuilder();
         int one = builder.Code(segment);
-        int two = builder.Code(NeImageBuilder.Assemble(a => a.retf()));
+        int two = builder.Code(second?.Invoke(fallbackOffset) ?? NeImageBuilder.Assemble(a => a.retf()));
         int data = builder.Data(new byte[0x20]);
         int other = builder.Data(new byte[0x20]);
         // The near procedure loads DS from a selector relocation to segment 4 (MOV AX, seg; MOV DS, AX).
@@ -80,6 +80,20 @@ public sealed class NeAnalysisTests
         Assert.Contains(discovery.Roots, r => r.Address == new NeBinaryAddress(1, 0) && r.StartupReachability == "ReachedByResolvedStartupControlFlow");
         Assert.Contains(discovery.Graph.Diagnostics, d => d.Code == "InvalidInstruction" && d.Address == new NeBinaryAddress(1, badEntry));
         Assert.DoesNotContain(discovery.Instructions, i => i.Original.Address == new NeBinaryAddress(1, badEntry));
+
+        // Over the whole program's inventory, segment 2's code at the same offsets neither owns the
+        // table, nor holds its targets, nor branches past the guard: a JNE to the SHL's offset, a
+        // MOV spanning both targets, a RETF at 0x60.
+        image = Program(out _, out _, out _, fallback =>
+        {
+            var bytes = Enumerable.Repeat((byte)0x90, 0x61).ToArray();
+            (bytes[0], bytes[1], bytes[fallback], bytes[0x60]) = (0x75, (byte)(fallback - 8 - 2), 0xB8, 0xCB);
+            return bytes;
+        });
+        discovery = NeWholeProgramDiscoveryBuilder.Build(image);
+        var inventory = discovery.Instructions.Select(i => i.Original).ToArray();
+        Assert.Contains(inventory, i => i.Address == new NeBinaryAddress(2, 0x60));
+        Assert.True(NeJumpTableAnalyzer.Analyze(image, new NeExecutableReader().Read(image), inventory, table.Site).Resolved);
     }
 
     [Fact]

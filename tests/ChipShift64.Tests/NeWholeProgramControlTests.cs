@@ -55,6 +55,7 @@ public sealed class NeWholeProgramControlTests
                 a.push(0x40); a.push(0); a.push(0x100); Far(2); // GlobalAlloc(GMEM_FIXED | GMEM_ZEROINIT, 0x100)
                 a.mov(__word_ptr[GlobalHandle], ax); a.push(ax); Far(3); // GlobalLock
                 a.mov(es, dx); a.mov(bx, ax); a.mov(__word_ptr.es[bx], 0x1234); a.mov(__word_ptr[GlobalSelector], dx);
+                a.mov(di, 2); a.mov(cx, 2); a.mov(ax, 0x4321); a.rep.stosw(); // fills words 1 and 2 of the block
                 a.push(0); a.push(0x20); Far(4); // LocalAlloc(LMEM_FIXED, 0x20)
                 a.mov(__word_ptr[LocalHandle], ax); a.mov(bx, ax); a.mov(__word_ptr[bx], 0x5678);
                 a.push(ds); a.push(FileName); a.push(ds); a.push(OfStruct); a.push(0); Far(5); // OpenFile(name, &of, OF_READ)
@@ -154,7 +155,7 @@ public sealed class NeWholeProgramControlTests
             var memory = control.Memory;
             var ds = control.InitialState.DS;
             ushort Word(ushort offset) => memory.ReadWord(ds, offset);
-            Assert.Equal(0x1234, memory.ReadWord(Word(GlobalSelector), 0));
+            Assert.Equal(new byte[] { 0x34, 0x12, 0x21, 0x43, 0x21, 0x43, 0 }, memory.ReadBytes(Word(GlobalSelector), 0, 7));
             Assert.Equal(0x5678, memory.ReadWord(ds, Word(LocalHandle)));
             Assert.Equal("ABCD", System.Text.Encoding.ASCII.GetString(memory.ReadBytes(ds, Buffer, 4)));
             Assert.Equal(4, Word(BytesRead));
@@ -182,13 +183,37 @@ public sealed class NeWholeProgramControlTests
     public void NativeProgramInvokesOneCompiledProcedure()
     {
         var ne = new NeImageBuilder { AutoDataSegment = 2 };
-        ne.Code(Assemble(a => { a.push(bp); a.mov(bp, sp); a.mov(ax, __word_ptr[bp + 6]); a.sub(ax, __word_ptr[bp + 8]); a.pop(bp); a.retf(4); }).Bytes);
+        // DIFF at 0; CALLER calls DIFF(3, 10) and TAIL jumps to DIFF through a far pointer cell in
+        // their own code segment.
+        Label caller = default, tail = default, cell = default;
+        (byte[] Bytes, Func<Label, ushort> At) code = default;
+        for (ushort pass = 0, at = 0; pass < 2; pass++, at = code.At(cell))
+            code = Assemble(a =>
+            {
+                a.push(bp); a.mov(bp, sp); a.mov(ax, __word_ptr[bp + 6]); a.sub(ax, __word_ptr[bp + 8]); a.pop(bp); a.retf(4);
+                caller = a.CreateLabel(); a.Label(ref caller); a.push(3); a.push(10); a.call(__dword_ptr.cs[at]); a.retf();
+                tail = a.CreateLabel(); a.Label(ref tail); a.jmp(__dword_ptr.cs[at]);
+                cell = a.CreateLabel(); a.Label(ref cell); a.db(0, 0, 0, 0);
+            });
+        ne.Code(code.Bytes);
         ne.Data(new byte[16]);
         ne.Export(1, 0, "DIFF");
-        using var program = NeNativeProgram.Create(ne.Build(), "DIFF");
+        ne.Export(1, code.At(caller), "CALLER");
+        ne.Export(1, code.At(tail), "TAIL");
+        ne.Internal(1, [code.At(cell)], 1, 0);
+        var image = ne.Build();
+        using var program = NeNativeProgram.Create(image, "DIFF");
         var state = program.CreateState();
         var stack = state.SP;
         program.Invoke(ref state, [10, 3]);
+        Assert.Equal((7, stack), (state.AX, state.SP));
+        using var through = NeNativeProgram.Create(image, "CALLER");
+        state = through.CreateState();
+        through.Invoke(ref state, []);
+        Assert.Equal((7, stack), (state.AX, state.SP));
+        using var jump = NeNativeProgram.Create(image, "TAIL");
+        state = jump.CreateState();
+        jump.Invoke(ref state, [10, 3]);
         Assert.Equal((7, stack), (state.AX, state.SP));
     }
 }
