@@ -138,9 +138,10 @@ public sealed class NeExecutableReader
             var starts = new[] { _h.SegmentTableOffset, _h.ResourceTableOffset, _h.ResidentNameTableOffset,
                 _h.ModuleReferenceTableOffset, _h.ImportedNameTableOffset, _h.EntryTableOffset };
             // Resource and resident name tables may share a start; Resources treats that case as
-            // empty.
+            // empty. An empty segment or module reference table may share the next table's start.
+            var empty = new[] { _h.SegmentCount == 0, false, false, _h.ModuleReferenceCount == 0, false, false };
             for (var a = 0; a < starts.Length; a++) for (var b = a + 1; b < starts.Length; b++)
-                    if (starts[a] != 0 && starts[a] == starts[b] && (a != 1 || b != 2))
+                    if (starts[a] != 0 && starts[a] == starts[b] && !empty[a] && !empty[b] && (a != 1 || b != 2))
                         throw Error(Relative(starts[a]), "Overlapping table starts");
             var segmentOffset = Relative(_h.SegmentTableOffset);
             if (_h.SegmentCount > 0) Table(segmentOffset, _h.SegmentCount * 8L, "segment table");

@@ -54,6 +54,10 @@ public sealed class NeExecutableReaderTests
         Assert.Equal([("TEST", (ushort)0), ("ENTRY", 1)], exe.ResidentNames.Select(n => (n.Name, n.Ordinal)));
         Assert.Equal([("Test image", (ushort)0), ("HELPER", 2)], exe.NonResidentNames.Select(n => (n.Name, n.Ordinal)));
         Assert.Equal(["KERNEL", "USER"], exe.ModuleReferences.Select(m => m.Name));
+        // With no module references, the empty table starts where the imported names do.
+        var plain = new NeImageBuilder { StartSegment = 1 };
+        plain.Code([0xCB]);
+        Assert.Empty(new NeExecutableReader().Read(plain.Build()).ModuleReferences);
 
         Assert.Equal([
             (NeRelocationTargetKind.ImportOrdinal, "KERNEL.#91", (int?)null, (ushort?)null, "1,16", 4),

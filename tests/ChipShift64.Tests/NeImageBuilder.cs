@@ -234,9 +234,7 @@ internal sealed class NeImageBuilder
         w.Write(StartOffset); w.Write(StartSegment); w.Write((ushort)0); w.Write(AutoDataSegment);
         w.Write((ushort)_segments.Count); w.Write((ushort)_modules.Count); w.Write((ushort)nonResidentLength);
         w.Write((ushort)segmentTable); w.Write((ushort)resourceTable); w.Write((ushort)residentTable);
-        // With no module references the table has no start of its own (0), so it does not share
-        // the imported-name table's start.
-        w.Write((ushort)(_modules.Count > 0 ? moduleTable : 0)); w.Write((ushort)importTable); w.Write(nonResidentTable);
+        w.Write((ushort)moduleTable); w.Write((ushort)importTable); w.Write(nonResidentTable);
         w.Write((ushort)_entries.Count(e => e.Movable)); w.Write((ushort)Shift); w.Write((ushort)_resources.Count);
         w.Write(TargetOs); w.Write((byte)0); w.Write(0); w.Write((ushort)0); w.Write((ushort)0x030A);
         return file.ToArray();
