@@ -30,22 +30,25 @@ public sealed class ControlFlowNormalizationPass : IIrPass
         // A block takes its label's name when it starts at a LABEL, otherwise its start index,
         // e.g. block_7.
         var vals=starts.ToArray(); var blocks=new List<BasicBlock>(); var names=new Dictionary<int,string>(); foreach(var s in vals)names[s]=i[s].Operation=="LABEL"?i[s].Operands[0].Text:$"block_{s}";
+        // A start holding only labels takes the name of the block after it, so edges into it land there.
+        for(int n=vals.Length-2;n>=0;n--)if(i.Skip(vals[n]).Take(vals[n+1]-vals[n]).All(x=>x.Operation=="LABEL"))names[vals[n]]=names[vals[n+1]];
+        string Target(string label)=>labels.TryGetValue(label,out var x)&&names.TryGetValue(x,out var t)?t:label;
         for(int n=0;n<vals.Length;n++)
         {
             // A block runs to the next start, with LABEL entries dropped. A start holding only
-            // labels yields no block.
+            // labels yields no block; its name is the next block's.
             int s=vals[n], e=n+1<vals.Length?vals[n+1]:i.Count; var body=i.Skip(s).Take(e-s).Where(x=>x.Operation!="LABEL").ToArray(); if(body.Length==0)continue;
             string name=names[s]; var last=body[^1]; var edges=new List<ControlFlowEdge>();
-            if(last.Operation=="DISPATCH")edges.AddRange(last.IndirectTransfer!.Targets.Select(t=>new ControlFlowEdge(name,t.Label!,"indirect")));
+            if(last.Operation=="DISPATCH")edges.AddRange(last.IndirectTransfer!.Targets.Select(t=>new ControlFlowEdge(name,Target(t.Label!),"indirect")));
             else if(last.Operation is "TAIL" or "DYNAMICJMP" or "FLOW")
             {
             }
-            else if(last.Operation=="JMP"&&last.Operands.Count>0)edges.Add(new ControlFlowEdge(name,last.Operands[0].Text,"unconditional"));
+            else if(last.Operation=="JMP"&&last.Operands.Count>0)edges.Add(new ControlFlowEdge(name,Target(last.Operands[0].Text),"unconditional"));
             else if((last.Condition!=BranchCondition.None || _conditional.Contains(last.Operation)) && last.Operands.Count>0)
             {
                 // The false edge goes to the next block in start order, so the function's last
                 // block gets only the true edge.
-                edges.Add(new ControlFlowEdge(name,last.Operands[0].Text,"true")); if(n+1<vals.Length)edges.Add(new ControlFlowEdge(name,names[vals[n+1]],"false"));
+                edges.Add(new ControlFlowEdge(name,Target(last.Operands[0].Text),"true")); if(n+1<vals.Length)edges.Add(new ControlFlowEdge(name,names[vals[n+1]],"false"));
             }
             else if(last.Operation is not ("RET" or "RETF" or "RETN" or "FAULT") && n+1<vals.Length)edges.Add(new ControlFlowEdge(name,names[vals[n+1]],"fallthrough"));
             blocks.Add(new BasicBlock(name,body,edges));

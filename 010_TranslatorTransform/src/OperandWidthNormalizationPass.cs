@@ -12,7 +12,7 @@ public sealed class OperandWidthNormalizationPass : IIrPass
             if(!_needsWidth.Contains(i.Operation))continue;
             if(i.Operands.Any(o=>o.Kind=="Memory"&&!o.Width.HasValue))
             {
-                if(!i.Operands.Any(o=>o.Kind=="Memory"))d.Add(new TranslationDiagnostic("AmbiguousOperandWidth",Name,"Memory operand width cannot be inferred.",i.Source,i.OriginalText));
+                if(!i.Operands.Any(o=>o.Width.HasValue))d.Add(new TranslationDiagnostic("AmbiguousOperandWidth",Name,"Memory operand width cannot be inferred.",i.Source,i.OriginalText));
             }
         }
         // If any diagnostic was reported, the input module is returned untouched and no widths are

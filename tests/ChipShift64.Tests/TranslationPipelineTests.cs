@@ -28,6 +28,11 @@ public sealed class TranslationPipelineTests
         Assert.DoesNotContain(CpuFlag.Carry, f.Instructions[3].Semantics!.FlagsWritten);
         Assert.Equal(["block_0:L1:true", "block_0:block_3:false", "block_3:L1:fallthrough"],
             f.BasicBlocks!.SelectMany(b => b.Successors).Select(e => $"{e.From}:{e.To}:{e.Kind}"));
+        // Two adjacent target labels: the label-only start gives no block, and its edges reach the next.
+        (module, _) = Pipeline().Run(Module(J("JE", BranchCondition.Equal, "L1"), Op("INC", R(X86Register.AX)), Op("LABEL", L("L1")),
+            Op("LABEL", L("L2")), Op("INC", R(X86Register.AX)), Op("JMP", L("L2"))));
+        Assert.Equal(["block_0:L2:true", "block_0:block_1:false", "block_1:L2:fallthrough", "L2:L2:unconditional"],
+            module.Functions[0].BasicBlocks!.SelectMany(b => b.Successors).Select(e => $"{e.From}:{e.To}:{e.Kind}"));
     }
 
     [Fact]
@@ -39,5 +44,9 @@ public sealed class TranslationPipelineTests
         Assert.Null(module.Functions[0].BasicBlocks);
         var (_, unsupported) = Pipeline().Run(Module(Op("HLT")));
         Assert.Equal("UnsupportedOperation", Assert.Single(unsupported).Code);
+        // A memory operand with no width, beside an immediate with none, is ambiguous.
+        var untyped = M(X86Register.BX) with { Width = null, Memory = M(X86Register.BX).Memory! with { Width = null } };
+        var (_, ambiguous) = Pipeline().Run(Module(Op("MOV", untyped, I(5))));
+        Assert.Equal("AmbiguousOperandWidth", Assert.Single(ambiguous).Code);
     }
 }
