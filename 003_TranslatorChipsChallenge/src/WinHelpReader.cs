@@ -496,7 +496,7 @@ static class WinHelpReader
                     break;
                 case 0x89: if (!inLink) throw Invalid("hotspot end without link"); result.Append("</A>"); inLink = false; break;
                 case 0x8b: result.Append("&#160;"); break; // non-breaking blank
-                case 0x8c: break;
+                case 0x8c: result.Append("&#8209;"); break; // non-breaking hyphen
                 case 0xe0 or 0xe1:
                     var target = properties.Int();
                     if (inLink || !topics.Contains(target)) throw Invalid("invalid topic link target");

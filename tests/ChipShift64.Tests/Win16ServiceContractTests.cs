@@ -187,6 +187,48 @@ public sealed class Win16ServiceContractTests
         }
     }
 
+    /// <summary>A native window whose SendMessageW answers text requests into the buffer it is given.</summary>
+    private sealed class TextWindow : IWin16GuiBackend
+    {
+        public string? Spec;
+        public nint Call(string module, string function, ReadOnlySpan<nint> arguments)
+        {
+            var a = arguments.ToArray();
+            void Put(string text) { var chars = (text + "\0").ToCharArray(); System.Runtime.InteropServices.Marshal.Copy(chars, 0, a[function == "GetClassNameW" ? 1 : 3], chars.Length); }
+            switch (function, function == "SendMessageW" ? a[1] : 0)
+            {
+                case ("GetClassNameW", _): Put("ListBox"); return 7;
+                case (_, 0x0D): Put("Title"); return 5;
+                case (_, 0x18A): return 4;
+                case (_, 0x189): Put("Item"); return 4;
+                case (_, 0x18D): Spec = System.Runtime.InteropServices.Marshal.PtrToStringUni(a[3]); return 0;
+            }
+            return 0;
+        }
+    }
+
+    [Fact]
+    public void WindowTextMessagesGoThroughNativeBuffers()
+    {
+        var memory = Memory();
+        var backend = new TextWindow();
+        var handles = new Win16GuiHandles();
+        using var host = new Win16TaskWindowHost(memory, null!, null!, backend, handles, null!, new MachineState { DS = Ds });
+        ushort window = handles.Add(0x1234, Win16GuiHandleKind.Window);
+        uint buffer = (uint)Ds << 16 | 0x200;
+        // WM_GETTEXT, and the list box's LB_GETTEXT (WM_USER+10), copy the native text back into the guest buffer.
+        var state = Frame(memory, W(window), W(0x0D), W(16), P(buffer));
+        Assert.Equal(10, host.Invoke("USER.#111", ref state));
+        Assert.Equal(("Title", 5), (Win16TaskKernelServices.ReadString(memory, buffer), state.AX));
+        state = Frame(memory, W(window), W(0x40A), W(0), P(buffer));
+        host.Invoke("USER.#111", ref state);
+        Assert.Equal(("Item", 4), (Win16TaskKernelServices.ReadString(memory, buffer), state.AX));
+        // LB_DIR (WM_USER+14) hands the file specification over as native text.
+        state = Frame(memory, W(window), W(0x40E), W(0), P(Text(memory, 0x300, "*.DAT")));
+        host.Invoke("USER.#111", ref state);
+        Assert.Equal("*.DAT", backend.Spec);
+    }
+
     [Fact]
     public void GuiPlanForwardsArgumentsInDeclaredOrder()
     {
