@@ -6,7 +6,7 @@ using Xunit;
 namespace ChipShift64.Tests;
 
 /// <summary>
-/// The embedded runtime data (001_Win16Runtime/data) against the services that read it: each call
+/// The embedded runtime data (Win16_Runtime/data) against the services that read it: each call
 /// goes through a service's Invoke on a made stack, so a wrong stack word or cleanup count fails.
 /// </summary>
 public sealed class Win16ServiceContractTests

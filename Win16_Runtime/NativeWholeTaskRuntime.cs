@@ -6,7 +6,7 @@ namespace Win16_Runtime;
 public static partial class NativeWholeTaskRuntime
 {
     /// <summary>
-    /// The payload's bytes, built from 001_Win16Runtime/native by build.py and embedded as the
+    /// The payload's bytes, built from Win16_Runtime/native by build.py and embedded as the
     /// resource Win16.Runtime.NativeWholeTaskRuntime.bin. Each read returns a fresh copy.
     /// </summary>
     public static byte[] Bytes

@@ -5,15 +5,15 @@ Compiles payload.c with Debian's x86_64-w64-mingw32-gcc into one COFF object, la
 and read-only sections out as one position-independent blob, appends one 5-byte rel32 JMP slot
 per NativeWholeTaskRuntime.Imports entry (the PE writer fills each displacement), resolves the
 object's relocations, and writes NativeWholeTaskRuntime.bin. The Exports, TargetFixups and Unwind
-tables in ../src/NativeWholeTaskRuntime.cs are rewritten from the same object.
+tables in ../NativeWholeTaskRuntime.cs are rewritten from the same object.
 
-  python3 001_Win16Runtime/native/build.py          rebuild the payload and the tables
-  python3 001_Win16Runtime/native/build.py --check  fail when the tracked files differ from a rebuild
+  python3 Win16_Runtime/native/build.py          rebuild the payload and the tables
+  python3 Win16_Runtime/native/build.py --check  fail when the tracked files differ from a rebuild
 """
 import os, re, struct, subprocess, sys, tempfile
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-CS = os.path.join(HERE, "..", "src", "NativeWholeTaskRuntime.cs")
+CS = os.path.join(HERE, "..", "NativeWholeTaskRuntime.cs")
 BIN = os.path.join(HERE, "NativeWholeTaskRuntime.bin")
 CC = os.environ.get("CC", "x86_64-w64-mingw32-gcc")
 FLAGS = ["-O2", "-ffreestanding", "-nostdlib", "-fno-ident", "-fno-jump-tables", "-fno-stack-protector",
