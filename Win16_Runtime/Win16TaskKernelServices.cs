@@ -95,20 +95,20 @@ public sealed class Win16TaskKernelServices : IDisposable
             // Returns the previous mode.
             case "KERNEL.#107": result = _errorMode; _errorMode = (ushort)arguments[0]; break;
             case "KERNEL.#131":
-                var selectorOwner = _owned.FirstOrDefault();
-                if (selectorOwner is null)
+                var environment = _owned.FirstOrDefault();
+                if (environment is null)
                 {
                     var selector = _memory.AllocateSelector();
                     if (selector == 0) { result = 0; break; }
                     // Reserving list capacity first means Add cannot fail after the segment is
                     // already mapped. The catch unmaps only if the selector still maps to this
                     // exact segment.
-                    try { _owned.EnsureCapacity(_owned.Count + 1); selectorOwner = _memory.CreateSegment(selector, 8, true, false, stackalloc byte[] { 0, 0, 1, 0, 0, 0, 0, 0 }); _memory.Map(selectorOwner); _owned.Add(selectorOwner); }
-                    catch (OutOfMemoryException) { if (selectorOwner != null) { if (_memory.TryGetSegment(selector, out var entered) && ReferenceEquals(entered, selectorOwner)) _memory.Unmap(selector); selectorOwner.Dispose(); } result = 0; break; }
+                    try { _owned.EnsureCapacity(_owned.Count + 1); environment = _memory.CreateSegment(selector, 8, true, false, stackalloc byte[] { 0, 0, 1, 0, 0, 0, 0, 0 }); _memory.Map(environment); _owned.Add(environment); }
+                    catch (OutOfMemoryException) { if (environment != null) { if (_memory.TryGetSegment(selector, out var entered) && ReferenceEquals(entered, environment)) _memory.Unmap(selector); environment.Dispose(); } result = 0; break; }
                 }
                 // Only one 8-byte segment is ever created; later calls reuse it. Its selector goes
                 // in the high word, so it returns in DX with AX zero.
-                result = ((uint)selectorOwner.Selector) << 16; break;
+                result = ((uint)environment.Selector) << 16; break;
             default: throw new NotSupportedException(identity);
         }
         // DX is written only for 4-byte returns; otherwise it is left untouched.
@@ -215,7 +215,7 @@ public sealed class Win16TaskLifecycle : IDisposable
         // Moves the far return address down one word and stores zero in the word above it. This
         // leaves an extra zero word on the stack under the return address, and SP drops by 2 to
         // match.
-        var returnSp = state.SP; var word = _memory.ReadDword(state.SS, returnSp); _memory.WriteDword(state.SS, (ushort)(returnSp - 2), word); _memory.WriteWord(state.SS, (ushort)(returnSp + 2), 0); state.SP = (ushort)(returnSp - 2);
+        var returnSp = state.SP; var returnAddress = _memory.ReadDword(state.SS, returnSp); _memory.WriteDword(state.SS, (ushort)(returnSp - 2), returnAddress); _memory.WriteWord(state.SS, (ushort)(returnSp + 2), 0); state.SP = (ushort)(returnSp - 2);
         // BX points at the tail text, or at the length byte 0x80 when the tail is empty. ES holds
         // the PSP.
         state.AX = 1; state.CX = heapLimit; state.DX = _show; state.SI = 0; state.DI = dataSelector; state.ES = pspSelector; state.BX = command.Length == 0 ? (ushort)0x80 : (ushort)0x81; _initialized = true;
