@@ -8,26 +8,26 @@ namespace Win16_Runtime;
 public sealed class Win16TaskUserStructures : IDisposable
 {
  public static ISet<string> Implemented { get; } = new HashSet<string>{"USER.#1","USER.#5","USER.#6","USER.#15","USER.#33","USER.#61","USER.#78","USER.#85","USER.#88","USER.#92","USER.#93","USER.#95","USER.#102","USER.#125","USER.#127","USER.#411","USER.#420","USER.#483"};
- SegmentMemory m; IWin16GuiBackend backend; Win16GuiHandles h; ushort inst; bool _disposed;
- public Win16TaskUserStructures(SegmentMemory memory, IWin16GuiBackend backend, Win16GuiHandles handles, ushort instance){m=memory;this.backend=backend;h=handles;inst=instance;}
- nint Call(string name,params nint[] args)=>backend.Call(name == "GetTickCount" ? "KERNEL32" : "USER32",name,args);
+ SegmentMemory _memory; IWin16GuiBackend _backend; Win16GuiHandles _handles; ushort _instance; bool _disposed;
+ public Win16TaskUserStructures(SegmentMemory memory, IWin16GuiBackend backend, Win16GuiHandles handles, ushort instance){_memory=memory;_backend=backend;_handles=handles;_instance=instance;}
+ nint Call(string name,params nint[] args)=>_backend.Call(name == "GetTickCount" ? "KERNEL32" : "USER32",name,args);
  /// <summary>
  /// Ids above 16 bits, or ids not registered under this kind, map to 0. With nullable, 0 passes
  /// through as a null handle.
  /// </summary>
- nint Handle(uint id,Win16GuiHandleKind kind,bool nullable=false){if(id==0&&nullable)return 0;return id<=ushort.MaxValue&&h.TryGet((ushort)id,kind,out var handle)?handle.Native:0;}
+ nint Handle(uint id,Win16GuiHandleKind kind,bool nullable=false){if(id==0&&nullable)return 0;return id<=ushort.MaxValue&&_handles.TryGet((ushort)id,kind,out var handle)?handle.Native:0;}
  /// <summary>
  /// Only identities in Implemented are handled. Arguments are decoded from a copy of the registers
  /// taken on entry.
  /// </summary>
- public ushort Invoke(string identity,ref MachineState state){ObjectDisposedException.ThrowIf(_disposed,this);if(!Implemented.Contains(identity))throw new NotSupportedException(identity);var c=Win16ExportContracts.Get(identity);var saved=state;var args=Enumerable.Range(0,c.Arguments.Count).Select(i=>c.Argument(i,m,saved)).ToArray();uint result=0;
-  using var b=new Win16NativeBuffers(m);
+ public ushort Invoke(string identity,ref MachineState state){ObjectDisposedException.ThrowIf(_disposed,this);if(!Implemented.Contains(identity))throw new NotSupportedException(identity);var c=Win16ExportContracts.Get(identity);var saved=state;var args=Enumerable.Range(0,c.Arguments.Count).Select(i=>c.Argument(i,_memory,saved)).ToArray();uint result=0;
+  using var b=new Win16NativeBuffers(_memory);
   switch(c.Ordinal)
   {
    case 1:{var parent=Handle(args[0],Win16GuiHandleKind.Window,true);if(args[0] is 0 || parent!=0)result=(uint)Call("MessageBoxW",parent,b.String(args[1]),b.String(args[2]),(nint)(ushort)args[3]);break;}
    // Only the task's own instance is accepted. Flag 0 peeks without removing a message, and 1 is
    // returned either way.
-   case 5:if(args[0]==inst){var msg=b.Alloc(48);Call("PeekMessageW",msg,0,0,0,0);result=1;}break;
+   case 5:if(args[0]==_instance){var msg=b.Alloc(48);Call("PeekMessageW",msg,0,0,0,0);result=1;}break;
    case 6:Call("PostQuitMessage",(short)args[0]);break;
    case 15:result=(uint)Call("GetTickCount");break;
    case 33:{
@@ -40,18 +40,18 @@ public sealed class Win16TaskUserStructures : IDisposable
     break;}
    case 78:{
     b.ValidateWrite(args[0],8);
-    var previous=new Win16Marshaller(m).ReadRect(new FarPointer((ushort)args[0],(ushort)(args[0]>>16)));
+    var previous=new Win16Marshaller(_memory).ReadRect(new FarPointer((ushort)args[0],(ushort)(args[0]>>16)));
     var delta=unchecked((short)args[1]);var vertical=unchecked((short)args[2]);
     var segment=(ushort)(args[0]>>16);var offset=(ushort)args[0];
     // Left and top are reduced and right and bottom increased, wrapping at 16 bits: (10,10,20,20)
     // with 2 and 3 gives (8,7,22,23).
-    m.WriteWord(segment,offset,(ushort)(previous.Left-delta));m.WriteWord(segment,(ushort)(offset+2),(ushort)(previous.Top-vertical));
-    m.WriteWord(segment,(ushort)(offset+4),(ushort)(previous.Right+delta));m.WriteWord(segment,(ushort)(offset+6),(ushort)(previous.Bottom+vertical));
+    _memory.WriteWord(segment,offset,(ushort)(previous.Left-delta));_memory.WriteWord(segment,(ushort)(offset+2),(ushort)(previous.Top-vertical));
+    _memory.WriteWord(segment,(ushort)(offset+4),(ushort)(previous.Right+delta));_memory.WriteWord(segment,(ushort)(offset+6),(ushort)(previous.Bottom+vertical));
     break;}
    case 85:{
     b.ValidateWrite(args[3],8);var dc=Handle(args[0],Win16GuiHandleKind.Dc);var length=unchecked((short)args[2]);
     // A negative length means the string is NUL-terminated.
-    string text=length<0?new Win16Marshaller(m).ReadAnsi(new FarPointer((ushort)args[1],(ushort)(args[1]>>16)),65536):Win16NativeBuffers.Ansi.GetString(b.Read(args[1],length));
+    string text=length<0?new Win16Marshaller(_memory).ReadAnsi(new FarPointer((ushort)args[1],(ushort)(args[1]>>16)),65536):Win16NativeBuffers.Ansi.GetString(b.Read(args[1],length));
     var rectangle=b.Rect(args[3]);
     // The rectangle is copied back because DrawTextW can change it, as with DT_CALCRECT.
     if(dc!=0){result=(uint)Call("DrawTextW",dc,b.Wide(text),text.Length,rectangle,(nint)(ushort)args[4]);b.WriteRect(args[3],rectangle);}break;}
@@ -87,15 +87,15 @@ public sealed class Win16TaskUserStructures : IDisposable
       else if(args[0]==23&&args[2]==0)result=(uint)Call("SystemParametersInfoW",23,(nint)(ushort)args[1],0,(nint)(ushort)args[3]);
       else throw new NotSupportedException("Unobserved SystemParametersInfo structure/action.");break;
   }
-  {int? bytes=c.ReturnBytes;if(bytes!=0){state.AX=(ushort)result;if(bytes==4)state.DX=(ushort)(result>>16);}}return c.CleanupBytes;
+  if(c.ReturnBytes!=0){state.AX=(ushort)result;if(c.ReturnBytes==4)state.DX=(ushort)(result>>16);}return c.CleanupBytes;
  }
  int Format(MachineState state,Win16NativeBuffers b,uint destination,uint formatPointer)
  {
-  var format=new Win16Marshaller(m).ReadAnsi(new FarPointer((ushort)formatPointer,(ushort)(formatPointer>>16)),65536);
+  var format=new Win16Marshaller(_memory).ReadAnsi(new FarPointer((ushort)formatPointer,(ushort)(formatPointer>>16)),65536);
   // cursor is the byte offset from SP of the next variable argument; it starts 12 bytes up and
   // each Word advances it by 2.
   int cursor=12;
-  ushort Word(){var value=m.ReadWord(state.SS,(ushort)(state.SP+cursor));cursor+=2;return value;}
+  ushort Word(){var value=_memory.ReadWord(state.SS,(ushort)(state.SP+cursor));cursor+=2;return value;}
   // The low word is read first, so stack words 0x5678 then 0x1234 give 0x12345678.
   uint Dword()=>(uint)Word()|((uint)Word()<<16);
   var output=new StringBuilder();
@@ -113,7 +113,7 @@ public sealed class Win16TaskUserStructures : IDisposable
    string value;char conversion=format[index];
    // %hs pairs a near offset with DS; otherwise the pointer is a far pointer taken from two words.
    // A zero address prints "(null)".
-   if(conversion is 'S' or 's'){uint address=shortArgument?((uint)state.DS<<16)|Word():Dword();value=address==0?"(null)":new Win16Marshaller(m).ReadAnsi(new FarPointer((ushort)address,(ushort)(address>>16)),65536);if(precision>=0&&value.Length>precision)value=value[..precision];}
+   if(conversion is 'S' or 's'){uint address=shortArgument?((uint)state.DS<<16)|Word():Dword();value=address==0?"(null)":new Win16Marshaller(_memory).ReadAnsi(new FarPointer((ushort)address,(ushort)(address>>16)),65536);if(precision>=0&&value.Length>precision)value=value[..precision];}
    else if(conversion is 'C' or 'c')value=Win16NativeBuffers.Ansi.GetString(new byte[]{(byte)Word()});
    else if(conversion is 'X' or 'd' or 'i' or 'u' or 'x')
    {
