@@ -169,12 +169,12 @@ public sealed class Win16TaskWep : IDisposable
                 string caption = String(_utility, 400).Replace("@0", title);
                 byte[] dialog = Resource(_utility, 5, 100) ?? throw new InvalidDataException("Verified utility has no About dialog.");
                 nint icon = 0;
-                var _app = Resource(_application, 14, 256);
+                var groupIcon = Resource(_application, 14, 256);
                 // The group-icon entry stores its first icon's resource id at offset 18, after the
                 // 6-byte header and 12 bytes into the entry. That is why at least 20 bytes are
                 // required.
-                if (_app is not null && _app.Length >= 20 &&
-                    BinaryPrimitives.ReadUInt16LittleEndian(_app.AsSpan(18)) is { } resourceId &&
+                if (groupIcon is not null && groupIcon.Length >= 20 &&
+                    BinaryPrimitives.ReadUInt16LittleEndian(groupIcon.AsSpan(18)) is { } resourceId &&
                     Resource(_application, 3, resourceId) is { } iconImage)
                     icon = Call("CreateIconFromResourceEx", b.Bytes(iconImage), iconImage.Length, 1, 0x00030000, 0, 0, 0);
                 // The delegate lives in a local and is kept alive until the modal call returns.
@@ -292,10 +292,10 @@ public sealed class Win16TaskWep : IDisposable
             Call("PatBlt", dc2, x1 + 1, y2 - 2, x2, y2 - 1, 0x00F00021);
             Call("PatBlt", dc2, x1, y2 - 2, x2, y2, 0x00F00021);
             Call("PatBlt", dc2, x2 - 2, y1, x2, y2, 0x00F00021);
-            void Validate(int l, int tRect, int r, int t)
+            void Validate(int left, int top, int right, int bottom)
             {
-                Win16NativeBuffers.W32(rect, 0, l); Win16NativeBuffers.W32(rect, 4, tRect);
-                Win16NativeBuffers.W32(rect, 8, r); Win16NativeBuffers.W32(rect, 12, t);
+                Win16NativeBuffers.W32(rect, 0, left); Win16NativeBuffers.W32(rect, 4, top);
+                Win16NativeBuffers.W32(rect, 8, right); Win16NativeBuffers.W32(rect, 12, bottom);
                 Call("ValidateRect", window, rect);
             }
             // The painted edges are validated so that the rest of painting does not draw over
