@@ -74,31 +74,31 @@ public sealed class Win16TaskWindowHost(
     private (ushort Message, ushort WParam, uint LParam) ToGuest(nint window, uint message, nuint wParam, nint lParam) {
         // A native message above 0xFFFF throws instead of being truncated into an unrelated guest
         // message.
-        ushort guestMessage = checked((ushort)message); ushort wordW = (ushort)wParam; uint longW = (uint)lParam;
+        ushort guestMessage = checked((ushort)message); ushort guestWParam = (ushort)wParam; uint guestLParam = (uint)lParam;
         switch (message) {
             // The guest lParam carries the control handle in its low word and the notification
             // code in its high word. For example, native wParam 0x03000065 with the control mapped
             // to 0x1234 gives lParam 0x03001234.
-            case 0x111 /*WM_COMMAND*/: longW = Window(lParam) | ((uint)(wParam >> 16) & 0xffff) << 16; break;
+            case 0x111 /*WM_COMMAND*/: guestLParam = Window(lParam) | ((uint)(wParam >> 16) & 0xffff) << 16; break;
             // These seven native messages fold into guest message 25, with the native DC as wParam
             // and the control type in the high word of lParam as message - 306. For example, 309
             // gives type 3.
-            case >= 306 and <= 312 /*controls and menus*/: guestMessage = 25; wordW = _handles.Add((nint)wParam, Win16GuiHandleKind.Dc); longW = Window(lParam) | (message - 306u & 0xffff) << 16; break;
-            case 0x110 /*WM_INITDIALOG*/: wordW = Window((nint)wParam); break;
+            case >= 306 and <= 312 /*controls and menus*/: guestMessage = 25; guestWParam = _handles.Add((nint)wParam, Win16GuiHandleKind.Dc); guestLParam = Window(lParam) | (message - 306u & 0xffff) << 16; break;
+            case 0x110 /*WM_INITDIALOG*/: guestWParam = Window((nint)wParam); break;
             // The menu flags from the high word of wParam go to the low word of lParam, and the
             // menu handle goes to the high word.
-            case 0x11f /*WM_MENUSELECT*/: longW = (ushort)(wParam >> 16) | (uint)_handles.Add(lParam, Win16GuiHandleKind.Menu) << 16; break;
+            case 0x11f /*WM_MENUSELECT*/: guestLParam = (ushort)(wParam >> 16) | (uint)_handles.Add(lParam, Win16GuiHandleKind.Menu) << 16; break;
             // The scroll position from the high word of wParam goes to the low word of lParam, and
             // the scroll bar handle goes to the high word.
-            case 0x114 or 0x115 /*scroll*/: longW = (ushort)(wParam >> 16) | (uint)Window(lParam) << 16; break;
+            case 0x114 or 0x115 /*scroll*/: guestLParam = (ushort)(wParam >> 16) | (uint)Window(lParam) << 16; break;
             // Without a mapper, only the low word of lParam is kept.
-            case 0x3b9 /*MM_MCINOTIFY*/: longW = MultimediaDeviceToGuest?.Invoke(longW) ?? (ushort)longW; break;
-            case 0x006 /*WM_ACTIVATE*/: longW = Window(lParam) | ((uint)(wParam >> 16) & 0xffff) << 16; break;
-            case 0x007 or 0x008 or 0x020 or 0x021 /*focus, cursor or mouse activation*/: wordW = Window((nint)wParam); break;
-            case 0x116 or 0x117 /*WM_INITMENU/WM_INITMENUPOPUP*/: wordW = _handles.Add((nint)wParam, Win16GuiHandleKind.Menu); break;
-            case 0x030 /*WM_SETFONT*/: wordW = _handles.Add((nint)wParam, Win16GuiHandleKind.GdiObject); break;
+            case 0x3b9 /*MM_MCINOTIFY*/: guestLParam = MultimediaDeviceToGuest?.Invoke(guestLParam) ?? (ushort)guestLParam; break;
+            case 0x006 /*WM_ACTIVATE*/: guestLParam = Window(lParam) | ((uint)(wParam >> 16) & 0xffff) << 16; break;
+            case 0x007 or 0x008 or 0x020 or 0x021 /*focus, cursor or mouse activation*/: guestWParam = Window((nint)wParam); break;
+            case 0x116 or 0x117 /*WM_INITMENU/WM_INITMENUPOPUP*/: guestWParam = _handles.Add((nint)wParam, Win16GuiHandleKind.Menu); break;
+            case 0x030 /*WM_SETFONT*/: guestWParam = _handles.Add((nint)wParam, Win16GuiHandleKind.GdiObject); break;
         }
-        return (guestMessage, wordW, longW);
+        return (guestMessage, guestWParam, guestLParam);
     }
 
     private nint Procedure(ClassInfo? selected, nint window, uint message, nuint wParam, nint lParam, bool dialog) {
@@ -116,7 +116,7 @@ public sealed class Win16TaskWindowHost(
                 var id = Window(window); info = new WindowInfo(selected!, id, []); _windows.Add(window, info); created = true;
             }
             selected ??= info.Class;
-            var (guestMessage, wordW, longW) = ToGuest(window, message, wParam, lParam);
+            var (guestMessage, guestWParam, guestLParam) = ToGuest(window, message, wParam, lParam);
             if (message is 0x0001 or 0x0081 /*WM_CREATE/WM_NCCREATE*/) {
                 if (_createFrames.Count == 0) throw new InvalidDataException("Creation callback has no matching guest frame.");
                 var values = _createFrames.Peek();
@@ -132,7 +132,7 @@ public sealed class Win16TaskWindowHost(
                 D(0, values[10]); W(4, values[9]); W(6, values[8]); W(8, values[7]); W(10, values[6]); W(12, values[5]);
                 W(14, values[4]); W(16, values[3]); D(18, values[2]); D(22, values[1]); D(26, values[0]); D(30, 0);
                 Win16TaskKernelServices.WriteBuffer(_memory, target, data);
-                longW = target;
+                guestLParam = target;
             }
             // For these two messages a non-null lParam is read as a native UTF-16 string and
             // handed to the guest as an ANSI copy in the task's local heap. The copy is limited to
@@ -141,7 +141,7 @@ public sealed class Win16TaskWindowHost(
                 var text = Marshal.PtrToStringUni(lParam) ?? ""; var bytes = Win16NativeBuffers.Ansi.GetBytes(text + '\0');
                 if (bytes.Length > 4096) throw new NotSupportedException("Callback string exceeds its bounded reservation.");
                 lease = _task.Local.Allocate((uint)bytes.Length, 64); if (lease == 0) throw new InvalidOperationException("No callback text space.");
-                target = (uint)_instance << 16 | lease; Win16TaskKernelServices.WriteBuffer(_memory, target, bytes); longW = target;
+                target = (uint)_instance << 16 | lease; Win16TaskKernelServices.WriteBuffer(_memory, target, bytes); guestLParam = target;
             }
             // Sizes are 20 for MINMAXINFO, 14 for WINDOWPOS, and 8 or 28 for WM_NCCALCSIZE
             // depending on wParam. The two remaining messages copy their first 8 bytes unchanged.
@@ -168,11 +168,11 @@ public sealed class Win16TaskWindowHost(
                 }
                 else Marshal.Copy(lParam, bytes, 0, 8);
                 Win16TaskKernelServices.WriteBuffer(_memory, target, bytes);
-                longW = target;
+                guestLParam = target;
             }
-            var context = new MessageContext(window, message, wParam, lParam, guestMessage, wordW, longW); _messages.Push(context);
+            var context = new MessageContext(window, message, wParam, lParam, guestMessage, guestWParam, guestLParam); _messages.Push(context);
             uint result;
-            try { var message16 = selected.Procedure; ushort[] entryValues = [(ushort)longW, (ushort)(longW >> 16), wordW, guestMessage, info.Id]; result = Reverse(message16, entryValues, dialog); }
+            try { result = Reverse(selected.Procedure, [(ushort)guestLParam, (ushort)(guestLParam >> 16), guestWParam, guestMessage, info.Id], dialog); }
             finally { _messages.Pop(); }
             // Guest edits are copied back only when the guest did not forward this exact message
             // to DefWindowProc. A forwarded message already acted on the native structure, and
@@ -395,13 +395,13 @@ public sealed class Win16TaskWindowHost(
                 result = (uint)Call("PeekMessageW", msg, Handle(args[1]), (ushort)args[2], (ushort)args[3], (ushort)args[4]);
                 if (result != 0) {
                     var hwnd = Win16NativeBuffers.Ptr(msg, 0);
-                    var values16 = ToGuest(hwnd, Win16NativeBuffers.U32(msg, 8), (nuint)Win16NativeBuffers.Ptr(msg, 16), Win16NativeBuffers.Ptr(msg, 24));
+                    var guest = ToGuest(hwnd, Win16NativeBuffers.U32(msg, 8), (nuint)Win16NativeBuffers.Ptr(msg, 16), Win16NativeBuffers.Ptr(msg, 24));
                     var output = new byte[18];
                     void W(int o, ushort v) => BinaryPrimitives.WriteUInt16LittleEndian(output.AsSpan(o), v);
                     void D(int o, uint v) => BinaryPrimitives.WriteUInt32LittleEndian(output.AsSpan(o), v);
                     // The 18-byte guest MSG is made of window, message, wParam, lParam, time and
                     // the point truncated to two words.
-                    W(0, Window(hwnd)); W(2, values16.Message); W(4, values16.WParam); D(6, values16.LParam); D(10, Win16NativeBuffers.U32(msg, 32));
+                    W(0, Window(hwnd)); W(2, guest.Message); W(4, guest.WParam); D(6, guest.LParam); D(10, Win16NativeBuffers.U32(msg, 32));
                     W(14, (ushort)Win16NativeBuffers.I32(msg, 36)); W(16, (ushort)Win16NativeBuffers.I32(msg, 40));
                     values.Write(args[0], output);
                     var native = new byte[48]; Marshal.Copy(msg, native, 0, 48);
