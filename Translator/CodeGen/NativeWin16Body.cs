@@ -158,7 +158,7 @@ public sealed class NativeWin16Body : IDisposable
         // _size must match the allocated length exactly, because Dispose and the finalizer free
         // with it.
         _size = bytes.Count;
-        _address = ExecutableMemory.Allocate(CollectionsMarshal.AsSpan(bytes).ToArray());
+        _address = ExecutableMemory.Allocate(CollectionsMarshal.AsSpan(bytes));
         try
         {
             foreach (var descriptor in namedEntries)
@@ -222,7 +222,7 @@ public sealed class NativeWin16Body : IDisposable
     static byte[] HelperAdapter(nint callback)
     {
         var bytes = new List<byte>();
-        void SaveXmm(bool load, int reg)
+        void MoveXmm(bool load, int reg)
         {
             bytes.Add(0xF3);
             if (reg >= 8) bytes.Add(0x44);
@@ -235,7 +235,7 @@ public sealed class NativeWin16Body : IDisposable
         if (!OperatingSystem.IsWindows())
         {
             bytes.AddRange([0x57, 0x56, 0x48, 0x81, 0xEC, 0xA8, 0x00, 0x00, 0x00]);
-            for (int reg = 6; reg < 16; reg++) SaveXmm(false, reg);
+            for (int reg = 6; reg < 16; reg++) MoveXmm(false, reg);
             bytes.AddRange([0x48, 0x89, 0xCF, 0x48, 0x89, 0xD6, 0x4C, 0x89, 0xC2, 0x4C, 0x89, 0xC9]);
         }
         bytes.AddRange([0x48, 0xB8]);
@@ -244,7 +244,7 @@ public sealed class NativeWin16Body : IDisposable
         else
         {
             bytes.AddRange([0xFF, 0xD0]);
-            for (int reg = 6; reg < 16; reg++) SaveXmm(true, reg);
+            for (int reg = 6; reg < 16; reg++) MoveXmm(true, reg);
             bytes.AddRange([0x48, 0x81, 0xC4, 0xA8, 0x00, 0x00, 0x00, 0x5E, 0x5F, 0xC3]);
         }
         return bytes.ToArray();
@@ -333,13 +333,13 @@ public sealed class NativeWin16Body : IDisposable
         }
     };
     private static readonly ReadValue _readByte = (context, segment, offset) =>
-        GuardRead(context, () => Get(context).Memory.ReadByte((ushort)segment, (ushort)offset));
+        GuardRead(context, () => Get(context).Memory.ReadByte(segment, offset));
     private static readonly ReadValue _readDword = (context, segment, offset) =>
-        GuardRead(context, () => Get(context).Memory.ReadDword((ushort)segment, (ushort)offset));
+        GuardRead(context, () => Get(context).Memory.ReadDword(segment, offset));
     private static readonly WriteValue _writeByte = (context, segment, offset, value) =>
-        Guard(context, () => Get(context).Memory.WriteByte((ushort)segment, (ushort)offset, (byte)value));
+        Guard(context, () => Get(context).Memory.WriteByte(segment, offset, (byte)value));
     private static readonly WriteValue _writeDword = (context, segment, offset, value) =>
-        Guard(context, () => Get(context).Memory.WriteDword((ushort)segment, (ushort)offset, value));
+        Guard(context, () => Get(context).Memory.WriteDword(segment, offset, value));
     private static readonly OperationHelper _stringOperation = (context, state, value, form) =>
         StateOperation(context, state, (ref MachineState item) =>
             Win16InstructionServices.String(
