@@ -147,12 +147,12 @@ public sealed class Win16BodyCodeGenerator
                     }
                     if(instruction.ControlEffect is NativeControlEffect.NearCall or NativeControlEffect.FarCall)
                     {
-                        if(instruction.BinarySource is {} flowDestination&&instruction.Size is {} flowSize)
+                        if(instruction.BinarySource is {} flowSource&&instruction.Size is {} flowSize)
                         {
                             // This is the address of the next instruction, stored as a word at
                             // state offset 0x10. It wraps at 16 bits, so offset 0xFFFE with size 3
                             // gives 0x0001.
-                            ushort ip=(ushort)(flowDestination.Offset+flowSize);
+                            ushort ip=(ushort)(flowSource.Offset+flowSize);
                             Emit(0x66,0x41,0xC7,0x45,0x10,(byte)ip,(byte)(ip>>8));
                         }
                     }
@@ -164,9 +164,9 @@ public sealed class Win16BodyCodeGenerator
                     Require(1);
                     if(instruction.Operands[0].Kind!="Immediate"||instruction.Operands[0].ImmediateValue is not (>=0 and <=255))
                         Fail("INT requires an original byte vector");
-                    if(instruction.BinarySource is {} intDestination&&instruction.Size is {} intSize)
+                    if(instruction.BinarySource is {} intSource&&instruction.Size is {} intSize)
                     {
-                        ushort interruptIp=(ushort)(intDestination.Offset+intSize);
+                        ushort interruptIp=(ushort)(intSource.Offset+intSize);
                         Emit(0x66,0x41,0xC7,0x45,0x10,(byte)interruptIp,(byte)(interruptIp>>8));
                     }
                     EmitContext();Emit(0x41,0xB8);Int((int)instruction.Operands[0].ImmediateValue!.Value);
@@ -178,9 +178,9 @@ public sealed class Win16BodyCodeGenerator
                     Require(1);Emit(0xE9);Branch(instruction.Operands[0].Text);break;
                 case "CALL":
                     Require(1);
-                    if(input.ExplicitFrame&&instruction.BinarySource is {} returnTable)
+                    if(input.ExplicitFrame&&instruction.BinarySource is {} callSource)
                     {
-                        ushort explicitIp=(ushort)(returnTable.Offset+instruction.Size!.Value);
+                        ushort explicitIp=(ushort)(callSource.Offset+instruction.Size!.Value);
                         Emit(0x66,0x41,0xC7,0x45,0x10,(byte)explicitIp,(byte)(explicitIp>>8));
                     }
                     if(instruction.Operands[0].Kind!="Symbol"||instruction.Operands[0].Text.Contains(':'))
@@ -440,7 +440,7 @@ public sealed class Win16BodyCodeGenerator
     private void Binary(string op)
     {
         Require(2);ValidateBinaryForm();Read(_instruction.Operands[1]);Emit(0x89,0x44,0x24,0x20);Read(_instruction.Operands[0]);Emit(0x8B,0x54,0x24,0x20);RestoreFlags();var width=Width(_instruction.Operands[0]);PrefixWidth(width);
-        byte opcode=op switch{"ADD"=>(byte)1,"ADC"=>(byte)0x11,"SUB"=>(byte)0x29,"SBB"=>(byte)0x19,"CMP"=>(byte)0x39,"AND"=>(byte)0x21,"OR"=>(byte)9,"XOR"=>(byte)0x31,_=>(byte)0x85};
+        byte opcode=op switch{"ADD"=>1,"ADC"=>0x11,"SUB"=>0x29,"SBB"=>0x19,"CMP"=>0x39,"AND"=>0x21,"OR"=>9,"XOR"=>0x31,_=>0x85};
         Emit(width==RegisterWidth.Byte?(byte)(opcode-1):opcode,0xD0);SaveFlags(0x8D5,op is "AND" or "OR" or "XOR" or "TEST");if(op is not("CMP" or "TEST"))Write(_instruction.Operands[0]);
     }
     private void Read(IrOperand operand)
