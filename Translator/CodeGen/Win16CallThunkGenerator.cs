@@ -25,7 +25,7 @@ public sealed class Win16CallThunk : IDisposable
 {
     private readonly object sync=new();
     private readonly Route route;
-    private readonly System.Runtime.InteropServices.GCHandle routeHandle;
+    private readonly GCHandle routeHandle;
     private readonly NativeCallBridge bridge;
     private readonly NativeEntry entry;
     private readonly nint code;
@@ -40,15 +40,15 @@ public sealed class Win16CallThunk : IDisposable
         route=new Route{Dispatcher=dispatcher,Memory=memory,FunctionName=functionName,Distance=distance};
         // The handle keeps the route alive for as long as native code holds its address, which
         // Emit bakes into the thunk as an immediate.
-        routeHandle=System.Runtime.InteropServices.GCHandle.Alloc(route);
+        routeHandle=GCHandle.Alloc(route);
         try{
             // Kept in a field so the delegate is not collected while the emitted code still calls
             // its function pointer.
             bridge=Dispatch;
             var bridgePtr=Marshal.GetFunctionPointerForDelegate(bridge);
-            Artifact=new MachineCodeArtifact(Emit(abi,bridgePtr,System.Runtime.InteropServices.GCHandle.ToIntPtr(routeHandle)),"AMD64",abi,"void Win16CallThunk(MachineState*)",null);
-            var memory2=ExecutableMemory.Allocate(Artifact.Bytes);
-            try{entry=Marshal.GetDelegateForFunctionPointer<NativeEntry>(memory2);code=memory2;}catch{ExecutableMemory.Free(memory2,Artifact.Bytes.Length);throw;}
+            Artifact=new MachineCodeArtifact(Emit(abi,bridgePtr,GCHandle.ToIntPtr(routeHandle)),"AMD64",abi,"void Win16CallThunk(MachineState*)",null);
+            var codeAddress=ExecutableMemory.Allocate(Artifact.Bytes);
+            try{entry=Marshal.GetDelegateForFunctionPointer<NativeEntry>(codeAddress);code=codeAddress;}catch{ExecutableMemory.Free(codeAddress,Artifact.Bytes.Length);throw;}
         }catch{if(routeHandle.IsAllocated)routeHandle.Free();throw;}
     }
     /// <summary>Gets the generated entry bytes.</summary>
@@ -58,7 +58,7 @@ public sealed class Win16CallThunk : IDisposable
     private static void Dispatch(nint stateAddress,nint routeAddress)
     {
         // A freed handle has no target, which happens when the thunk has been disposed.
-        var route=(Route?)System.Runtime.InteropServices.GCHandle.FromIntPtr(routeAddress).Target??throw new InvalidOperationException("Win16 call route has expired.");
+        var route=(Route?)GCHandle.FromIntPtr(routeAddress).Target??throw new InvalidOperationException("Win16 call route has expired.");
         var state=Marshal.PtrToStructure<MachineState>(stateAddress);
         // Exceptions must not unwind through the native thunk frame, so they are stored for Invoke
         // to rethrow. The state is written back even on failure so partial updates stay visible.
@@ -72,10 +72,10 @@ public sealed class Win16CallThunk : IDisposable
         if(abi==X64Abi.Windows)bytes.AddRange([0x48,0x83,0xec,0x28]); else bytes.AddRange([0x48,0x83,0xec,0x08]);
         // The route handle is loaded into the second argument register (RDX or RSI). The state
         // pointer is still in the first one (RCX or RDI) from entry.
-        bytes.AddRange(abi==X64Abi.Windows?(byte[])[0x48,0xba]:[0x48,0xbe]);AddInt64(bytes,(long)route);
+        bytes.AddRange(abi==X64Abi.Windows?(byte[])[0x48,0xba]:[0x48,0xbe]);AddInt64(bytes,route);
         // Loads the bridge address into RAX and calls through it, because a 32-bit relative call
         // cannot reach an arbitrary 64-bit address.
-        bytes.AddRange([0x48,0xb8]);AddInt64(bytes,(long)bridge);bytes.AddRange([0xff,0xd0]);
+        bytes.AddRange([0x48,0xb8]);AddInt64(bytes,bridge);bytes.AddRange([0xff,0xd0]);
         if(abi==X64Abi.Windows)bytes.AddRange([0x48,0x83,0xc4,0x28]); else bytes.AddRange([0x48,0x83,0xc4,0x08]);
         bytes.Add(0xc3);return [.. bytes];
     }
