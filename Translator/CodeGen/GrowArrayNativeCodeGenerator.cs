@@ -5,7 +5,7 @@ using Win16_Runtime;
 
 namespace Translator.CodeGen;
 
-/// <summary>GrowArray's initial 16-bit service dependency.</summary>
+/// <summary>GrowArray's 16-bit service dependency.</summary>
 public sealed class GrowArrayContext
 {
     /// <summary>

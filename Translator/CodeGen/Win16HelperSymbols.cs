@@ -8,7 +8,7 @@ public delegate short NativeFindMonster(FindMonsterContext context,short x,short
 /// <summary>Delegate for native helpers that mutate guest memory and initialize local registers.</summary>
 public delegate ushort NativeGrowArray(GrowArrayContext context,ref MachineState state,SegmentMemory memory);
 
-/// <summary>Names of temporary helper relocations emitted by bounded Win16 x86 translation.</summary>
+/// <summary>Names of helper relocations emitted by Win16 x86 translation.</summary>
 public static class Win16HelperSymbols
 {
     /// <summary>Stable read helper relocation name.</summary>
