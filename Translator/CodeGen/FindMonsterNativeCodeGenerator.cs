@@ -83,8 +83,7 @@ public static class FindMonsterCodeGenerator
             // Searches downward from 0xfffe for a selector that is not mapped yet. 0xffff is never
             // tried, and reaching 0 throws, so selector 0 is never used.
             ushort stackSelector = 0xfffe;
-            Win16Segment existingSegment = default;
-            while (memory.TryGetSegment(stackSelector, out existingSegment))
+            while (memory.TryGetSegment(stackSelector, out _))
             {
                 stackSelector--;
                 if (stackSelector == 0)

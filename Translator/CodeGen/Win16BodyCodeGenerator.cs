@@ -132,7 +132,7 @@ public sealed class Win16BodyCodeGenerator
                         foreach(var flowTarget in flowTransfer.Targets)
                         {
                             if(flowTarget.Function==null||targets==null||
-                                !targets.TryGetValue(flowTarget.Function,out var flowAddress))Fail("whole-program target set has no original-address binding");
+                                !targets.TryGetValue(flowTarget.Function,out _))Fail("whole-program target set has no original-address binding");
                             var flowNative=targets[flowTarget.Function];
                             // A near check compares only AX against the target offset. A far check
                             // compares the full segment:offset, e.g. segment 0x1000 and offset
