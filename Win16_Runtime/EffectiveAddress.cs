@@ -47,7 +47,7 @@ public static class EffectiveAddress
 
     /// <summary>
     /// Resolves the shared IR MemoryReference without exposing a runtime pointer.
-    /// Symbols require a caller-supplied resolver (normally BuildResult.SymbolOffsets), while registers may be supplied by an N3 executor.
+    /// Symbols require a caller-supplied resolver while a caller may supply the register values.
     /// </summary>
     public static Win16MemoryReference Resolve(SegmentMemory memory, MachineState state, MemoryReference operand, Func<X86Register, ushort>? registerValue = null, Func<string, int>? symbolResolver = null)
     {
@@ -62,7 +62,7 @@ public static class EffectiveAddress
 
         ushort effectiveOffset = Calculate(operand.Base is X86Register b ? registerValue(b) : null, operand.Index is X86Register i ? registerValue(i) : null, operand.Displacement + symbolOffset);
         // BP in either slot selects SS by default; an explicit override still wins.
-        bool usesBp = operand.Base == Translator.IR.X86Register.BP || operand.Index == Translator.IR.X86Register.BP;
+        bool usesBp = operand.Base == X86Register.BP || operand.Index == X86Register.BP;
         ushort segment = SelectSegment(state, operand.Segment, usesBp);
         memory.GetSegment(segment); // surface a missing mapping at resolution time, not only during access
         return new Win16MemoryReference(memory, segment, effectiveOffset, operand.Width);
