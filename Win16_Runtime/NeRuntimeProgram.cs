@@ -76,8 +76,8 @@ public sealed class NeRuntimeProgram : IDisposable
             ObjectDisposedException.ThrowIf(_disposed, this);
             return new NeRuntimeInitialization(
                 _image.Report.Sha256,
-                2,
-                44,
+                MachineState.AbiVersion,
+                MachineState.AbiSize,
                 _image.Report.InitialRegisters,
                 _image.Report.Segments,
                 _bindings.Imports,
