@@ -9,9 +9,9 @@ public sealed class NeProgramLoader
 {
     /// <summary>Loads the decoded program into managed memory without fabricating any import target.</summary>
     public NeLoadedProgram Load(ReadOnlySpan<byte> image, NeLoadOptions? options = null,
-        Func<Translator.Binary.NeImportReference, Win16CodeAddress?>? importResolver = null,
+        Func<NeImportReference, Win16CodeAddress?>? importResolver = null,
         SegmentMemory? memory = null,
-        Func<Translator.Binary.NeImportReference, ushort?>? constantResolver = null)
+        Func<NeImportReference, ushort?>? constantResolver = null)
     {
         // The span is copied once so the parser and the later per-segment copies read the same
         // array.
@@ -24,7 +24,7 @@ public sealed class NeProgramLoader
     }
 
     private static NeLoadedProgram LoadParsed(byte[] image, NeExecutable executable, NeLoadOptions options,
-        Func<Translator.Binary.NeImportReference, Win16CodeAddress?>? importResolver, SegmentMemory memory,
+        Func<NeImportReference, Win16CodeAddress?>? importResolver, SegmentMemory memory,
         Func<NeImportReference, ushort?>? constantResolver)
     {
         // Selector 0 is reserved to mean "no segment" for CS, SS, DS and import bindings, so
@@ -83,8 +83,8 @@ public sealed class NeProgramLoader
         Dictionary<int, NeSegmentMapping> byIndex = mappings.ToDictionary(m => m.SegmentIndex);
         // Index 0 maps to selector 0 so absent CS, SS or DS segments produce a zero register.
         ushort Selector(int index) => index == 0 ? (ushort)0 : byIndex[index].Selector;
-        Dictionary<Translator.Binary.NeImportReference, Win16CodeAddress?> resolved = new();
-        Dictionary<Translator.Binary.NeImportReference, ushort?> resolvedConstants = new();
+        Dictionary<NeImportReference, Win16CodeAddress?> resolved = new();
+        Dictionary<NeImportReference, ushort?> resolvedConstants = new();
         List<NeAppliedRelocation> applied = [];
         foreach (NeRelocation relocation in executable.Relocations)
         {
@@ -145,7 +145,7 @@ public sealed class NeProgramLoader
         MachineState state = new()
         {
             CS = Selector(header.InitialCs), IP = header.InitialIp, SS = Selector(header.InitialSs), SP = (ushort)initialSp,
-            DS = Selector(header.AutoDataSegment), BX = (ushort)header.StackSize, CX = (ushort)header.HeapSize, Flags = 2
+            DS = Selector(header.AutoDataSegment), BX = header.StackSize, CX = header.HeapSize, Flags = 2
         };
         NeStartupRegisters registers = new(state.CS, state.IP, state.SS, state.SP, state.DS,
             header.HeapSize, header.StackSize, stackBase, heapBase,
@@ -153,7 +153,7 @@ public sealed class NeProgramLoader
                 ? "No automatic DS; DS=0"
                 : "Single loaded module instance: DS=automatic data selector; function-entry DS conventions are not inferred");
         // FullyRelocated is also true when the module has no relocations at all.
-        NeLoadedImageReport report = new(executable.Sha256, 2, allocated, registers, mappings.AsReadOnly(), applied.All(a => a.Status == "Applied"), applied.AsReadOnly()){MemoryBackend=memory.Backend};
+        NeLoadedImageReport report = new(executable.Sha256, MachineState.AbiVersion, allocated, registers, mappings.AsReadOnly(), applied.All(a => a.Status == "Applied"), applied.AsReadOnly()){MemoryBackend=memory.Backend};
         List<Win16Segment> owned = [];
         try
         {
