@@ -104,8 +104,8 @@ public sealed class NeRuntimeProgram : IDisposable
     {
         // Copied once so the reader and the loader parse the same bytes, and so the lambdas below
         // never touch the span, which cannot be captured.
-        byte[] oldImage = bytes.ToArray();
-        NeExecutable executable = new NeExecutableReader().Read(oldImage);
+        byte[] imageBytes = bytes.ToArray();
+        NeExecutable executable = new NeExecutableReader().Read(imageBytes);
         options ??= new NeLoadOptions();
         runtimeOptions ??= new NeRuntimeOptions();
         // Rejects values cast from undefined integers before a backend is chosen.
@@ -140,7 +140,7 @@ public sealed class NeRuntimeProgram : IDisposable
             bindings = new NeProcedureBindings(executable, dispatcher);
             // Caller bindings keyed by import identity take precedence over dispatcher bindings;
             // constant imports always go through the dispatcher bindings.
-            var image = new NeProgramLoader().Load(oldImage, options,
+            var image = new NeProgramLoader().Load(imageBytes, options,
             import => nativeImportBindings != null &&
                       nativeImportBindings.TryGetValue(import.Identity, out Win16CodeAddress nativeTarget)
                 ? nativeTarget
