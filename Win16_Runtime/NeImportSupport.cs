@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 namespace Win16_Runtime;
 
 /// <summary>Supported import semantics for the first translated subset.</summary>
