@@ -9,16 +9,16 @@ namespace Win16_Runtime;
 public sealed class Win16TaskGraphics(SegmentMemory memory, IWin16GuiBackend backend, Win16GuiHandles handles) : IDisposable
 {
     public static ISet<string> Implemented { get; } = new HashSet<string>(StringComparer.Ordinal) { "GDI.#57", "GDI.#82", "GDI.#93", "GDI.#443" };
-    private SegmentMemory M = memory; private IWin16GuiBackend B = backend; private Win16GuiHandles H = handles; private bool _disposed;
-    private nint Call(string name, params nint[] args) => B.Call("GDI32", name, args);
-    private nint Handle(uint id, Win16GuiHandleKind kind) => id <= ushort.MaxValue && H.TryGet((ushort)id, kind, out var e) ? e!.Native : 0;
+    private SegmentMemory _memory = memory; private IWin16GuiBackend _backend = backend; private Win16GuiHandles _handles = handles; private bool _disposed;
+    private nint Call(string name, params nint[] args) => _backend.Call("GDI32", name, args);
+    private nint Handle(uint id, Win16GuiHandleKind kind) => id <= ushort.MaxValue && _handles.TryGet((ushort)id, kind, out var e) ? e!.Native : 0;
     public ushort Invoke(string identity, ref MachineState state)
     {
         ObjectDisposedException.ThrowIf(_disposed, this); if (!Implemented.Contains(identity)) throw new NotSupportedException(identity);
         // A ref parameter cannot be captured by the lambda, so the arguments are read from a copy
         // of the state.
-        var c = Win16ExportContracts.Get(identity); var snapshot = state; var args = Enumerable.Range(0, c.Arguments.Count).Select(i => c.Argument(i, M, snapshot)).ToArray();
-        using var native = new Win16NativeBuffers(M); uint result = 0;
+        var contract = Win16ExportContracts.Get(identity); var snapshot = state; var args = Enumerable.Range(0, contract.Arguments.Count).Select(i => contract.Argument(i, _memory, snapshot)).ToArray();
+        using var native = new Win16NativeBuffers(_memory); uint result = 0;
         if (identity == "GDI.#57")
         {
             var logical = native.Read(args[0], 50); var ptr = native.Alloc(92);
@@ -27,12 +27,12 @@ public sealed class Win16TaskGraphics(SegmentMemory memory, IWin16GuiBackend bac
             for (var i = 0; i < 5; i++) Win16NativeBuffers.W32(ptr, i*4, BinaryPrimitives.ReadInt16LittleEndian(logical.AsSpan(i*2)));
             for (var i = 0; i < 8; i++) Marshal.WriteByte(ptr, 20+i, logical[10+i]);
             // The face name fills bytes 18 to 49; without a terminator, all 32 bytes are taken.
-            var n = Array.IndexOf(logical, (byte)0, 18, 32); if (n < 0) n = 50;
-            var name = Win16NativeBuffers.Ansi.GetString(logical, 18, n-18);
+            var nameEnd = Array.IndexOf(logical, (byte)0, 18, 32); if (nameEnd < 0) nameEnd = 50;
+            var name = Win16NativeBuffers.Ansi.GetString(logical, 18, nameEnd-18);
             for (var i = 0; i < Math.Min(name.Length, 31); i++) Win16NativeBuffers.W16(ptr, 28+i*2, name[i]);
             // Add returns 0 when the handle table is full, so the font is deleted instead of being
             // left without an id.
-            var native0 = Call("CreateFontIndirectW", ptr); result = H.Add(native0, Win16GuiHandleKind.GdiObject, owned: true); if (result == 0 && native0 != 0) Call("DeleteObject", native0);
+            var font = Call("CreateFontIndirectW", ptr); result = _handles.Add(font, Win16GuiHandleKind.GdiObject, owned: true); if (result == 0 && font != 0) Call("DeleteObject", font);
         }
         else if (identity == "GDI.#82")
         {
@@ -47,9 +47,9 @@ public sealed class Win16TaskGraphics(SegmentMemory memory, IWin16GuiBackend bac
                 {
                     // A width, height or stride that does not fit in 16 bits is refused, not
                     // truncated.
-                    var w = new byte[14]; for (var i = 0; i < 4; i++) { var v = Win16NativeBuffers.I32(ptr, i*4); if (v is < short.MinValue or > short.MaxValue) throw new NotSupportedException("BITMAP dimension exceeds Win16."); BinaryPrimitives.WriteInt16LittleEndian(w.AsSpan(i*2), (short)v); }
+                    var bitmap = new byte[14]; for (var i = 0; i < 4; i++) { var v = Win16NativeBuffers.I32(ptr, i*4); if (v is < short.MinValue or > short.MaxValue) throw new NotSupportedException("BITMAP dimension exceeds Win16."); BinaryPrimitives.WriteInt16LittleEndian(bitmap.AsSpan(i*2), (short)v); }
                     // Planes and bit count narrow to one byte each; the last four bytes stay zero.
-                    w[8]=(byte)Win16NativeBuffers.U16(ptr,16); w[9]=(byte)Win16NativeBuffers.U16(ptr,18); native.Write(args[2], w); result = 14;
+                    bitmap[8]=(byte)Win16NativeBuffers.U16(ptr,16); bitmap[9]=(byte)Win16NativeBuffers.U16(ptr,18); native.Write(args[2], bitmap); result = 14;
                 }
             }
             else if (obj != 0 && length >= 50 && Call("GetObjectType", obj) == 6)
@@ -88,12 +88,12 @@ public sealed class Win16TaskGraphics(SegmentMemory memory, IWin16GuiBackend bac
             if (dc != 0)
             {
                 var header=native.Read(args[10],40); var size=BinaryPrimitives.ReadInt32LittleEndian(header); if (size != 40) throw new NotSupportedException("SetDIBitsToDevice requires a BITMAPINFOHEADER.");
-                var width=BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4)); var planes=BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(12)); var depth=BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(14)); var compression=BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(16)); var impUsed=BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(32));
+                var width=BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4)); var planes=BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(12)); var depth=BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(14)); var compression=BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(16)); var colorsUsed=BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(32));
                 if (width <= 0 || planes != 1 || depth is not (1 or 4 or 8 or 16 or 24 or 32) || compression > 3) throw new NotSupportedException("Unsupported DIB format.");
                 if (compression is not (0 or 3)) throw new NotSupportedException("Compressed DIB scan transfer is not a supported original path.");
                 // A zero used-color count means a full table for depths up to 8 and none above; a
                 // count with the top bit set fails the checked cast.
-                var colors=(int)checked((uint)(impUsed != 0 ? unchecked((int)impUsed) : (depth<=8 ? 1<<depth : 0))); if (colors > 256) throw new InvalidDataException("Invalid DIB palette.");
+                var colors=(int)checked((uint)(colorsUsed != 0 ? unchecked((int)colorsUsed) : (depth<=8 ? 1<<depth : 0))); if (colors > 256) throw new InvalidDataException("Invalid DIB palette.");
                 // Compression 3 adds 12 bytes of masks, and usage 1 makes each entry 2 bytes.
                 // Depth 8, no count, usage 0: 40 + 256*4 = 1064.
                 var infoSize=checked(40 + (compression==3 ? 12 : 0) + colors*(args[11]==1 ? 2 : 4));
@@ -106,7 +106,7 @@ public sealed class Win16TaskGraphics(SegmentMemory memory, IWin16GuiBackend bac
             }
         }
         // AX gets only the low 16 bits of the result.
-        state.AX=(ushort)result; return c.CleanupBytes;
+        state.AX=(ushort)result; return contract.CleanupBytes;
     }
     public void Dispose() => _disposed = true;
 }
