@@ -105,18 +105,18 @@ public sealed class Win16TaskGui : IDisposable
                 if (plan.Result is "h" or "d" or "g" or "m" or "c" or "owned-d")
                 {
                     bool owned = plan.Result.StartsWith("owned-", StringComparison.Ordinal);
-                    char type = owned ? plan.Result[6] : plan.Result[0]; ushort dc = plan.NativeName is "GetDlgItem" or "GetSubMenu" ? (ushort)values[0] : (ushort)0;
-                    result = Handles.Add(raw, Kind(type), owned, dc);
+                    char type = owned ? plan.Result[6] : plan.Result[0]; ushort parent = plan.NativeName is "GetDlgItem" or "GetSubMenu" ? (ushort)values[0] : (ushort)0;
+                    result = Handles.Add(raw, Kind(type), owned, parent);
                     // If the table rejects the handle (Add returns 0), the owned DC is deleted so
                     // the native object does not leak.
                     if (owned && raw != 0 && result == 0) _ = _backend.Call("GDI32", "DeleteDC", raw);
                 }
                 else if (plan.Result == "muldiv")
                 {
-                    int maximum = (int)raw;
+                    int quotient = (int)raw;
                     // Results outside the signed 16-bit range become -1. For example, 40000 gives
                     // 0xFFFF and -5 gives 0xFFFB.
-                    result = unchecked((ushort)(maximum < short.MinValue || maximum > short.MaxValue ? -1 : (short)maximum));
+                    result = unchecked((ushort)(quotient < short.MinValue || quotient > short.MaxValue ? -1 : (short)quotient));
                 }
                 else result = unchecked((uint)raw);
                 // The released argument's mapping is dropped only after a nonzero native result,
@@ -139,7 +139,7 @@ public sealed class Win16TaskGui : IDisposable
             string module = handle.Kind is Win16GuiHandleKind.Dc or Win16GuiHandleKind.GdiObject ? "GDI32" : "USER32";
             string? function = handle.Kind switch { Win16GuiHandleKind.Window => "DestroyWindow", Win16GuiHandleKind.Dc => "DeleteDC", Win16GuiHandleKind.GdiObject => "DeleteObject", Win16GuiHandleKind.Menu => "DestroyMenu", Win16GuiHandleKind.Icon => "DestroyIcon", Win16GuiHandleKind.Cursor => "DestroyCursor", Win16GuiHandleKind.Accelerator => "DestroyAcceleratorTable", _ => null };
             // Kinds with no destroy function are only removed from the table.
-            if (function is not null) { nint native = handle.Native; _ = _backend.Call(module, function, native); } Handles.Forget(handle.Id);
+            if (function is not null) { _ = _backend.Call(module, function, handle.Native); } Handles.Forget(handle.Id);
         }
     }
 }
@@ -231,22 +231,22 @@ public sealed class Win16TaskGuiResources : IDisposable
         state.AX = result; return contract.CleanupBytes;
     }
 
-    nint CallNative(string module, string function, params nint[] a) => _backend.Call(module, function, a);
-    static byte ReadByte(ref DialogReader a) { if (a.at >= a.source.Length) throw new InvalidDataException("Truncated Win16 dialog."); return a.source[a.at++]; }
-    static ushort ReadWord(ref DialogReader a) => (ushort)(ReadByte(ref a) | (ReadByte(ref a) << 8));
-    static uint ReadDword(ref DialogReader a) => (uint)(ReadWord(ref a) | (ReadWord(ref a) << 16));
-    static void WriteWide(string text, ref DialogReader a) { foreach (char c in text) a.output.Write((ushort)c); a.output.Write((ushort)0); }
-    static string ReadAnsi(ref DialogReader a) { var bytes = new System.Collections.Generic.List<byte>(); byte b; while ((b = ReadByte(ref a)) != 0) bytes.Add(b); return Win16NativeBuffers.Ansi.GetString(bytes.ToArray()); }
+    nint CallNative(string module, string function, params nint[] args) => _backend.Call(module, function, args);
+    static byte ReadByte(ref DialogReader reader) { if (reader.at >= reader.source.Length) throw new InvalidDataException("Truncated Win16 dialog."); return reader.source[reader.at++]; }
+    static ushort ReadWord(ref DialogReader reader) => (ushort)(ReadByte(ref reader) | (ReadByte(ref reader) << 8));
+    static uint ReadDword(ref DialogReader reader) => (uint)(ReadWord(ref reader) | (ReadWord(ref reader) << 16));
+    static void WriteWide(string text, ref DialogReader reader) { foreach (char c in text) reader.output.Write((ushort)c); reader.output.Write((ushort)0); }
+    static string ReadAnsi(ref DialogReader reader) { var bytes = new System.Collections.Generic.List<byte>(); byte b; while ((b = ReadByte(ref reader)) != 0) bytes.Add(b); return Win16NativeBuffers.Ansi.GetString(bytes.ToArray()); }
     /// <summary>
     /// A 0xFF prefix is followed by an ordinal word. For the class name, a byte with the high bit
     /// set is a one-byte class code. Both are written as 0xFFFF plus the value. Anything else is
     /// NUL-terminated ANSI text, written as NUL-terminated UTF-16.
     /// </summary>
-    static void CopyName(bool classByte, ref DialogReader a) { if (a.at >= a.source.Length) throw new InvalidDataException("Truncated dialog name."); if (a.source[a.at] == 0xff) { a.at++; a.output.Write((ushort)0xffff); a.output.Write(ReadWord(ref a)); } else if (classByte && (a.source[a.at] & 0x80) != 0) { a.output.Write((ushort)0xffff); a.output.Write((ushort)ReadByte(ref a)); } else WriteWide(ReadAnsi(ref a), ref a); }
+    static void CopyName(bool classByte, ref DialogReader reader) { if (reader.at >= reader.source.Length) throw new InvalidDataException("Truncated dialog name."); if (reader.source[reader.at] == 0xff) { reader.at++; reader.output.Write((ushort)0xffff); reader.output.Write(ReadWord(ref reader)); } else if (classByte && (reader.source[reader.at] & 0x80) != 0) { reader.output.Write((ushort)0xffff); reader.output.Write((ushort)ReadByte(ref reader)); } else WriteWide(ReadAnsi(ref reader), ref reader); }
     /// <summary>
     /// Pads the output with zero bytes to a 4-byte boundary.
     /// </summary>
-    static void AlignDword(ref DialogReader a) { while ((a.stream.Position & 3) != 0) a.output.Write((byte)0); }
+    static void AlignDword(ref DialogReader reader) { while ((reader.stream.Position & 3) != 0) reader.output.Write((byte)0); }
     private struct DialogReader { public int at; public byte[] source; public BinaryWriter output; public System.IO.MemoryStream stream; }
     /// <summary>
     /// Widens a 16-bit dialog template. The item count grows from a byte to a word, and a zero
@@ -254,14 +254,14 @@ public sealed class Win16TaskGuiResources : IDisposable
     /// DWORD-aligned and has its style moved before its coordinates. A nonzero extra-byte count is
     /// written as count+2, so 3 becomes 5.
     /// </summary>
-    public static byte[] ConvertDialogTemplate(byte[] source) { using var stream = new System.IO.MemoryStream(); using var output = new BinaryWriter(stream); DialogReader a = new() { source = source, at = 0, stream = stream, output = output }; uint style = ReadDword(ref a); byte items = ReadByte(ref a); a.output.Write(style); a.output.Write(0u); a.output.Write((ushort)items); for (int i = 0; i < 4; i++) a.output.Write(ReadWord(ref a)); CopyName(false, ref a); CopyName(false, ref a); CopyName(false, ref a); if ((style & 0x40) != 0) { a.output.Write(ReadWord(ref a)); WriteWide(ReadAnsi(ref a), ref a); } for (int i = 0; i < items; i++) { ushort x = ReadWord(ref a), y = ReadWord(ref a), cx = ReadWord(ref a), cy = ReadWord(ref a), id = ReadWord(ref a); uint itemStyle = ReadDword(ref a); AlignDword(ref a); a.output.Write(itemStyle); a.output.Write(0u); a.output.Write(x); a.output.Write(y); a.output.Write(cx); a.output.Write(cy); a.output.Write(id); CopyName(true, ref a); CopyName(false, ref a); int extra = ReadByte(ref a); a.output.Write((ushort)(extra == 0 ? 0 : extra + 2)); for (int j = 0; j < extra; j++) a.output.Write(ReadByte(ref a)); } return a.stream.ToArray(); }
+    public static byte[] ConvertDialogTemplate(byte[] source) { using var stream = new System.IO.MemoryStream(); using var output = new BinaryWriter(stream); DialogReader reader = new() { source = source, at = 0, stream = stream, output = output }; uint style = ReadDword(ref reader); byte items = ReadByte(ref reader); reader.output.Write(style); reader.output.Write(0u); reader.output.Write((ushort)items); for (int i = 0; i < 4; i++) reader.output.Write(ReadWord(ref reader)); CopyName(false, ref reader); CopyName(false, ref reader); CopyName(false, ref reader); if ((style & 0x40) != 0) { reader.output.Write(ReadWord(ref reader)); WriteWide(ReadAnsi(ref reader), ref reader); } for (int i = 0; i < items; i++) { ushort x = ReadWord(ref reader), y = ReadWord(ref reader), cx = ReadWord(ref reader), cy = ReadWord(ref reader), id = ReadWord(ref reader); uint itemStyle = ReadDword(ref reader); AlignDword(ref reader); reader.output.Write(itemStyle); reader.output.Write(0u); reader.output.Write(x); reader.output.Write(y); reader.output.Write(cx); reader.output.Write(cy); reader.output.Write(id); CopyName(true, ref reader); CopyName(false, ref reader); int extra = ReadByte(ref reader); reader.output.Write((ushort)(extra == 0 ? 0 : extra + 2)); for (int j = 0; j < extra; j++) reader.output.Write(ReadByte(ref reader)); } return reader.stream.ToArray(); }
 
     /// <summary>
     /// Flag 0x10 marks a popup item: it has no ID word, and its submenu follows its text. Depth is
     /// capped at 16 and items at 4096 per level. On any exception, the menu being built is
     /// destroyed.
     /// </summary>
-    nint BuildMenu(byte[] data, ref int at, bool popup, Win16NativeBuffers b, int depth)
+    nint BuildMenu(byte[] data, ref int at, bool popup, Win16NativeBuffers buffers, int depth)
     {
         if (depth > 16) throw new InvalidDataException("Menu nesting exceeds its bound.");
         nint menu = _backend.Call("USER32", popup ? "CreatePopupMenu" : "CreateMenu");
@@ -277,12 +277,12 @@ public sealed class Win16TaskGuiResources : IDisposable
                 ushort id = 0; if (!child) { if (at > data.Length - 2) throw new InvalidDataException("Truncated menu ID."); id = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(at)); at += 2; }
                 int end = Array.IndexOf(data, (byte)0, at); if (end < 0) throw new InvalidDataException("Unterminated menu text.");
                 string text = Win16NativeBuffers.Ansi.GetString(data, at, end - at); at = end + 1;
-                nint item = child ? BuildMenu(data, ref at, true, b, depth + 1) : id;
+                nint item = child ? BuildMenu(data, ref at, true, buffers, depth + 1) : id;
                 if (child && item == 0) throw new InvalidOperationException("Native popup allocation failed.");
                 // A plain item with ID 0 and empty text becomes a separator.
                 if (!child && id == 0 && text.Length == 0) flags |= 0x0800;
                 // Bit 0x80 marks the template's last item and is not passed on.
-                if (_backend.Call("USER32", "AppendMenuW", menu, flags & ~0x80, item, b.Wide(text)) == 0) { if (child) _ = _backend.Call("USER32", "DestroyMenu", item); throw new InvalidOperationException("Native menu insertion failed."); }
+                if (_backend.Call("USER32", "AppendMenuW", menu, flags & ~0x80, item, buffers.Wide(text)) == 0) { if (child) _ = _backend.Call("USER32", "DestroyMenu", item); throw new InvalidOperationException("Native menu insertion failed."); }
                 if ((flags & 0x0080) != 0) return menu;
             }
             throw new InvalidDataException("Menu item count exceeds its bound.");
