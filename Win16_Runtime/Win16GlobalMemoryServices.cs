@@ -41,7 +41,7 @@ public sealed class Win16GlobalMemoryServices : IDisposable
         _memory = memory ?? throw new ArgumentNullException(nameof(memory));
         ArgumentNullException.ThrowIfNull(dispatcher);
         // Defaults allow 4096 handles and 67108864 bytes, which is 64 MiB.
-        _limits = limits ?? new Win16GlobalMemoryLimits(4096, 67108864L);
+        _limits = limits ?? new Win16GlobalMemoryLimits();
         // The 0x3FFF ceiling matches the handle-counter limit checked in Allocate, so the count
         // limit can never exceed the handles the counter can issue.
         if (_limits.MaxAllocations is < 1 or > 0x3FFF || _limits.MaxBytes < 0)

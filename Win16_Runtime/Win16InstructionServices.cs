@@ -180,12 +180,12 @@ public static class Win16InstructionServices
             quotient = unchecked((ulong)rawQuotient);
             remainder = unchecked((ulong)rawRemainder);
         }
-        if (bits == 8)
+        if (bits == width8)
         {
             // AH receives the remainder and AL the quotient.
             state.AX = (ushort)(((remainder & 0xFF) << 8) | (quotient & 0xFF));
         }
-        else if (bits == 16)
+        else if (bits == width16)
         {
             state.AX = (ushort)quotient;
             state.DX = (ushort)remainder;
