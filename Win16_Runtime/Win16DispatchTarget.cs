@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 namespace Win16_Runtime;
 
 /// <summary>Known Win16 return-value representation.</summary>

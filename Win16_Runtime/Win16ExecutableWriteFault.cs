@@ -1,6 +1,3 @@
-#pragma warning disable CA1845, CS0162, RS0030
-using Translator.IR;
-
 namespace Win16_Runtime;
 
 /// <summary>A machine fault raised when a translator writes to an executable code selector.</summary>

@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-using System.Runtime.CompilerServices;
 namespace Win16_Runtime;
 
 /// <summary>GUI resource classes observable or transferable by the runtime boundary.</summary>

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 namespace Win16_Runtime;
 
 /// <summary>Whether a generated image exposes executable code or an imported constant.</summary>

@@ -1,4 +1,3 @@
-using System.Buffers;
 namespace Win16_Runtime;
 
 /// <summary>How arguments cross the runtime boundary.</summary>

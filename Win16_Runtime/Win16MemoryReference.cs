@@ -1,6 +1,3 @@
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Runtime.InteropServices;
 using Translator.IR;
 
 namespace Win16_Runtime;

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 namespace Win16_Runtime;
 
 /// <summary>Classification of an address in the common Win16 address model.</summary>

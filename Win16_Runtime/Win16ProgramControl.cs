@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Translator.IR;
 
 namespace Win16_Runtime;

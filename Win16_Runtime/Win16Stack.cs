@@ -1,5 +1,3 @@
-using Translator.IR;
-
 namespace Win16_Runtime;
 
 /// <summary>16-bit little-endian stack helper for CALL/RET dispatch.</summary>

@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 using System.Runtime.InteropServices;
-using System.Text;
 using Translator.Binary;
 
 namespace Win16_Runtime;
