@@ -65,18 +65,18 @@ public static class Win16ExportContracts
         {
             // Each argument covers Bytes/2 consecutive words from its StackWord. For example, a
             // 4-byte argument at word 0 plus a 2-byte one at word 2 gives 0,1,2.
-            var argumentRanges = contract.Arguments
+            var argumentWords = contract.Arguments
                 .SelectMany(a => Enumerable.Range(a.StackWord, a.Bytes / 2))
                 .Order()
                 .ToArray();
             // Canonical means the words exactly fill 0..n-1, with no gap or overlap.
-            var canonical = argumentRanges.SequenceEqual(
-                Enumerable.Range(0, argumentRanges.Length));
+            var canonical = argumentWords.SequenceEqual(
+                Enumerable.Range(0, argumentWords.Length));
             // A Pascal export must pop exactly its argument bytes, so three words need
             // CleanupBytes 6. A Constant export takes no arguments and must carry a value.
             if (!canonical ||
                 contract.Convention == "Pascal" &&
-                    contract.CleanupBytes != argumentRanges.Length * 2 ||
+                    contract.CleanupBytes != argumentWords.Length * 2 ||
                 contract.Kind == "Constant" &&
                     (contract.Arguments.Count != 0 ||
                      !contract.ConstantValue.HasValue))
