@@ -75,7 +75,7 @@ public sealed class Win16TaskFiles:IDisposable
         uint result=0xffff;
         if(identity=="KERNEL.#74")
         {
-            uint opened=Arg(1); ValidateBuffer(opened,136);
+            uint openRecord=Arg(1); ValidateBuffer(openRecord,136);
             string path=Win16TaskKernelServices.ReadString(_memory,Arg(0));
             uint access=Arg(2);
             // The open record holds its length in byte 0 and 1 in byte 1. Byte 2 gets the error
@@ -88,7 +88,7 @@ public sealed class Win16TaskFiles:IDisposable
             if(_nextHandle>0x7fff||_streams.Count>=4096
                 ||(access&~ShareMask)!=0||(access&ShareMask)>0x40)
             {
-                info[2]=5; Win16TaskKernelServices.WriteBuffer(_memory,opened,info);
+                info[2]=5; Win16TaskKernelServices.WriteBuffer(_memory,openRecord,info);
             }
             else
             {
@@ -114,7 +114,7 @@ public sealed class Win16TaskFiles:IDisposable
                     stream=new(full,FileMode.Open,FileAccess.Read,sharing);
                     // The DOS record receives a bounded copy of the full path.
                     name.CopyTo(info.AsSpan(8));
-                    Win16TaskKernelServices.WriteBuffer(_memory,opened,info);
+                    Win16TaskKernelServices.WriteBuffer(_memory,openRecord,info);
                     ushort handle=unchecked((ushort)_nextHandle++);
                     // Clearing the local hands ownership to the table, so the finally block
                     // disposes only a stream that never got a handle.
@@ -124,7 +124,7 @@ public sealed class Win16TaskFiles:IDisposable
                     or ArgumentException or NotSupportedException)
                 {
                     info[2]=(byte)DosError(error);
-                    Win16TaskKernelServices.WriteBuffer(_memory,opened,info);
+                    Win16TaskKernelServices.WriteBuffer(_memory,openRecord,info);
                 }
                 finally { stream?.Dispose(); }
             }
