@@ -115,7 +115,7 @@ internal static class NeRegisterApiCallbacks
             if (ins.Mnemonic == Mnemonic.Pop && ins.Op0Register == Register.DS) ds = before.StackSelector;
             // CS maps to the current segment. DS and AX use their values before this instruction.
             int? Selector(Register register) => register == Register.CS ? a.SegmentIndex : register == Register.DS ? before.Ds : register == Register.AX ? before.AxSelector : null;
-            Facts out2 = new(ax, dx, ds, axSelector, stackSelector);
+            Facts after = new(ax, dx, ds, axSelector, stackSelector);
             // The cast wraps the offset at 16 bits.
             NeBinaryAddress next = new(a.SegmentIndex, (ushort)(a.Offset + ins.Length));
             if (ins.FlowControl is FlowControl.Call or FlowControl.IndirectCall)
@@ -125,18 +125,18 @@ internal static class NeRegisterApiCallbacks
             }
             else if (ins.FlowControl == FlowControl.ConditionalBranch)
             {
-                Next(next, out2);
+                Next(next, after);
                 // Only near 16-bit targets are followed. Far and indirect targets add no
                 // successor.
-                if (ins.Op0Kind == OpKind.NearBranch16) Next(new NeBinaryAddress(a.SegmentIndex, ins.NearBranch16), out2);
+                if (ins.Op0Kind == OpKind.NearBranch16) Next(new NeBinaryAddress(a.SegmentIndex, ins.NearBranch16), after);
             }
             else if (ins.FlowControl == FlowControl.UnconditionalBranch)
             {
-                if (ins.Op0Kind == OpKind.NearBranch16) Next(new NeBinaryAddress(a.SegmentIndex, ins.NearBranch16), out2);
+                if (ins.Op0Kind == OpKind.NearBranch16) Next(new NeBinaryAddress(a.SegmentIndex, ins.NearBranch16), after);
             }
             else if (ins.FlowControl is FlowControl.Next or FlowControl.Interrupt)
             {
-                Next(next, out2);
+                Next(next, after);
             }
         }
         return [.. candidates.Values.OrderBy(c => c.Site)];
