@@ -588,8 +588,8 @@ public sealed partial class NeProgramAnalyzer
             }
             // Every scheduled address was first added through Entry, so this lookup always finds
             // the root.
-            var root_entry = _entries[root];
-            var names = root_entry.Names.Order(StringComparer.Ordinal).ToArray();
+            var rootEntry = _entries[root];
+            var names = rootEntry.Names.Order(StringComparer.Ordinal).ToArray();
             // The name is the ordinally first verified name, otherwise it is derived from the
             // address: segment 2 offset 0x1A gives sub_0002_001A. A function is closed only with
             // no diagnostics and every edge resolved.
