@@ -125,7 +125,7 @@ public static class NeImportContractAuditBuilder
                     : "No direct callback argument; reentrancy still requires the task execution context.";
                 // A null contract leaves the module switch on null, which falls through to
                 // "Unknown".
-                var wineBackend = contract?.Kind == "Constant"
+                var nativeEquivalent = contract?.Kind == "Constant"
                     ? "No native function; NE word offset fixup receives constant 0x0413."
                     : contract?.Module switch
                     {
@@ -149,7 +149,7 @@ public static class NeImportContractAuditBuilder
                     arguments,
                     lifetime,
                     callback,
-                    wineBackend,
+                    nativeEquivalent,
                     status,
                     i.Sources)
                 {
