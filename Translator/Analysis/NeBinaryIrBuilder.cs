@@ -198,13 +198,13 @@ public sealed class NeBinaryIrBuilder
                             // A type-3 relocation patches the whole pointer at the offset word. A
                             // type-2 relocation patches only the selector word, so the offset then
                             // comes from the instruction.
-                            var address = fixes.SingleOrDefault(r => r.RawAddressType == 3 && r.SourceOffsets.Contains((ushort)pointer))
+                            var relocation = fixes.SingleOrDefault(r => r.RawAddressType == 3 && r.SourceOffsets.Contains((ushort)pointer))
                                 ?? fixes.SingleOrDefault(r => r.RawAddressType == 2 && r.SourceOffsets.Contains((ushort)(pointer + 2)));
-                            if (address is null || !address.Supported || address.Additive) throw Unsupported("direct far target has no supported relocation evidence");
-                            importTarget = address.Import;
-                            if (address.TargetSegmentIndex is { } targetSegment)
-                                target = new(targetSegment, address.RawAddressType != 2
-                                    ? address.TargetOffset!.Value
+                            if (relocation is null || !relocation.Supported || relocation.Additive) throw Unsupported("direct far target has no supported relocation evidence");
+                            importTarget = relocation.Import;
+                            if (relocation.TargetSegmentIndex is { } targetSegment)
+                                target = new(targetSegment, relocation.RawAddressType != 2
+                                    ? relocation.TargetOffset!.Value
                                     : ins.FarBranch16);
                         }
                         // The target and import evidenced by the relocation must equal the
@@ -362,7 +362,7 @@ public sealed class NeBinaryIrBuilder
                     transfer = new(distance, audited.Select(t => new IrIndirectTarget(t.SegmentIndex, t.Offset, Label(t.Offset), null)).ToArray(), jump.IndexComputation, jump.TableBase!.Value.Offset, jump.Entries.Count);
                     }
                 }
-                else if (_strings.Contains(operation))
+                else if (_stringOperations.Contains(operation))
                 {
                     // String operations carry no operands. Their width comes from the mnemonic
                     // suffix further below.
@@ -384,7 +384,7 @@ public sealed class NeBinaryIrBuilder
 
                 // The first operand that carries a width sets the instruction's width.
                 RegisterWidth? width = operands.Select(o => o.Width).FirstOrDefault(w => w is not null);
-                if (width is null && _strings.Contains(operation))
+                if (width is null && _stringOperations.Contains(operation))
                     width = operation.EndsWith('B') ? RegisterWidth.Byte : RegisterWidth.Word;
                 // Cleared and set flags count as written. Undefined flags are recorded separately.
                 var semantics = new InstructionSemantics(width, Flags(ins.RflagsRead),
@@ -392,7 +392,7 @@ public sealed class NeBinaryIrBuilder
                 { UndefinedFlags = Flags(ins.RflagsUndefined), ConditionalEffects =
                     operation is "SHL" or "SHR" or "SAR" or "RCL" or "RCR"
                     ? "Effects depend on masked/effective count; count zero preserves all flags; OF defined only for count one."
-                    : _strings.Contains(operation) ? "Index direction follows DF; REP with CX=0 performs no accesses or flag writes; compare repeat stops on ZF." : null };
+                    : _stringOperations.Contains(operation) ? "Index direction follows DF; REP with CX=0 performs no accesses or flag writes; compare repeat stops on ZF." : null };
                 // The original bytes, Iced code, prefix hex and operand kinds are kept so the
                 // lowered instruction can be traced back to the image.
                 instructions.Add(new IrInstruction(operation, operands, source, original.Text, (uint)original.Address.Offset, ins.Length, semantics, ins.Mnemonic.ToString().ToUpperInvariant(), distance, pop, repeat, branchCondition)
@@ -592,6 +592,6 @@ public sealed class NeBinaryIrBuilder
     /// Only these string operations are lowered without operands. With a repeat prefix, any other
     /// operation is rejected.
     /// </summary>
-    private static readonly HashSet<string> _strings = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> _stringOperations = new(StringComparer.Ordinal)
     { "MOVSB", "MOVSW", "LODSB", "LODSW", "STOSB", "STOSW", "SCASB", "CMPSB", "CMPSW" };
 }
