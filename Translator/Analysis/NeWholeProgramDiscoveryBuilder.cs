@@ -298,19 +298,19 @@ public static class NeWholeProgramDiscoveryBuilder
         // Breadth-first walk over discovered-boundary edges only. The set ends up holding every
         // reached instruction, not just function entries, and unresolved indirect targets are
         // never followed.
-        var reachableFunctionEntries = new HashSet<NeBinaryAddress>();
+        var reachableInstructions = new HashSet<NeBinaryAddress>();
         var worklist = new Queue<NeBinaryAddress>();
-        if (startAddress is { } start0 && instructions.ContainsKey(start0))
+        if (startAddress is { } startup && instructions.ContainsKey(startup))
         {
-            reachableFunctionEntries.Add(start0);
-            worklist.Enqueue(start0);
+            reachableInstructions.Add(startup);
+            worklist.Enqueue(startup);
         }
         while (worklist.TryDequeue(out var current))
         {
             foreach (var edge in outgoing[current])
             {
                 if (edge.TargetStatus != "DiscoveredInstructionBoundary" || edge.Target is not { } target
-                    || !instructions.ContainsKey(target) || !reachableFunctionEntries.Add(target))
+                    || !instructions.ContainsKey(target) || !reachableInstructions.Add(target))
                     continue;
                 worklist.Enqueue(target);
             }
@@ -326,7 +326,7 @@ public static class NeWholeProgramDiscoveryBuilder
             e.Names,
             e.Evidence,
             graph.Functions.Any(f => f.Address == e.Address),
-            reachableFunctionEntries.Contains(e.Address)
+            reachableInstructions.Contains(e.Address)
                 ? "ReachedByResolvedStartupControlFlow"
                 : "NotReachedByResolvedStartupControlFlow")).ToArray();
 
