@@ -61,7 +61,7 @@ public static class NeMemoryAuditBuilder
                 // A static offset through a known segment register adds its own target, for
                 // example segment 3 with displacement 0x20 gives 3:0x20. Duplicates are removed
                 // when the site is recorded.
-                if (!runtimeSelectorOrOffset && memory.Displacement <= 0xffff && state.TryGetValue(original.Address, out var adr) && adr.TryGetValue(memory.Segment, out var selector)) precise.Add(new(selector, (ushort)memory.Displacement));
+                if (!runtimeSelectorOrOffset && memory.Displacement <= 0xffff && state.TryGetValue(original.Address, out var knownSegments) && knownSegments.TryGetValue(memory.Segment, out var selector)) precise.Add(new(selector, (ushort)memory.Displacement));
                 bool executableTarget;
                 // Segment indices are 1-based, hence the "- 1". A write through a known non-data
                 // segment, or through CS, is executable. An unknown or data segment counts only
