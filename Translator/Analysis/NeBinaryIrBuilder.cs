@@ -125,7 +125,7 @@ public sealed class NeBinaryIrBuilder
                 // The reader sees only the instruction's own bytes. A decode that needs more bytes
                 // comes back invalid or with a different length, and is rejected.
                 var decoder = Decoder.Create(16, new ByteArrayCodeReader(memory, original.Address.Offset, original.Size));
-                decoder.IP = (uint)original.Address.Offset;
+                decoder.IP = original.Address.Offset;
                 var ins = decoder.Decode();
                 if (ins.IsInvalid || ins.Length != original.Size)
                     throw new InvalidDataException($"Binary decoding mismatch at {original.Address}.");
@@ -149,7 +149,7 @@ public sealed class NeBinaryIrBuilder
                 var repeat = ins.HasRepnePrefix ? RepeatPrefix.Repne : ins.HasRepPrefix ? operation is "SCASB" or "CMPSB" or "CMPSW" ? RepeatPrefix.Repe : RepeatPrefix.Rep : RepeatPrefix.None;
                 // Every instruction is preceded by a label for its offset, so branches and
                 // dispatch tables can name it.
-                instructions.Add(new IrInstruction("LABEL", [new("Label", Label(original.Address.Offset), null)], source, Label(original.Address.Offset) + ":", (uint)original.Address.Offset, 0));
+                instructions.Add(new IrInstruction("LABEL", [new("Label", Label(original.Address.Offset), null)], source, Label(original.Address.Offset) + ":", original.Address.Offset, 0));
                 // These are relocations that patch any byte in the range [offset, offset +
                 // length).
                 var fixes = executable.Relocations.Where(r => r.SourceSegmentIndex == segment.Index && r.SourceOffsets.Any(o => o >= original.Address.Offset && o < original.Address.Offset + ins.Length)).ToArray();
@@ -395,9 +395,9 @@ public sealed class NeBinaryIrBuilder
                     : _stringOperations.Contains(operation) ? "Index direction follows DF; REP with CX=0 performs no accesses or flag writes; compare repeat stops on ZF." : null };
                 // The original bytes, Iced code, prefix hex and operand kinds are kept so the
                 // lowered instruction can be traced back to the image.
-                instructions.Add(new IrInstruction(operation, operands, source, original.Text, (uint)original.Address.Offset, ins.Length, semantics, ins.Mnemonic.ToString().ToUpperInvariant(), distance, pop, repeat, branchCondition)
+                instructions.Add(new IrInstruction(operation, operands, source, original.Text, original.Address.Offset, ins.Length, semantics, ins.Mnemonic.ToString().ToUpperInvariant(), distance, pop, repeat, branchCondition)
                 { IndirectTransfer = transfer, BinarySource = new(
-                    segment.Index, (ushort)original.Address.Offset, original.BytesHex,
+                    segment.Index, original.Address.Offset, original.BytesHex,
                     ins.Code.ToString(), Convert.ToHexString(bytes.AsSpan(0, prefix)),
                     Enumerable.Range(0, ins.OpCount).Select(ins.GetOpKind).Select(k => k.ToString()).ToArray()) });
 

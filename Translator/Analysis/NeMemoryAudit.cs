@@ -55,7 +55,7 @@ public static class NeMemoryAuditBuilder
         foreach (var i in discovery.Instructions) {
             var original = i.Original; var instruction = Decode(original);
             var info = factory.GetInfo(ref instruction);
-            foreach (var memory in info.GetUsedMemory().Where(m => NeMemoryAuditBuilder.IsWrite(m.Access))) {
+            foreach (var memory in info.GetUsedMemory().Where(m => IsWrite(m.Access))) {
                 bool runtimeSelectorOrOffset = memory.Base != Register.None || memory.Index != Register.None;
                 var precise = discovery.Graph.Dependencies.Where(d => d.Site == original.Address && d.Kind == "DataReference" && d.Target.HasValue).Select(d => d.Target!.Value).Distinct().Order().ToList();
                 // A static offset through a known segment register adds its own target, for

@@ -151,7 +151,7 @@ public sealed partial class NeProgramAnalyzer
                 foreach (var export in _exe.ResidentNames.Concat(_exe.NonResidentNames).Where(n => n.Ordinal == entry.Ordinal)) Entry(address, export.Name, "NEExportName");
             }
             if (_exe.NeHeader.InitialCs != 0)
-                Entry(new((int)_exe.NeHeader.InitialCs, _exe.NeHeader.InitialIp), null, "NEInitialCsIp");
+                Entry(new(_exe.NeHeader.InitialCs, _exe.NeHeader.InitialIp), null, "NEInitialCsIp");
             if (symbols is not null) foreach (var s in symbols.Symbols) Entry(s.Address, s.Name, "ExternalDebugSymbol");
             // Only targets inside the module's own segments are considered, and they are recorded
             // as candidates, not approved entries.
@@ -273,7 +273,7 @@ public sealed partial class NeProgramAnalyzer
                 foreach (var instruction in function.Instructions)
                 {
                     var start = instruction.Address;
-                    foreach (var p in Enumerable.Range((int)start.Offset, instruction.Size))
+                    foreach (var p in Enumerable.Range(start.Offset, instruction.Size))
                     {
                         var location = new NeBinaryAddress(instruction.Address.SegmentIndex, (ushort)p);
                         // Bytes are owned per function, and only the first owner of a byte is
@@ -546,7 +546,7 @@ public sealed partial class NeProgramAnalyzer
                         // also gains the heap. Example: MemoryLength 0x1000, StackSize 0x800 and
                         // InitialSp 0x2000 give a limit of 0x2000. If that segment is also the
                         // auto data segment with HeapSize 0x400, the limit becomes 0x2400.
-                        if (sourceSegment.Index == _exe.NeHeader.InitialSs) allocatedLimit = Math.Max(allocatedLimit + _exe.NeHeader.StackSize, (int)_exe.NeHeader.InitialSp);
+                        if (sourceSegment.Index == _exe.NeHeader.InitialSs) allocatedLimit = Math.Max(allocatedLimit + _exe.NeHeader.StackSize, _exe.NeHeader.InitialSp);
                         if (sourceSegment.Index == _exe.NeHeader.AutoDataSegment) allocatedLimit += _exe.NeHeader.HeapSize;
                         // The whole access must end at or below the limit. Any write form needs a
                         // writable segment, and pure reads need a readable one.

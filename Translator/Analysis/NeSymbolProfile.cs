@@ -45,7 +45,7 @@ public static class NeSymbolProfileReader
                 segment.IsData ||
                 symbol.VerifiedRangeLength is < 1 ||
                 symbol.Address.Offset > segment.FileLength - symbol.VerifiedRangeLength ||
-                Hash(image.Slice(segment.FileOffset + (int)symbol.Address.Offset, symbol.VerifiedRangeLength)) != symbol.BytesSha256)
+                Hash(image.Slice(segment.FileOffset + symbol.Address.Offset, symbol.VerifiedRangeLength)) != symbol.BytesSha256)
             {
                 throw new InvalidDataException("Invalid packaged original-byte entry evidence: " + symbol.Name);
             }

@@ -95,7 +95,7 @@ public static class NeWholeProgramDiscoveryBuilder
             // an absolute in-segment offset. For example, a 2-byte short jump at 0x0100 with
             // displacement +5 targets 0x0107.
             var decoder = Decoder.Create(16, new ByteArrayCodeReader(Convert.FromHexString(item.BytesHex)));
-            decoder.IP = (ulong)item.Address.Offset;
+            decoder.IP = item.Address.Offset;
             var instruction = decoder.Decode();
             var dependencies = dependenciesBySite.GetValueOrDefault(item.Address) ?? [];
 
@@ -107,7 +107,7 @@ public static class NeWholeProgramDiscoveryBuilder
                 ClassifyTarget(target)));
             void AddFallthrough()
             {
-                var fallthrough = (int)item.Address.Offset + item.Size;
+                var fallthrough = item.Address.Offset + item.Size;
                 AddTransfer("Fallthrough", new NeBinaryAddress(
                     item.Address.SegmentIndex,
                     (ushort)fallthrough));
@@ -294,7 +294,7 @@ public static class NeWholeProgramDiscoveryBuilder
         // as the segment index.
         NeBinaryAddress? startAddress = executable.NeHeader.InitialCs == 0
             ? null
-            : new NeBinaryAddress(checked((int)executable.NeHeader.InitialCs), executable.NeHeader.InitialIp);
+            : new NeBinaryAddress(executable.NeHeader.InitialCs, executable.NeHeader.InitialIp);
         // Breadth-first walk over discovered-boundary edges only. The set ends up holding every
         // reached instruction, not just function entries, and unresolved indirect targets are
         // never followed.
