@@ -30,8 +30,8 @@ public sealed record NeImportContractRow(
     public string ImplementationStatus { get; init; } = "unsupported";
 
     /// <summary>
-    /// This phase records that native dispatch has still not been certified.
-    /// It must remain false rather than manufacturing whole-program evidence.
+    /// True when the native payload exports both the dispatcher and this row's binding.
+    /// That alone does not certify native dispatch or whole-program evidence.
     /// </summary>
     public bool NativeDispatcherBound { get; init; }
 
