@@ -539,18 +539,18 @@ public sealed partial class NeProgramAnalyzer
                     if (target is { } fixedTarget)
                     {
                         var size = memory.MemorySize.GetSize();
-                        var sourceSegment = _exe.Segments[fixedTarget.SegmentIndex - 1];
-                        int allocatedLimit = sourceSegment.MemoryLength;
+                        var targetSegment = _exe.Segments[fixedTarget.SegmentIndex - 1];
+                        int allocatedLimit = targetSegment.MemoryLength;
                         // The stack segment may be used up to its memory length plus the stack
                         // size, or up to the initial SP if that is higher. The auto data segment
                         // also gains the heap. Example: MemoryLength 0x1000, StackSize 0x800 and
                         // InitialSp 0x2000 give a limit of 0x2000. If that segment is also the
                         // auto data segment with HeapSize 0x400, the limit becomes 0x2400.
-                        if (sourceSegment.Index == _exe.NeHeader.InitialSs) allocatedLimit = Math.Max(allocatedLimit + _exe.NeHeader.StackSize, _exe.NeHeader.InitialSp);
-                        if (sourceSegment.Index == _exe.NeHeader.AutoDataSegment) allocatedLimit += _exe.NeHeader.HeapSize;
+                        if (targetSegment.Index == _exe.NeHeader.InitialSs) allocatedLimit = Math.Max(allocatedLimit + _exe.NeHeader.StackSize, _exe.NeHeader.InitialSp);
+                        if (targetSegment.Index == _exe.NeHeader.AutoDataSegment) allocatedLimit += _exe.NeHeader.HeapSize;
                         // The whole access must end at or below the limit. Any write form needs a
                         // writable segment, and pure reads need a readable one.
-                        valid = fixedTarget.Offset + size <= allocatedLimit && (memory.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite ? sourceSegment.IsWritable : sourceSegment.IsReadable);
+                        valid = fixedTarget.Offset + size <= allocatedLimit && (memory.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite ? targetSegment.IsWritable : targetSegment.IsReadable);
                     }
                     edges.Add(new(root, Address(offset), "DataReference", target, null, valid ? "ExternalData" : "InvalidDataReference", valid,
                         !valid ? "Fixed data access exceeds declared segment storage or permissions"
