@@ -19,12 +19,12 @@ public static class NeMemoryAuditBuilder
         if (executable.Sha256 != discovery.ExecutableSha256) throw new InvalidDataException("Memory audit image/discovery hash mismatch.");
         var factory = new InstructionInfoFactory();
         var writes = new List<NeMemoryWriteSite>(); var pointers = new List<NePointerStorage>();
-        var codeSelector = new HashSet<ulong>();
+        var transferCellOffsets = new HashSet<ulong>();
         foreach (var i in discovery.Instructions) {
             var instruction = Decode(i.Original);
             if ((instruction.FlowControl is FlowControl.IndirectCall or FlowControl.IndirectBranch) && instruction.Op0Kind == OpKind.Memory) {
                 bool runtimeOffset = instruction.MemoryBase != Register.None || instruction.MemoryIndex != Register.None;
-                if (!runtimeOffset && instruction.MemorySegment == Register.DS) codeSelector.Add(instruction.MemoryDisplacement64);
+                if (!runtimeOffset && instruction.MemorySegment == Register.DS) transferCellOffsets.Add(instruction.MemoryDisplacement64);
                 pointers.Add(new(i.Original.Address, i.Original.Text, instruction.MemorySegment.ToString(), instruction.MemoryDisplacement64, runtimeOffset, instruction.MemorySegment == Register.CS ? "Readonly original code storage; verified table or explicit runtime target validation" : "Mutable original-width pointer storage; read at each transfer and validate against approved compiled entries; never cache or reinterpret as a native pointer"));
             }
         }
@@ -73,7 +73,7 @@ public static class NeMemoryAuditBuilder
                 // The last flag marks DS writes that overlap four bytes at a direct DS transfer
                 // cell. For a cell at 0x10, a 2-byte write at 0x12 overlaps, but one at 0x14 does
                 // not. Size 0 counts as 1.
-                writes.Add(new(original.Address, original.Text, memory.Segment.ToString(), memory.MemorySize.GetSize(), $"{memory.Base}+{memory.Index}*{memory.Scale}+0x{memory.Displacement:X}", precise.Distinct().Order().ToArray(), proofRequired, executableTarget, memory.Segment == Register.DS && (runtimeSelectorOrOffset || codeSelector.Any(o => memory.Displacement < o + 4UL && (ulong)((long)memory.Displacement + Math.Max(1, memory.MemorySize.GetSize())) > o))));
+                writes.Add(new(original.Address, original.Text, memory.Segment.ToString(), memory.MemorySize.GetSize(), $"{memory.Base}+{memory.Index}*{memory.Scale}+0x{memory.Displacement:X}", precise.Distinct().Order().ToArray(), proofRequired, executableTarget, memory.Segment == Register.DS && (runtimeSelectorOrOffset || transferCellOffsets.Any(o => memory.Displacement < o + 4UL && (ulong)((long)memory.Displacement + Math.Max(1, memory.MemorySize.GetSize())) > o))));
             }
         }
         int executableTargets = writes.Count(w => w.ExecutableTarget);
