@@ -24,18 +24,18 @@ public static class NeWholeProgramControlCompiler
     /// </summary>
     private static uint Pack(Win16CodeAddress a) => ((uint)a.Segment << 16) | a.Offset;
     private static readonly SourceLocation _synthetic = new("NE:control-link", 0);
-    internal static IrOperand ix(uint value) => new("Immediate", value.ToString(CultureInfo.InvariantCulture),RegisterWidth.Dword, null,null, value);
+    internal static IrOperand DwordImmediate(uint value) => new("Immediate", value.ToString(CultureInfo.InvariantCulture),RegisterWidth.Dword, null,null, value);
     /// <summary>
     /// Keeps source fields but clears prefix, condition, cleanup and indirect target, making the
     /// transfer unconditional.
     /// </summary>
-    internal static IrInstruction iy(ushort form, IrOperand operand, IrInstruction? source=null,
+    internal static IrInstruction Flow(ushort form, IrOperand operand, IrInstruction? source=null,
         CallDistance distance = CallDistance.Unspecified) =>(source??new IrInstruction("FLOW",[operand],_synthetic,
         "Native original-address transfer")) with
             { Operation = "FLOW", Operands=[operand], ReturnCleanup=null, ControlEffect=(NativeControlEffect)form,CallDistance=distance, IndirectTransfer=null,
             Prefix = RepeatPrefix.None, Condition = BranchCondition.None };
-    internal static IrInstruction iz(NeBinaryAddress target)=>
-        iy(0,ix(target.Offset) with{Width=RegisterWidth.Word},distance:CallDistance.Near);
+    internal static IrInstruction JumpTo(NeBinaryAddress target)=>
+        Flow((ushort)NativeControlEffect.NearJump,DwordImmediate(target.Offset) with{Width=RegisterWidth.Word},distance:CallDistance.Near);
 
     /// <summary>
     /// Import bindings live in one selector that neither the loader (0x1000 upwards by 8) nor the
@@ -240,11 +240,11 @@ public static class NeWholeProgramControlCompiler
                 IReadOnlyList<NeControlFlowEdge> edges = n + 1 < block.Instructions.Count ? [] : block.Successors;
                 var transfers = edges.Where(e => e.Kind is not ("Fallthrough" or "PossibleInterruptReturn")).ToArray();
                 var source = Source(item.Original, ins, ins.Mnemonic.ToString().ToUpperInvariant());
-                IrInstruction To(NeBinaryAddress? target) => target is { } t && entrySet.Contains(t) ? iz(t) : new IrInstruction("FAULT", [], source.Source, "Unresolved original target");
+                IrInstruction To(NeBinaryAddress? target) => target is { } t && entrySet.Contains(t) ? JumpTo(t) : new IrInstruction("FAULT", [], source.Source, "Unresolved original target");
                 IrInstruction Far(ushort form, NeControlFlowEdge? edge) => edge switch
                 {
-                    { Import: { } import } => iy(form, ix(Pack(importByIdentity[import.Identity].RuntimeAddress)), source, CallDistance.Far),
-                    { Target: { } t } when entrySet.Contains(t) => iy(form, ix(Pack(Runtime(t))), source, CallDistance.Far),
+                    { Import: { } import } => Flow(form, DwordImmediate(Pack(importByIdentity[import.Identity].RuntimeAddress)), source, CallDistance.Far),
+                    { Target: { } t } when entrySet.Contains(t) => Flow(form, DwordImmediate(Pack(Runtime(t))), source, CallDistance.Far),
                     _ => new IrInstruction("FAULT", [], source.Source, "Unresolved original target")
                 };
                 switch (ins.FlowControl)
@@ -275,7 +275,7 @@ public static class NeWholeProgramControlCompiler
                         break;
                     case FlowControl.Call:
                         body.Add(transfers.SingleOrDefault()?.Target is { } callee && entrySet.Contains(callee)
-                            ? iy((ushort)NativeControlEffect.NearCall, ix(callee.Offset) with { Width = RegisterWidth.Word }, source, CallDistance.Near)
+                            ? Flow((ushort)NativeControlEffect.NearCall, DwordImmediate(callee.Offset) with { Width = RegisterWidth.Word }, source, CallDistance.Near)
                             : new IrInstruction("FAULT", [], source.Source, "Unresolved original target"));
                         break;
                     case FlowControl.IndirectBranch or FlowControl.IndirectCall:
@@ -285,7 +285,7 @@ public static class NeWholeProgramControlCompiler
                         var form = (ushort)(far ? call ? NativeControlEffect.FarCall : NativeControlEffect.FarJump
                             : call ? NativeControlEffect.NearCall : NativeControlEffect.NearJump);
                         var distance = far ? CallDistance.Far : CallDistance.Near;
-                        var flow = iy(form, operand, source, distance);
+                        var flow = Flow(form, operand, source, distance);
                         var approved = transfers.Where(e => e.Target is { } t && entrySet.Contains(t)).Select(e => (Symbol(e.Target!.Value), e.Target!.Value))
                             .Concat(transfers.Where(e => e.Import is not null).Select(e => ("import:" + e.Import!.Identity, default(NeBinaryAddress))))
                             .Distinct().ToArray();
@@ -298,8 +298,8 @@ public static class NeWholeProgramControlCompiler
                         break;
                     case FlowControl.Return when ins.Code is Code.Retnw or Code.Retnw_imm16 or Code.Retfw or Code.Retfw_imm16:
                         var farReturn = ins.Code is Code.Retfw or Code.Retfw_imm16;
-                        body.Add(iy((ushort)(farReturn ? NativeControlEffect.FarReturn : NativeControlEffect.NearReturn),
-                            ix(ins.OpCount == 0 ? 0u : ins.Immediate16), source, farReturn ? CallDistance.Far : CallDistance.Near));
+                        body.Add(Flow((ushort)(farReturn ? NativeControlEffect.FarReturn : NativeControlEffect.NearReturn),
+                            DwordImmediate(ins.OpCount == 0 ? 0u : ins.Immediate16), source, farReturn ? CallDistance.Far : CallDistance.Near));
                         break;
                     default:
                         throw new NotSupportedException($"Control effect {ins.FlowControl} ({ins.Code}) has no whole-program lowering.");
