@@ -88,11 +88,11 @@ public sealed class NeWholeProgramControlProgram : IDisposable
         // Constant imports get their value patched in by the loader. Single throws unless exactly
         // one report entry matches the identity.
         _image = new NeProgramLoader().Load(bytes, importResolver: i => imports[i.Identity], constantResolver: i => Artifact.Report.Imports.Single(p => p.Import.Identity == i.Identity).ConstantValue);
-        NativeWin16Body? b = null;
+        NativeWin16Body? native = null;
         try
         {
-            b = new(Artifact.Code, Artifact.NativeEntries);
-            _native = b;
+            native = new(Artifact.Code, Artifact.NativeEntries);
+            _native = native;
             Dispatcher = new();
             // Entries are bound as near targets that run native code. Non-constant imports are
             // bound with no handler until InstallImports or RegisterImport supplies one. Constant
@@ -169,7 +169,7 @@ public sealed class NeWholeProgramControlProgram : IDisposable
             LifecycleServices?.Dispose();
             GuiServices?.Dispose(); _windowsGuiBackend?.Dispose();
             InstanceServices?.Dispose(); SystemServices?.Dispose(); ProfileServices?.Dispose(); FileServices?.Dispose(); ResourceServices?.Dispose();
-            KernelServices?.Dispose(); TaskMemory?.Dispose(); _control?.Dispose(); b?.Dispose(); _image.Dispose(); throw;
+            KernelServices?.Dispose(); TaskMemory?.Dispose(); _control?.Dispose(); native?.Dispose(); _image.Dispose(); throw;
         }
     }
 
