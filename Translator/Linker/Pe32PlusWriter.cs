@@ -154,17 +154,17 @@ public sealed class Pe32PlusWriter
         // field; suffix 1 accounts for that.
         code.AddRange(new byte[] { 0x66, 0x83, 0x3D }); leaRel.Add((code.Count, _sectionAlign + outputOffset, 1));          // cmp word[output], 0
         code.AddRange(new byte[5]); code.AddRange(new byte[] { 0x0F, 0x85 });
-        // Both failed checks jump to the block at loop, which sets ecx to 1. The success path
+        // Both failed checks jump to the block at failBlock, which sets ecx to 1. The success path
         // clears ecx and jumps over that block straight to the ExitProcess call.
-        int jumps = code.Count; code.AddRange(new byte[4]);                   // jnz launcher-exit
+        int firstFailJump = code.Count; code.AddRange(new byte[4]);                   // jnz launcher-exit
         code.AddRange(new byte[] { 0x66, 0x83, 0x3D }); leaRel.Add((code.Count, _sectionAlign + outputOffset + 2, 1));
         code.AddRange(new byte[] { 0,0,0,0, 1 });          // cmp word[output+2], 1
         code.AddRange(new byte[] { 0x0F, 0x85 }); int failJump = code.Count; code.AddRange(new byte[4]);
         code.AddRange(new byte[] { 0x31, 0xC9 });
-        code.Add(0xE9); int phase = code.Count; code.AddRange(new byte[4]); int loop = code.Count;
+        code.Add(0xE9); int successJump = code.Count; code.AddRange(new byte[4]); int failBlock = code.Count;
         code.AddRange(new byte[] { 0xB9, 1,0,0,0 });
         int exitCall = code.Count; code.AddRange(new byte[] { 0xFF, 0x15 }); int exitPatch = code.Count; code.AddRange(new byte[4]);
-        PatchRelative(code, callRel); PatchRelative(code, new[] { (jumps, _sectionAlign + loop), (failJump, _sectionAlign + loop), (phase, _sectionAlign + exitCall) });
+        PatchRelative(code, callRel); PatchRelative(code, new[] { (firstFailJump, _sectionAlign + failBlock), (failJump, _sectionAlign + failBlock), (successJump, _sectionAlign + exitCall) });
         foreach (var (offset, target, suffix) in leaRel) { WriteInt32(code, offset, target - (_sectionAlign + offset + 4 + suffix)); }
         WriteInt32(code, exitPatch, _sectionAlign + iatOffset - (_sectionAlign + exitPatch + 4));
         return code.ToArray();
@@ -270,22 +270,22 @@ public sealed class Pe32PlusWriter
         // Headers end at 0x278 bytes (0x80 + 4 + 20 + 240 + six 40-byte section headers). That is
         // past 0x200, so raw data starts at 0x400, which is also the SizeOfHeaders written below.
         int raw=0x400; var evidence=new List<PeSectionEvidence>();
-        foreach (var section in sections){ evidence.Add(new PeSectionEvidence(section.Item1,section.Item2,section.Item3.Length,raw,Align(section.Item3.Length,0x200),section.Item4)); raw+=Align(section.Item3.Length,0x200);}
+        foreach (var section in sections){ evidence.Add(new PeSectionEvidence(section.Item1,section.Item2,section.Item3.Length,raw,Align(section.Item3.Length,_fileAlign),section.Item4)); raw+=Align(section.Item3.Length,_fileAlign);}
         var image=new byte[raw];
         // DOS/NT/COFF/optional headers.
         image[0]=0x4D;image[1]=0x5A;WriteInt32(image,0x3C,0x80);"PE\0\0"u8.CopyTo(image.AsSpan(0x80));
-        int file=0x84,opt=file+20; WriteUInt16(image,file,0x8664);WriteUInt16(image,file+2,sections.Length);WriteUInt16(image,file+16,240);WriteUInt16(image,file+18,0x22);
+        int file=0x84,opt=file+20; WriteUInt16(image,file,0x8664);WriteUInt16(image,file+2,sections.Length);WriteUInt16(image,file+16,_optionalHeaderSize);WriteUInt16(image,file+18,0x22);
         WriteUInt16(image,opt,0x20B);WriteInt32(image,opt+4,evidence[0].RawSize);WriteInt32(image,opt+8,evidence.Skip(1).Sum(s=>s.RawSize));
-        WriteInt32(image,opt+16,_sectionAlign);WriteInt32(image,opt+20,_sectionAlign);WriteUInt64(image,opt+24,0x1_4000_0000);WriteInt32(image,opt+32,_sectionAlign);WriteInt32(image,opt+36,0x200);
+        WriteInt32(image,opt+16,_sectionAlign);WriteInt32(image,opt+20,_sectionAlign);WriteUInt64(image,opt+24,0x1_4000_0000);WriteInt32(image,opt+32,_sectionAlign);WriteInt32(image,opt+36,_fileAlign);
         WriteUInt16(image,opt+40,6);WriteUInt16(image,opt+48,6);WriteInt32(image,opt+56,Align(relocRva+reloc.Length,_sectionAlign));WriteInt32(image,opt+60,0x400);
         // Subsystem 2 is Windows GUI.
-        WriteUInt16(image,opt+68,2);WriteUInt16(image,opt+70,0x8160);WriteUInt64(image,opt+72,0x400000);WriteUInt64(image,opt+80,0x4000);WriteUInt64(image,opt+88,0x100000);WriteUInt64(image,opt+96,0x1000);WriteInt32(image,opt+108,16);
+        WriteUInt16(image,opt+68,(int)PeSubsystem.WindowsGui);WriteUInt16(image,opt+70,0x8160);WriteUInt64(image,opt+72,0x400000);WriteUInt64(image,opt+80,0x4000);WriteUInt64(image,opt+88,0x100000);WriteUInt64(image,opt+96,0x1000);WriteInt32(image,opt+108,16);
         void Dir(int i,int rva,int size){WriteInt32(image,opt+112+i*8,rva);WriteInt32(image,opt+116+i*8,size);}
         Dir(1,dataRva,(allImports.Select(i=>i.Module).Distinct(StringComparer.OrdinalIgnoreCase).Count()+1)*20);
         Dir(3,pdataRva,pdata.Length);Dir(5,relocRva,reloc.Length);Dir(12,dataRva+layout.IatOffset,layout.IatSize);
         // Section headers are 40 bytes each, in the order of the sections array; names fit in 8
         // ASCII bytes.
-        int s1=opt+240; foreach(var s in evidence){System.Text.Encoding.ASCII.GetBytes(s.Name).CopyTo(image,s1+sections.ToList().FindIndex(x=>x.Item1==s.Name)*40);
+        int s1=opt+_optionalHeaderSize; foreach(var s in evidence){System.Text.Encoding.ASCII.GetBytes(s.Name).CopyTo(image,s1+sections.ToList().FindIndex(x=>x.Item1==s.Name)*40);
             WriteInt32(image,s1+sections.ToList().FindIndex(x=>x.Item1==s.Name)*40+8,s.VirtualSize);WriteInt32(image,s1+sections.ToList().FindIndex(x=>x.Item1==s.Name)*40+12,s.Rva);
             WriteInt32(image,s1+sections.ToList().FindIndex(x=>x.Item1==s.Name)*40+16,s.RawSize);WriteInt32(image,s1+sections.ToList().FindIndex(x=>x.Item1==s.Name)*40+20,s.FileOffset);WriteInt32(image,s1+sections.ToList().FindIndex(x=>x.Item1==s.Name)*40+36,(int)s.Characteristics);
             sections.First(x=>x.Item1==s.Name).Item3.CopyTo(image,s.FileOffset);}
