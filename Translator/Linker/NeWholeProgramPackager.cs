@@ -49,7 +49,7 @@ public static class NeWholeProgramPackager
             i => imports[i.Identity].ConstantValue);
         var codeBytes = control.Code.Bytes.ToList();
         var relocations = control.Code.Relocations.ToList();
-        var entries = control.Report.Entries.Select(e => (e.RuntimeAddress, (ushort)1, e.NativeOffset)).ToList();
+        var entries = control.Report.Entries.Select(e => (Address: e.RuntimeAddress, Kind: (ushort)1, Offset: e.NativeOffset)).ToList();
 
         // Import call-backs are placed after the original body. Prepare native
         // dispatch stubs before generating the package entry so no patching or
@@ -85,7 +85,7 @@ public static class NeWholeProgramPackager
             // The header version follows the startup mode and matches PackageAbiVersion in the
             // manifest.
             writer.Write(enterOriginalStartup ? 2u : 1u);
-            writer.Write(44u);
+            writer.Write((uint)MachineState.AbiSize);
             writer.Write((uint)image.Report.Segments.Count);
             writer.Write((uint)entries.Count);
             writer.Write((uint)chips.Resources.Count);
@@ -114,13 +114,13 @@ public static class NeWholeProgramPackager
             }
 
             // Entries are written sorted by segment, then offset, whatever their insertion order.
-            foreach (var entry in entries.OrderBy(e => e.Item1.Segment).ThenBy(e => e.Item1.Offset))
+            foreach (var entry in entries.OrderBy(e => e.Address.Segment).ThenBy(e => e.Address.Offset))
             {
-                writer.Write(entry.Item1.Segment);
-                writer.Write(entry.Item1.Offset);
-                writer.Write(entry.Item2);
+                writer.Write(entry.Address.Segment);
+                writer.Write(entry.Address.Offset);
+                writer.Write(entry.Kind);
                 writer.Write((ushort)0);
-                writer.Write((uint)entry.Item3);
+                writer.Write((uint)entry.Offset);
             }
 
             void WriteResources(string module, NeResourceCatalog catalog)
@@ -206,7 +206,7 @@ public static class NeWholeProgramPackager
                 [new PeFunctionBody("task_image", task)],
             NativeWholeTaskRuntime.Imports.Select(i => new PeNativeImport(i.Item1, i.Item2, i.Item3)).ToArray(), unwind);
             var manifest = new NePackageManifest("NeWholeProgramPackage.v1", Hash(peImage.Bytes), Hash(task),
-                Hash(payload.Bytes), 2,
+                Hash(payload.Bytes), MachineState.AbiVersion,
                 enterOriginalStartup
                     ? "Development application: initialize NE environment and enter original initial CS:IP; original code owns windows, game state, message loop and shutdown."
                     : "Development package: initialize original NE mappings, local heap, all native services and approved compiled-address map; validate native resource objects; exit. Original startup is the 7.8 gate.", false, false, false,
