@@ -94,9 +94,8 @@ public static class NeNativeTranslation
             bytesOut.AddRange(code.Bytes);relocations.AddRange((code.Relocations??[]).Select(r=>r with{Offset=r.Offset+offset}));
         }
         graph=graph with{Functions=[.. graph.Functions.Select(f=>f with{TranslationStatus="NativeCompiled"})]};
-        var artifact=new NeNativeArtifact(graph.ExecutableSha256,graph,module,functions.AsReadOnly(),new MachineCodeArtifact(bytesOut.ToArray(),"AMD64",X64Abi.Windows,"Linked binary-derived Win16 bodies; MachineState ABI v2/44 bytes",relocations.AsReadOnly()),offsets,image.Report.Segments){ReconstructionComparisons=comparisons.AsReadOnly(),
+        return new NeNativeArtifact(graph.ExecutableSha256,graph,module,functions.AsReadOnly(),new MachineCodeArtifact(bytesOut.ToArray(),"AMD64",X64Abi.Windows,"Linked binary-derived Win16 bodies; MachineState ABI v2/44 bytes",relocations.AsReadOnly()),offsets,image.Report.Segments){ReconstructionComparisons=comparisons.AsReadOnly(),
         // Ordinal sorting keeps the list stable from run to run.
         FatalBoundaries=[.. includedRoutines.Select(a=>$"Original routine {a.Identity}: unregistered target, fatal if reached").Concat((rejectedImports?.Keys??[]).Select(i=>$"Import {i}: fatal rejection, no signature or successful stub")).Concat((rejectedIndirectSites??new HashSet<NeBinaryAddress>()).Select(a=>$"Indirect call {a.Identity}: fatal if reached, no target guessed")).Order(StringComparer.Ordinal)]};
-        return artifact;
     }
 }
