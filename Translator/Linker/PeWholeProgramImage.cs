@@ -35,19 +35,19 @@ internal sealed record PeImportLayout(byte[] Bytes, IReadOnlyDictionary<string, 
         // One extra zeroed descriptor ends the directory, and the thunks start 8-aligned. Example:
         // two modules at offset 0 take 60 bytes, rounded up to 64.
         int cursor = checked(offset + (groups.Length + 1) * _descriptorSize); cursor = cursor + 7 & ~7;
-        var iltRva = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var iltOffset = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // Each table gets a trailing zero thunk as its terminator.
-        foreach (var group in groups) { iltRva.Add(group.Key, cursor); cursor = checked(cursor + (group.Count() + 1) * _thunkSize); }
-        int iatStart = cursor; var iatRva = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        foreach (var group in groups) { iatRva.Add(group.Key, cursor); cursor = checked(cursor + (group.Count() + 1) * _thunkSize); }
+        foreach (var group in groups) { iltOffset.Add(group.Key, cursor); cursor = checked(cursor + (group.Count() + 1) * _thunkSize); }
+        int iatStart = cursor; var iatOffset = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        foreach (var group in groups) { iatOffset.Add(group.Key, cursor); cursor = checked(cursor + (group.Count() + 1) * _thunkSize); }
         int iatSize = cursor - iatStart;
-        var dllRva = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase); var hintRva = new Dictionary<string, int>(StringComparer.Ordinal);
+        var dllOffset = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase); var hintOffset = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var group in groups)
         {
-            dllRva.Add(group.Key, cursor); cursor = checked(cursor + group.Key.Length + 1);
+            dllOffset.Add(group.Key, cursor); cursor = checked(cursor + group.Key.Length + 1);
             // Hint/name entries are 2-aligned. The hint stays zero, and the name's terminator
             // comes from the zeroed array.
-            foreach (PeNativeImport i in group) { cursor = cursor + 1 & ~1; hintRva.Add(i.Symbol, cursor); cursor = checked(cursor + _hintSize + i.Name.Length + 1); }
+            foreach (PeNativeImport i in group) { cursor = cursor + 1 & ~1; hintOffset.Add(i.Symbol, cursor); cursor = checked(cursor + _hintSize + i.Name.Length + 1); }
         }
         var bytes = new byte[cursor - offset];
         void WriteInt32(int position, int value) => BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(position - offset), value);
@@ -57,18 +57,18 @@ internal sealed record PeImportLayout(byte[] Bytes, IReadOnlyDictionary<string, 
         {
             var group = groups[descriptor]; int entry = offset + descriptor * _descriptorSize;
             // Bytes 4 to 11 of each descriptor (timestamp and forwarder chain) stay zero.
-            WriteInt32(entry, sectionRva + iltRva[group.Key]); WriteInt32(entry + 12, sectionRva + dllRva[group.Key]); WriteInt32(entry + 16, sectionRva + iatRva[group.Key]);
-            Encoding.ASCII.GetBytes(group.Key).CopyTo(bytes, dllRva[group.Key] - offset);
+            WriteInt32(entry, sectionRva + iltOffset[group.Key]); WriteInt32(entry + 12, sectionRva + dllOffset[group.Key]); WriteInt32(entry + 16, sectionRva + iatOffset[group.Key]);
+            Encoding.ASCII.GetBytes(group.Key).CopyTo(bytes, dllOffset[group.Key] - offset);
             int index = 0;
             foreach (PeNativeImport import in group)
             {
-                int iatSlot = iatRva[group.Key] + index * _thunkSize;
+                int iatSlot = iatOffset[group.Key] + index * _thunkSize;
                 // Slots are section offsets, not RVAs.
                 iatSlots.Add(import.Symbol, iatSlot);
                 // With the high bit clear, the thunk imports by name.
-                WriteInt64(iltRva[group.Key] + index * _thunkSize, sectionRva + hintRva[import.Symbol]);
-                WriteInt64(iatSlot, sectionRva + hintRva[import.Symbol]);
-                Encoding.ASCII.GetBytes(import.Name).CopyTo(bytes, hintRva[import.Symbol] - offset + _hintSize);
+                WriteInt64(iltOffset[group.Key] + index * _thunkSize, sectionRva + hintOffset[import.Symbol]);
+                WriteInt64(iatSlot, sectionRva + hintOffset[import.Symbol]);
+                Encoding.ASCII.GetBytes(import.Name).CopyTo(bytes, hintOffset[import.Symbol] - offset + _hintSize);
                 index++;
             }
         }
