@@ -36,7 +36,7 @@ public static class NeStartupTraceBuilder
         {
             return new("NeStartupTrace.v1", ne.Sha256, control.Artifact.Report.NativeCodeSha256,
                 "Managed verification host executing statically translated original AMD64 blocks; not a packaged production executable",
-                OperatingSystem.IsWindows(), new((int)ne.NeHeader.InitialCs, ne.NeHeader.InitialIp), initialCpu, Cpu(state),
+                OperatingSystem.IsWindows(), new(ne.NeHeader.InitialCs, ne.NeHeader.InitialIp), initialCpu, Cpu(state),
                 control.InitialState.SP, state.SP, control.LifecycleServices.Initialized, control.LifecycleServices.PspSelector,
                 control.LifecycleCalls.ToArray(), identity, false, false);
         }
