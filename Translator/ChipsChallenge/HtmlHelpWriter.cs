@@ -115,12 +115,12 @@ internal static class HtmlHelpWriter
             }
             if (current.Count > 0) chunks.Add(current);
             using var directory = new MemoryStream();
-            using (var pmgi = new BinaryWriter(directory, System.Text.Encoding.UTF8, true))
+            using (var directoryWriter = new BinaryWriter(directory, System.Text.Encoding.UTF8, true))
             {
-                pmgi.Write(System.Text.Encoding.ASCII.GetBytes("ITSP"));
-                foreach (var value in (int[])[1, 84, 10, 4096, 2, 1, -1, 0, chunks.Count - 1, -1, chunks.Count, 1033]) pmgi.Write(value);
-                pmgi.Write(Convert.FromHexString("6a92025d2e21d0119df900a0c922e6ec"));
-                foreach (var value in (int[])[84, -1, -1, -1]) pmgi.Write(value);
+                directoryWriter.Write(System.Text.Encoding.ASCII.GetBytes("ITSP"));
+                foreach (var value in (int[])[1, 84, 10, 4096, 2, 1, -1, 0, chunks.Count - 1, -1, chunks.Count, 1033]) directoryWriter.Write(value);
+                directoryWriter.Write(Convert.FromHexString("6a92025d2e21d0119df900a0c922e6ec"));
+                foreach (var value in (int[])[84, -1, -1, -1]) directoryWriter.Write(value);
                 for (var i = 0; i < chunks.Count; i++)
                 {
                     var chunk = new byte[4096]; System.Text.Encoding.ASCII.GetBytes("PMGL").CopyTo(chunk, 0);
@@ -135,7 +135,7 @@ internal static class HtmlHelpWriter
                     for (int q = 1; q * 5 < offsets.Count; q++)
                         System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(chunk.AsSpan(4096 - 2 * (q + 1)), checked((ushort)offsets[q * 5]));
                     System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(chunk.AsSpan(4096 - 2), checked((ushort)offsets.Count));
-                    pmgi.Write(chunk);
+                    directoryWriter.Write(chunk);
                 }
             }
             using var output = new MemoryStream();

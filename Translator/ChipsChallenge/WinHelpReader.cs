@@ -201,35 +201,35 @@ static class WinHelpReader
             if (page < 0 || page >= pages) throw Invalid("invalid B+ tree page");
             return new(tree.AsSpan(38 + page * pageSize, pageSize).ToArray());
         }
-        var saved = new HashSet<int>();
+        var visited = new HashSet<int>();
         // This descends levels-1 index pages, following the first child pointer after each page's
         // 4-byte header, to reach the leftmost leaf.
         for (var level = 1; level < levels; level++)
         {
-            if (!saved.Add(page)) throw Invalid("cyclic B+ tree");
+            if (!visited.Add(page)) throw Invalid("cyclic B+ tree");
             var entry = Page(page);
             entry.Skip(4); // parent
             page = (short)entry.Word();
         }
-        saved.Clear();
+        visited.Clear();
         List<Leaf> leaves = [];
-        int actualEntries = 0, foundEntries = -1;
+        int actualEntries = 0, previousPage = -1;
         int next;
         // next is cast to short so 0xFFFF ends the chain as -1.
         for (; page != -1; page = (short)next)
         {
-            if (!saved.Add(page)) throw Invalid("cyclic B+ tree leaf chain");
+            if (!visited.Add(page)) throw Invalid("cyclic B+ tree leaf chain");
             var block = Page(page);
             var unused = block.Word();
             var entries = block.Word();
             // Each leaf's previous-page field must name the leaf just visited, or -1 for the first
             // leaf.
-            if ((short)block.Word() != foundEntries || unused > pageSize - 8) throw Invalid("invalid B+ tree leaf");
+            if ((short)block.Word() != previousPage || unused > pageSize - 8) throw Invalid("invalid B+ tree leaf");
             next = block.Word();
             // A leaf's entries fill pageSize minus its 8-byte header and the unused tail.
             leaves.Add(new(new(block.Bytes(pageSize - unused - 8)), entries));
             actualEntries = checked(actualEntries + entries);
-            foundEntries = page;
+            previousPage = page;
         }
         if (actualEntries != totalEntries) throw Invalid("B+ tree entry count differs");
         return leaves;
@@ -289,24 +289,24 @@ static class WinHelpReader
     static string[] ReadFonts(byte[] bytes)
     {
         var cursor = new Cursor(bytes);
-        var entryLength = cursor.Word();
+        var faceNameCount = cursor.Word();
         var fonts = cursor.Word();
-        var firstDescriptorOffset = cursor.Word();
-        var firstNameOffset = cursor.Word();
-        // Bytes from 8 up to firstNameOffset hold entryLength fixed-width name slots, and 11-byte
-        // descriptors follow. Offsets 8 and 104 with entryLength 3 give 32-byte slots.
-        if (entryLength == 0 || firstDescriptorOffset != 8 || firstNameOffset <= firstDescriptorOffset || (firstNameOffset - firstDescriptorOffset) % entryLength != 0) throw Invalid("unsupported font table");
-        var maxNameLength = (firstNameOffset - firstDescriptorOffset) / entryLength;
+        var faceNameOffset = cursor.Word();
+        var descriptorOffset = cursor.Word();
+        // Bytes from 8 up to descriptorOffset hold faceNameCount fixed-width name slots, and 11-byte
+        // descriptors follow. Offsets 8 and 104 with faceNameCount 3 give 32-byte slots.
+        if (faceNameCount == 0 || faceNameOffset != 8 || descriptorOffset <= faceNameOffset || (descriptorOffset - faceNameOffset) % faceNameCount != 0) throw Invalid("unsupported font table");
+        var maxNameLength = (descriptorOffset - faceNameOffset) / faceNameCount;
         var result = new string[fonts];
         for (var i = 0; i < fonts; i++)
         {
-            var descriptor = new Cursor(bytes, firstNameOffset + i * 11);
+            var descriptor = new Cursor(bytes, descriptorOffset + i * 11);
             var attributes = descriptor.Byte();
             var pointSize = descriptor.Byte();
             descriptor.Byte();
-            var nameOffset = descriptor.Word();
-            if (nameOffset >= entryLength || pointSize == 0) throw Invalid("invalid font descriptor");
-            var nameBytes = new Cursor(bytes, firstDescriptorOffset + maxNameLength * nameOffset).Bytes(maxNameLength);
+            var faceNameIndex = descriptor.Word();
+            if (faceNameIndex >= faceNameCount || pointSize == 0) throw Invalid("invalid font descriptor");
+            var nameBytes = new Cursor(bytes, faceNameOffset + maxNameLength * faceNameIndex).Bytes(maxNameLength);
             var terminator = Array.IndexOf(nameBytes, (byte)0);
             // Backslash and quote are escaped for the single-quoted CSS string; HTML encoding of
             // the whole style happens in Display.
