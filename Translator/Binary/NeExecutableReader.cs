@@ -212,13 +212,13 @@ public sealed class NeExecutableReader
                 Table(m, _h.ModuleReferenceCount * 2L, "module references");
                 for (var i = 0; i < _h.ModuleReferenceCount; i++)
                 {
-                    var ordinal = W(m + i * 2);
-                    importsByOffset.TryGetValue(ordinal, out var name);
+                    var nameOffset = W(m + i * 2);
+                    importsByOffset.TryGetValue(nameOffset, out var name);
                     // Unknown offsets and empty names, such as offset 0 when the table begins with
                     // a zero byte, are both rejected.
                     if (name is null || name.Name.Length == 0)
                         throw Error(m + i * 2, "Invalid imported module name offset");
-                    modules.Add(new(i + 1, m + i * 2, ordinal, name.Name));
+                    modules.Add(new(i + 1, m + i * 2, nameOffset, name.Name));
                 }
             }
             var result = new NeExecutable(_image.Length, Convert.ToHexString(SHA256.HashData(_image)).ToLowerInvariant(),
@@ -326,10 +326,10 @@ public sealed class NeExecutableReader
                 for (var i = 0; i < count; i++)
                 {
                     // Each 12-byte record holds offset, length, flags, ID and two further words.
-                    var raw0 = W(p); var raw1 = W(p + 2);
-                    var offset = Shift(raw0, shift, p); var length = Shift(raw1, shift, p + 2);
+                    var rawOffset = W(p); var rawLength = W(p + 2);
+                    var offset = Shift(rawOffset, shift, p); var length = Shift(rawLength, shift, p + 2);
                     Range(_image.Length, offset, length, "resource payload");
-                    result.Add(new(p, type, Identity(W(p + 6)), raw0, raw1, shift, offset, length,
+                    result.Add(new(p, type, Identity(W(p + 6)), rawOffset, rawLength, shift, offset, length,
                         W(p + 4), W(p + 8), W(p + 10), reserved));
                     p += 12;
                 }

@@ -158,8 +158,8 @@ internal static class NeRelocationReader
                     // A chained site needs room for the two-byte link word even when it patches
                     // one byte, so the minimum is 2; an additive site holds only its patch, so 1
                     // is enough.
-                    int driverWidth = (flags & 0x04) != 0 ? Math.Max(patchWidth, 1) : Math.Max(patchWidth, 2);
-                    if (cursor > memory.Length - driverWidth)
+                    int siteWidth = (flags & 0x04) != 0 ? Math.Max(patchWidth, 1) : Math.Max(patchWidth, 2);
+                    if (cursor > memory.Length - siteWidth)
                     {
                         throw Error($"Out-of-range source site {cursor:X4}");
                     }
