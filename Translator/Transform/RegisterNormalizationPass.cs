@@ -10,7 +10,7 @@ public sealed class RegisterNormalizationPass : IIrPass
     {
         // Only register text is uppercased, using invariant culture so the result never depends on
         // the current locale; other operands pass through unchanged.
-        var f = module.Functions.Select(function => function with
+        var functions = module.Functions.Select(function => function with
         {
             Instructions = function.Instructions.Select(instruction => instruction with
             {
@@ -19,6 +19,6 @@ public sealed class RegisterNormalizationPass : IIrPass
                     : operand).ToArray()
             }).ToArray()
         }).ToArray();
-        return (module with { Functions = f }, Array.Empty<TranslationDiagnostic>());
+        return (module with { Functions = functions }, Array.Empty<TranslationDiagnostic>());
     }
 }
