@@ -72,13 +72,13 @@ static class WinHelpReader
     static string Ansi(ReadOnlySpan<byte> bytes)
     {
         var value = new StringBuilder(bytes.Length);
-        foreach (var byte_ in bytes)
+        foreach (var b in bytes)
         {
             // Bytes 128–159 go through the Windows‑1252 table, where unassigned codes keep their
             // control character. Every other byte maps to the same code point.
-            value.Append(byte_ is >= 128 and < 160
-                ? "€\u0081‚ƒ„…†‡ˆ‰Š‹Œ\u008dŽ\u008f\u0090‘’“”•–—˜™š›œ\u009džŸ"[byte_ - 128]
-                : (char)byte_);
+            value.Append(b is >= 128 and < 160
+                ? "€\u0081‚ƒ„…†‡ˆ‰Š‹Œ\u008dŽ\u008f\u0090‘’“”•–—˜™š›œ\u009džŸ"[b - 128]
+                : (char)b);
         }
         return value.ToString();
     }
@@ -358,7 +358,7 @@ static class WinHelpReader
         HashSet<int> linkedTargets = new();
         // The first topic position sits at offset 4, inside the first block header.
         var next = new Cursor(bytes, 4).Int();
-        int topicNumber = 0, source = 0, font = 0;
+        int topicNumber = 0, topicPosition = 0, font = 0;
         long outputSize = 0;
         string title = "";
         StringBuilder html = new();
@@ -385,7 +385,7 @@ static class WinHelpReader
             {
                 // The previous topic is emitted only when the next header or the terminal record
                 // arrives, so display records belong to the header before them.
-                if (topicNumber != 0) topics.Add(new(topicNumber, source, title, html.ToString()));
+                if (topicNumber != 0) topics.Add(new(topicNumber, topicPosition, title, html.ToString()));
                 // A topic header with no text is the terminal record, and it must end exactly at
                 // the end of |TOPIC.
                 if (textLength == 0)
@@ -400,7 +400,7 @@ static class WinHelpReader
                     return topics;
                 }
                 if (!numbers.TryGetValue(next, out topicNumber)) throw Invalid("topic header is absent from map");
-                source = next;
+                topicPosition = next;
                 var separator = Array.IndexOf(text, (byte)0);
                 title = Ansi(separator < 0 ? text : text.AsSpan(0, separator));
                 // The title runs up to the first NUL, and any text after it is rejected.
