@@ -79,7 +79,7 @@ public sealed class NeResourceCatalog : IDisposable
 
     private NeIconGroup IconGroup(byte[] data)
     {
-        ushort W(int ip) => BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(ip));
+        ushort W(int p) => BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(p));
         ResourceBounds(data.Length, 0, 6);
         if (W(0) != 0 || W(2) != 1) throw new InvalidDataException("Invalid group-icon header.");
         int count = W(4); if (count is < 1 or > 1024) throw new InvalidDataException("Invalid group-icon count.");
