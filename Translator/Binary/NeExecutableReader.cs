@@ -183,7 +183,7 @@ public sealed class NeExecutableReader
             var resident = Names(_h.ResidentNameTableOffset == 0 ? 0 : Relative(_h.ResidentNameTableOffset), null);
             Range(_image.Length, _h.NonResidentNameTableOffset, _h.NonResidentNameTableLength, "nonresident names");
             var nonResident = Names(_h.NonResidentNameTableLength == 0 ? 0 : (int)_h.NonResidentNameTableOffset,
-                (int)_h.NonResidentNameTableLength);
+                _h.NonResidentNameTableLength);
             // Unused entries still take an ordinal but cannot be named; name ordinal 0 is exempt.
             var exported = entries.Where(e => e.Kind != "Unused").Select(e => e.Ordinal).ToHashSet();
             foreach (var name in resident.Concat(nonResident))

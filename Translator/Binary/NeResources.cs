@@ -27,10 +27,10 @@ public sealed class NeResourceCatalog : IDisposable
         if (index < 1 || index > Resources.Count)
             throw new ArgumentOutOfRangeException(nameof(index), "Resource indices are one-based table order.");
         var r = Resources[index - 1];
-        // This 64 MiB cap keeps the checked int cast below from ever overflowing.
+        // Resources over 64 MiB are refused before anything is copied.
         if (r.Length > 64 * 1024 * 1024) throw new InvalidDataException("Resource exceeds extraction limit.");
         ResourceBounds(_image.Length, r.FileOffset, r.Length);
-        var b = _image.AsSpan(r.FileOffset, checked((int)r.Length)).ToArray();
+        var b = _image.AsSpan(r.FileOffset, r.Length).ToArray();
         return new NeExtractedResource(_executable.Sha256, index, r, Hash(b), b);
     }
 
