@@ -27,10 +27,10 @@ public sealed class NeResourceCatalog : IDisposable
         if (index < 1 || index > Resources.Count)
             throw new ArgumentOutOfRangeException(nameof(index), "Resource indices are one-based table order.");
         var r = Resources[index - 1];
-        // This 64 MiB cap keeps the checked int cast below from ever overflowing.
+        // Resources over 64 MiB are refused before anything is copied.
         if (r.Length > 64 * 1024 * 1024) throw new InvalidDataException("Resource exceeds extraction limit.");
         ResourceBounds(_image.Length, r.FileOffset, r.Length);
-        var b = _image.AsSpan(r.FileOffset, checked((int)r.Length)).ToArray();
+        var b = _image.AsSpan(r.FileOffset, r.Length).ToArray();
         return new NeExtractedResource(_executable.Sha256, index, r, Hash(b), b);
     }
 
@@ -79,7 +79,7 @@ public sealed class NeResourceCatalog : IDisposable
 
     private NeIconGroup IconGroup(byte[] data)
     {
-        ushort W(int ip) => BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(ip));
+        ushort W(int p) => BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(p));
         ResourceBounds(data.Length, 0, 6);
         if (W(0) != 0 || W(2) != 1) throw new InvalidDataException("Invalid group-icon header.");
         int count = W(4); if (count is < 1 or > 1024) throw new InvalidDataException("Invalid group-icon count.");

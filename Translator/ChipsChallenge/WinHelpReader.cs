@@ -72,13 +72,13 @@ static class WinHelpReader
     static string Ansi(ReadOnlySpan<byte> bytes)
     {
         var value = new StringBuilder(bytes.Length);
-        foreach (var byte_ in bytes)
+        foreach (var b in bytes)
         {
             // Bytes 128–159 go through the Windows‑1252 table, where unassigned codes keep their
             // control character. Every other byte maps to the same code point.
-            value.Append(byte_ is >= 128 and < 160
-                ? "€\u0081‚ƒ„…†‡ˆ‰Š‹Œ\u008dŽ\u008f\u0090‘’“”•–—˜™š›œ\u009džŸ"[byte_ - 128]
-                : (char)byte_);
+            value.Append(b is >= 128 and < 160
+                ? "€\u0081‚ƒ„…†‡ˆ‰Š‹Œ\u008dŽ\u008f\u0090‘’“”•–—˜™š›œ\u009džŸ"[b - 128]
+                : (char)b);
         }
         return value.ToString();
     }
@@ -201,35 +201,35 @@ static class WinHelpReader
             if (page < 0 || page >= pages) throw Invalid("invalid B+ tree page");
             return new(tree.AsSpan(38 + page * pageSize, pageSize).ToArray());
         }
-        var saved = new HashSet<int>();
+        var visited = new HashSet<int>();
         // This descends levels-1 index pages, following the first child pointer after each page's
         // 4-byte header, to reach the leftmost leaf.
         for (var level = 1; level < levels; level++)
         {
-            if (!saved.Add(page)) throw Invalid("cyclic B+ tree");
+            if (!visited.Add(page)) throw Invalid("cyclic B+ tree");
             var entry = Page(page);
             entry.Skip(4); // parent
             page = (short)entry.Word();
         }
-        saved.Clear();
+        visited.Clear();
         List<Leaf> leaves = [];
-        int actualEntries = 0, foundEntries = -1;
+        int actualEntries = 0, previousPage = -1;
         int next;
         // next is cast to short so 0xFFFF ends the chain as -1.
         for (; page != -1; page = (short)next)
         {
-            if (!saved.Add(page)) throw Invalid("cyclic B+ tree leaf chain");
+            if (!visited.Add(page)) throw Invalid("cyclic B+ tree leaf chain");
             var block = Page(page);
             var unused = block.Word();
             var entries = block.Word();
             // Each leaf's previous-page field must name the leaf just visited, or -1 for the first
             // leaf.
-            if ((short)block.Word() != foundEntries || unused > pageSize - 8) throw Invalid("invalid B+ tree leaf");
+            if ((short)block.Word() != previousPage || unused > pageSize - 8) throw Invalid("invalid B+ tree leaf");
             next = block.Word();
             // A leaf's entries fill pageSize minus its 8-byte header and the unused tail.
             leaves.Add(new(new(block.Bytes(pageSize - unused - 8)), entries));
             actualEntries = checked(actualEntries + entries);
-            foundEntries = page;
+            previousPage = page;
         }
         if (actualEntries != totalEntries) throw Invalid("B+ tree entry count differs");
         return leaves;
@@ -289,24 +289,24 @@ static class WinHelpReader
     static string[] ReadFonts(byte[] bytes)
     {
         var cursor = new Cursor(bytes);
-        var entryLength = cursor.Word();
+        var faceNameCount = cursor.Word();
         var fonts = cursor.Word();
-        var firstDescriptorOffset = cursor.Word();
-        var firstNameOffset = cursor.Word();
-        // Bytes from 8 up to firstNameOffset hold entryLength fixed-width name slots, and 11-byte
-        // descriptors follow. Offsets 8 and 104 with entryLength 3 give 32-byte slots.
-        if (entryLength == 0 || firstDescriptorOffset != 8 || firstNameOffset <= firstDescriptorOffset || (firstNameOffset - firstDescriptorOffset) % entryLength != 0) throw Invalid("unsupported font table");
-        var maxNameLength = (firstNameOffset - firstDescriptorOffset) / entryLength;
+        var faceNameOffset = cursor.Word();
+        var descriptorOffset = cursor.Word();
+        // Bytes from 8 up to descriptorOffset hold faceNameCount fixed-width name slots, and 11-byte
+        // descriptors follow. Offsets 8 and 104 with faceNameCount 3 give 32-byte slots.
+        if (faceNameCount == 0 || faceNameOffset != 8 || descriptorOffset <= faceNameOffset || (descriptorOffset - faceNameOffset) % faceNameCount != 0) throw Invalid("unsupported font table");
+        var maxNameLength = (descriptorOffset - faceNameOffset) / faceNameCount;
         var result = new string[fonts];
         for (var i = 0; i < fonts; i++)
         {
-            var descriptor = new Cursor(bytes, firstNameOffset + i * 11);
+            var descriptor = new Cursor(bytes, descriptorOffset + i * 11);
             var attributes = descriptor.Byte();
             var pointSize = descriptor.Byte();
             descriptor.Byte();
-            var nameOffset = descriptor.Word();
-            if (nameOffset >= entryLength || pointSize == 0) throw Invalid("invalid font descriptor");
-            var nameBytes = new Cursor(bytes, firstDescriptorOffset + maxNameLength * nameOffset).Bytes(maxNameLength);
+            var faceNameIndex = descriptor.Word();
+            if (faceNameIndex >= faceNameCount || pointSize == 0) throw Invalid("invalid font descriptor");
+            var nameBytes = new Cursor(bytes, faceNameOffset + maxNameLength * faceNameIndex).Bytes(maxNameLength);
             var terminator = Array.IndexOf(nameBytes, (byte)0);
             // Backslash and quote are escaped for the single-quoted CSS string; HTML encoding of
             // the whole style happens in Display.
@@ -358,7 +358,7 @@ static class WinHelpReader
         HashSet<int> linkedTargets = new();
         // The first topic position sits at offset 4, inside the first block header.
         var next = new Cursor(bytes, 4).Int();
-        int topicNumber = 0, source = 0, font = 0;
+        int topicNumber = 0, topicPosition = 0, font = 0;
         long outputSize = 0;
         string title = "";
         StringBuilder html = new();
@@ -385,7 +385,7 @@ static class WinHelpReader
             {
                 // The previous topic is emitted only when the next header or the terminal record
                 // arrives, so display records belong to the header before them.
-                if (topicNumber != 0) topics.Add(new(topicNumber, source, title, html.ToString()));
+                if (topicNumber != 0) topics.Add(new(topicNumber, topicPosition, title, html.ToString()));
                 // A topic header with no text is the terminal record, and it must end exactly at
                 // the end of |TOPIC.
                 if (textLength == 0)
@@ -400,7 +400,7 @@ static class WinHelpReader
                     return topics;
                 }
                 if (!numbers.TryGetValue(next, out topicNumber)) throw Invalid("topic header is absent from map");
-                source = next;
+                topicPosition = next;
                 var separator = Array.IndexOf(text, (byte)0);
                 title = Ansi(separator < 0 ? text : text.AsSpan(0, separator));
                 // The title runs up to the first NUL, and any text after it is rejected.
