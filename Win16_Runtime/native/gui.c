@@ -382,7 +382,7 @@ u32 __win16_ui_window(Task *task, MachineState *state, u32 ordinal)
         {
             if (index + 2 > task->Classes[entry->Class - 1].Extra) break;
             result = Get16(entry->Words + index);
-            if (ordinal == 134) Put16((u8 *)entry->Words + index, a[2]);
+            if (ordinal == 134) Put16(entry->Words + index, a[2]);
         }
         else if (index == -6) result = task->Instance;
         else if (index == -8) result = Window(task, ordinal == 133 ? ui_native_GetParent(window) : ui_native_SetParent(window, Handle(task, a[2], KindWindow)));

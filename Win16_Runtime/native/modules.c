@@ -48,7 +48,7 @@ u32 __win16_module_service(Task *task, MachineState *state, u32 ordinal)
         const char *name = String(task, Dword(task, 0)), *file = name;
         for (; *name; name++) if (*name == '\\' || *name == '/') file = name + 1;
         if (!SameText(file, "MMSYSTEM.DLL") && !SameText(file, "MMSYSTEM")) result = 2;
-        else if (task->Multimedia || (task->Multimedia = ui_native_LoadLibraryW((const WCHAR *)L"WINMM.dll"))) { task->ModuleReferences++; result = ModuleHandle; }
+        else if (task->Multimedia || (task->Multimedia = ui_native_LoadLibraryW(L"WINMM.dll"))) { task->ModuleReferences++; result = ModuleHandle; }
         Result16(task, result);
         return 4;
     }
