@@ -24,12 +24,12 @@ static u32 Length(const char *text) { u32 length = 0; while (text[length]) lengt
    managed file and profile services refuse paths outside the program directory. */
 static const char *TaskPath(Task *task, const char *name)
 {
-    u32 at = 0, length = Length(task->Directory);
+    u32 length = Length(task->Directory);
     if (!name[0] || name[0] == '\\' || name[0] == '/' || (name[0] && name[1] == ':')) Fail(task, ExitCompatibility);
     for (u32 index = 0; name[index]; index++) if (name[index] == '.' && name[index + 1] == '.') Fail(task, ExitCompatibility);
     if (length + Length(name) + 1 >= sizeof task->Path) Fail(task, ExitCompatibility);
-    memcpy(task->Path, task->Directory, length); at = length;
-    memcpy(task->Path + at, name, Length(name) + 1);
+    memcpy(task->Path, task->Directory, length);
+    memcpy(task->Path + length, name, Length(name) + 1);
     return task->Path;
 }
 
