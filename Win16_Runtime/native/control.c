@@ -28,7 +28,6 @@ static const Entry *Resolve(Task *task, u32 address, int code)
 
 static u32 RunBody(Task *task, const Entry *entry) { return ((Body)(task->Code + entry->Native))(task, &task->State); }
 
-u32 __win16_mm_service(Task *task, MachineState *state, u32 code);
 /* A module procedure (F100:code from GetProcAddress) has no entry; it runs as an import would. */
 static const Entry *Target(Task *task, u32 address) { return address >> 16 == 0xF100 && !Lookup(task, address) ? 0 : Resolve(task, address, 0); }
 static u32 RunImport(Task *task, const Entry *entry, u32 address)
