@@ -19,7 +19,7 @@ public sealed class Win16UserServices
          // reaches the native procedure.
          if (message != 0 && message != 0x0087)
             throw new NotSupportedException(
-               "DefWindowProc supports only WM_NULL and WM_GETDLGCODE in this milestone.");
+               "DefWindowProc supports only WM_NULL and WM_GETDLGCODE.");
          // The guest lParam is not translated to a native address, so only a null MSG pointer can
          // be passed through.
          if (message == 0x0087 && api.ReadArgument("lParam", memory, in state,

@@ -91,7 +91,7 @@ public sealed class NeBinaryIrBuilder
         // Whole-program graphs may be lowered only for single-function audits.
         if (graph.DiscoveryMode == "WholeProgram" && !auditFunction.HasValue)
             throw new InvalidDataException(
-                "Whole-program discovery includes candidate and ambiguous code; executable lowering requires the later whole-program validation milestones.");
+                "Whole-program discovery includes candidate and ambiguous code; executable lowering requires later whole-program validation.");
         var imageBytes = image.ToArray();
         var executable = new NeExecutableReader().Read(imageBytes);
         // The graph must describe exactly this image, matched by SHA-256 and byte length.

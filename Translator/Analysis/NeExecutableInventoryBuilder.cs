@@ -97,7 +97,7 @@ public static class NeExecutableInventoryBuilder
         string[] combined = fileClaims.Select(c => c.Count == 0 ? "UnresolvedFileBytes" : string.Join("+", c)).ToArray();
         long executable = program.Segments.Where(s => !s.IsData).Sum(s => (long)s.FileLength);
         return new NeExecutableInventory("NeExecutableInventory.v1", program.Sha256, image.Length,
-            "Half-open ranges [Offset, Offset+Length). FileRanges partition the entire original file; segment ranges partition allocated memory. Executable coverage counts only file-backed executable-segment bytes. Only startup CFG evidence is used in 7.1; no linear sweep, padding guesses, unreachable-code guesses or unverified metadata. Relocation sites are annotations, not automatically data. Zero counts mean no verified evidence, not proven absence.",
+            "Half-open ranges [Offset, Offset+Length). FileRanges partition the entire original file; segment ranges partition allocated memory. Executable coverage counts only file-backed executable-segment bytes. Only startup CFG evidence is used; no linear sweep, padding guesses, unreachable-code guesses or unverified metadata. Relocation sites are annotations, not automatically data. Zero counts mean no verified evidence, not proven absence.",
             program,
             instructions.OrderBy(i => i.Address).ThenBy(i => i.Size).ToArray(),
             Ranges(combined, _ => "Physical original-file ownership; combined labels preserve aliases; unresolved bytes are retained"),

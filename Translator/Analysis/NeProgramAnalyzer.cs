@@ -358,7 +358,7 @@ public sealed partial class NeProgramAnalyzer
             void Resolved(int site, string kind, NeBinaryAddress target, int? ds)
             {
                 var valid = CodeAddress(target);
-                edges.Add(new(root, Address(site), kind, target, null, valid ? "InternalFunctionPendingTranslation" : "InvalidCodeTarget", valid, valid ? "Original binary target; native instruction support is validated in the translation milestone" : "Target is outside executable code"));
+                edges.Add(new(root, Address(site), kind, target, null, valid ? "InternalFunctionPendingTranslation" : "InvalidCodeTarget", valid, valid ? "Original binary target; native instruction support is validated during translation" : "Target is outside executable code"));
                 // The target is registered with non-CodePointer evidence, which makes KnownEntry
                 // true for it. Later near jumps to it are then recorded as tail transfers instead
                 // of being walked locally.

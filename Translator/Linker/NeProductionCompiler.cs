@@ -32,16 +32,16 @@ public static class NeProductionCompiler
             var (package, packageManifest) = NeWholeProgramPackager.Build(executable, output.UtilityImage, output.EnterOriginalStartup);
             diagnostics.Add(new(output.EnterOriginalStartup ? "ApplicationAcceptancePending" : "OriginalStartupPending",
                 output.EnterOriginalStartup
-                    ? "Development application enters original startup; full feature acceptance remains 7.10."
-                    : "7.7 development package performs native initialization/resource smoke and exits; original application startup and parity remain 7.8–7.10."));
+                    ? "Development application enters original startup; full feature acceptance remains unverified."
+                    : "Development package performs native initialization/resource smoke and exits; original application startup and parity remain unverified."));
             return new(package, new("NeProductionCompilation/v2", discovery.ExecutableSha256, true, false,
                 "Native/rebuild.py --production (NativeWholeTaskRuntime)", discovery.Summary, diagnostics)
                 { Package = packageManifest });
         }
         // Without a package, the result is a v1 manifest with a null executable and pending-work
         // diagnostics.
-        diagnostics.Add(new("OriginalStartupPending", "Original-startup application acceptance remains unverified (7.8)."));
-        diagnostics.Add(new("IncompletePackaging", "No package requested. Use explicit development-package output with pinned utility resources for the 7.7 bootstrap; application output remains gated."));
+        diagnostics.Add(new("OriginalStartupPending", "Original-startup application acceptance remains unverified."));
+        diagnostics.Add(new("IncompletePackaging", "No package requested. Use explicit development-package output with pinned utility resources for the bootstrap; application output remains gated."));
         return new(null, new("NeProductionCompilation/v1", discovery.ExecutableSha256, false, false,
             "Native/rebuild.py --production (NativeWholeTaskRuntime)", discovery.Summary, diagnostics));
     }

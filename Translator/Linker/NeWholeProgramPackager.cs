@@ -209,7 +209,7 @@ public static class NeWholeProgramPackager
                 Hash(payload.Bytes), MachineState.AbiVersion,
                 enterOriginalStartup
                     ? "Development application: initialize NE environment and enter original initial CS:IP; original code owns windows, game state, message loop and shutdown."
-                    : "Development package: initialize original NE mappings, local heap, all native services and approved compiled-address map; validate native resource objects; exit. Original startup is the 7.8 gate.", false, false, false,
+                    : "Development package: initialize original NE mappings, local heap, all native services and approved compiled-address map; validate native resource objects; exit. Original startup remains gated.", false, false, false,
                     image.Report, control.Report, resources,
                     new[] { new PeNativeImport("KERNEL32.dll", "ExitProcess", "__launcher_exit") }.Concat(NativeWholeTaskRuntime.Imports.Select(i => new PeNativeImport(i.Item1, i.Item2, i.Item3))).ToArray(),
                     peImage.Sections, unwind.Count + 1,
